@@ -1,0 +1,7 @@
+namespace Zenvibex.Charging.Common.LoadGuard.Messages
+{
+    public class SystemAboutMsg : UdpFrameworkMsg
+    {
+        public ClientInfo ClientInfo;
+    }
+}

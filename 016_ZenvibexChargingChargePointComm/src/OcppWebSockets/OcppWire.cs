@@ -1,0 +1,82 @@
+using System.Collections.Generic;
+using System.Net;
+using System.Net.WebSockets;
+using Zenvibex.Charging.ChargePoint.Comm.Ocpp1_6;
+using Zenvibex.Charging.Common.Comm;
+using Zenvibex.Charging.Common.Logging;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Zenvibex.Charging.ChargePoint.Comm.OcppWebSockets
+{
+    internal class OcppWire : Wire
+    {
+        private static readonly ILogger _log = LoggerFactory.CreateLogger();
+
+        public OcppWire(
+            WebSocket socket,
+            IPAddress remoteAddress,
+            Dictionary<string, Handler> handlers,
+            JsonSerializer serializer,
+            WireMessageLogger messageLogger)
+
+            : base(handlers, socket, remoteAddress, "OcppWire.Wire", serializer, messageLogger)
+        {
+        }
+
+        protected override JArray HandleMessage(JArray message)
+        {
+            // OCPP-J frames are [type, id, ...]: 2 is a call, 3 a result, 4 an error. A
+            // non-numeric first element makes the cast throw.
+            var messageCode = (int)message[0];
+            string messageId = message[1].Value<string>();
+
+            if (string.IsNullOrEmpty(messageId))
+            {
+                _log.Warn("Missing message ID");
+                // A frame without an ID cannot be correlated, so it is dropped without a reply.
+                return null;
+            }
+
+            switch (messageCode)
+            {
+            case 2: // request
+                // Only incoming calls produce a reply frame; results and errors return null.
+                return HandleRequest(message, messageId);
+            case 3: // response
+                HandleResponse(message, messageId);
+                return null;
+            case 4: // fault
+                try
+                {
+                    HandleFault(message, messageId);
+                }
+                catch (CommFaultException ex)
+                {
+                    // Maps the generic comm fault code to an OCPP error category; any unlisted
+                    // code becomes Receiver_InternalError.
+                    var fault = ex.FaultCode switch
+                    {
+                        CommFaultCode.NotSupported => OcppFaultEnum.Receiver_NotSupported,
+                        CommFaultCode.UnsupportedAction => OcppFaultEnum.Receiver_NotSupported,
+                        CommFaultCode.InternalError => OcppFaultEnum.Receiver_InternalError,
+                        CommFaultCode.MalformedMessage => OcppFaultEnum.Sender_ProtocolError,
+                        CommFaultCode.InvalidSignature => OcppFaultEnum.Sender_SecurityError,
+                        CommFaultCode.InvalidParameters => OcppFaultEnum.Sender_ProtocolError,
+                        CommFaultCode.RequestChannelFull => OcppFaultEnum.Sender_ProtocolError,
+                        CommFaultCode.ResponseChannelFull => OcppFaultEnum.Sender_ProtocolError,
+                        CommFaultCode.HandlerBlocked => OcppFaultEnum.Sender_ProtocolError,
+                        CommFaultCode.InternalNetworkError => OcppFaultEnum.Receiver_InternalError,
+                        _ => OcppFaultEnum.Receiver_InternalError,
+                    };
+
+                    throw new OcppException(fault, ex.Message);
+                }
+                return null;
+            default:
+                _log.Warn($"Invalid message type `{messageCode}`");
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,24 @@
+namespace Zenvibex.Charging.Common.BE
+{
+    public enum ChargingAuthorizationStatus
+    {
+        /// <summary>
+        /// Each outcome carries whether it was decided locally or remotely. Starts at 1, so zero is
+        /// not a valid status.
+        /// </summary>
+        AcceptedLocal = 1,
+        BlockedLocal,
+        ExpiredLocal,
+        InvalidLocal,
+        AcceptedRemote,
+        BlockedRemote,
+        ExpiredRemote,
+        InvalidRemote,
+        ConcurrentNotAllowedRemote,
+        RejectedSinceRemoteAuthorizationCommunicationFailed,
+        AcceptedAfterRemoteAuthorizationCommunicationFailed,
+        InternalAuthorizationError,
+        RemoteAuthorizationFailedConnectorInFaultOrNotAvailable,
+        IdentificationCannotStopCharging
+    }
+}

@@ -1,0 +1,31 @@
+namespace Zenvibex.Charging.Common.BE
+{
+    public enum ChargingSessionStopReason
+    {
+        /// <summary>
+        /// Starts at 1; values follow declaration order, so inserting a member in the middle shifts
+        /// every value after it and breaks stored or transmitted numbers.
+        /// </summary>
+        LocalStopUserLogout = 1,
+        RemoteStopByBackend,
+        EmergencyStopByUser,
+        EnergyLimitReached,
+        FaultOccuredSystemInternalFault,
+        FaultOccuredContactorTripped,
+        ImmediateResetReceivedFromBackend,
+        LocalUserOutOfCredit,
+        LocalReboot,
+        PowerLoss,
+        PowerQualityBad,
+        SOCLimitReached,
+        TimeLimitReached,
+        UnlockCommand,
+        Other,
+        RemotelyStopedThroughWebInterface,
+        PowerManagementStoppedChargingSinceVehicleFull,
+        LocalStopUserDisconnectedCableFromCharger,
+        LocalStopUserDisconnectedCableFromVehicle,
+        OvercurrentDetected,
+        ChargingRefusedByBackend
+    }
+}

@@ -1,0 +1,11 @@
+namespace Zenvibex.Charging.Common.BE
+{
+    /// <summary>
+    /// Proposed is zero, so it is the default value.
+    /// </summary>
+    public enum DepartureTimeMode
+    {
+        Proposed,
+        Selected
+    }
+}

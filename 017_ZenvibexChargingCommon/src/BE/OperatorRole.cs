@@ -1,0 +1,14 @@
+namespace Zenvibex.Charging.Common.BE
+{
+    /// <summary>
+    /// Starts at 1, so a default zero value names no role.
+    /// </summary>
+    public enum OperatorRole
+    {
+         Administrator = 1,
+        Operator,
+        EVUser,
+        Anonymous,
+        Everyone
+    }
+}

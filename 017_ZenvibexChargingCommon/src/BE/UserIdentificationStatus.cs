@@ -1,0 +1,14 @@
+namespace Zenvibex.Charging.Common.BE
+{
+    public enum UserIdentificationStatus
+    {
+        /// <summary>
+        /// Starts at 1, so a default zero value is not Active.
+        /// </summary>
+        Active = 1,
+        Blocked,
+        Expired,
+        Invalid,
+        Unknown
+    }
+}

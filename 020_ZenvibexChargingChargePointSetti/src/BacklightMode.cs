@@ -1,0 +1,9 @@
+namespace Zenvibex.Charging.ChargePoint.Settings
+{
+    public enum BacklightMode
+    {
+        Blinking,
+        SteadyOn,
+        SteadyOff
+    }
+}

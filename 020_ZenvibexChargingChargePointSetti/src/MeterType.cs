@@ -1,0 +1,10 @@
+namespace Zenvibex.Charging.ChargePoint.Settings
+{
+    public enum MeterType
+    {
+        None,
+        IntegratedAfe,
+        AlgodueModbusTcp,
+        IskraModbusRtu
+    }
+}

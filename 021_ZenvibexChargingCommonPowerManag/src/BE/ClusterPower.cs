@@ -1,0 +1,12 @@
+using Zenvibex.Charging.Common.BE;
+using System;
+
+namespace Zenvibex.Charging.Common.PowerManagement.BE
+{
+    public class ClusterPower
+    {
+        public DateTime Timestamp;
+        public MeasurementLocationType MeasurementLocation;
+        public Phase3Total Value;
+    }
+}

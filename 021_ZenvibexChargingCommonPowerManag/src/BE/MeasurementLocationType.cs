@@ -1,0 +1,15 @@
+using Zenvibex.Charging.Common.BE;
+
+namespace Zenvibex.Charging.Common.PowerManagement.BE
+{
+    /// <summary>
+    /// Numbering starts at 1, so zero is not a location.
+    /// </summary>
+    public enum MeasurementLocationType
+    {
+        ClusterConsumption = 1,
+        BuildingConsumption = 2,
+        SolarProduction = 3,
+        WindProduction = 4
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using Zenvibex.Charging.Common.Settings;
+using Newtonsoft.Json.Linq;
+
+namespace Zenvibex.Charging.Common.PowerManagement.Settings.Converters
+{
+    /// <summary>
+    /// Upgrades to version 4 by dropping the old content and writing all defaults.
+    /// </summary>
+    internal class GreenEnergyProductionSettingsConverterV4 : IConversionTask
+    {
+        public string SettingsType => "GreenEnergyProduction";
+        public int OutputVersion => 4;
+
+        public string Convert(string oldSettings)
+        {
+            return JsonHelper.Serialize(new GreenEnergyProductionSettings());
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Zenvibex.Charging.ChargePoint.Drivers
+{
+    /// <summary>
+    /// Returns a single integer light reading.
+    /// </summary>
+    public interface ILightSensor : IDriver
+    {
+        public int GetMeasurement();
+    }
+}

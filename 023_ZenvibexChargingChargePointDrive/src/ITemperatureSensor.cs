@@ -1,0 +1,7 @@
+namespace Zenvibex.Charging.ChargePoint.Drivers
+{
+    public interface ITemperatureSensor : IDriver
+    {
+        (float, DataQuality) GetTemperature();
+    }
+}

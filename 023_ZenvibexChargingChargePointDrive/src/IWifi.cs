@@ -1,0 +1,10 @@
+namespace Zenvibex.Charging.ChargePoint.Drivers
+{
+    public interface IWifi
+    {
+        /// <summary>
+        /// Returns true when the reset succeeds.
+        /// </summary>
+        bool Reset();
+    }
+}

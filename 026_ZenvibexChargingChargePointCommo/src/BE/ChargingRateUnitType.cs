@@ -1,0 +1,10 @@
+namespace Zenvibex.Charging.ChargePoint.Common.BE
+{
+    /// <summary>
+    /// Sets whether period Limit values are in watts or amperes.
+    /// </summary>
+    public enum ChargingRateUnitType
+    {
+        W, A
+    }
+}

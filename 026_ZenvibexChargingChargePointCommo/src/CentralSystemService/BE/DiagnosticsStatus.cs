@@ -1,0 +1,10 @@
+namespace Zenvibex.Charging.ChargePoint.Common.CentralSystemService.BE
+{
+    public enum DiagnosticsStatus
+    {
+        Idle,
+        Uploaded,
+        UploadFailed,
+        Uploading
+    }
+}
