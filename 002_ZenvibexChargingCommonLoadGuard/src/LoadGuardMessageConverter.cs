@@ -59,7 +59,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
 
         private UdpFrameworkMsg? parseMeasurementAll(byte[] data, int count)
         {
-            if (count < 7 + 428 || data == null)
+            if (count < 7 + 434 || data == null)
                 return null;
 
             if (data[10] != 17)

@@ -42,7 +42,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
             _stationSerialNumber = chargePointSerialNumber;
 
             _settings = PowerManagement.Settings.PowerManagementSettingsProvider.Settings.BuildingPowerSupplyLimits.LoadGuard;
-            if (_settings.LoadGuardType != LoadGuardType.Phoenix_EEM_24DX)
+            if (_settings.LoadGuardType != LoadGuardType.Zenvibex)
             {
                 if (_settings.IsInstalled)
                 {
@@ -145,12 +145,12 @@ namespace Zenvibex.Charging.Common.LoadGuard
 
                                 switch (input.Type)
                                 {
-                                    case CounterInputSettingType.VoltageL1L2L3:
+                                    case CounterInputSettingType.Voltage:
                                         msg.Voltage.L1 = values[0];
                                         msg.Voltage.L2 = values[1];
                                         msg.Voltage.L3 = values[2];
                                         break;
-                                    case CounterInputSettingType.CurrentL1L2L3N:
+                                    case CounterInputSettingType.Current:
                                         msg.Current.L1 = values[0];
                                         msg.Current.L2 = values[1];
                                         msg.Current.L3 = values[2];
@@ -217,14 +217,14 @@ namespace Zenvibex.Charging.Common.LoadGuard
                 float val;
                 switch (setting.InputDataType)
                 {
-                    case CounterInputDataType.int32:
-                    case CounterInputDataType.float_4b:
+                    case CounterInputDataType.Int32:
+                    case CounterInputDataType.Float:
                         int rs = i * setting.DataLength;
                         pointerPosition = new byte[] { data[rs + 3], data[rs + 2], data[rs + 1], data[rs] };
-                        val = (setting.InputDataType == CounterInputDataType.int32) ? BitConverter.ToInt32(pointerPosition, 0) : BitConverter.ToSingle(pointerPosition, 0);
+                        val = (setting.InputDataType == CounterInputDataType.Int32) ? BitConverter.ToInt32(pointerPosition, 0) : BitConverter.ToSingle(pointerPosition, 0);
                         break;
-                    case CounterInputDataType.int64:
-                    case CounterInputDataType.float_8b:
+                    case CounterInputDataType.Int64:
+                    case CounterInputDataType.Double:
                         rs = i * setting.DataLength;
                         pointerPosition = new byte[8];
                         for (int j = 0; j < 8; j++)
@@ -232,9 +232,9 @@ namespace Zenvibex.Charging.Common.LoadGuard
                             pointerPosition[j] = (j < setting.DataLength) ? data[rs + (setting.DataLength - 1 - j)] : (byte)0;
                         }
 
-                        val = (setting.InputDataType == CounterInputDataType.int64) ? BitConverter.ToInt64(pointerPosition, 0) : (float)BitConverter.ToDouble(pointerPosition, 0);
+                        val = (setting.InputDataType == CounterInputDataType.Int64) ? BitConverter.ToInt64(pointerPosition, 0) : (float)BitConverter.ToDouble(pointerPosition, 0);
                         break;
-                    case CounterInputDataType.uint16:
+                    case CounterInputDataType.Int16:
                         pointerPosition = new byte[2];
                         rs = i * 2;
                         Array.Copy(data, rs, pointerPosition, 0, 2);
@@ -364,7 +364,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
 
         public void Stop()
         {
-            if (!_settings.IsInstalled || _settings.LoadGuardType != LoadGuardType.Phoenix_EEM_24DX)
+            if (!_settings.IsInstalled || _settings.LoadGuardType != LoadGuardType.Zenvibex)
             {
                 _stopLoadGuardCounter = true;
             }
@@ -379,7 +379,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
         {
             _isAlive = false;
 
-            if (!_settings.IsInstalled || _settings.LoadGuardType != LoadGuardType.Phoenix_EEM_24DX)
+            if (!_settings.IsInstalled || _settings.LoadGuardType != LoadGuardType.Zenvibex)
             {
                 return;
             }
@@ -416,7 +416,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
 
         public void RequestSystemAbout()
         {
-            if (!_settings.IsInstalled || _settings.LoadGuardType != LoadGuardType.Phoenix_EEM_24DX)
+            if (!_settings.IsInstalled || _settings.LoadGuardType != LoadGuardType.Zenvibex)
             {
                 return;
             }

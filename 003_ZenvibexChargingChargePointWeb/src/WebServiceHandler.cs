@@ -39,7 +39,7 @@ namespace Zenvibex.Charging.ChargePoint.Web
         // Read on every request, so a protocol change in settings applies without restarting.
         CentralSystemCommProtocolType protocol = _settings.CentralSystem.GetPrimaryCenterProtocol();
 
-        if (protocol == CentralSystemCommProtocolType.Soap)
+        if (protocol == CentralSystemCommProtocolType.OCPP1_6S)
         {
           var handler = ChargePointServiceSoapHanderFactory.Create(protocol, _chargePointServiceCore);
           result = handler.GetWebServiceResponse(requestContent);

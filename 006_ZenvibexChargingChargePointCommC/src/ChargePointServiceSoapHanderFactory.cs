@@ -17,7 +17,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.ChargePoint
         public static IChargePointServiceSoapHandler Create(CentralSystemCommProtocolType centralSystemCommProtocol,
             IChargePointServiceCore chargePointServiceCore)
         {
-            if (centralSystemCommProtocol == CentralSystemCommProtocolType.Ocpp1_6)
+            if (centralSystemCommProtocol == CentralSystemCommProtocolType.OCPP1_6S)
             {
                 var ocpp16ChargePointServiceAdapter = new Ocpp16ChargePointServiceAdapter();
                 // The core must be injected before the adapter is handed to the handler, which

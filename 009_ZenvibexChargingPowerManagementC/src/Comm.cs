@@ -54,7 +54,7 @@ namespace Zenvibex.Charging.PowerManagement.Comm
                 .ToDictionary(s => s.SerialNumber, s => s);
 
             string masterAddress = $"http://+:{settings.Comm.MasterSocket.Port}/";
-            _master = new Server(masterAddress, "PMMaster", logger: null);
+            _master = new Server(masterAddress, "PMMaster", messageLogger: null);
             _master.Disconnected += (_, args) =>
             {
                 string identity;
@@ -77,7 +77,7 @@ namespace Zenvibex.Charging.PowerManagement.Comm
                 var primaryAddress = new Uri(settings.Comm.PrimaryMaster.Address);
 
                 _isSecondary = true;
-                _primaryMaster = new Client(primaryAddress, "PMPrimary", logger: null);
+                _primaryMaster = new Client(primaryAddress, "PMPrimary", messageLogger: null);
             }
         }
 
@@ -131,7 +131,7 @@ namespace Zenvibex.Charging.PowerManagement.Comm
             {
                 request.SenderIdentity = _identity;
                 Task<TResponse> content = wire.Call<TResponse>(request, Timeout);
-                return content.Result;
+                return content.GetAwaiter().GetResult();
             }
             catch (CommFaultException)
             {
@@ -162,7 +162,7 @@ namespace Zenvibex.Charging.PowerManagement.Comm
                     try
                     {
                         Task<TResponse> tr = _primaryMaster.Call<TResponse>(request, Timeout);
-                        return tr.Result;
+                        return tr.GetAwaiter().GetResult();
                     }
                     catch (CommFaultException)
                     {

@@ -270,7 +270,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
                 DateTime updateTime = DateTime.UtcNow;
 
                 int num1Count = 0;
-                int proCnt = 3;
+                int proCnt = 0;
                 float proCurrent = 0;
                 float num1Current = 0;
 
@@ -412,11 +412,10 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 
                         connStatus.LastTargetSent = null;
                         connStatus.LastUpdate = updateTime;
-
-                        // The counters are cumulative across the loop, so each call records the
-                        // running totals up to this connector.
-                        _history.AddLoad(updateTime, num1Count, num1Current, proCnt, proCurrent);
                     }
+
+                    // One load sample per report, with the totals over all its connectors.
+                    _history.AddLoad(updateTime, num1Count, num1Current, proCnt, proCurrent);
                 }
 
                 _log.Debug("Connector statuses updated for {0}: {1}", identity, JsonHelper.Serialize(connectorStatuses));

@@ -10,6 +10,68 @@ namespace Zenvibex.Charging.PowerManagement.Logic
     /// </summary>
     internal class CoinOrCbcSolver : Solver
     {
+        protected override Solution SolveLp()
+        {
+            // Column-major sparse matrix: count entries per column, then place them.
+            var start = new int[NCols + 1];
+            foreach (Field f in Fields)
+            {
+                start[f.ColIndex + 1]++;
+            }
+            for (int j = 0; j < NCols; j++)
+            {
+                start[j + 1] += start[j];
+            }
+            var index = new int[Fields.Count];
+            var value = new double[Fields.Count];
+            var next = (int[])start.Clone();
+            foreach (Field f in Fields)
+            {
+                index[next[f.ColIndex]] = f.RowIndex;
+                value[next[f.ColIndex]++] = f.Value;
+            }
+
+            var obj = new double[NCols];
+            foreach (Field f in ObjCoefs)
+            {
+                obj[f.ColIndex] = f.Value;
+            }
+            var rowlb = new double[NRows];
+            var rowub = new double[NRows];
+            for (int i = 0; i < NRows; i++)
+            {
+                rowlb[i] = double.NegativeInfinity;
+                rowub[i] = double.PositiveInfinity;
+            }
+            foreach (Field f in RowBounds)
+            {
+                rowub[f.RowIndex] = f.Value;
+            }
+
+            nint model = Cbc_newModel();
+            try
+            {
+                Cbc_setParameter(model, "logLevel", "0");
+                Cbc_setParameter(model, "seconds", TimeoutSeconds.ToString());
+                // Null column bounds give 0 <= x < infinity.
+                Cbc_loadProblem(model, NCols, NRows, start, index, value, null, null, obj, rowlb, rowub);
+                foreach (int c in BinCols)
+                {
+                    Cbc_setInteger(model, c);
+                    Cbc_setColUpper(model, c, 1);
+                }
+                Cbc_solve(model);
+
+                var solution = new Solution { Objective = Cbc_getObjValue(model), Columns = new double[NCols] };
+                Marshal.Copy(Cbc_getColSolution(model), solution.Columns, 0, NCols);
+                return solution;
+            }
+            finally
+            {
+                Cbc_deleteModel(model);
+            }
+        }
+
         [DllImport("CbcSolver")]
         private static extern nint Cbc_newModel();
         

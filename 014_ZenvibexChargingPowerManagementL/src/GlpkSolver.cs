@@ -76,6 +76,65 @@ namespace Zenvibex.Charging.PowerManagement.Logic
             public double[] FooBar;
         }
 
+        protected override Solution SolveLp()
+        {
+            IntPtr p = glp_create_prob();
+            try
+            {
+                if (NRows > 0)
+                {
+                    glp_add_rows(p, NRows);
+                }
+                glp_add_cols(p, NCols);
+                // New GLPK columns are fixed at 0; every column is x >= 0.
+                for (int j = 1; j <= NCols; j++)
+                {
+                    glp_set_col_bnds(p, j, BoundType.Lower, 0, 0);
+                }
+                foreach (Field f in ObjCoefs)
+                {
+                    glp_set_obj_coef(p, f.ColIndex + 1, f.Value);
+                }
+                foreach (Field f in RowBounds)
+                {
+                    glp_set_row_bnds(p, f.RowIndex + 1, BoundType.Upper, 0, f.Value);
+                }
+                int[] ia = new int[Fields.Count + 1];
+                int[] ja = new int[Fields.Count + 1];
+                double[] ar = new double[Fields.Count + 1];
+                for (int k = 0; k < Fields.Count; k++)
+                {
+                    ia[k + 1] = Fields[k].RowIndex + 1;
+                    ja[k + 1] = Fields[k].ColIndex + 1;
+                    ar[k + 1] = Fields[k].Value;
+                }
+                glp_load_matrix(p, Fields.Count, ia, ja, ar);
+                foreach (int c in BinCols)
+                {
+                    glp_set_col_kind(p, c + 1, VarKind.Binary);
+                }
+
+                var parm = new GlpIocp();
+                glp_init_iocp(ref parm);
+                // Only glp_intopt is bound, so its presolver solves the LP relaxation too.
+                parm.Presolve = 1;
+                parm.MsgLev = 1;
+                parm.TmLim = TimeoutSeconds * 1000;
+                glp_intopt(p, ref parm);
+
+                var solution = new Solution { Objective = glp_mip_obj_val(p), Columns = new double[NCols] };
+                for (int j = 0; j < NCols; j++)
+                {
+                    solution.Columns[j] = glp_mip_col_val(p, j + 1);
+                }
+                return solution;
+            }
+            finally
+            {
+                glp_delete_prob(p);
+            }
+        }
+
         [DllImport("glpk", EntryPoint = "glp_create_prob")]
         private static extern IntPtr glp_create_prob();
 

@@ -46,7 +46,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 
         #endregion
 
-        protected override Solution? SolveLp()
+        protected override Solution SolveLp()
         {
             Stream stream = _process.StandardInput.BaseStream;
             // Opcode 1 starts a problem; the seven counts after it must come in exactly this

@@ -8,6 +8,53 @@ namespace Zenvibex.Charging.PowerManagement.Logic
     /// </summary>
     internal class LpSolveSolver : Solver
     {
+        /// <summary>
+        /// Debian's lp-solve puts liblpsolve55.so in /usr/lib/lp_solve, off the loader path.
+        /// </summary>
+        private const string DebianLibraryPath = "/usr/lib/lp_solve/liblpsolve55.so";
+
+        static LpSolveSolver()
+        {
+            NativeLibrary.SetDllImportResolver(typeof(LpSolveSolver).Assembly, (name, assembly, path) =>
+                name == "lpsolve55" && NativeLibrary.TryLoad(DebianLibraryPath, out IntPtr handle) ? handle : IntPtr.Zero);
+        }
+
+        protected override Solution SolveLp()
+        {
+            IntPtr lp = make_lp(NRows, NCols);
+            try
+            {
+                // 1 = CRITICAL: only critical messages.
+                set_verbose(lp, 1);
+                set_timeout(lp, TimeoutSeconds);
+                foreach (Field f in ObjCoefs)
+                {
+                    set_mat(lp, 0, f.ColIndex + 1, f.Value);
+                }
+                foreach (Field f in Fields)
+                {
+                    set_mat(lp, f.RowIndex + 1, f.ColIndex + 1, f.Value);
+                }
+                foreach (Field f in RowBounds)
+                {
+                    set_rh(lp, f.RowIndex + 1, f.Value);
+                }
+                foreach (int c in BinCols)
+                {
+                    set_binary(lp, c + 1, true);
+                }
+                solve(lp);
+
+                var solution = new Solution { Objective = get_objective(lp), Columns = new double[NCols] };
+                get_variables(lp, solution.Columns);
+                return solution;
+            }
+            finally
+            {
+                delete_lp(lp);
+            }
+        }
+
         [DllImport("lpsolve55", EntryPoint = "make_lp")]
         private static extern IntPtr make_lp(int rows, int columns);
 
@@ -36,10 +83,10 @@ namespace Zenvibex.Charging.PowerManagement.Logic
         private static extern int solve(IntPtr lp);
 
         /// <summary>
-        /// The objective is written back through the reference parameter.
+        /// Returns the objective value of the last solve (C: REAL get_objective(lprec *lp)).
         /// </summary>
         [DllImport("lpsolve55", EntryPoint = "get_objective")]
-        private static extern void get_objective(IntPtr lp, ref double objective);
+        private static extern double get_objective(IntPtr lp);
 
         /// <summary>
         /// The array must be allocated with at least one slot per column before the call.

@@ -55,15 +55,15 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 			var onlineConnectors = new List<ConnectorStatus>();
 			foreach (var c in cluster.Connectors)
 			{
-				// A suspended connector is released back to Available once its exclusion time has
-				// passed, so it leaves the solve this step.
-				if (c.State == ConnectorState.Suspended && now >= c.ExcludeSuspendedAfter)
-					c.State = ConnectorState.Available;
+				// A suspended (Ignored) connector is released back to NotPlugged once its exclusion
+				// time has passed, so it leaves the solve this step.
+				if (c.State == ConnectorState.Ignored && now >= c.ExcludeSuspendedAfter)
+					c.State = ConnectorState.NotPlugged;
 
 				// Connectors still inside their KeepIgnoredTill window are treated as idle even if
 				// charging, which keeps a stopped connector off for at least MinSuspendTime.
-				if (c.State == ConnectorState.Available || c.State == ConnectorState.AwaitingCurrentLimitation || 
-					c.State == ConnectorState.Faulted || now < c.KeepIgnoredTill)
+				if (c.State == ConnectorState.NotPlugged || c.State == ConnectorState.Blocked || 
+					now < c.KeepIgnoredTill)
 				{
 					c.Target = 0;
 					c.LastTarget = 0;
@@ -139,8 +139,8 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 
 			_log.Debug("Scheduler update: LG is {0}, limits: {1}", online ? "up" : "down", JsonHelper.Serialize(limits));
 
-			var connectors = cluster.Connectors.Where(c => c.State != ConnectorState.Available && 
-				c.State != ConnectorState.AwaitingCurrentLimitation).ToList();
+			var connectors = cluster.Connectors.Where(c => c.State != ConnectorState.NotPlugged && 
+				c.State != ConnectorState.Blocked).ToList();
 			foreach (var c in connectors)
 			{
 				// Duration is wrapped to one week of samples; a zero or negative length still gets
@@ -151,7 +151,8 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 				// Session start is relative to the schedule begin; arrivals in the past are
 				// clamped to beginTime, and the +168 keeps the modulo non-negative.
 				var beginSess = (TimeSeq.ToSample(c.Arrival < beginTime ? beginTime : c.Arrival) - beginSample + 168) % 168;
-				var endSess = (beginSess + duration) % 168;
+				// Clamped to the 24 planned samples, the width of the schedule's current table.
+				var endSess = Math.Min((beginSess + duration) % 168, TimeSeq.FutureSamples);
 
 				sessions.Add(new Session
 				{
@@ -215,7 +216,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 			var surplus = cluster.GetClusterSurplus(now);
             // Random order spreads measurement permissions across eligible connectors instead of
             // always favouring the first one.
-            foreach (var c in cluster.Connectors.Where(c => c.State == ConnectorState.Connected && !c.IsMaxCurrentKnown)
+            foreach (var c in cluster.Connectors.Where(c => c.State == ConnectorState.Active && !c.IsMaxCurrentKnown)
 				.OrderBy(_ => _random.Next()))
             {
 				var phaseSurplus = c.Phase switch

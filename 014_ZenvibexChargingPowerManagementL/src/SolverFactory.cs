@@ -20,9 +20,9 @@ namespace Zenvibex.Charging.PowerManagement.Logic
         {
             switch (_type)
             {
-                case SolverType.LPSolve:
+                case SolverType.LpSolve:
                     return new LpSolveSolver();
-                case SolverType.GLPK:
+                case SolverType.Glpk:
                     return new GlpkSolver();
                 case SolverType.GlpkWrapper:
                     return new GlpkWrapperSolver();

@@ -7,7 +7,7 @@ namespace Zenvibex.Charging.Common
 {
     public static class EnumExtensions
     {
-        public static IEnumerable<Enum> GetValues(Enum enumeration)
+        public static IEnumerable<Enum> GetValues(this Enum enumeration)
         {
             var enums = new List<Enum>();
 

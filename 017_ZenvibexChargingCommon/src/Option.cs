@@ -3,6 +3,8 @@ namespace Zenvibex.Charging.Common
 
     public static partial class Option
     {
+        public enum NoneType { Value }
+
         public const NoneType None = NoneType.Value;
 
         /// <summary>

@@ -10,7 +10,12 @@ namespace Zenvibex.Charging.Common
         RestartRequired = 2,
         Readonly = 3,
         Error = 4,
-        NotFound = 5
+        NotFound = 5,
+        Accepted = Success,
+        RebootRequired = RestartRequired,
+        ReadOnly = Readonly,
+        UnknownKey = NotFound,
+        AcceptedComFailed = 6
     }
 
     public enum SettingsUpdaterErrorType

@@ -44,6 +44,11 @@ namespace Zenvibex.Charging.Common
             return finished;
         }
 
+        public void Join()
+        {
+            Join(Timeout.Infinite);
+        }
+
         private string GetThreadStateDescription()
         {
             // ThreadState is a flags enum; this prints each set bit, e.g. "Background,

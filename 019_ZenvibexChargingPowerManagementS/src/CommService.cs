@@ -147,11 +147,10 @@ namespace Zenvibex.Charging.PowerManagement.Service
 
                 foreach (var status in feedbackArgs.ConnectorStatuses)
                 {
-                    // Connectors that are Available, Occupied or Charging are skipped, and no new
-                    // limit is sent for them.
-                    if ((status.State != ConnectorState.Available) &&
-                        (status.State != ConnectorState.Occupied) &&
-                        (status.State != ConnectorState.Charging))
+                    // Connectors that are NotPlugged or Blocked are skipped, and no new limit is
+                    // sent for them.
+                    if ((status.State != ConnectorState.NotPlugged) &&
+                        (status.State != ConnectorState.Blocked))
                     {
                         // Rounds half up for non-negative targets, so 15.5 gives 16 and 15.49
                         // gives 15. Negative values truncate toward zero.

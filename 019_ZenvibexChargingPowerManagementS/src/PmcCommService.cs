@@ -51,6 +51,14 @@ namespace Zenvibex.Charging.PowerManagement.Service
             _pmCommunicator = pmCommunicator;
             _clusterReportingNodes = new List<ClusterReportingNode>();
 
+            // A charger stopping its local master ends the service: WaitShutdown returns.
+            pmCommunicator.Register<MasterShuttingDownRequest, MasterShuttingDownResponse>(
+                request =>
+                {
+                    shutdownCond.Set();
+                    return new MasterShuttingDownResponse();
+                });
+
             // Always empty here; it is passed to the cluster limit check as this controller's
             // model.
             var pmModel = "";
@@ -387,21 +395,20 @@ namespace Zenvibex.Charging.PowerManagement.Service
                 }
             );
 
-            pmCommunicator.Register<GetClusterEnergyConsumptionRequest, GetClusterEnergyConsumptionResponse>(
+            // The communicator keeps one handler per request type, so both forms are answered
+            // here: a request without a Location (zero is not a location) gets the list, one with
+            // a Location gets that location's sum.
+            pmCommunicator.Register<GetClusterEnergyConsumptionRequest, ResponseBase>(
                 request =>
                 {
-                    return new GetClusterEnergyConsumptionResponse
+                    if (request.Location == default)
                     {
-                        Consumptions = clusterEnergyConsumptionRepository.List(request.From, request.To)
-                    };
-                }
-            );
+                        return new GetClusterEnergyConsumptionResponse
+                        {
+                            Consumptions = clusterEnergyConsumptionRepository.List(request.From, request.To)
+                        };
+                    }
 
-            // Same request type as the line above but a different response type, so the
-            // communicator picks the handler by the response the caller expects.
-            pmCommunicator.Register<GetClusterEnergyConsumptionRequest, GetAggregateClusterEnergyConsumptionResponse>(
-                request =>
-                {
                     return new GetAggregateClusterEnergyConsumptionResponse
                     {
                         Consumption =
@@ -428,12 +435,12 @@ namespace Zenvibex.Charging.PowerManagement.Service
 
                     var clusterCurrent = default(Zenvibex.Charging.Common.BE.Phase3);
                     var clusterPower = default(Zenvibex.Charging.Common.BE.Phase3Total);
-                    // Only connectors in the Available state add to the cluster totals; all others
-                    // are left out. With no such connectors the totals stay at their default
-                    // values.
+                    // Only connectors in the Active state add to the cluster totals, as in the
+                    // Modbus totals; all others are left out. With no such connectors the totals
+                    // stay at their default values.
                     foreach (var connector in status.Connectors)
                     {
-                        if (connector.State == ConnectorState.Available)
+                        if (connector.State == ConnectorState.Active)
                         {
                             clusterCurrent += connector.Current;
                             clusterPower += connector.Power;
@@ -460,7 +467,7 @@ namespace Zenvibex.Charging.PowerManagement.Service
             {
                 try
                 {
-                    _pmCommunicator.CallSync<SetMasterSettingsResponse>(
+                    _pmCommunicator.CallSync<SetConnectorMaxOutputResponse>(
                         identity,
                         new SetConnectorMaxOutputRequest
                         {

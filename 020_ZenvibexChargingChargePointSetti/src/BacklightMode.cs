@@ -4,6 +4,7 @@ namespace Zenvibex.Charging.ChargePoint.Settings
     {
         Blinking,
         SteadyOn,
-        SteadyOff
+        SteadyOff,
+        Blinks = Blinking
     }
 }

@@ -4,7 +4,13 @@ namespace Zenvibex.Charging.ChargePoint.Settings
     {
         Undefined,
         OCPP1_6S,
-        OCPP1_6J
+        OCPP1_6J,
+        Soap = OCPP1_6S,
+        ChargePointProtocol = OCPP1_6S,
+        Ocpp1_6 = OCPP1_6S,
+        Ocpp1_6SOAP = OCPP1_6S,
+        OcppSoap = OCPP1_6S,
+        Ocpp1_6WebSocket = OCPP1_6J
     }
 
     public enum SOAPDynamicIPInterfaceEnum
@@ -12,6 +18,9 @@ namespace Zenvibex.Charging.ChargePoint.Settings
         UseExternalIp,
         Ethernet,
         WiFi,
-        Mobile
+        Mobile,
+        Eth = Ethernet,
+        Wifi = WiFi,
+        Gsm = Mobile
     }
 }

@@ -11,6 +11,11 @@ namespace Zenvibex.Charging.ChargePoint.Settings
         Gbp = 2,
         Usd = 3,
         Hrk = 4,
-        Chf = 5
+        Chf = 5,
+        EUR = Eur,
+        GBP = Gbp,
+        USD = Usd,
+        HRK = Hrk,
+        CHF = Chf
     }
 }

@@ -8,7 +8,12 @@ namespace Zenvibex.Charging.ChargePoint.Settings
         Sms,
         Vehicle15118,
         MobileApp,
-        BankCard
+        BankCard,
+        App = MobileApp,
+        Barcode = MobileApp,
+        Card = BankCard,
+        CustomerPhone = Sms,
+        NfcRfid = Rfid
     }
     
     public enum GridPhase
@@ -25,7 +30,8 @@ namespace Zenvibex.Charging.ChargePoint.Settings
     {
         SocketType2 = 1,
         CableType2 = 2,
-        SocketHousehold = 3
+        SocketHousehold = 3,
+        PermanentCable = CableType2
     }
 
     public enum ConnectorStateMachine

@@ -50,7 +50,7 @@ namespace Zenvibex.Charging.ChargePoint.Settings
 		/// Adds default identification types that are missing and makes sure at least one is
 		/// usable. Returns true if anything changed, so the caller knows to save.
 		/// </summary>
-		public bool EnsureGoodSettings(string model)
+		public bool EnsureGoodSettings(string model = null)
 		{
 			AuthorizationSettings defults = new AuthorizationSettings(model);
 			// The model comes from ChargePointModelProvider here, not from the model argument,

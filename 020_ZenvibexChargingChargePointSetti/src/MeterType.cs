@@ -5,6 +5,14 @@ namespace Zenvibex.Charging.ChargePoint.Settings
         None,
         IntegratedAfe,
         AlgodueModbusTcp,
-        IskraModbusRtu
+        IskraModbusRtu,
+        NotInstalled = None,
+        Afe = IntegratedAfe,
+        Solid = IntegratedAfe,
+        Algodue = AlgodueModbusTcp,
+        Iskra = IskraModbusRtu,
+        DummyPowerMeter = None,
+        SelfCommunicatedMeter = IskraModbusRtu,
+        Unknown = 4
     }
 }

@@ -18,7 +18,7 @@ namespace Zenvibex.Charging.ChargePoint.Settings
         /// Checked against the ChargingMode values.
         /// </summary>
         [EnumRange]
-        public ChargingMode DefaultChargingMode { get; set; } = ChargingMode.EVSupplyEnergyTransferMode;
+        public ChargingMode DefaultChargingMode { get; set; } = ChargingMode.Fast;
 
         /// <summary>
         /// Must be between 10 and 23 hours. The default is 6 hours.

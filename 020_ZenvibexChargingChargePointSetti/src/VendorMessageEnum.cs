@@ -6,6 +6,10 @@ namespace Zenvibex.Charging.ChargePoint.Settings
         /// The explicit numbers matter if the vendor-message list is stored numerically.
         /// </summary>
         Zenvibex = 0,
-        Ixsatec = 1
+        Ixsatec = 1,
+        IntermediateValue = 2,
+        ZenvibexExtensions = Zenvibex,
+        StageNotification = Ixsatec,
+        IxsatecTapDataTransfer = Ixsatec
     }
 }

@@ -85,9 +85,9 @@ namespace Zenvibex.Charging.ChargePoint.DAL
             _log.Info("Converting database from version 0 to 1...");
 
             _log.Info("Creating Version table...");
-            // Creates the version table already holding 11, while later steps set 2, 3 and so on,
-            // so a fresh database ends at 11 once all steps have run.
-            _versionRepository.CreateVersionTable(11);
+            // Creates the version table holding 1; later steps set 2, 3 and so on, so a failed
+            // step is run again at the next start.
+            _versionRepository.CreateVersionTable(1);
 
             _log.Info("Updating FirmwareDownloadFailed event");
             // Updating through the cached repository clears its cache, so later reads see the

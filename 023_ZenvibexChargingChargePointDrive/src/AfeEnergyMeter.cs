@@ -144,7 +144,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         /// calibration is skipped or fails, the original exception propagates and the reading is
         /// reported as a fault with zero data.
         /// </summary>
-        public (Phase3Total data, DataQuality quality) GetActivePower()
+        public (Phase3Total, DataQuality) GetActivePower()
         {
             try
             {
@@ -188,7 +188,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             return value >= limit ? value : 0;
         }
 
-        public (Phase3N data, DataQuality quality) GetCurrent()
+        public (Phase3N, DataQuality) GetCurrent()
         {
             try
             {
@@ -231,7 +231,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             return "";
         }
 
-        public (float data, DataQuality quality) GetFrequency()
+        public (float, DataQuality) GetFrequency()
         {
             try
             {
@@ -261,7 +261,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         /// The chip values are treated as increments since the last read, not absolute counters:
         /// each positive reading is scaled by 1000, rounded, and added to the stored total.
         /// </summary>
-        public (Phase3TotalUL data, DataQuality quality) GetMeterValue()
+        public (Phase3TotalUL, DataQuality) GetMeterValue()
         {
             try
             {
@@ -332,7 +332,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             }
         }
 
-        public (Phase3Total data, DataQuality quality) GetPowerFactor()
+        public (Phase3Total, DataQuality) GetPowerFactor()
         {
             try
             {
@@ -400,7 +400,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             return "";
         }
 
-        public (Phase3 data, DataQuality quality) GetVoltage()
+        public (Phase3, DataQuality) GetVoltage()
         {
             try
             {

@@ -1,6 +1,3 @@
-using System.Device.Gpio;
-using Zenvibex.CommonModules.Logging;
-
 namespace Zenvibex.Charging.ChargePoint.Drivers
 {
     /// <summary>
@@ -15,6 +12,15 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         DeniedBeep,
         ChargingStarted,
         ChargingStopped,
-        ServiceBeep
+        ServiceBeep,
+        None,
+
+        // Spellings used by the callers for the patterns above.
+        Okay = Startup,
+        Successful = Swipe,
+        AcceptedTransactionWillBeStarted = AcceptedBeep,
+        RejectedTransactionBeStarted = DeniedBeep,
+        Error = DeniedBeep,
+        ServiceButtonPressed = ServiceBeep
     }
 }

@@ -244,6 +244,15 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             return success;
         }
 
+        public bool TestBender()
+        {
+            var result = ioctl(_fd, IEC_IOCTL_TEST_BENDER, ConnectorId);
+            var success = result != -1;
+            _log.Debug("ioctl IEC_IOCTL_TEST_BENDER on connector #{0} -> {1}", ConnectorId, success);
+
+            return success;
+        }
+
         public bool UnlockLid()
         {
             var result = ioctl(_fd, IEC_IOCTL_LID_UNLOCK, ConnectorId);

@@ -219,8 +219,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
 
         public string GetModelName()
         {
-            // The model name buffer is 33 bytes. SetModelName sends the bytes as they are, with no
-            // length check.
+            // The model name buffer is 33 bytes, the size SetModelName pads to.
             var buffer = new byte[33];
             var success = ioctl(_fd, IEC_IOCTL_MODELNAME_GET, buffer) != -1;
             _log.Debug("ioctl IEC_IOCTL_MODELNAME_GET -> {0}", success);
@@ -233,6 +232,8 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         public bool SetModelName(string modelName)
         {
             var bytes = Encoding.ASCII.GetBytes(modelName);
+            // The ioctl copies MODEL_LEN bytes, so the buffer is padded (or cut) to that size.
+            System.Array.Resize(ref bytes, MODEL_LEN);
             var success = ioctl(_fd, IEC_IOCTL_MODELNAME_SET, bytes) != -1;
             _log.Debug("ioctl IEC_IOCTL_MODELNAME_SET -> {0}", success);
 

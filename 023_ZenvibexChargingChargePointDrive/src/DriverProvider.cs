@@ -7,6 +7,7 @@ using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
 using Zenvibex.Charging.Common.Logging;
+using Zenvibex.CommonModules.JSonRpc;
 
 namespace Zenvibex.Charging.ChargePoint.Drivers
 {

@@ -94,7 +94,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             {
                 _rfidAddress = ChargePointModelProvider.Model == ChargePointModel.G7p ? 49 : 114;
                 (_rfidChip, _rfidPin) = GetChipAndPin(_rfidAddress);
-                _rfidController = new GpioController(PinNumberingScheme.Logical, new System.Device.Gpio.Drivers.LibGpiodDriver(_rfidChip));
+                _rfidController = new GpioController(new System.Device.Gpio.Drivers.LibGpiodDriver(_rfidChip));
                 _rfidController.OpenPin(_rfidPin, PinMode.Output);
             }
             catch (Exception e)
@@ -126,7 +126,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             var (chip, pin) = GetChipAndPin(address);
             if (!controllers.TryGetValue(chip, out var controller))
             {
-                controller = new GpioController(PinNumberingScheme.Logical, new System.Device.Gpio.Drivers.LibGpiodDriver(chip));
+                controller = new GpioController(new System.Device.Gpio.Drivers.LibGpiodDriver(chip));
                 controllers.Add(chip, controller);
             }
 
@@ -171,7 +171,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         {
             try
             {
-                var (chip, pin) = GetChipAndPin(_inputs[i]);
+                var (chip, pin) = GetChipAndPin(_outputs[i]);
                 var pinValue = value == 1 ? PinValue.High : PinValue.Low;
                 if (controllers.TryGetValue(chip, out var controller))
                 {

@@ -9,7 +9,8 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
     public enum ConnectorsControllerAuthorizationMode
     {
         AuthorizationRequired = 1,
-        PlugAndCharge = 2
+        PlugAndCharge = 2,
+        Standard = AuthorizationRequired
     }
 
     /// <summary>

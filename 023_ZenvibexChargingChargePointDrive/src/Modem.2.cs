@@ -1,6 +1,4 @@
 using System.Threading.Tasks;
-using Zenvibex.CommonModules.JSonRpc;
-using Zenvibex.CommonModules.Logging;
 using Newtonsoft.Json.Linq;
 
 namespace Zenvibex.Charging.ChargePoint.Drivers

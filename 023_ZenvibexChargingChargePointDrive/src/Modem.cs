@@ -83,7 +83,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
 
                 // The service is restarted after a successful unlock and the apply cycle is
                 // re-armed. An unlock failure throws before this and returns false.
-                _privilegeHelper.Restart(SystemServiceEnum.OFono);
+                _privilegeHelper.Restart(SystemServiceEnum.Ofono);
                 _applySettingsTimer.Enabled = true;
                 return true;
             }
@@ -537,7 +537,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             {
                 // A failed restart is only logged. The wait and re-enable still happen, so the
                 // apply cycle resumes anyway.
-                _privilegeHelper.Restart(SystemServiceEnum.OFono);
+                _privilegeHelper.Restart(SystemServiceEnum.Ofono);
             }
             catch (Exception e)
             {

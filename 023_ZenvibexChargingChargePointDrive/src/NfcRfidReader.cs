@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Zenvibex.Charging.ChargePoint.Common.Drivers;
 using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;

@@ -1,4 +1,3 @@
-using Zenvibex.Charging.ChargePoint.Common.Drivers;
 using Zenvibex.Charging.ChargePoint.Common.InternalEvents;
 using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common.BE;

@@ -1,4 +1,3 @@
-using Zenvibex.Charging.ChargePoint.Common.Drivers;
 using Zenvibex.Charging.ChargePoint.Common.InternalEvents;
 
 namespace Zenvibex.Charging.ChargePoint.Drivers

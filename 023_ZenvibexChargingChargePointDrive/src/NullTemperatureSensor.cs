@@ -1,4 +1,3 @@
-using Zenvibex.Charging.ChargePoint.Common.Drivers;
 
 namespace Zenvibex.Charging.ChargePoint.Drivers
 {

@@ -27,7 +27,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                 : (Chip: 1, Line: 18);
 
             _timer = new Timer(OnButtonTimeout);
-            _controller = new GpioController(PinNumberingScheme.Logical, new LibGpiodDriver(chip));
+            _controller = new GpioController(new LibGpiodDriver(chip));
             _controller.OpenPin(line, PinMode.Input);
             _controller.RegisterCallbackForPinValueChangedEvent(line, PinEventTypes.Falling | PinEventTypes.Rising, OnGpioChanged);
         }

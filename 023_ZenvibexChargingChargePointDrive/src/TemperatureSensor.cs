@@ -9,7 +9,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
     {
         public string GetDriverVersion() => "N/A";
 
-        public (float temperature, DataQuality quality) GetTemperature() => (0, DataQuality.Good);
+        public (float, DataQuality) GetTemperature() => (0, DataQuality.Good);
 
         public void TestMode(bool testMode)
         {

@@ -20,7 +20,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                     ? (Chip: 3, Line: 8)
                     : (Chip: 0, Line: 16);
 
-                var controller = new GpioController(PinNumberingScheme.Logical, new LibGpiodDriver(chip));
+                var controller = new GpioController(new LibGpiodDriver(chip));
                 controller.OpenPin(line, PinMode.Output);
                 controller.Write(line, PinValue.Low);
                 // Blocks the calling thread for the full seven seconds.

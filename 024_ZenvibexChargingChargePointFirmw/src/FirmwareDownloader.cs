@@ -66,14 +66,14 @@ namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
                     return DownloadFirmwareResult.FileError;
                 }
 
-                // Accepted is not reported here; the caller sees Accepted while the overall status
+                // Success is not reported here; the caller sees Success while the overall status
                 // stays InstallVerificationInProgress until CheckForUpgrade marks it complete
                 // after a restart.
                 _statusUpdater.UpdateOverallStatus(SwInstallationStatusEnum.InstallVerificationInProgress, "");
 
                 DownloadFirmwareResult updateResult = UpgradeImage();
 
-                if (updateResult != DownloadFirmwareResult.Accepted)
+                if (updateResult != DownloadFirmwareResult.Success)
                 {
                     // Only failures are pushed here, mapped to an installation status by the
                     // DownloadFirmwareResult overload.
@@ -133,7 +133,7 @@ namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
                     {
                         // all sessions stopped
                         InternalEventQueueAccessProvider.Get().Enqueue(new ChargePointStoppingInternalEvent(
-                            ChargePointStopReason.NonFirmwareMaintenance));
+                            ChargePointStopReason.RestartToUpdateFirmware));
                         return;
                     }
                     else
@@ -186,7 +186,7 @@ namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
 
                 DownloadFirmwareResult updateResult = UpgradeImage();
 
-                if (updateResult != DownloadFirmwareResult.Accepted)
+                if (updateResult != DownloadFirmwareResult.Success)
                 {
                     _statusUpdater.UpdateOverallStatus(updateResult, updateResult.ToString());
                 }
@@ -374,12 +374,12 @@ namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
                 switch (updateResult)
                 {
                     case FitUpdateResult.Success:
-                        return DownloadFirmwareResult.Accepted;
-                    case FitUpdateResult.PermissionDenied:
-                    case FitUpdateResult.GeneralFailure:
-                    case FitUpdateResult.ExecutionFailed:
+                        return DownloadFirmwareResult.Success;
+                    case FitUpdateResult.NoPermission:
+                    case FitUpdateResult.OsError:
+                    case FitUpdateResult.SetuidError:
                         return DownloadFirmwareResult.SysCallFailed;
-                    case FitUpdateResult.ArchiveCheckFailed:
+                    case FitUpdateResult.IntegrityError:
                         return DownloadFirmwareResult.VerificationFailed;
                     default:
                         return DownloadFirmwareResult.InstallationFailed;

@@ -86,7 +86,7 @@ namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
                 case DownloadFirmwareResult.InvalidOperation:
                     newStatus = SwInstallationStatusEnum.InstallVerificationInProgress;
                     break;
-                case DownloadFirmwareResult.Accepted:
+                case DownloadFirmwareResult.Success:
                     newStatus = SwInstallationStatusEnum.InstallationComplete;
                     break;
                 // SysCallFailed (permission or execution failure of the helper) is reported as

@@ -171,7 +171,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
                 return;
             }
 
-            var chargePointStoppingEvent = new ChargePointStoppingInternalEvent(ChargePointStopReason.NoCommunication);
+            var chargePointStoppingEvent = new ChargePointStoppingInternalEvent(ChargePointStopReason.NoCommunicationWithCenter);
             eventQueueAccess.Enqueue(chargePointStoppingEvent);
 
             // Re-armed so the check repeats if the restart does not happen.

@@ -189,7 +189,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
             // Before Accepted, Prepare is told to only enqueue, so nothing goes out ahead of the
             // BootNotification.
             bool isPreBoot = BootState != BootStateEnum.Accepted;
-            if (_sender.Prepare(call, enqueueOnly: isPreBoot) == CallStatus.FirstQueue)
+            if (_sender.Prepare(call, forceQueue: isPreBoot) == CallStatus.FirstQueue)
             {
                 using (var evt = new ManualResetEvent(false))
                 {
@@ -213,7 +213,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
             }
 
             bool isPreBoot = BootState != BootStateEnum.Accepted;
-            if (_sender.Prepare(call, enqueueOnly: isPreBoot) == CallStatus.FirstQueue)
+            if (_sender.Prepare(call, forceQueue: isPreBoot) == CallStatus.FirstQueue)
             {
                 var callInfo = new CallInfo { Call = call };
                 _firstSendingQueue.Enqueue(callInfo);
@@ -331,10 +331,10 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
                     switch (response.Status)
                     {
                         case RegistrationStatus.Pending:
-                            // Pending and Accepted clear the resend interval, and the finally
-                            // block then stops rescheduling boot. Pending relies on the server to
-                            // trigger the next step.
-                            _bootResendInterval = TimeSpan.Zero;
+                            // Pending is retried like Rejected, after the server's interval, until
+                            // the server answers Accepted.
+                            _bootResendInterval = response.Interval;
+                            _bootResendInterval = (_bootResendInterval == TimeSpan.Zero) ? _settings.RetryInterval : _bootResendInterval;
                             BootState = BootStateEnum.Pending;
                             break;
 
@@ -525,12 +525,12 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
 
                     if (CommunicationStatus != previousCommStatus)
                     {
-                        bool isOnline = CommunicationStatus == CentralSystemCommunicationStatus.Success;
+                        bool isOnline = CommunicationStatus == CentralSystemCommunicationStatus.Connected;
                         NetworkSettings networkSettings = ChargePointSettingsProvider.Settings.Network;
 
                         _diagnosticEventQueue.EnqueueOtherEvent(isOnline
                             ? EventTypeEnum.CentralSystemConnectionEstablished
-                            : EventTypeEnum.CentralSystemConnectionLost);
+                            : EventTypeEnum.CentralSystemConnectionLost, "");
                         // While online, the time server list is cleared because time comes from
                         // the central system; while offline, the configured servers are used.
                         _drivers.Network.SetTimeServers(isOnline ? Array.Empty<string>() : networkSettings.Timeservers);
@@ -563,7 +563,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
             switch (callStatus)
             {
                 case CallStatus.Succeeded:
-                    return CentralSystemCommunicationStatus.Success;
+                    return CentralSystemCommunicationStatus.Connected;
                 case CallStatus.ProtocolError:
                     return CentralSystemCommunicationStatus.ProtocolError;
                 case CallStatus.TlsError:

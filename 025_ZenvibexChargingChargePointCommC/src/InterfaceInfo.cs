@@ -78,9 +78,9 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
 
             switch (protocol)
             {
-                case CentralSystemCommProtocolType.Ocpp1_6SOAP:
+                case CentralSystemCommProtocolType.OCPP1_6S:
                     return isSslEnabled ? "https" : "http";
-                case CentralSystemCommProtocolType.Ocpp1_6WebSocket:
+                case CentralSystemCommProtocolType.OCPP1_6J:
                     return isSslEnabled ? "wss" : "ws";
                 default:
                     _log.Error("Unsupported central system communication protocol: " + protocol);

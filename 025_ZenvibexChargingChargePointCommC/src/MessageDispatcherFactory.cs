@@ -59,7 +59,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
             CentralSystemCommProtocolType protocolType = centralSystemServer.Protocol;
             switch (protocolType)
             {
-                case CentralSystemCommProtocolType.Ocpp1_6SOAP:
+                case CentralSystemCommProtocolType.OCPP1_6S:
                     return new Ocpp16CentralSystemServiceAdapter(
                         new Ocpp16CentralSystemServiceSoapClient(
                             settings.CentralSystem.Client.ConnectionTimeOut,
@@ -67,7 +67,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
                             centralSystemServer,
                             interfaceInfo,
                             isPrimary));
-                case CentralSystemCommProtocolType.Ocpp1_6WebSocket:
+                case CentralSystemCommProtocolType.OCPP1_6J:
                     return CreateOcpp16WsAdapter(centralSystemServer, isPrimary, settings);
                 // Any unsupported protocol throws here, and CreateAdapters catches it.
                 default:

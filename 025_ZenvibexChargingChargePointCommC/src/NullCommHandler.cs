@@ -14,7 +14,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
 
         public CentralSystemCommunicationStatus CommunicationStatus
         {
-            get { return CentralSystemCommunicationStatus.NoCommunication; }
+            get { return CentralSystemCommunicationStatus.Disabled; }
         }
 
         public DateTime? LastMessageTime

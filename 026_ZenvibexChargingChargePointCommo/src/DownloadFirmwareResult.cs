@@ -13,6 +13,13 @@ namespace Zenvibex.Charging.ChargePoint.Common
         InvalidImage,
         InvalidVersion,
         Error,
-        Busy
+        Busy,
+        SysCallFailed,
+
+        // Spellings used by the firmware downloader for the results above.
+        InvalidOperation = Busy,
+        FileError = DownloadFailed,
+        VerificationFailed = InvalidImage,
+        InstallationFailed = Error
     }
 }

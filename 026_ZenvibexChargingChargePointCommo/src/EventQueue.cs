@@ -68,7 +68,7 @@ namespace Zenvibex.Charging.ChargePoint.Common
 
                 // The ids are built only when debug logging is on, since copying the queue costs
                 // something on every add.
-                if (_shouldLogOnEnqueue && LogLevel.Debug <= _log.LoggingLevel)
+                if (_shouldLogOnEnqueue && LoggingLevel.Debug <= _log.LoggingLevel)
                 {
                     var eventIds = GetEventIds();
                     _log.Debug("Added event: {0}\nCurrent event ids: {1}", item, eventIds);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Zenvibex.Charging.Common.BE;
+using Zenvibex.Charging.Gui.Common;
 
 namespace Zenvibex.Charging.ChargePoint.Common
 {

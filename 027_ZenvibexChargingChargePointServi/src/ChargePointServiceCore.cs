@@ -1143,9 +1143,8 @@ namespace Zenvibex.Charging.ChargePoint.Services
             using (ChangeChargingModeTask setCharginModeTask = new ChangeChargingModeTask(task))
             {
                 _internalEventQueue.Enqueue(setCharginModeTask);
-                // The task's Result is read only when the wait returns false. A completed wait
-                // returns true.
-                return setCharginModeTask.WaitForTaskToComplete(WaitForEventThreadMs) ? true : setCharginModeTask.Result;
+                // A task that does not complete in time counts as not done.
+                return setCharginModeTask.WaitForTaskToComplete(WaitForEventThreadMs) && setCharginModeTask.Result;
             }
         }
 
@@ -1165,9 +1164,8 @@ namespace Zenvibex.Charging.ChargePoint.Services
             using (ChangeChargingRateTask setCharginRateTask = new ChangeChargingRateTask(task))
             {
                 _internalEventQueue.Enqueue(setCharginRateTask);
-                // This follows the same pattern as SetChargingMode: true when the wait completes,
-                // and Result otherwise.
-                return setCharginRateTask.WaitForTaskToComplete(WaitForEventThreadMs) ? true : setCharginRateTask.Result;
+                // This follows the same pattern as SetChargingMode.
+                return setCharginRateTask.WaitForTaskToComplete(WaitForEventThreadMs) && setCharginRateTask.Result;
             }
         }
 

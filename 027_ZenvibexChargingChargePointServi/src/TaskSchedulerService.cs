@@ -145,7 +145,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
         {
             var result = FirmwareDownloaderFactory.Create().DownloadFirmware(task.Location);
 
-            if (result == DownloadFirmwareResult.Ok) {
+            if (result == DownloadFirmwareResult.Success) {
                 FirmwareDownloader.DelayedRestart();
             }
             else {

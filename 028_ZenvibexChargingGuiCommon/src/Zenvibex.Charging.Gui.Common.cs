@@ -477,7 +477,10 @@ namespace Zenvibex.Charging.Gui.Common
     {
         Presenter,
         Operations,
-        ServiceWindow
+        ServiceWindow,
+        System,
+        Shell,
+        Gui = Operations
     }
 
     /// <summary>
@@ -569,6 +572,149 @@ namespace Zenvibex.Charging.Gui.Common
         Payment_PreauthCanceled,
         Payment_PreauthTimedOut,
 
+        // names the event thread (012) sends for the states above
+        RebootRequested = ChargePointRebootRequested,
+        REBOOT = ChargePointRebootRequested,
+        AuthStarted = Auth_WaitingForAuthResponse,
+        AuthRejected = Auth_AuthorizationFailed,
+        AuthAccepted = Auth_AuthorizationAccepted,
+        AuthRejectedReserved = Auth_ReservedByAnotherUser,
+        AuthDeferred = Auth_AuthorizationCancelled,
+        NoPfc = PFC_NoPfc,
+        WaitingForCableInCar = PFC_WaitingForCableInCar,
+        WaitingForCarToStart = PFC_WaitingForCarToStart,
+        ChargingStarted = PFC_ChargingStarted,
+        Reset = EVSE_Available,
+        Connected = EVSE_Preparing,
+        Authorised = EVSE_ChargingStarted,
+        CableReinserted = EVSE_ChargingResumed,
+        ChargeAllowed = EVSE_ChargingSuspendedByEvse,
+        ChargingPaused = EVSE_ChargingSuspendedByEv,
+        CarFinished = EVSE_ChargingFinishing,
+        Stopped = EVSE_ChargingStopped,
+        Reserved = EVSE_Reserved,
+        Unavailable = EVSE_Unavailable,
+        Faulted = EVSE_Faulted,
+        FAULT_STATE_CLEARED = EVSE_OK,
+        ChargingModeChanged = EVSE_ChargingModeChanged,
+        NewDepartureTime = EVSE_DepartureTimeChanged,
+        OvercurrentProtection = EVSE_OvercurrentDetected,
+        // names the payment service (027) sends for the payment states above
+        PaymentConnectorCheckRequested = Payment_CheckingConnector,
+        PaymentPreauthorizationRunning = Payment_PreauthorizationRunning,
+        PaymentPreauthorizationSucceeded = Payment_WaitingForChargingStartedOnSatellite,
+        PaymentError = Payment_Error,
+        PaymentCreditCardStartChargingSucceeded = Payment_ChargingStarted,
+        PaymentCreditCardStartChargingTimedOut = Payment_StartChargingTimeout,
+        PaymentCreditCardCancelRequest = Payment_PreauthCanceled,
+
+        // further event thread (012) triggers
+        AuthTimedOut = Payment_PreauthTimedOut + 1,
+        AuthAcceptedWhileCharging,
+        AuthRejectedWhileCharging,
+        AuthChargingPaused,
+        AuthSwipeRfidCardUsingTypeAHardware,
+        AuthTouchCardUsingTypeATouch,
+        CableDisconnectedResetable,
+        ChargingModeUpdated,
+        DepartureTimeUpdated,
+        EvseAuthenticationRequired,
+        EvseFaulted,
+        EvseUnavailableUnplugCable,
+        FAULT_STATE,
+        PfcAveragePowerPeak,
+        PfcError,
+
+        // triggers of the Operations GUI workflows (015)
+        None,
+        ApplicationError,
+        Authenticate,
+        Authenticated,
+        AuthenticationFailed,
+        AuthenticationRequested,
+        AuthenticationServiceError,
+        AuthenticationServiceTimeout,
+        AuthenticationSkipped,
+        AuthenticationStarted,
+        AuthenticationTimeout,
+        AuthenticationTimeoutExpired,
+        AuthorizationAccepted,
+        AuthorizationChanged,
+        CablePlugged,
+        CablePluggedInCar,
+        CableUnpluggedFromCar,
+        CarConnected,
+        CarDisconnected,
+        CardNotWorking,
+        ChargePointStarted,
+        ChargerCancelSetDeparture,
+        ChargerCommercialsResult,
+        ChargerCommercialsSetDeparture,
+        ChargerPlugged,
+        ChargerRemoteUnplugged,
+        ChargerResumed,
+        ChargerSetDeparture,
+        ChargerStopped,
+        ChargerStoppedRemotely,
+        ChargerSuspendedEv,
+        ChargerSuspendedEvse,
+        ChargerUnplugged,
+        ChargingEnded,
+        CleanUpTimeout,
+        DetectCable,
+        DetectCableCar,
+        DetectCar,
+        DetectPowerBank,
+        DetectSocket,
+        DetectStop,
+        DetectVentilation,
+        EnoughPowerAvailable,
+        FinishCleanUp,
+        FinishCleanUpUnplugged,
+        FinishingStarted,
+        KeepAliveUpdate,
+        LidOpen,
+        PaymentApiSessionCreated,
+        PaymentConfirmed,
+        PaymentRequested,
+        PlugCheckTimedOut,
+        PluggingTimedOut,
+        PreparationStarted,
+        PrepaymentKeyAccepted,
+        PrepaymentKeyPayPalAccepted,
+        PrepaymentPaymentAccepted,
+        PrepaymentTimedOut,
+        Proceed,
+        Resume,
+        RfidAuthenticationFailed,
+        RfidAuthenticationSuccessful,
+        RfidAuthorizationInProgress,
+        ScreenTimedOut,
+        SessionCompleted,
+        ShowDepartureSelection,
+        SmartChargingPluginAuthenticationStarted,
+        Start,
+        StartAuthorizationSucceeded,
+        StartCancelTimer,
+        StartCharging,
+        StartContractProvisioningSucceeded,
+        StartSessionConfirmed,
+        StartWebAuthenticationSucceeded,
+        Stop,
+        StopRequested,
+        ToBlockedCard,
+        ToFaulted,
+        ToInvalidCard,
+        ToInvalidWithCar,
+        ToNewUserWarning,
+        ToPlugged,
+        ToPrepaymentPayPal,
+        ToSoftWarning,
+        UiSelectionChanged,
+        UnexpectedAuthenticationEnd,
+        UserAuthorized,
+        WaitCarConnectionTimeout,
+
         #endregion  from ChargingWindowOperation to Ocpp.Core or Dummy
 
         // all triggers with Gui as the parent
@@ -580,6 +726,8 @@ namespace Zenvibex.Charging.Gui.Common
         SetChargingModeAction,
         SetDepartureTimeAction,
         StopChargingAction,
+        WakeUpDisplay = EventThreadWakingUpDisplay,
+        ResetScreenSaver = StopChargingAction + 1,
 
         // touch events on the display, from Gui to the UI implementations
         Back = GuiTriggerConst.ScreenTouchTriggerStart,
@@ -595,7 +743,21 @@ namespace Zenvibex.Charging.Gui.Common
         ThankYouForChargingConfirmed,
         UserClosedPaymentUi,
 
-        ResetCharger
+        ResetCharger,
+
+        // touch events as the presenter (029) names them
+        AuthenticationCancelled = CancelAuthorisation,
+        AckNotification = FinishedNotificationConfirmed,
+        Cancel = BackFromStopCharging,
+        AckFinished = ResetCharger + 1,
+        Continue,
+        ContinueFromSessionCompletion,
+        Next,
+        PhysicalTokenRemoved,
+        Queue,
+        Stage2_Continue,
+        Stage2_SetDeparture,
+        StopTransactionEvseWaiting
 
         #endregion all the other triggers send by the Gui, not just ChargingWindowOperation
     }
@@ -641,6 +803,42 @@ namespace Zenvibex.Charging.Gui.Common
         ChargingStartedOnSatelliteTimeout,
         ChargingStartedOnSatelliteRejected,
         NoConnectorAvailable,
+
+        // the same errors as the presenter (029) names them
+        CommunicationError = CommunicationErrorTryAgain,
+        ConnectorError = TryAnotherConnector,
+        TransactionNotPossible = PaymentNotPossible,
+        SatelliteNotFound = NoSuchSatellite,
+        ConnectorNotFound = NoSuchConnector,
+        ConnectorBusy = ConnectorNotAvailable,
+        ConnectorOffline = CommunicationNotEstablished,
+        PreauthorizationCanceled = PreauthCanceled,
+        InvalidCreditCard = InvalidCard,
+        CardDeclined = Declined,
+        CardNotInTerminal = NoCard,
+        PreauthorizationError = PreauthError,
+        RejectedByPaymentCenter = CenterRejectedPreauth,
+        ChargingOnSatelliteMissing = ChargingStartedOnSatelliteMissing,
+        ChargingOnSatelliteTimeout = ChargingStartedOnSatelliteTimeout,
+        ChargingOnSatelliteRejected = ChargingStartedOnSatelliteRejected,
+        AllConnectorsBusy = NoConnectorAvailable,
+
+        // the same errors as the payment service (027) names them
+        NoError = None,
+        DecliendByCenter = CenterRejectedPreauth,
+        DecliendByPaymentProvider = Declined,
+        SatelliteOffline = CommunicationNotEstablished,
+        MessageTimedOut = CommunicationErrorTryAgain,
+        PaymentTimedOut = ChargingStartedOnSatelliteTimeout,
+        ChargingNotStarted = ChargingStartedOnSatelliteRejected,
+        PaymentRejected = PreauthCanceled,
+        PaymentTerminalConnectionError = CommunicationErrorTryAgain,
+        TransactionUnsuccessful = PaymentNotPossible,
+        MessageRejected = NoConnectorAvailable + 1,
+        MasterMismatch,
+        SatelliteNotConfigured,
+        DuplicateCreditCardScan,
+        InvalidResponseFromPaymentProvider,
     }
 
     /// <summary>
@@ -654,6 +852,31 @@ namespace Zenvibex.Charging.Gui.Common
         Popup,             // modal
         Payment,           // info
         SystemInfo,        // info
-        ScreenSaver
-    } 
+        ScreenSaver,
+
+        // the levels as Operations (015) names them
+        ChargePoint = MainWindow,
+        UserAuthorization = Authorization,
+
+        // the presenter's (029) levels, in drawing order; the screen saver layer stays the highest
+        Navigational,
+        Welcome,
+        Level2,
+        Configuration,
+        Settings,
+        Profileadmin,
+        Modal,
+        Blocking,
+        Privileged,
+        ScreenSaverCycle,
+        ScreenSaverLayer
+    }
+
+    /// <summary>
+    /// Application states the presenter starts in before any application has sent one.
+    /// </summary>
+    public enum AppState
+    {
+        SystemBootStart = UiLevel.MainWindow
+    }
 }

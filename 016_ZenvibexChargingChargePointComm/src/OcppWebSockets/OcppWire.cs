@@ -57,16 +57,16 @@ namespace Zenvibex.Charging.ChargePoint.Comm.OcppWebSockets
                     // code becomes Receiver_InternalError.
                     var fault = ex.FaultCode switch
                     {
+                        CommFaultCode.NotImplemented => OcppFaultEnum.Receiver_NotSupported,
                         CommFaultCode.NotSupported => OcppFaultEnum.Receiver_NotSupported,
-                        CommFaultCode.UnsupportedAction => OcppFaultEnum.Receiver_NotSupported,
                         CommFaultCode.InternalError => OcppFaultEnum.Receiver_InternalError,
-                        CommFaultCode.MalformedMessage => OcppFaultEnum.Sender_ProtocolError,
-                        CommFaultCode.InvalidSignature => OcppFaultEnum.Sender_SecurityError,
-                        CommFaultCode.InvalidParameters => OcppFaultEnum.Sender_ProtocolError,
-                        CommFaultCode.RequestChannelFull => OcppFaultEnum.Sender_ProtocolError,
-                        CommFaultCode.ResponseChannelFull => OcppFaultEnum.Sender_ProtocolError,
-                        CommFaultCode.HandlerBlocked => OcppFaultEnum.Sender_ProtocolError,
-                        CommFaultCode.InternalNetworkError => OcppFaultEnum.Receiver_InternalError,
+                        CommFaultCode.ProtocolError => OcppFaultEnum.Sender_ProtocolError,
+                        CommFaultCode.SecurityError => OcppFaultEnum.Sender_SecurityError,
+                        CommFaultCode.FormationViolation => OcppFaultEnum.Sender_ProtocolError,
+                        CommFaultCode.PropertyConstraintViolation => OcppFaultEnum.Sender_ProtocolError,
+                        CommFaultCode.OccurrenceConstraintViolation => OcppFaultEnum.Sender_ProtocolError,
+                        CommFaultCode.TypeConstraintViolation => OcppFaultEnum.Sender_ProtocolError,
+                        CommFaultCode.GenericError => OcppFaultEnum.Receiver_InternalError,
                         _ => OcppFaultEnum.Receiver_InternalError,
                     };
 

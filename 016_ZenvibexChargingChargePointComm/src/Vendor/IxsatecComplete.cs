@@ -15,7 +15,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.Vendor
             // Same protocol switch as the Info message: XML for a SOAP primary centre, JSON
             // otherwise.
             var isSoap = ChargePointSettingsProvider.Settings.CentralSystem.GetPrimaryCenterProtocol() == 
-                                          CentralSystemCommProtocolType.OcppSoap;
+                                          CentralSystemCommProtocolType.OCPP1_6S;
             var payload = new Payload(connectorId, timestamp);
 
             return new DataTransferRequest

@@ -25,7 +25,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.Vendor
             // Incoming data is decoded by the primary centre's protocol, so it must match what
             // that centre sends.
             var isSoap = ChargePointSettingsProvider.Settings.CentralSystem.GetPrimaryCenterProtocol() == 
-                         CentralSystemCommProtocolType.OcppSoap;
+                         CentralSystemCommProtocolType.OCPP1_6S;
             var payload = isSoap 
                 ? Payload.ParseXml(data) 
                 : Payload.ParseJson(data);

@@ -16,7 +16,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.Vendor
             // The primary centre's protocol picks the encoding, so a SOAP centre gets XML
             // fragments and any other protocol gets JSON.
             var isSoap = ChargePointSettingsProvider.Settings.CentralSystem.GetPrimaryCenterProtocol() == 
-                                          CentralSystemCommProtocolType.OcppSoap;
+                                          CentralSystemCommProtocolType.OCPP1_6S;
             var payload = new Payload(request);
 
             return new DataTransferRequest

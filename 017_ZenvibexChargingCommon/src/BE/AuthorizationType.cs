@@ -8,6 +8,19 @@ namespace Zenvibex.Charging.Common.BE
         PlugAndCharge,
         ChargerWhitelistOnly,
         CentralSystemOnly,
-        ChargerWhitelistAndCentralSystem
+        ChargerWhitelistAndCentralSystem,
+        None,
+        Rfid,
+        PnC_RFID,
+        Private,
+        ChargerController,
+        RegistrationProcedure,
+
+        // Other names for the members above.
+        NoAuth = None,
+        Disabled = None,
+        NotActive = None,
+        RFID = Rfid,
+        LocalAndRemote = ChargerWhitelistAndCentralSystem
     }
 }

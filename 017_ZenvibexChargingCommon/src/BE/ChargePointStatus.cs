@@ -14,6 +14,9 @@ namespace Zenvibex.Charging.Common.BE
         Finishing = 5,
         Reserved = 6,
         Faulted = 7,
-        Unavailable = 8
+        Unavailable = 8,
+
+        // Other names for the members above.
+        NotAvailable = Unavailable
     }
 }

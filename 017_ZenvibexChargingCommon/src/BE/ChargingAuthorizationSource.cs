@@ -6,6 +6,10 @@ namespace Zenvibex.Charging.Common.BE
     public enum ChargingAuthorizationSource
     {
         LocalAuthorization = 1,
-        RemoteAuthorization
+        RemoteAuthorization,
+
+        // Other names for the members above.
+        Local = LocalAuthorization,
+        Remote = RemoteAuthorization
     }
 }

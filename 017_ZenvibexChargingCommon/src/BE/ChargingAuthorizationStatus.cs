@@ -19,6 +19,28 @@ namespace Zenvibex.Charging.Common.BE
         AcceptedAfterRemoteAuthorizationCommunicationFailed,
         InternalAuthorizationError,
         RemoteAuthorizationFailedConnectorInFaultOrNotAvailable,
-        IdentificationCannotStopCharging
+        IdentificationCannotStopCharging,
+        BlockedMaxTransactions,
+        Offline,
+        Unknown,
+        Inoperative,
+        LocallyRejected,
+        Other_IdTagNotDeactivated,
+        REJECTED,
+
+        // Other names for the members above.
+        LocallyAccepted = AcceptedLocal,
+        LocallyBlocked = BlockedLocal,
+        LocallyInvalid = InvalidLocal,
+        Accepted = AcceptedRemote,
+        Blocked = BlockedRemote,
+        CardBlocked = BlockedRemote,
+        Expired = ExpiredRemote,
+        Invalid = InvalidRemote,
+        ConcurrentTx = ConcurrentNotAllowedRemote,
+        Other_ConcurrentTx = ConcurrentNotAllowedRemote,
+        CommunicationTimeout = RejectedSinceRemoteAuthorizationCommunicationFailed,
+        InternalError = InternalAuthorizationError,
+        ConnectorFault = RemoteAuthorizationFailedConnectorInFaultOrNotAvailable
     }
 }

@@ -7,5 +7,12 @@ namespace Zenvibex.Charging.Common.BE
         /// </summary>
         Fast = 1,
         Smart,
+        Mode3,
+        AC_1Phase,
+
+        // Other names for the members above.
+        EVSupplyEnergyTransferMode = Fast,
+        Normal = Smart,
+        Scheduled = Smart
     }
 }

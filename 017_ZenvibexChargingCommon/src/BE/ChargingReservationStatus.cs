@@ -9,6 +9,15 @@ namespace Zenvibex.Charging.Common.BE
         Executed,
         ReservationExpiredSessionNotExecuted,
         RemotelyCancelled,
-        LocallyCancelled
+        LocallyCancelled,
+
+        // Other names for the members above.
+        Accepted = WaitingToBeExecuted,
+        Active = WaitingToBeExecuted,
+        Finished = Executed,
+        Expired = ReservationExpiredSessionNotExecuted,
+        Cancelled = RemotelyCancelled,
+        Canceled = RemotelyCancelled,
+        CancelledLocally = LocallyCancelled
     }
 }

@@ -11,5 +11,8 @@ namespace Zenvibex.Charging.Common.BE
         SuspendedByEV,
         Finishing,
         Finished,
+
+        // Other names for the members above.
+        Completed = Finished
     }
 }

@@ -26,6 +26,17 @@ namespace Zenvibex.Charging.Common.BE
         LocalStopUserDisconnectedCableFromCharger,
         LocalStopUserDisconnectedCableFromVehicle,
         OvercurrentDetected,
-        ChargingRefusedByBackend
+        ChargingRefusedByBackend,
+
+        // Other names for the members above.
+        Local = LocalStopUserLogout,
+        Remote = RemoteStopByBackend,
+        RemoteReset = ImmediateResetReceivedFromBackend,
+        EVDisconnected = LocalStopUserDisconnectedCableFromVehicle,
+        EVSEMalfunction = FaultOccuredSystemInternalFault,
+        OvercurrentProtection = OvercurrentDetected,
+        DurationLimitReached = TimeLimitReached,
+        DeAuthorized = ChargingRefusedByBackend,
+        OperatorIntervention = RemotelyStopedThroughWebInterface
     }
 }

@@ -21,6 +21,30 @@ namespace Zenvibex.Charging.Common.BE
         LeakageDetectionTestFailed,
         BenderTestSucceeded,
         ProtectionTripped,
-        LeakageDetectionError
+        LeakageDetectionError,
+        AcLeakageControlError,
+        DcLeakageControlError,
+        CarNotReady,
+        ChargingTimeout,
+        ConfigurationError,
+        ConnectorLocked,
+        EVSEOverTemperature,
+        EmergencyButton,
+        MaxSessionTimeReached,
+        MeterInterfaceTimeout,
+        NotAuthorized,
+        OverCurrent,
+        PowerSurvey,
+        VehicleCircuitProblem,
+
+        // Other names for the members above.
+        NoError = NoFault,
+        None = NoFault,
+        AcLeakageDetected = LeakageDetected_AC,
+        DcLeakageDetected = LeakageDetected_DC,
+        LockError = ConnectorDidntLock,
+        ProtectionTriggered = ProtectionTripped,
+        RelaisStuck = ContactorWelding,
+        SystemError = CriticalError
     }
 }

@@ -6,6 +6,10 @@ namespace Zenvibex.Charging.Common.BE
     public enum DepartureTimeMode
     {
         Proposed,
-        Selected
+        Selected,
+
+        // Other names for the members above.
+        Specified = Selected,
+        WhenPossible = Proposed
     }
 }

@@ -13,6 +13,16 @@ namespace Zenvibex.Charging.Common.BE
         ChargingFault = 2,
         EnergyMeterFault = 4,
         LowVoltage = 8,
+        HardwareFault = 16,
+        NoPhases = 32,
+        UnknownError = 64,
+
+        // Other names for the members above.
+        OverCurrent = Overcurrent,
+        MeterMalfunction = EnergyMeterFault,
+        EnergyMeterFailure = EnergyMeterFault,
+        ConnectorMalfunction = ChargingFault,
+        SocketVoltage = LowVoltage
     }
 
 

@@ -14,6 +14,28 @@ namespace Zenvibex.Charging.Common.BE
         Finishing = 6,
         Reserved = 7,
         Unavailable = 8,
-        Faulted = 9
+        Faulted = 9,
+        Occupied = 10,
+
+        // Other names for the members above.
+        Zero = Unknown,
+        Undefined = Unknown,
+        Absent = Unknown,
+        NoVehicleConnected = Available,
+        Unplugged = Available,
+        Session = Charging,
+        SuspendedEv = SuspendedEV,
+        SuspendedEvse = SuspendedEVSE,
+        PausedByEv = SuspendedEV,
+        PausedByEvse = SuspendedEVSE,
+        InterruptedByEv = SuspendedEV,
+        InterruptedByEvse = SuspendedEVSE,
+        ChargeSuspendedByEvse = SuspendedEVSE,
+        ChargeSuspendedByChargePoint = SuspendedEVSE,
+        Finished = Finishing,
+        Completed = Finishing,
+        Disabled = Unavailable,
+        InFault = Faulted,
+        PausedFault = Faulted
     }
 }

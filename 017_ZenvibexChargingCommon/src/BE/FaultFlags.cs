@@ -14,6 +14,13 @@ namespace Zenvibex.Charging.Common.BE
         PowerLoss = 4,
         RestartDueToNoCommunicationWithCenter = 8,
         FatalException = 16,
-        EnergyMeterSetupFailure = 32
+        EnergyMeterSetupFailure = 32,
+        Connector0RelaisStuck = 64,
+        EvseIdle = 128,
+        PowerSupplyError = 256,
+
+        // Other names for the members above.
+        StartupFailure = StartFailed,
+        EnergyMeter = EnergyMeterSetupFailure
     }
 }

@@ -8,5 +8,8 @@ namespace Zenvibex.Charging.Common.BE
         One = 1,
         Two,
         Three,
+
+        // Other names for the members above.
+        OnePhase = One
     }
 }

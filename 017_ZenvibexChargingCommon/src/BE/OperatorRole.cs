@@ -9,6 +9,13 @@ namespace Zenvibex.Charging.Common.BE
         Operator,
         EVUser,
         Anonymous,
-        Everyone
+        Everyone,
+        Installer,
+        Service,
+        Technician,
+        ReadOnly,
+
+        // Other names for the members above.
+        Admin = Administrator
     }
 }

@@ -7,5 +7,9 @@ namespace Zenvibex.Charging.Common.BE
         /// </summary>
         Ascending = 0,
         Descending = 1,
+
+        // Other names for the members above.
+        DESC = Descending,
+        DESCENDING = Descending
     }
 }

@@ -13,5 +13,10 @@ namespace Zenvibex.Charging.Common.BE
         L13 = 5,
         L23 = 6,
         L123 = L1 | L2 | L3,
+
+        // Other names for the members above.
+        LINE1 = L1,
+        LINE2 = L2,
+        LINE3 = L3
     }
 }

@@ -1,5 +1,3 @@
-using Zenvibex.Charging.Common.HMI;
-using ScriptHelp;
 
 namespace Zenvibex.Charging.Common.BE
 {

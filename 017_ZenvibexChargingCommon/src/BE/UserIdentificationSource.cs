@@ -19,6 +19,13 @@ namespace Zenvibex.Charging.Common.BE
         /// <summary>
         /// Backend validated the user's identity against its cache
         /// </summary>
-        OcppCache
+        OcppCache,
+        Ocpp,
+        RemoteStartList,
+
+        // Other names for the members above.
+        Local = ChargerLocal,
+        LocalList = OcppAuthList,
+        Cache = OcppCache
     }
 }

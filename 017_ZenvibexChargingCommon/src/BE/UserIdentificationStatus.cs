@@ -9,6 +9,10 @@ namespace Zenvibex.Charging.Common.BE
         Blocked,
         Expired,
         Invalid,
-        Unknown
+        Unknown,
+        Inoperative,
+
+        // Other names for the members above.
+        Authorized = Active
     }
 }

@@ -10,6 +10,16 @@ namespace Zenvibex.Charging.Common.BE
         PinCode,
         CarId,
         PlugAndCharge,
-        CreditCard
+        CreditCard,
+        Paypass,
+        IdToken,
+        Local_Central,
+        Local_IdTag,
+
+        // Other names for the members above.
+        IdTag = RfidCard,
+        Rfid = RfidCard,
+        Bank_CreditCard = CreditCard,
+        plugAndCharge = PlugAndCharge
     }
 }

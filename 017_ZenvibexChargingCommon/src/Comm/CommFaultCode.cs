@@ -14,6 +14,8 @@ namespace Zenvibex.Charging.Common.Comm
         PropertyConstraintViolation,
         OccurrenceConstraintViolation,
         TypeConstraintViolation,
-        GenericError
+        GenericError,
+        IdentityMismatch,
+        ClientDisconnected
     }
 }

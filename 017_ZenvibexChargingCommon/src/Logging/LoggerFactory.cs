@@ -34,22 +34,22 @@ namespace Zenvibex.Charging.Common.Logging {
         /// Set global logging config
         /// </summary>
         public static void Configure(string applicationName, LoggingLevel loggingLevel, WriterType[] writerTypes, Action<int> reportFlashFull) {
-            // Configure does not rebuild a writer that already exists. Once EnsureLogWriter has
-            // run, later changes to the name, the writer types or the flash callback have no
-            // effect; only the log level is pushed to the existing writer.
+            // A writer built before Configure (by a logger created early, e.g. in a static field)
+            // is closed and rebuilt from the configured types; loggers look up the current writer
+            // on each write.
             SetLogLevel(loggingLevel);
-            _application = applicationName;
-            _writerTypes = writerTypes;
-            _reportFlashFull = reportFlashFull;
+            lock (_lockLogWriter) {
+                _application = applicationName;
+                _writerTypes = writerTypes;
+                _reportFlashFull = reportFlashFull;
+                _logWriter?.CloseLogger("Reconfigured");
+                _logWriter = null;
+            }
             EnsureLogWriter();
         }
 
         public static void Configure(string applicationName, LoggingLevel loggingLevel, WriterType writerType, Action<int> reportFlashFull) {
-            SetLogLevel(loggingLevel);
-            _application = applicationName;
-            _writerTypes = new[] { writerType };
-            _reportFlashFull = reportFlashFull;
-            EnsureLogWriter();
+            Configure(applicationName, loggingLevel, new[] { writerType }, reportFlashFull);
         }
 
         public static void Configure(string applicationName, LoggingLevel loggingLevel, WriterType[] writerTypes) {
@@ -105,12 +105,10 @@ namespace Zenvibex.Charging.Common.Logging {
                             // Create a combo if we've been asked for more than 1 log writer
                             ComboLogWriter combo = null;
                             // With one type the writer is assigned directly. With several, the
-                            // combo is published in _logWriter before its children are added, so a
-                            // caller that passes the first null check can see it partly filled.
+                            // combo is published in _logWriter once all its children are added.
                             if (_writerTypes.Length > 1)
                             {
                                 combo = new ComboLogWriter();
-                                _logWriter = combo;
                             }
 
                             foreach (var type in _writerTypes)
@@ -154,6 +152,10 @@ namespace Zenvibex.Charging.Common.Logging {
                                     combo.Add(newLogWriter);
                                 }
                             }
+                            if (combo != null)
+                            {
+                                _logWriter = combo;
+                            }
 
                         }
                         catch
@@ -180,6 +182,13 @@ namespace Zenvibex.Charging.Common.Logging {
                 Console.WriteLine("Exception while creating FileLogWriter:\n" + ex);
                 Console.WriteLine("Using ConsoleLogWriter instead.");
                 return new ConsoleLogWriter(_logLevel);
+            }
+        }
+
+        internal static ILogWriter CurrentWriter {
+            get {
+                EnsureLogWriter();
+                return _logWriter;
             }
         }
 

@@ -12,6 +12,7 @@ namespace Zenvibex.Charging.Common.Logging
         Notice,
         Info,
         Verbose,
-        Debug
+        Debug,
+        Trace = Debug
     }
 }

@@ -98,5 +98,9 @@ namespace Zenvibex.Charging.Common.PowerManagement.BE
         MeasuringMaxCurrent,
         Excluded,
         Blocked,
+        Initializing,
+        NotPlugged = Excluded,
+        Active = Charging,
+        Ignored = Suspending,
     }
 }

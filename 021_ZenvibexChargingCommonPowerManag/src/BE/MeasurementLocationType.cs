@@ -10,6 +10,15 @@ namespace Zenvibex.Charging.Common.PowerManagement.BE
         ClusterConsumption = 1,
         BuildingConsumption = 2,
         SolarProduction = 3,
-        WindProduction = 4
+        WindProduction = 4,
+
+        // Names the callers use: the building inlet is where the load guard measures, the
+        // outlet the cluster's connectors.
+        Inlet = BuildingConsumption,
+        Outlet = ClusterConsumption,
+        Solar = SolarProduction,
+        Wind = WindProduction,
+        LoadGuard = BuildingConsumption,
+        Connectors = ClusterConsumption,
     }
 }

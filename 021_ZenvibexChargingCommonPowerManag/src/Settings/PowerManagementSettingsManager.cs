@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using Zenvibex.Charging.Common.Globalization;
 using Zenvibex.Charging.Common.Logging;
 using Zenvibex.Charging.Common.Settings;
 using TimeZoneConverter;

@@ -47,7 +47,7 @@ namespace Zenvibex.Charging.ChargePoint.DAL.Repositories
                 // a warning.
                 if (e is System.IO.FileNotFoundException)
                 {
-                    _log.Warn(e.Message, "Could not load profile list for connector {0}", _connectorId);
+                    _log.Warn("Could not load profile list for connector {0}: {1}", _connectorId, e.Message);
                 }
                 else
                 {

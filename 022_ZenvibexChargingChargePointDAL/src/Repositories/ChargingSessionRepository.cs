@@ -114,6 +114,7 @@ FROM chargingSession WHERE chargingSessionId = ?", chargingSessionId))
     vehicleMeasuredNumberOfPhases,
     chargingModeId,
     departureTime,
+    predictedDepartureTime,
     requiredEnergy,
     chargingSessionStopReasonId,
     energyCosts,
@@ -165,6 +166,7 @@ FROM chargingSession WHERE chargingSessionId = ?", chargingSessionId))
     vehicleMeasuredNumberOfPhases,
     chargingModeId,
     departureTime,
+    predictedDepartureTime,
     requiredEnergy,
     chargingSessionStopReasonId,
     energyCosts,
@@ -255,6 +257,7 @@ LEFT JOIN userIdentification ON chargingSession.userIdentificationId = userIdent
     chargingSession.vehicleMeasuredNumberOfPhases,
     chargingSession.chargingModeId,
     chargingSession.departureTime,
+    chargingSession.predictedDepartureTime,
     chargingSession.requiredEnergy,
     chargingSession.chargingSessionStopReasonId,
     chargingSession.energyCosts,
@@ -317,7 +320,7 @@ LEFT JOIN user ON chargingSession.userId = user.userId"))
                         {
                             var data = new ChargingSessionWithUserIdentification();
                             _ = ReadChargingSession(reader, data);
-                            // The user identification is read right after the 34 session columns.
+                            // The user identification is read right after the 35 session columns.
                             // The user columns are read only when an identification was found.
                             if (UserIdentificationRepository.TryReadUserIdentification(reader, out data.UserIdentification))
                             {
@@ -507,46 +510,47 @@ SELECT changes()", minCurrent, maxCurrent, numberOfPhases, chargingSessionId))
         /// </summary>
         static ChargingSession ReadChargingSession(SqlReader reader, ChargingSession o)
         {
-            _ = reader.Read(out o.ChargingSessionId);
-            _ = reader.Read(out o.ConnectorId);
-            _ = reader.Read(out o.IdentificationCode);
-            _ = reader.Read(out o.ParkingStartedTime);
-            _ = reader.Read(out o.VehicleConnectedTime);
-            _ = reader.Read(out o.ChargingStartedTime);
-            _ = reader.Read(out o.ChargingEndedTime);
-            _ = reader.Read(out o.VehicleDisconnectedTime);
+            reader.Read(out o.ChargingSessionId);
+            reader.Read(out o.ConnectorId);
+            reader.Read(out o.IdentificationCode);
+            reader.Read(out o.ParkingStartedTime);
+            reader.Read(out o.VehicleConnectedTime);
+            reader.Read(out o.ChargingStartedTime);
+            reader.Read(out o.ChargingEndedTime);
+            reader.Read(out o.VehicleDisconnectedTime);
 
-            _ = reader.Read(out o.ParkingEndedTime);
-            _ = reader.Read(out o.ChargingDuration);
+            reader.Read(out o.ParkingEndedTime);
+            reader.Read(out o.ChargingDuration);
             // Stored durations may carry sub-second parts. Removing them here makes every returned
             // duration whole seconds.
             if (o.ChargingDuration.HasValue) o.ChargingDuration = o.ChargingDuration.Value.StripMilliseconds();
             // The meter values are read as double and only cast to ulong at the end. A cast to
             // ulong drops any fractional part.
-            _ = reader.Read(out double? meterValueStart);
-            _ = reader.Read(out double? meterValueEnd);
-            _ = reader.Read(out o.ActiveEnergyConsumed);
-            _ = reader.Read(out o.MaxSessionPower);
-            _ = reader.Read(out o.ChargingSessionStatus);
-            _ = reader.Read(out o.ChargingAuthorizationId);
-            _ = reader.Read(out o.ChargingReservationId);
-            _ = reader.Read(out o.UserId);
-            _ = reader.Read(out o.UserIdentificationId);
-            _ = reader.Read(out o.UserVehicleId);
-            _ = reader.Read(out o.VehicleMeasuredMinCurrent);
-            _ = reader.Read(out o.VehicleMeasuredMaxCurrent);
-            _ = reader.Read(out o.VehicleMeasuredNumberOfPhases);
-            _ = reader.Read(out o.ChargingMode);
-            _ = reader.Read(out o.SelectedDepartureTime);
-            _ = reader.Read(out o.RequiredEnergy);
-            _ = reader.Read(out o.ChargingSessionStopReason);
-            _ = reader.Read(out o.EnergyCosts);
-            _ = reader.Read(out o.GridConnectionCosts);
-            _ = reader.Read(out o.PowerManagementSavings);
-            _ = reader.Read(out o.PowerManagementOverloadInterventions);
-            _ = reader.Read(out o.BackendTransactionId);
-            _ = reader.Read(out o.SentToPrimaryMaster);
-            _ = reader.Read(out o.SentToSecondaryMaster);
+            reader.Read(out double? meterValueStart);
+            reader.Read(out double? meterValueEnd);
+            reader.Read(out o.ActiveEnergyConsumed);
+            reader.Read(out o.MaxSessionPower);
+            reader.Read(out o.ChargingSessionStatus);
+            reader.Read(out o.ChargingAuthorizationId);
+            reader.Read(out o.ChargingReservationId);
+            reader.Read(out o.UserId);
+            reader.Read(out o.UserIdentificationId);
+            reader.Read(out o.UserVehicleId);
+            reader.Read(out o.VehicleMeasuredMinCurrent);
+            reader.Read(out o.VehicleMeasuredMaxCurrent);
+            reader.Read(out o.VehicleMeasuredNumberOfPhases);
+            reader.Read(out o.ChargingMode);
+            reader.Read(out o.SelectedDepartureTime);
+            reader.Read(out o.ProposedDepartureTime);
+            reader.Read(out o.RequiredEnergy);
+            reader.Read(out o.ChargingSessionStopReason);
+            reader.Read(out o.EnergyCosts);
+            reader.Read(out o.GridConnectionCosts);
+            reader.Read(out o.PowerManagementSavings);
+            reader.Read(out o.PowerManagementOverloadInterventions);
+            reader.Read(out o.BackendTransactionId);
+            reader.Read(out o.SentToPrimaryMaster);
+            reader.Read(out o.SentToSecondaryMaster);
             o.MeterValueStart = (ulong?)meterValueStart;
             o.MeterValueEnd = (ulong?)meterValueEnd;
             return o;

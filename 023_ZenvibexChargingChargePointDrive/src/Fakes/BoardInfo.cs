@@ -2,6 +2,7 @@ using System;
 using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common;
 using Newtonsoft.Json.Linq;
+using Zenvibex.CommonModules.JSonRpc;
 
 namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
 {

@@ -2,7 +2,6 @@ using System;
 using Zenvibex.Charging.ChargePoint.Common.BE;
 using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common.BE;
-using NModbus.Utility;
 
 namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
 {

@@ -9,6 +9,7 @@ using Zenvibex.Charging.ChargePoint.Common.InternalEvents;
 using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common.BE;
 using Newtonsoft.Json.Linq;
+using Zenvibex.CommonModules.JSonRpc;
 
 namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
 {
@@ -100,9 +101,9 @@ namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
                 var internalEvent = new ConnectorStatusChangedInternalEvent(new ConnectorState[_connectorStates.Count]);
                 for (var i = 0; i < _connectorStates.Count; i++)
                 {
-                    // _connectorStates is never updated, so unchanged connectors always show state
-                    // A instead of their current state.
-                    internalEvent.States[i] = _connectors[i].ConnectorId == connectorId ? state : _connectorStates[i];
+                    if (_connectors[i].ConnectorId == connectorId)
+                        _connectorStates[i] = state;
+                    internalEvent.States[i] = _connectorStates[i];
                 }
 
                 _events.Add(internalEvent);

@@ -1,5 +1,3 @@
-using Zenvibex.CommonModules.Logging;
-
 namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
 {
     /// <summary>

@@ -234,7 +234,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem.Ocpp1_6
 
                     // The full envelope is logged only at verbose level; otherwise just action,
                     // URL and message id.
-                    if (_log.LoggingLevel >= LogLevel.VERBOSE)
+                    if (_log.LoggingLevel >= LoggingLevel.Verbose)
                     {
                         _log.Verbose("REQUEST {0} @ {1} {2}\n{3}", action, serverUrl, messageId, message);
                     }

@@ -55,34 +55,34 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem.Ocpp1_6
         /// payload under another action's name.
         /// </summary>
         public AuthorizeResponse Authorize(AuthorizeRequest request)
-            => _ocppMessageSender.SendMessageToCentre<AuthorizeResponse>(OcppAction.authorize, request, _messageResponseTimeout);
+            => _ocppMessageSender.SendMessageToCentre<AuthorizeResponse>(OcppAction.Authorize, request, _messageResponseTimeout);
 
         public BootNotificationResponse BootNotification(BootNotificationRequest request)
-            => _ocppMessageSender.SendMessageToCentre<BootNotificationResponse>(OcppAction.bootNotification, request, _messageResponseTimeout);
+            => _ocppMessageSender.SendMessageToCentre<BootNotificationResponse>(OcppAction.BootNotification, request, _messageResponseTimeout);
 
         public DataTransferResponse DataTransfer(DataTransferRequest request)
-            => _ocppMessageSender.SendMessageToCentre<DataTransferResponse>(OcppAction.dataTransfer, request, _messageResponseTimeout);
+            => _ocppMessageSender.SendMessageToCentre<DataTransferResponse>(OcppAction.DataTransfer, request, _messageResponseTimeout);
 
         public DiagnosticsStatusNotificationResponse DiagnosticsStatusNotification(DiagnosticsStatusNotificationRequest request)
-            => _ocppMessageSender.SendMessageToCentre<DiagnosticsStatusNotificationResponse>(OcppAction.diagnosticsStatusNotification, request, _messageResponseTimeout);
+            => _ocppMessageSender.SendMessageToCentre<DiagnosticsStatusNotificationResponse>(OcppAction.DiagnosticsStatusNotification, request, _messageResponseTimeout);
 
         public FirmwareStatusNotificationResponse FirmwareStatusNotification(FirmwareStatusNotificationRequest request)
-            => _ocppMessageSender.SendMessageToCentre<FirmwareStatusNotificationResponse>(OcppAction.firmwareStatusNotification, request, _messageResponseTimeout);
+            => _ocppMessageSender.SendMessageToCentre<FirmwareStatusNotificationResponse>(OcppAction.FirmwareStatusNotification, request, _messageResponseTimeout);
 
         public HeartbeatResponse Heartbeat(HeartbeatRequest request)
-            => _ocppMessageSender.SendMessageToCentre<HeartbeatResponse>(OcppAction.heartbeat, request, _messageResponseTimeout);
+            => _ocppMessageSender.SendMessageToCentre<HeartbeatResponse>(OcppAction.Heartbeat, request, _messageResponseTimeout);
 
         public MeterValuesResponse MeterValues(MeterValuesRequest request)
-            => _ocppMessageSender.SendMessageToCentre<MeterValuesResponse>(OcppAction.meterValues, request, _messageResponseTimeout);
+            => _ocppMessageSender.SendMessageToCentre<MeterValuesResponse>(OcppAction.MeterValues, request, _messageResponseTimeout);
 
         public StartTransactionResponse StartTransaction(StartTransactionRequest request)
-            => _ocppMessageSender.SendMessageToCentre<StartTransactionResponse>(OcppAction.startTransaction, request, _messageResponseTimeout);
+            => _ocppMessageSender.SendMessageToCentre<StartTransactionResponse>(OcppAction.StartTransaction, request, _messageResponseTimeout);
 
         public StatusNotificationResponse StatusNotification(StatusNotificationRequest request)
-            => _ocppMessageSender.SendMessageToCentre<StatusNotificationResponse>(OcppAction.statusNotification, request, _messageResponseTimeout);
+            => _ocppMessageSender.SendMessageToCentre<StatusNotificationResponse>(OcppAction.StatusNotification, request, _messageResponseTimeout);
 
         public StopTransactionResponse StopTransaction(StopTransactionRequest request)
-            => _ocppMessageSender.SendMessageToCentre<StopTransactionResponse>(OcppAction.stopTransaction, request, _messageResponseTimeout);
+            => _ocppMessageSender.SendMessageToCentre<StopTransactionResponse>(OcppAction.StopTransaction, request, _messageResponseTimeout);
         #endregion
     }
 

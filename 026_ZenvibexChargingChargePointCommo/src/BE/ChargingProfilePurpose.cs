@@ -5,6 +5,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.BE
     /// </summary>
     public enum ChargingProfilePurpose
     {
-        ChargePointMaxProfile, TxDefaultProfile, TxProfile
+        ChargePointMaxProfile, TxDefaultProfile, TxProfile,
+        ChargeBoxMaximumProfile = ChargePointMaxProfile
     }
 }

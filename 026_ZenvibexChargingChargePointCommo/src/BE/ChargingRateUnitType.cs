@@ -5,6 +5,10 @@ namespace Zenvibex.Charging.ChargePoint.Common.BE
     /// </summary>
     public enum ChargingRateUnitType
     {
-        W, A
+        W, A,
+        Watts = W,
+        Amperes = A,
+        Amp = A,
+        Current = A
     }
 }

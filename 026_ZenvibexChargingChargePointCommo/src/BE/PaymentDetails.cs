@@ -119,7 +119,10 @@ namespace Zenvibex.Charging.ChargePoint.Common.BE
     {
         Preauthorization = 1,
         CancelPreauthorization = 2,
-        ExecutePurchase = 3
+        ExecutePurchase = 3,
+        PREAUTHORIZATION = Preauthorization,
+        CANCELPREAUTHORIZATION = CancelPreauthorization,
+        PURCHASE = ExecutePurchase
     }
 
     /// <summary>
@@ -134,5 +137,19 @@ namespace Zenvibex.Charging.ChargePoint.Common.BE
         NoCard = 5,
         Error = 6,
         DataError = 7,
+
+        // the payment terminal's (001) and the payment service's (027) names
+        Authorized = Approved,
+        Cancelled = Canceled,
+        UserAbort = Canceled,
+        AbortFromTerminalPanel = Canceled,
+        CardNotPresented = NoCard,
+        Failed = Error,
+        Failure = Error,
+        OtherError = Error,
+        InvalidResponse = DataError,
+        Duplicate = 8,
+        ConnectionError = 9,
+        UnrecognizedStatus = 10,
     }
 }

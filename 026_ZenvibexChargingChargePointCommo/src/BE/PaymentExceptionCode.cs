@@ -12,5 +12,22 @@ namespace Zenvibex.Charging.ChargePoint.Common.BE
         ZenvibexBug = 5,
         DatabaseError = 6,
         CardNotPresented = 7,
+
+        // the payment terminal's (001) and the payment service's (027) names
+        TERMINAL_CONNECTION_ERROR = TerminalNotConnected,
+        CommFailure = TerminalNotConnected,
+        NoError = TerminalConnected,
+        PREAUTH_CANCEL_ERROR = CouldBeConnectionError,
+        BusyOrTimeout = CouldBeConnectionError,
+        DeclinedByCardholder = CardNotPresented,
+        UNKNOWN = 8,
+        Unknown = UNKNOWN,
+        TransactionNotRepeated = 9,
+        Preauthorize = 10,
+        CancelPreauthorization = 11,
+        ProtocolFailure = 12,
+        PersistentError = 13,
+        SysError = 14,
+        Cancelled = 15,
     }
 }

@@ -2,14 +2,14 @@ using System;
 using Zenvibex.Charging.ChargePoint.Common.PersistentState;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
-using Zenvibex.Charging.Common.Configuration;
 
 namespace Zenvibex.Charging.ChargePoint.Common.DiagnosticEvents
 {
     public enum DiagnosticEventType
     {
         StatusChange,
-        Event
+        Event,
+        StatusNotification = StatusChange
     }
 
     /// <summary>
@@ -28,10 +28,10 @@ namespace Zenvibex.Charging.ChargePoint.Common.DiagnosticEvents
                                  long? internalChargingSessionId = null,
                                  EventTypeEnum? eventTypeEnum = null);
 
-        void EnqueueChargePointEvent(EventTypeEnum eventTypeEnum, string details, string status);
+        void EnqueueChargePointEvent(EventTypeEnum eventTypeEnum, string details, string status = null);
 
-        void EnqueueEvseEvent(EventTypeEnum eventTypeEnum, string details, string status,
-                              int connectorId, long? internalChargingSessionId = null);
+        void EnqueueEvseEvent(EventTypeEnum eventTypeEnum, string details = "", string status = null,
+                              int connectorId = 0, long? internalChargingSessionId = null);
 
         /// <summary>
         /// Returns an Option so a wait that yields nothing, such as after Cancel, is represented

@@ -52,7 +52,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.DiagnosticEvents
         /// <summary>
         /// Connector 0 stands for the station as a whole rather than one connector.
         /// </summary>
-        public void EnqueueChargePointEvent(EventTypeEnum eventTypeEnum, string details, string status)
+        public void EnqueueChargePointEvent(EventTypeEnum eventTypeEnum, string details, string status = null)
         {
             var e = new DiagnosticEvent()
             {
@@ -67,7 +67,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.DiagnosticEvents
             base.Enqueue(e);
         }
 
-        public void EnqueueEvseEvent(EventTypeEnum eventTypeEnum, string details, string status, int connectorId, long? internalChargingSessionId = null)
+        public void EnqueueEvseEvent(EventTypeEnum eventTypeEnum, string details = "", string status = null, int connectorId = 0, long? internalChargingSessionId = null)
         {
             var e = new DiagnosticEvent()
             {

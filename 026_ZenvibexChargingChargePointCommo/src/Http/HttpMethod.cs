@@ -12,6 +12,9 @@ namespace Zenvibex.Charging.ChargePoint.Common.Http
         PUT,
         DELETE,
         TRACE,
-        CONNECT
+        CONNECT,
+        Get = GET,
+        Post = POST,
+        Delete = DELETE
     }
 }

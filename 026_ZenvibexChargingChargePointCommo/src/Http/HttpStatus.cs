@@ -11,6 +11,8 @@ namespace Zenvibex.Charging.ChargePoint.Common.Http
         Unauthorized,
         NotFound,
         RequestTimeout,
-        ServerError
+        ServerError,
+        Ok = OK,
+        InternalServerError = ServerError
     }
 }

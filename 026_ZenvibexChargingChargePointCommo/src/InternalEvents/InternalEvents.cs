@@ -7,7 +7,10 @@ namespace Zenvibex.Charging.ChargePoint.Common.InternalEvents
         Running,
         Completed,
         Exception,
-        Aborted
+        Aborted,
+        Processing = Running,
+        Finished = Completed,
+        Failed = Exception
     }
 
     public enum ConnectorEventType
@@ -56,7 +59,72 @@ namespace Zenvibex.Charging.ChargePoint.Common.InternalEvents
         /// Failures of actions the charge point itself requested.
         /// </summary>
         ContactorNotTurnOn,
-        ConnectorDidntLock
+        ConnectorDidntLock,
+
+        // the names the connector event checker emits
+        NoEvent = None,
+        PlugConnectedIntoCharger = CableInSocketGained,
+        PlugDisconnectedFromCharger = CableInSocketLost,
+        PlugConnectedIntoVehicle = CableInCarGained,
+        PlugDisconnectedFromVehicle = CableInCarLost,
+        CarReadyReceived = CarReadyGained,
+        CarNotReadyReceived = CarReadyLost,
+        ContactorClosed = ContactorOn,
+        ContactorOpened = ContactorOff,
+        L1Feedback = FeedbackPhase1Gained,
+        L1FeedbackOff = FeedbackPhase1Lost,
+        L2Feedback = FeedbackPhase2Gained,
+        L2FeedbackOff = FeedbackPhase2Lost,
+        L3Feedback = FeedbackPhase3Gained,
+        L3FeedbackOff = FeedbackPhase3Lost,
+        FaultActive = InFaultGained,
+        FaultInactive = InFaultLost,
+        StateChange = StateChanged,
+
+        // the names the prepare-for-charging flow reads
+        CableInSocketStateChanged_In = CableInSocketGained,
+        CableInSocketStateChanged_Out = CableInSocketLost,
+        ReasonForTerminationGained = CableInCarGained,
+        ReasonForTerminationLost = CableInCarLost,
+        connectorStateChanged = StateChanged,
+
+        // the names the EVSE reads
+        CableDetected = CableInSocketGained,
+        PlugIn = CableInCarGained,
+        Unplugged = CableInCarLost,
+        VehicleConnected = ContactorOn,
+        PreviousLeakageNotSolved = LeakageDetected_AC,
+        DopErrorChargingInterrupt = LeakageDetected_DC,
+        WieldingContactors = ContactorWelding,
+        DopError = LeakageDetectionError,
+        CPShortCircuit = CpVoltageOutOfRange,
+        DiodeMalfunction = DiodeInCarMalfunction,
+        LineGroundingFault = CpLineGroundingFault,
+        PPError = PpLineOutOfRange,
+        PhaseLost = PhasesLostDuringCharging,
+        PreStartDopError = LeakageDetectionTestFailed,
+        PreStartDopIsOk = BenderTestSucceeded,
+        OverCurrentDrop = ProtectionTripped,
+        ContactorNotConnected = ContactorNotTurnOn,
+        ContactorCommunicationFault = ConnectorDidntLock + 1,
+        CableAccepted,
+        WaitingForPlugging,
+
+        // connector fault codes the checker reports
+        EmergencyButtonPressed,
+        NotAuthorizedError,
+        CarNotReadyError,
+        MeterInterfaceTimeoutError,
+        SystemError,
+        ConfigurationInconsistentError,
+        ChargingTimeout,
+        MaxSessionTimeReachedError,
+        ConnectorLockedError,
+        VehicleCircuitProblemError,
+        PowerSurveyError,
+        EVSEOverTemperature,
+        LockErrorProblem,
+        OverCurrentError
     }
 
     public enum TimerType
@@ -70,7 +138,17 @@ namespace Zenvibex.Charging.ChargePoint.Common.InternalEvents
         InitialChargingTimeout,
         SessionRestoreCheck,
         ReportToMaster,
-        AdjustCurrentFromPower
+        AdjustCurrentFromPower,
+
+        // the names the event thread's workflows use
+        OneShot = AuthorizationTimeout,
+        PfcCableConnectedTimer = PfcConnectedTimeout,
+        ChargingLimitsWorkflowMeasureCurrent = MeasuringCurrent,
+        ChargingLimitsWorkflowMeasureZoePowerFactor = MeasuringZoePowerFactorComplete,
+        ChargingLimitsWorkflowCheckMaxCurrent = CheckMaxCurrent,
+        CheckMaximumCurrent = CheckMaxCurrent,
+        InitialCharging = InitialChargingTimeout,
+        CurrentFromPowerAdjustment = AdjustCurrentFromPower
     }
 
     /// <summary>
@@ -89,13 +167,17 @@ namespace Zenvibex.Charging.ChargePoint.Common.InternalEvents
     {
         ChargingProfiles,
         SmartCluster,
-        Modbus
+        Modbus,
+        PowerManagement = SmartCluster
     }
 
     public enum ChangedSetting
     {
         CustomMaxCurrent,
         CustomMaxCurrentSinglePhase,
-        UseDifferentLimitForSinglePhaseCharging
+        UseDifferentLimitForSinglePhaseCharging,
+        Lighting,
+        Beeps,
+        ChargingLimits
     }
 }

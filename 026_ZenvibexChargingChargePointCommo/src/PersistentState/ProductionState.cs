@@ -7,6 +7,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.PersistentState
     {
         FirstInstallation,
         InTesting,
-        InUse
+        InUse,
+        Done = InUse
     }
 }

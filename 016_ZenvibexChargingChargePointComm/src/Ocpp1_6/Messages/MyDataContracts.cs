@@ -7,7 +7,6 @@ namespace Zenvibex.Charging.ChargePoint.Comm.Ocpp1_6.Messages
     using System.Xml.Schema;
     using System;
     using Newtonsoft.Json;
-    using Zenvibex.Charging.ChargePoint.Comm.Ocpp1_6.Messages.DataTypes;
 
 
     [System.CodeDom.Compiler.GeneratedCodeAttribute("svcutil", "4.6.1055.0")]

@@ -4,6 +4,10 @@ namespace Zenvibex.Charging.Common.PowerManagement.BE.Pmc
 {
     public class IncreaseLogsRequest : RequestBase
     {
+        /// <summary>
+        /// True raises logging for a day; false restores the default level.
+        /// </summary>
+        public Boolean Increase;
     }
 
     /// <summary>

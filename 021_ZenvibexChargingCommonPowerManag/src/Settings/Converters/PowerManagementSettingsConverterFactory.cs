@@ -20,7 +20,7 @@ namespace Zenvibex.Charging.Common.PowerManagement.Settings.Converters
             };
 
             // The latest version is 7, though the newest task here writes version 6.
-            SettingsConverterConfiguration config = new SettingsConverterConfiguration(latestVersion: 7, networkIsRequired: false, configName: "PowerManagement", conversionTasks: tasks);
+            SettingsConverterConfiguration config = new SettingsConverterConfiguration(latestVersion: 7, readOnly: false, configName: "PowerManagement", conversionTasks: tasks);
             return new SettingsConverter(config);
         }
     }

@@ -11,6 +11,8 @@ namespace Zenvibex.Charging.ChargePoint.Common.CentralSystemService.BE
         Inlet,
         Outlet,
         Cluster,
-        Building
+        Building,
+        Plug,
+        Upstream
     }
 }

@@ -38,7 +38,11 @@ namespace Zenvibex.Charging.ChargePoint.Common.CentralSystemService.BE
         NoSuchSatellite = 35303,
         NoSuchConnector = 35305,
         ConnectorNotAvailable = 35306,
-        CommunicationNotEstablished = 35307
+        CommunicationNotEstablished = 35307,
+        NotConfiguredAsSatellite = 35308,
+        UserOfSatelliteHasNoPaymentMethod = 35309,
+        CodeNotFound = NoSuchSatellite,
+        OfflineOrUnresponsive = CommunicationNotEstablished
     }
 
     /// <summary>
@@ -69,7 +73,8 @@ namespace Zenvibex.Charging.ChargePoint.Common.CentralSystemService.BE
         /// Succeeded is 0, so a status left unset reads as success; failure must be set explicitly.
         /// </summary>
         Succeeded = 0,
-        Failed = 1
+        Failed = 1,
+        Waived = 2
     }
 
     public class CreditCardTransactionBillingData
@@ -94,7 +99,8 @@ namespace Zenvibex.Charging.ChargePoint.Common.CentralSystemService.BE
         /// As above, an unset billingStatus reads as Succeeded.
         /// </summary>
         Succeeded = 0,
-        Failed = 1
+        Failed = 1,
+        Waived = 2
     }
 
     public class CreditCardChargingStartedOnSatelliteCharger
@@ -117,7 +123,9 @@ namespace Zenvibex.Charging.ChargePoint.Common.CentralSystemService.BE
         /// </summary>
         Started = 0,
         Rejected = 1,
-        Timeout = 2
+        Timeout = 2,
+        ChargingStarted = Started,
+        Failed = Timeout
     }
 
     public class CreditCardSettlementStatus
@@ -141,6 +149,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.CentralSystemService.BE
         /// An unset settlementStatus likewise reads as Succeeded.
         /// </summary>
         Succeeded = 0,
-        Failed = 1
+        Failed = 1,
+        Waived = 2
     }
 }

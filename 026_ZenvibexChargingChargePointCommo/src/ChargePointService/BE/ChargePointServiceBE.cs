@@ -37,7 +37,8 @@ namespace Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE
     {
         Accepted,
         Rejected,
-        NotSupported
+        NotSupported,
+        InvalidSchedule
     }
     public enum ClearCacheStatus
     {
@@ -60,7 +61,8 @@ namespace Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE
         /// </summary>
         RebootRequired,
         NotSupported,
-        ReadOnly
+        ReadOnly,
+        InvalidFormat
     }
 
     public enum DataTransferStatus
@@ -103,7 +105,8 @@ namespace Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE
         Faulted,
         Occupied,
         Rejected,
-        Unavailable
+        Unavailable,
+        Invalid
     }
 
     public enum ResetStatus

@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using Newtonsoft.Json;
+using Zenvibex.Charging.Common;
+using Zenvibex.Charging.Common.Logging;
+
+namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
+{
+    /// <summary>
+    /// The installation state that survives a restart.
+    /// </summary>
+    public class OverallInstallStatus
+    {
+        public SwInstallationStatusEnum Status { get; set; } = SwInstallationStatusEnum.Idle;
+
+        public bool InstallationInProgress { get; set; }
+
+        public DateTime StartedLocalTime { get; set; }
+    }
+
+    /// <summary>
+    /// Reads and writes the installation state in state/zenvibex/InstallStatus.json. Every read
+    /// goes to the file, so a missing or unreadable file gives a new Idle state.
+    /// </summary>
+    public static class OverallInstallStatusProvider
+    {
+        private static readonly ILogger _log = LoggerFactory.CreateLogger();
+
+        public static OverallInstallStatus OverallStatus
+        {
+            get
+            {
+                try
+                {
+                    if (File.Exists(Const.OverallInstallStatusPath))
+                    {
+                        var json = SafeFileStream.ReadAllText(Const.OverallInstallStatusPath);
+                        return JsonConvert.DeserializeObject<OverallInstallStatus>(json) ?? new OverallInstallStatus();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _log.Error(ex, "Failed to read install status from {0}", Const.OverallInstallStatusPath);
+                }
+                return new OverallInstallStatus();
+            }
+        }
+
+        public static void Save(OverallInstallStatus status)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Const.OverallInstallStatusPath));
+            SafeFileStream.WriteAllText(Const.OverallInstallStatusPath, JsonConvert.SerializeObject(status));
+        }
+    }
+}

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using Zenvibex.Charging.Common.BE;
+using Zenvibex.Charging.Common.PowerManagement.BE;
+using Zenvibex.Charging.Common.PowerManagement.BE.Pmc;
+using Zenvibex.Charging.Common.PowerManagement.Settings;
+using Zenvibex.Charging.PowerManagement.DAL.Repositories;
+using Zenvibex.Charging.PowerManagement.Logic;
+
+namespace PowerManagement.Tests
+{
+    public class SchedulingRulesTests
+    {
+        private static ConnectorStatus Connector(int id, ConnectorState state) => new ConnectorStatus
+        {
+            ConnectorIdentity = new ConnectorIdentity("c", id), State = state, Phase = PhaseUsed.L123,
+            VehicleMinCurrentA = 6, VehicleMaxCurrentA = 16, IsMaxCurrentKnown = true
+        };
+
+        [Theory]
+        [InlineData(SolverType.LpSolve)]
+        [InlineData(SolverType.Glpk)]
+        [InlineData(SolverType.CoinOrCbc)]
+        public void Solver_SharesClusterLimit_AndScheduleHasObjective(SolverType type)
+        {
+            using var solver = new SolverFactory(type).Create();
+            var limits = new Limits { Cluster = new Phase3(20, 20, 20), MainFuseAvailable = new Phase3(20, 20, 20), MainFuse = new Phase3(20, 20, 20) };
+            var connectors = new List<ConnectorStatus> { Connector(1, ConnectorState.Active), Connector(2, ConnectorState.Active) };
+
+            solver.SolveInstantStep(limits, connectors);
+
+            Assert.All(connectors, c => Assert.InRange(c.Target, 6 - 1e-6, 16 + 1e-6));
+            Assert.Equal(20, connectors.Sum(c => c.Target), 3);
+
+            var prediction = new Prediction
+            {
+                Prices = new double[24], Consumptions = new Phase3[24], Productions = new Phase3[24], Loads = new Load[24]
+            };
+            var session = new Session { Begin = 0, End = 4, Arrival = 0, Departure = 4, Phase = PhaseUsed.L123, MinCurrent = 6, MaxCurrent = 16, Charge = 3 * 16 * 3 };
+            var schedule = solver.SolveSchedule(limits, new List<Session> { session }, prediction, 1);
+            Assert.True(schedule.Objective < 0);
+            Assert.Equal(3 * 16 * 3, Enumerable.Range(0, 24).Sum(h => 3 * schedule.Currents[0, h]), 3);
+        }
+
+        [Fact]
+        public void InstantUpdate_LimitsActiveConnectors_AndLeavesIdleOnesAtZero()
+        {
+            var settings = new PowerManagementSettings();
+            var cluster = new ClusterStatus(settings) { Max = new Phase3(20, 20, 20), FailSafeMax = new Phase3(20, 20, 20) };
+            var now = DateTime.UtcNow;
+            var active = Connector(1, ConnectorState.Active);
+            active.IsMaxCurrentKnown = false;
+            var released = Connector(4, ConnectorState.Ignored);
+            released.ExcludeSuspendedAfter = now.AddMinutes(-1);
+            cluster.Connectors.AddRange(new[] { active, Connector(2, ConnectorState.NotPlugged), Connector(3, ConnectorState.Blocked), released });
+            using var scheduler = new Scheduler(new SolverFactory(SolverType.CoinOrCbc));
+
+            Assert.True(scheduler.InstantUpdate(cluster, now));
+
+            Assert.Equal(16, active.Target);
+            Assert.All(cluster.Connectors.Skip(1), c => Assert.Equal(0, c.Target));
+            Assert.Equal(ConnectorState.NotPlugged, released.State);
+            // 4 A of the 20 A cluster are spare, so the active connector may probe its maximum.
+            var permission = scheduler.MeasureMaxCurrent(cluster, now);
+            Assert.Equal(active.ConnectorIdentity, permission.ConnectorIdentity);
+            Assert.Equal(20, permission.MaxCurrent);
+        }
+
+        private class LoadLog : IHistory
+        {
+            public readonly List<(int n1, int n3)> Loads = new();
+            public void AddLoad(DateTime time, int n1Phase, double current1Phase, int n3Phase, double current3Phase) => Loads.Add((n1Phase, n3Phase));
+            public void AddConsumptionAndProduction(DateTime time, Phase3 consumedCurrent, Phase3 producedCurrent) { }
+            public Phase3[] GetConsumptionPredictions(DateTime beginTime, int nSamples) => null;
+            public Load[] GetLoadPredictions(DateTime beginTime, int nSamples) => null;
+            public double[] GetPrices(DateTime beginTime, int nSamples) => null;
+            public Phase3[] GetProductionPredictions(DateTime beginTime, int nSamples) => null;
+            public void SetPrices(IList<double> prices) { }
+            public void Save(IHistoryRepository historyRepository) { }
+        }
+
+        [Fact]
+        public void StatusReport_SetsTheStatesTheSchedulerReads_AndRecordsOneLoadSample()
+        {
+            var history = new LoadLog();
+            var manager = new ClusterStatusManager(new PowerManagementSettings(), history);
+            ConnectorStatusData Data(int id, ConnectorStateEnum status, PhaseUsed phase) => new ConnectorStatusData
+            {
+                ConnectorId = id, Status = status, ChargingUserPreferences = new ChargingUserPreferences(),
+                CurrentSession = new ChargingSession { StartTime = DateTime.UtcNow, PhaseUsedByVehicle = phase, IsVehicleResponsive = true, VehicleMaxCurrentA = 16 }
+            };
+            var unplugged = Data(3, ConnectorStateEnum.Active, PhaseUsed.L1);
+            unplugged.CurrentSession = null;
+
+            manager.UpdateConnectorStatus("c", new[] { Data(1, ConnectorStateEnum.Active, PhaseUsed.L123), Data(2, ConnectorStateEnum.Active, PhaseUsed.L1), unplugged }, false);
+            manager.UpdateConnectorStatus("blocked", new[] { Data(1, ConnectorStateEnum.Active, PhaseUsed.L123) }, true);
+
+            var states = manager.GetSnapshot().Connectors.Select(c => c.State).ToArray();
+            Assert.Equal(new[] { ConnectorState.Active, ConnectorState.Active, ConnectorState.NotPlugged, ConnectorState.Blocked }, states);
+            Assert.Equal((1, 1), history.Loads[0]);
+            Assert.Equal(2, history.Loads.Count);
+        }
+    }
+}
