@@ -299,6 +299,17 @@ namespace Zenvibex.Charging.ChargePoint.Payment
 
                     PaymentTerminalException newPaymentException;
 
+                    // The terminal triggers the HandleEmvPreauthorizationEvent method, where we
+                    // write to the local _paymentDetails, possibly before
+                    // PaymentTerminalAdapter.Preauthorize returns.
+                    // As it is difficult to test if this HandleEmvPreauthorizationEvent is connected correctly,
+                    // we inserted checks in this method.
+                    _paymentDetails = null;
+                    // Reset must come before the adapter call and WaitOne, or a Set left over from
+                    // a previous preauthorization would let WaitOne return at once with stale or
+                    // null details.
+                    _manualResetEvent.Reset();
+
                     // The non-short-circuit '|' only combines two bools here. The loop runs while
                     // the first three attempts are not used up, or after a successful reconnect
                     // has set retry. In that case one more attempt is made (i = 4) and the loop
@@ -381,19 +392,8 @@ namespace Zenvibex.Charging.ChargePoint.Payment
                         }
                     }
 
-                    // After the PaymentTerminalAdapter.Preauthorize method returns,
-                    // the terminal triggers the HandleEmvPreauthorizationEvent method,
-                    // where we write to the local _paymentDetails.
-                    // As it is difficult to test if this HandleEmvPreauthorizationEvent is connected correctly,
-                    // we inserted checks in this method.
-                    _paymentDetails = null;
-
                     //Reserving 1 minute to wait for event to happen.
                     const int msReservedForEventTimeout = 60000;
-                    // Reset must come before WaitOne, or a Set left over from a previous
-                    // preauthorization would let WaitOne return at once with stale or null
-                    // details.
-                    _manualResetEvent.Reset();
 
                     if (_manualResetEvent.WaitOne(msReservedForEventTimeout) == false)
                     {

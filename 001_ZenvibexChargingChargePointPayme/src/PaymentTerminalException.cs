@@ -14,5 +14,9 @@ namespace Zenvibex.Charging.ChargePoint.Payment
         {
             Code = code;
         }
+
+        public PaymentTerminalException(Common.BE.PaymentExceptionCode code, string message) : this(code, message, null)
+        {
+        }
     }
 }

@@ -70,6 +70,9 @@ namespace Zenvibex.Charging.ChargePoint.Payment
             { EmvTxnStatusType.Failure, PreauthorizationStatus.Failure },
             { EmvTxnStatusType.TerminalError, PreauthorizationStatus.Failure },
             { EmvTxnStatusType.AbortFromHost, PreauthorizationStatus.Failure },
+            { EmvTxnStatusType.Error, PreauthorizationStatus.Failure },
+            { EmvTxnStatusType.InvalidCard, PreauthorizationStatus.InvalidCard },
+            { EmvTxnStatusType.NoCard, PreauthorizationStatus.CardNotPresented },
         };
 
         /// <summary>
@@ -216,14 +219,16 @@ namespace Zenvibex.Charging.ChargePoint.Payment
         /// <summary>
         /// Result of a preauthorization. Preauthorize returns before this callback runs, so this
         /// event is the only way callers learn the outcome. Unless the status is a cancellation, a
-        /// missing or unparsable preauthorization ID raises an Error event first; an approved
+        /// missing or unparsable preauthorization ID raises a DataError event first; an approved
         /// transaction in that case is also cancelled on the terminal, since it could not be
-        /// captured or released later. The final event below is raised in every case.
+        /// captured or released later. The final event below is raised in every case. The terminal
+        /// passes a null tlv when its event carries none.
         /// </summary>
         private void EmvTransactionCallback(RtpTerminalPool sender, ITerminal terminal, EmvTxnStatusType status, byte[] tlv)
         {
             var berTlv = new BerTlv();
-            berTlv.Decode(tlv, 0, tlv.Length);
+            if (tlv != null)
+                berTlv.Decode(tlv, 0, tlv.Length);
             uint? preauthorizationId = null;
 
             if (status != EmvTxnStatusType.FinTecTransactionCanceled)
@@ -252,18 +257,18 @@ namespace Zenvibex.Charging.ChargePoint.Payment
                         }
                         finally
                         {
-                            var paymentDetails2 = new PaymentDetails(id: null, rawData: null)
+                            var paymentDetails2 = new PaymentDetails(preauthorizationId: null, rawData: null)
                             {
-                                PreauthorizationStatus = PreauthorizationStatus.Error
+                                PreauthorizationStatus = PreauthorizationStatus.DataError
                             };
                             OnEmvPreauthorizationEvent(paymentDetails2);
                         }
                     }
                     else
                     {
-                        var paymentDetails2 = new PaymentDetails(id: null, rawData: null)
+                        var paymentDetails2 = new PaymentDetails(preauthorizationId: null, rawData: null)
                         {
-                            PreauthorizationStatus = PreauthorizationStatus.Error
+                            PreauthorizationStatus = PreauthorizationStatus.DataError
                         };
                         OnEmvPreauthorizationEvent(paymentDetails2);
                     }
@@ -294,18 +299,18 @@ namespace Zenvibex.Charging.ChargePoint.Payment
                             }
                             finally
                             {
-                                var paymentDetails2 = new PaymentDetails(id: null, rawData: null)
+                                var paymentDetails2 = new PaymentDetails(preauthorizationId: null, rawData: null)
                                 {
-                                    PreauthorizationStatus = PreauthorizationStatus.Error
+                                    PreauthorizationStatus = PreauthorizationStatus.DataError
                                 };
                                 OnEmvPreauthorizationEvent(paymentDetails2);
                             }
                         }
                         else
                         {
-                            var paymentDetails2 = new PaymentDetails(id: null, rawData: null)
+                            var paymentDetails2 = new PaymentDetails(preauthorizationId: null, rawData: null)
                             {
-                                PreauthorizationStatus = PreauthorizationStatus.Error
+                                PreauthorizationStatus = PreauthorizationStatus.DataError
                             };
                             OnEmvPreauthorizationEvent(paymentDetails2);
                         }

@@ -11,8 +11,6 @@ using Zenvibex.Charging.Common.Logging;
 using Zenvibex.Charging.Gui.Common;
 using Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE;
 using Zenvibex.Charging.ChargePoint.DAL;
-using Zenvibex.Charging.ChargePoint.DAL.Model;
-using Zenvibex.Charging.ChargePoint.DAL.Model.ChargePointService;
 using Zenvibex.Charging.ChargePoint.DAL.Repositories;
 using Zenvibex.Charging.ChargePoint.Drivers;
 using Zenvibex.Charging.ChargePoint.EventThread.ConnectorLogic;
@@ -20,7 +18,6 @@ using Zenvibex.Charging.ChargePoint.EventThread.EventQueue;
 using Zenvibex.Charging.ChargePoint.EventThread.Gui;
 using Zenvibex.Charging.ChargePoint.EventThread.Pfc;
 using Zenvibex.Charging.ChargePoint.Settings;
-using ChargingSession = Zenvibex.Charging.ChargePoint.Common.PersistentState.ChargingSession;
 using PersistentEvseState = Zenvibex.Charging.ChargePoint.Common.PersistentState.PersistentEvseState;
 
 namespace Zenvibex.Charging.ChargePoint.EventThread

@@ -69,7 +69,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
 
         private readonly DAL.Repositories.IUserIdentificationRepository _userIdentificationRepository;
 
-        private readonly ChargePoint.Common.IEnergyMeterService _energyMeterService;
+        private readonly Zenvibex.Charging.ChargePoint.Common.IEnergyMeterService _energyMeterService;
 
         private readonly Services.ChargingProfiles.IChargingProfilesManager _chargingProfilesManager;
 
@@ -113,7 +113,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
             IModbusServer modbusServer,
             IPowerManagementService powerManagementService,
             IBeeper beeper,
-            ChargePoint.Common.IEnergyMeterService energyMeterService,
+            Zenvibex.Charging.ChargePoint.Common.IEnergyMeterService energyMeterService,
             Services.ChargingProfiles.IChargingProfilesManager chargingProfilesManager,
             ITimerService timerService,
             IDiagnosticEventQueue diagnosticEventQueue,

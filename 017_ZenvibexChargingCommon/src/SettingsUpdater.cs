@@ -336,6 +336,7 @@ namespace Zenvibex.Charging.Common
     /// </summary>
     private bool ParseAndCheck(Type type, object[] attrs, string rawValue, out object parsedValue)
     {
+      type = Nullable.GetUnderlyingType(type) ?? type;
       if (type == typeof(bool))
         parsedValue = bool.Parse(rawValue);
       else if (type == typeof(sbyte))

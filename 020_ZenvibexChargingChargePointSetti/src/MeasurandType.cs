@@ -76,6 +76,9 @@ namespace Zenvibex.Charging.ChargePoint.Settings
     public enum ReadingContext
     {
         Sampled,
-        Aligned
+        Aligned,
+        TransactionBegin,
+        SamplePeriodic = Sampled,
+        ClockAlignedDataInterval = Aligned
     }
 }

@@ -1,3 +1,4 @@
+using Zenvibex.Charging.Common.BE;
 using Zenvibex.Charging.Common.PowerManagement.BE.Pmc;
 using System;
 
@@ -19,7 +20,7 @@ namespace Zenvibex.Charging.Common.PowerManagement
 
         void ReportStatusToMaster(ConnectorStatusData[] connectorStatuses);
         void ReportStatusToMaster(ConnectorShortStatusData[] connectorShortStatuses);
-        void GetDepartureTimePrediction(string idTag);
+        void GetDepartureTimePrediction(IdTag idTag);
         /// <summary>
         /// Sends a request and waits for the typed response.
         /// </summary>

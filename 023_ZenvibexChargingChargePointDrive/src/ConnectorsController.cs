@@ -369,7 +369,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                         if(doorOpen != null)
                         {
                             if(doorOpen == true)
-                                queue.EnqueueOtherEvent(EventTypeEnum.DoorOpen);
+                                queue.EnqueueOtherEvent(EventTypeEnum.DoorOpen, string.Empty);
                             oldDoorOpen = (bool)doorOpen;
                         }
                         HandleConnectorLockState(1, connector1LockState, ref connector1LockStateOld, queue);
@@ -386,7 +386,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                         if (doorOpen != null && doorOpen != oldDoorOpen)
                         {
                             var eventType = (bool)doorOpen ? EventTypeEnum.DoorOpen : EventTypeEnum.DoorClosed;
-                            queue.EnqueueOtherEvent(eventType);
+                            queue.EnqueueOtherEvent(eventType, string.Empty);
                             oldDoorOpen = (bool)doorOpen;
                         }
 

@@ -142,7 +142,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                 Wifi = new Wifi(),
             };
 
-            var isG6p = ChargePointModelProvider.Model == ChargePointModel.G6p;
+            var isInch = ChargePointModelProvider.Model == ChargePointModel.Inch;
 
             foreach (var evseSettings in settings.Evses)
             {
@@ -150,7 +150,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                 if (evseSettings.Meter.MeterType == MeterType.Afe)
                 {
                     using var iskraMeter = new IskraEnergyMeter(evseSettings.EvseId,
-                        isG6p,
+                        isInch,
                         true);
                     if (iskraMeter.CanGetSerial())
                     {
@@ -165,7 +165,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                     {
                         MeterType.NotInstalled => new NullEnergyMeter(),
                         MeterType.Afe => new AfeEnergyMeter(evseSettings.EvseId),
-                        MeterType.Iskra => new IskraEnergyMeter(evseSettings.EvseId, isG6p, false),
+                        MeterType.Iskra => new IskraEnergyMeter(evseSettings.EvseId, isInch, false),
                         MeterType.Algodue => new AlgodueEnergyMeter(),
                         _ => throw new ArgumentOutOfRangeException(nameof(evseSettings.Meter.MeterType))
                     };

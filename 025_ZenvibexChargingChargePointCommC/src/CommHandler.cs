@@ -243,6 +243,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
             _firstSendingQueue.Cancel();
             // Join waits for FirstSendMain to move the unsent calls into the resending queue.
             _firstSendingThread.Join();
+            _sender.StopWebsocketsCommunication();
         }
 
         public void SendBootNotification()

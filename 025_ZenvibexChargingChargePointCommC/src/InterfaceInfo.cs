@@ -1,6 +1,7 @@
 using Zenvibex.Charging.ChargePoint.Drivers;
 using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.ChargePoint.Wifi;
+using IWifi = Zenvibex.Charging.ChargePoint.Wifi.IWifi;
 using Zenvibex.Charging.Common.Logging;
 
 namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem

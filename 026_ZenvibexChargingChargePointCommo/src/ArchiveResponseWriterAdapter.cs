@@ -36,6 +36,9 @@ namespace Zenvibex.Charging.ChargePoint.Common
             {
                 // With Zip64 off, a single entry of 4 GiB or more cannot be written.
                 s.UseZip64 = UseZip64.Off;
+                s.Password = _password;
+                // The output stream stays open for the flush in Write and for its owner.
+                s.IsStreamOwner = false;
 
                 foreach (var filename in EnumerateFiles())
                 {

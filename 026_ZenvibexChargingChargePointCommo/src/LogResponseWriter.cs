@@ -100,9 +100,10 @@ namespace Zenvibex.Charging.ChargePoint.Common
                             // We're interested in the last line of the file, but we don't know how long it is
                             // So just take the last 4096 chars (hopefully the last line will be complete)
                             if (file.BaseStream.Length > 4096) {
-                                // Seeking the base stream leaves the reader's buffer stale, so the
-                                // lines read next may still come from the start of the file.
+                                // The reader's buffer is dropped after the seek, so the lines read
+                                // next come from the tail.
                                 file.BaseStream.Seek(-4096, SeekOrigin.End);
+                                file.DiscardBufferedData();
                             }
                             // Read to end so we get the last line
                             while (!file.EndOfStream)

@@ -1,6 +1,5 @@
 using Zenvibex.Charging.ChargePoint.Common;
 using Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE;
-using Zenvibex.Charging.ChargePoint.Common.Settings;
 using Zenvibex.Charging.ChargePoint.DAL;
 using Zenvibex.Charging.ChargePoint.Services.PowerManagement;
 using Zenvibex.Charging.ChargePoint.Settings;

@@ -16,6 +16,8 @@ using Zenvibex.Charging.Common.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AuthorizationStatus = Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE.AuthorizationStatus;
+using DataTransferStatus = Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE.DataTransferStatus;
 
 namespace Zenvibex.Charging.ChargePoint.Services
 {
@@ -529,13 +531,13 @@ namespace Zenvibex.Charging.ChargePoint.Services
             // The result is the highest whitelist version among local-list entries. It is 0 when
             // the list is empty, because the nullable projection makes Max return null instead of
             // throwing. It is -1 when the local list is disabled.
-            return userIdentificationRepository.ListUserIdentifications(Option.None<long>(),
-                                                Option.None<UserIdentificationType>(),
+            return userIdentificationRepository.ListUserIdentifications(Option.None,
+                                                Option.None,
                                                 Option.Some(UserIdentificationSource.Ocpp),
-                                                Option.None<UserIdentificationStatus>(),
-                                                Option.None<string>(),
-                                                Option.None<string>(),
-                                                Option.None<DateTime>(),
+                                                Option.None,
+                                                Option.None,
+                                                Option.None,
+                                                Option.None,
                                                 true).Max(x => (int?)x.WhiteListVersion) ?? 0;
         }
 
@@ -847,25 +849,25 @@ namespace Zenvibex.Charging.ChargePoint.Services
                 // so the size limit is checked against existing plus added entries. Entries
                 // already saved before the limit is hit stay saved, because nothing here rolls
                 // them back.
-                int currentCount = userIdentificationRepository.ListUserIdentifications(                                                Option.None<long>(),
-                                                                                        Option.None<UserIdentificationType>(),
+                int currentCount = userIdentificationRepository.ListUserIdentifications(                                                Option.None,
+                                                                                        Option.None,
                                                                                         Option.Some(UserIdentificationSource.Ocpp),
-                                                                                        Option.None<UserIdentificationStatus>(),
-                                                                                        Option.None<string>(),
-                                                                                        Option.None<string>(),
-                                                                                        Option.None<DateTime>(),
+                                                                                        Option.None,
+                                                                                        Option.None,
+                                                                                        Option.None,
+                                                                                        Option.None,
                                                                                         true).Count;
 
                 // differential update - just update what's necessary
                 foreach(var authorizationData in sendLocalListParams.LocalAuthorizationList)
                 {
-                    UserIdentification currentUserIdentification = userIdentificationRepository.ListUserIdentifications(                                                Option.None<long>(),
-                                                                                        Option.None<UserIdentificationType>(),
+                    UserIdentification currentUserIdentification = userIdentificationRepository.ListUserIdentifications(                                                Option.None,
+                                                                                        Option.None,
                                                                                         Option.Some(UserIdentificationSource.Ocpp),
-                                                                                        Option.None<UserIdentificationStatus>(),
+                                                                                        Option.None,
                                                                                         Option.Some(authorizationData.IdTag),
-                                                                                        Option.None<string>(),
-                                                                                        Option.None<DateTime>(),
+                                                                                        Option.None,
+                                                                                        Option.None,
                                                                                         true).FirstOrDefault();
                     if (currentUserIdentification == null)
                     {
@@ -904,13 +906,13 @@ namespace Zenvibex.Charging.ChargePoint.Services
                 }
 
                 // update old entries which were not included in the differential update
-                foreach (var userIdentification in userIdentificationRepository.ListUserIdentifications(                                                Option.None<long>(),
-                                                                                                    Option.None<UserIdentificationType>(),
+                foreach (var userIdentification in userIdentificationRepository.ListUserIdentifications(                                                Option.None,
+                                                                                                    Option.None,
                                                                                                     Option.Some(UserIdentificationSource.Ocpp),
-                                                                                                    Option.None<UserIdentificationStatus>(),
-                                                                                                    Option.None<string>(),
-                                                                                                    Option.None<string>(),
-                                                                                                    Option.None<DateTime>(),
+                                                                                                    Option.None,
+                                                                                                    Option.None,
+                                                                                                    Option.None,
+                                                                                                    Option.None,
                                                                                                     true).Where(x => x.WhiteListVersion != sendLocalListParams.ListVersion).ToList())
                 {
                     userIdentification.WhiteListVersion = sendLocalListParams.ListVersion;

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE;
 using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.ChargePoint.DAL.Repositories;
-using Zenvibex.Charging.ChargePoint.DAL.DbClasses;
 using Zenvibex.Charging.Common.Logging;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.ChargePoint.Common.DiagnosticEvents;

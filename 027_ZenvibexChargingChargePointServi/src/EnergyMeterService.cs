@@ -736,22 +736,22 @@ namespace Zenvibex.Charging.ChargePoint.Services
                 var energyValue = sample.MeterValue.Total;
                 switch (measurand)
                 {
-                    case MeasurandType.CurrentL1:
+                    case MeasurandType.Current_L1:
                         sampledValue.Phase = Common.CentralSystemService.BE.Phase.L1;
                         sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.A;
                         sampledValue.Value = sample.Current.L1.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.CurrentL2:
+                    case MeasurandType.Current_L2:
                         sampledValue.Phase = Common.CentralSystemService.BE.Phase.L2;
                         sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.A;
                         sampledValue.Value = sample.Current.L2.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.CurrentL3:
+                    case MeasurandType.Current_L3:
                         sampledValue.Phase = Common.CentralSystemService.BE.Phase.L3;
                         sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.A;
                         sampledValue.Value = sample.Current.L3.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.EnergyActiveImportRegister:
+                    case MeasurandType.Energy_Active_Import_Register:
                         if (_isIxsatec)
                         {
                             // In this mode the value sent is the consumption since session start,
@@ -769,37 +769,37 @@ namespace Zenvibex.Charging.ChargePoint.Services
                     case MeasurandType.Frequency:
                         sampledValue.Value = sample.Frequency.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.CurrentOffered:
+                    case MeasurandType.Current_Offered:
                         sampledValue.Value = sample.CurrentOffered.ToString(CultureInfo.InvariantCulture);
                         sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.A;
                         break;
-                    case MeasurandType.PowerActiveImportL1:
+                    case MeasurandType.Power_Active_L1:
                         sampledValue.Phase = Common.CentralSystemService.BE.Phase.L1;
                         sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.W;
                         sampledValue.Value = sample.ActivePower.L1.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.PowerActiveImportL2:
+                    case MeasurandType.Power_Active_L2:
                         sampledValue.Phase = Common.CentralSystemService.BE.Phase.L2;
                         sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.W;
                         sampledValue.Value = sample.ActivePower.L2.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.PowerActiveImportL3:
+                    case MeasurandType.Power_Active_L3:
                         sampledValue.Phase = Common.CentralSystemService.BE.Phase.L3;
                         sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.W;
                         sampledValue.Value = sample.ActivePower.L3.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.PowerActiveImportTotal:
+                    case MeasurandType.Power_Active_Total:
                         sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.W;
                         sampledValue.Value = sample.ActivePower.Total.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.PowerFactorTotal:
+                    case MeasurandType.Power_Factor:
                         sampledValue.Value = sample.PowerFactor.Total.ToString(CultureInfo.InvariantCulture);
                         break;
                     case MeasurandType.Temperature:
                         var (temperature, dataQualityTemperature) = _temperatureSensor.GetTemperature();
                         // A failed temperature read leaves only this measurand out; the rest are
                         // still sent.
-                        if (dataQualityTemperature != DataQuality.OK)
+                        if (dataQualityTemperature != DataQuality.Good)
                         {
                             include = false;
                             _log.Error("SendMeasurements - {0}: could not read value ({1})", measurand, dataQualityTemperature);
@@ -810,22 +810,22 @@ namespace Zenvibex.Charging.ChargePoint.Services
                             sampledValue.Value = temperature.ToString(CultureInfo.InvariantCulture);
                         }
                         break;
-                    case MeasurandType.VoltageL1:
+                    case MeasurandType.Voltage_L1:
                         sampledValue.Phase = Common.CentralSystemService.BE.Phase.L1;
                         sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.V;
                         sampledValue.Value = sample.Voltage.L1.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.VoltageL2:
+                    case MeasurandType.Voltage_L2:
                         sampledValue.Phase = Common.CentralSystemService.BE.Phase.L2;
                         sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.V;
                         sampledValue.Value = sample.Voltage.L2.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.VoltageL3:
+                    case MeasurandType.Voltage_L3:
                         sampledValue.Phase = Common.CentralSystemService.BE.Phase.L3;
                         sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.V;
                         sampledValue.Value = sample.Voltage.L3.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.AssetCurrentL1:
+                    case MeasurandType.Cluster_Current_L1:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -837,7 +837,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Cable;
                         sampledValue.Value = getMeasurementsResponse.ClusterCurrent.L1.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.AssetCurrentL2:
+                    case MeasurandType.Cluster_Current_L2:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -849,7 +849,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Cable;
                         sampledValue.Value = getMeasurementsResponse.ClusterCurrent.L2.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.AssetCurrentL3:
+                    case MeasurandType.Cluster_Current_L3:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -861,7 +861,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Cable;
                         sampledValue.Value = getMeasurementsResponse.ClusterCurrent.L3.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.AssetPowerL1:
+                    case MeasurandType.Cluster_Power_Active_L1:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -873,7 +873,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Cable;
                         sampledValue.Value = getMeasurementsResponse.ClusterPower.L1.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.AssetPowerL2:
+                    case MeasurandType.Cluster_Power_Active_L2:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -885,7 +885,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Cable;
                         sampledValue.Value = getMeasurementsResponse.ClusterPower.L2.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.AssetPowerL3:
+                    case MeasurandType.Cluster_Power_Active_L3:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -897,7 +897,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Cable;
                         sampledValue.Value = getMeasurementsResponse.ClusterPower.L3.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.AssetPowerTotal:
+                    case MeasurandType.Cluster_Power_Active_Total:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -908,7 +908,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Cable;
                         sampledValue.Value = getMeasurementsResponse.ClusterPower.Total.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.BuildingCurrentL1:
+                    case MeasurandType.Building_Current_L1:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -920,7 +920,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Inlet;
                         sampledValue.Value = getMeasurementsResponse.BuildingCurrent.L1.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.BuildingCurrentL2:
+                    case MeasurandType.Building_Current_L2:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -932,7 +932,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Inlet;
                         sampledValue.Value = getMeasurementsResponse.BuildingCurrent.L2.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.BuildingCurrentL3:
+                    case MeasurandType.Building_Current_L3:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -944,7 +944,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Inlet;
                         sampledValue.Value = getMeasurementsResponse.BuildingCurrent.L3.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.BuildingPowerL1:
+                    case MeasurandType.Building_Power_Active_L1:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -956,7 +956,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Inlet;
                         sampledValue.Value = getMeasurementsResponse.BuildingPower.L1.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.BuildingPowerL2:
+                    case MeasurandType.Building_Power_Active_L2:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -968,7 +968,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Inlet;
                         sampledValue.Value = getMeasurementsResponse.BuildingPower.L2.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.BuildingPowerL3:
+                    case MeasurandType.Building_Power_Active_L3:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;
@@ -980,7 +980,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         sampledValue.Location = Common.CentralSystemService.BE.Location.Inlet;
                         sampledValue.Value = getMeasurementsResponse.BuildingPower.L3.ToString(CultureInfo.InvariantCulture);
                         break;
-                    case MeasurandType.BuildingPowerTotal:
+                    case MeasurandType.Building_Power_Active_Total:
                         if (getMeasurementsResponse == null)
                         {
                             include = false;

@@ -5,7 +5,6 @@ using Zenvibex.Charging.ChargePoint.Common;
 using Zenvibex.Charging.ChargePoint.Common.CentralSystemService.BE;
 using Zenvibex.Charging.ChargePoint.Common.DiagnosticEvents;
 using Zenvibex.Charging.ChargePoint.Comm.CentralSystem;
-using Zenvibex.Charging.ChargePoint.Comm.PaymentTerminalService;
 using Zenvibex.Charging.ChargePoint.DAL.Repositories;
 using Zenvibex.Charging.ChargePoint.Payment;
 using Zenvibex.Charging.ChargePoint.Settings;
@@ -16,6 +15,7 @@ using Zenvibex.Charging.Gui.Common;
 using PaymentAmount = Zenvibex.Charging.ChargePoint.Common.BE.PaymentAmount;
 using PaymentDetails = Zenvibex.Charging.ChargePoint.Common.BE.PaymentDetails;
 using PreauthorizationStatus = Zenvibex.Charging.ChargePoint.Common.BE.PreauthorizationStatus;
+using PaymentExceptionCode = Zenvibex.Charging.ChargePoint.Common.BE.PaymentExceptionCode;
 
 
 namespace Zenvibex.Charging.ChargePoint.Services
@@ -324,7 +324,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
         /// </summary>
         public void ChargingStartedOnSatelliteCharger(CreditCardChargingStartedOnSatelliteCharger message)
         {
-            if (_log.LoggingLevel >= LogLevel.Trace)
+            if (_log.LoggingLevel >= LoggingLevel.Trace)
             {
                 _log.Debug("CreditCardChargingStartedOnSatelliteCharger: {0}", JsonHelper.Serialize(message));
             }

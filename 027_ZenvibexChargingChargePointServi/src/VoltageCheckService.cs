@@ -4,6 +4,7 @@ using Zenvibex.Charging.ChargePoint.Common.DiagnosticEvents;
 using Zenvibex.Charging.ChargePoint.Common.InternalEvents;
 using Zenvibex.Charging.ChargePoint.Common.Time;
 using Zenvibex.Charging.ChargePoint.Drivers;
+using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
 using Zenvibex.Charging.Common.Logging;
@@ -89,7 +90,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                 {
                     // Quality applies to the whole reading, so when it is bad every checked phase
                     // is listed as unread.
-                    if (dataQuality != DataQuality.ValueComputed)
+                    if (dataQuality != DataQuality.Good)
                     {
                         phaseNotProvidedString += $"L{phase + 1}, ";
                         continue;
@@ -247,7 +248,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                     _nVoltageFailures++;
                 }
 
-                if (dataQuality != DataQuality.ValueComputed)
+                if (dataQuality != DataQuality.Good)
                 {
                     _qualityFailures = true;
                 }

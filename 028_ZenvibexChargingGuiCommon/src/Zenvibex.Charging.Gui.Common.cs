@@ -626,7 +626,8 @@ namespace Zenvibex.Charging.Gui.Common
         PfcError,
 
         // triggers of the Operations GUI workflows (015)
-        None,
+        ChargePointStarted = ChargePointHasStarted,
+        None = PfcError + 1,
         ApplicationError,
         Authenticate,
         Authenticated,
@@ -646,7 +647,6 @@ namespace Zenvibex.Charging.Gui.Common
         CarConnected,
         CarDisconnected,
         CardNotWorking,
-        ChargePointStarted,
         ChargerCancelSetDeparture,
         ChargerCommercialsResult,
         ChargerCommercialsSetDeparture,

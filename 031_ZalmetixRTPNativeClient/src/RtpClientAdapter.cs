@@ -128,13 +128,18 @@ namespace Zalmetix.RTP.Native.Client
                 // Read data- from the client socket. 
                 state.count = handler.EndReceive(ar);
 
-                // EndReceive returns 0 when the peer has closed its side; that data is skipped,
-                // but a new receive is still started.
+                // EndReceive returns 0 when the peer has closed its side: the connection is
+                // reported closed and no new receive is started.
                 if (state.count > 0)
                 {
                     // The same buffer is refilled by the next BeginReceive, so the handler must
                     // consume or copy the bytes before returning.
                     state.handler.ReceiveBuffer(state.token, state.buffer, 0, state.count);
+                }
+                else
+                {
+                    state.handler.ConnectionClosed(state.token);
+                    return;
                 }
 
                 // Then start reading from the client socket again
@@ -145,9 +150,14 @@ namespace Zalmetix.RTP.Native.Client
             catch (Exception e)
             {
                 // Any failure while reading or restarting the read ends the connection and
-                // notifies the handler through ConnectionClosed.
-                handler.Shutdown(SocketShutdown.Both);
-                handler.Disconnect(false);
+                // notifies the handler through ConnectionClosed. The socket may already be closed,
+                // so a failing shutdown is ignored rather than thrown on the I/O thread.
+                try
+                {
+                    handler.Shutdown(SocketShutdown.Both);
+                    handler.Disconnect(false);
+                }
+                catch (Exception) { }
                 state.handler.ConnectionClosed(state.token);
                 Trace.WriteLine(e.ToString());
             }

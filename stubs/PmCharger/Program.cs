@@ -13,6 +13,8 @@ using Zenvibex.Charging.Common.Comm;
 using Zenvibex.Charging.Common.PowerManagement.BE;
 using Zenvibex.Charging.Common.PowerManagement.BE.Pmc;
 
+using ChargingSession = Zenvibex.Charging.Common.PowerManagement.BE.Pmc.ChargingSession;
+
 namespace PmCharger
 {
     public static class Program

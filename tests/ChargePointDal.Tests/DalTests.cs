@@ -13,9 +13,9 @@ namespace ChargePointDal.Tests
 {
     /// <summary>
     /// Each test runs in its own temp folder as the current directory, so the relative
-    /// state/zenvibex and config/zenvibex paths the code uses land there.
+    /// state/zenvibex and config/zenvibex paths the code uses land there; the test classes share
+    /// one collection, as the directory and the providers are process-wide.
     /// </summary>
-    [Collection("ChargePointDal")]
     public abstract class DalTestBase : IDisposable
     {
         private readonly string _oldDir = Directory.GetCurrentDirectory();
@@ -42,6 +42,7 @@ namespace ChargePointDal.Tests
         }
     }
 
+    [Collection("ChargePointDal")]
     public class SchemaTests : DalTestBase
     {
         [Fact]
@@ -96,6 +97,7 @@ INSERT INTO operator (email, encodedPassword, operatorRoleId, insertedTime) VALU
         }
     }
 
+    [Collection("ChargePointDal")]
     public class RepositoryTests : DalTestBase
     {
         private static ChargingSession Session(int connectorId, DateTime started) => new ChargingSession
@@ -117,12 +119,12 @@ INSERT INTO operator (email, encodedPassword, operatorRoleId, insertedTime) VALU
             repo.SaveChargingSession(Session(2, t0.AddHours(1)));
             long last = repo.SaveChargingSession(Session(1, t0.AddHours(2)));
 
-            Assert.True(repo.FinishChargingSession(first, t0.AddMinutes(90), TimeSpan.FromMinutes(75.5), 12000, 11f, 7.4f,
+            Assert.True(repo.FinishChargingSession(first, t0.AddMinutes(90), TimeSpan.FromSeconds(4530.7), 12000, 11f, 7.4f,
                 ChargingSessionStatus.Finished, ChargingSessionStopReason.LocalStopUserLogout));
             Assert.False(repo.FinishChargingSession(999, t0, TimeSpan.Zero, 0, 0, 0, ChargingSessionStatus.Finished, ChargingSessionStopReason.LocalStopUserLogout));
 
             var finished = repo.GetChargingSession(first);
-            Assert.Equal(TimeSpan.FromMinutes(75), finished.ChargingDuration);
+            Assert.Equal(TimeSpan.FromSeconds(4530), finished.ChargingDuration);
             Assert.Equal(12000UL, finished.MeterValueEnd);
             Assert.Equal(ChargingSessionStopReason.LocalStopUserLogout, finished.ChargingSessionStopReason);
             Assert.Equal(t0.AddHours(8), finished.ProposedDepartureTime);

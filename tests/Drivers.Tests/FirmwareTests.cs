@@ -19,6 +19,7 @@ namespace Drivers.Tests
         public void DownloadsOverHttpInstallsAndReportsInstalledAfterRestart()
         {
             using var cwd = new TempCwd();
+            TestSettings.Create();
             Directory.CreateDirectory("/tmp/zenvibex");
             var helper = new RecordingPrivilegeHelper { OnFitUpdate = path => File.ReadAllBytes(path).Length.ToString() };
             PrivilegeHelperProvider.SetForTest(helper);
@@ -55,6 +56,7 @@ namespace Drivers.Tests
         public void RefusesWhileAnInstallIsRunningAndReportsAFailedInstall()
         {
             using var cwd = new TempCwd();
+            TestSettings.Create();
             Directory.CreateDirectory("/tmp/zenvibex");
             var helper = new RecordingPrivilegeHelper { Result = FitUpdateResult.IntegrityError };
             var downloader = new FirmwareDownloader(FirmwareStatusUpdaterFactory.Create(), helper);

@@ -17,6 +17,7 @@ namespace Drivers.Tests
         public void NginxConfMovesReservedPortsAndRestartsOnlyOnChange()
         {
             using var cwd = new TempCwd();
+            TestSettings.Create();
             var helper = new RecordingPrivilegeHelper();
             var web = new WebSettings { Port = 37935, UseSsl = false };
             var ocpp = new ChargerServerSettings { Port = 8443, UseSsl = true, RequireClientCertificate = true };

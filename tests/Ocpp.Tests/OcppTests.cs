@@ -10,12 +10,16 @@ using Stubs.CentralSystem;
 using Xunit;
 using Zenvibex.Charging.ChargePoint.Comm.CentralSystem;
 using Zenvibex.Charging.ChargePoint.Comm.ChargePoint;
+using Zenvibex.Charging.ChargePoint.Comm.Ocpp1_6;
+using SetChargingProfileRequest = Zenvibex.Charging.ChargePoint.Comm.Ocpp1_6.Messages.SetChargingProfileRequest;
 using Zenvibex.Charging.ChargePoint.Common.CentralSystemService.BE;
 using Zenvibex.Charging.ChargePoint.Common.ChargePointService;
 using Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE;
 using Zenvibex.Charging.ChargePoint.Drivers;
 using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common;
+using Zenvibex.Charging.Common.BE;
+using Zenvibex.Charging.ChargePoint.DAL;
 
 namespace Ocpp.Tests
 {
@@ -26,15 +30,16 @@ namespace Ocpp.Tests
     [Collection("Ocpp")]
     public class OcppTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ocpp-tests-" + Guid.NewGuid().ToString("N"));
+        // One working directory for the run: handlers of earlier tests may still touch the database.
+        private static readonly string Dir = Path.Combine(Path.GetTempPath(), "ocpp-tests-" + Guid.NewGuid().ToString("N"));
         private readonly int _port = FreePort();
         private CentralSystemServer _cs;
         private ICommHandler _handler;
 
         public OcppTests()
         {
-            Directory.CreateDirectory(_dir);
-            Directory.SetCurrentDirectory(_dir);
+            Directory.CreateDirectory(Dir);
+            Directory.SetCurrentDirectory(Dir);
             var settings = new ChargePointSettings();
             settings.CentralSystem.CommunicationEnabled = true;
             settings.CentralSystem.Identity = "CP1";
@@ -46,6 +51,9 @@ namespace Ocpp.Tests
             ChargePointSettingsProvider.SetTestSettings(settings);
             DriverProvider.InitialiseFake(settings, false);
             PrivilegeHelperProvider.SetForTest(new Zenvibex.Charging.Common.Fakes.PrivilegeHelper());
+            // A database per test: handlers of earlier tests keep resending from theirs.
+            var db = DatabaseSettingsProvider.GetSettings();
+            DatabaseSettingsProvider.SetForTest(new DatabaseSettings(db.InitScript, $"state/{Guid.NewGuid():N}.db", db.DatabaseVersion));
             CommHandlerProvider.Reset();
         }
 
@@ -184,6 +192,30 @@ namespace Ocpp.Tests
             Assert.Contains("<status>Unlocked</status>", reply);
             Assert.Contains("/UnlockConnectorResponse", reply);
             Assert.Equal("1", ((UnlockConnectorParams)((RecordingCore)(object)core).Calls.Single().Arg).ConnectorId);
+        }
+    }
+
+    public class AdapterTests
+    {
+        [Fact]
+        public void SetChargingProfile_KeepsUnsetFieldsUnsetAndTakesSeconds()
+        {
+            var core = DispatchProxy.Create<IChargePointServiceCore, RecordingCore>();
+            var adapter = new Ocpp16ChargePointServiceAdapter();
+            adapter.InjectChargePointServiceCore(core);
+            var request = JObject.Parse("{connectorId:1,csChargingProfiles:{chargingProfileId:7,stackLevel:0," +
+                    "chargingProfilePurpose:'TxDefaultProfile',chargingProfileKind:'Recurring',recurrencyKind:'Daily'," +
+                    "chargingSchedule:{chargingRateUnit:'A',chargingSchedulePeriod:[{startPeriod:3600,limit:10.5}]}}}")
+                .ToObject<SetChargingProfileRequest>(new Newtonsoft.Json.JsonSerializer());
+
+            adapter.SetChargingProfile(request);
+
+            var profile = ((SetChargingProfileParams)((RecordingCore)(object)core).Calls.Single().Arg).ChargingProfile;
+            Assert.Null(profile.TransactionId);
+            Assert.Equal(Zenvibex.Charging.ChargePoint.Common.BE.RecurrencyKind.Daily, profile.Recurrency);
+            Assert.Null(profile.ChargingSchedule.Duration);
+            Assert.Equal(TimeSpan.FromHours(1), profile.ChargingSchedule.ChargingSchedulePeriod[0].StartPeriod);
+            Assert.Equal(10.5m, profile.ChargingSchedule.ChargingSchedulePeriod[0].Limit);
         }
     }
 

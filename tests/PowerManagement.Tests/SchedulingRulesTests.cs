@@ -9,6 +9,8 @@ using Zenvibex.Charging.Common.PowerManagement.Settings;
 using Zenvibex.Charging.PowerManagement.DAL.Repositories;
 using Zenvibex.Charging.PowerManagement.Logic;
 
+using ChargingSession = Zenvibex.Charging.Common.PowerManagement.BE.Pmc.ChargingSession;
+
 namespace PowerManagement.Tests
 {
     public class SchedulingRulesTests
@@ -66,6 +68,24 @@ namespace PowerManagement.Tests
             var permission = scheduler.MeasureMaxCurrent(cluster, now);
             Assert.Equal(active.ConnectorIdentity, permission.ConnectorIdentity);
             Assert.Equal(20, permission.MaxCurrent);
+        }
+
+        [Fact]
+        public void CreateSchedule_PlansAStayLongerThanTheHorizon()
+        {
+            var cluster = new ClusterStatus(new PowerManagementSettings()) { Max = new Phase3(20, 20, 20), MainFuseMax = new Phase3(20, 20, 20) };
+            var now = new DateTime(2026, 3, 4, 10, 30, 0, DateTimeKind.Utc);
+            var connector = Connector(1, ConnectorState.Active);
+            connector.Arrival = now.AddHours(-30);
+            connector.PlannedDeparture = now;
+            connector.RequiredCharge = 16 * 3 * 3600;
+            cluster.Connectors.Add(connector);
+            using var scheduler = new Scheduler(new SolverFactory(SolverType.CoinOrCbc));
+
+            scheduler.CreateSchedule(cluster, new History(new TimeSettings()), now, now);
+
+            Assert.Equal(24, connector.Schedule.Count);
+            Assert.True(connector.Schedule[0] >= 6);
         }
 
         private class LoadLog : IHistory

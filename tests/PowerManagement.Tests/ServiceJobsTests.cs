@@ -11,6 +11,8 @@ using Zenvibex.Charging.Common.PowerManagement.BE;
 using Zenvibex.Charging.Common.PowerManagement.BE.Pmc;
 using Zenvibex.Charging.Common.PowerManagement.Settings;
 
+using ChargingSession = Zenvibex.Charging.Common.PowerManagement.BE.Pmc.ChargingSession;
+
 namespace PowerManagement.Tests
 {
     [CollectionDefinition("Service", DisableParallelization = true)]

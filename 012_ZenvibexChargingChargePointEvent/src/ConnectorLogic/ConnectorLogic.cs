@@ -9,7 +9,6 @@ using Zenvibex.Charging.ChargePoint.Common.BE;
 using Zenvibex.Charging.ChargePoint.Common.InternalEvents;
 using Zenvibex.Charging.ChargePoint.Drivers;
 using Zenvibex.Charging.ChargePoint.Settings;
-using Zenvibex.Charging.ChargePoint.Settings.Authorization;
 using static Zenvibex.Charging.Common.BE.PhaseUsedExtension;
 
 namespace Zenvibex.Charging.ChargePoint.EventThread.ConnectorLogic

@@ -10,14 +10,12 @@ using Zenvibex.Charging.ChargePoint.EventThread.Gui;
 using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
-using Zenvibex.Charging.Common.Helpers;
 using Zenvibex.Charging.Common.Logging;
 using Zenvibex.Charging.Common.PowerManagement;
 using Zenvibex.Charging.Common.PowerManagement.BE;
-using Zenvibex.Charging.Common.PowerManagement.Enum;
-using Zenvibex.Charging.Common.PowerManagement.Interface;
 using Zenvibex.Charging.Gui.Common;
 using Stateless;
+using ConnectorState = Zenvibex.Charging.ChargePoint.Common.BE.ConnectorState;
 using Stateless.Graph;
 
 namespace Zenvibex.Charging.ChargePoint.EventThread.Pfc

@@ -13,6 +13,7 @@ namespace Zenvibex.Charging.Common.BE
         // Other names for the members above.
         EVSupplyEnergyTransferMode = Fast,
         Normal = Smart,
-        Scheduled = Smart
+        Scheduled = Smart,
+        Pidr = Smart
     }
 }

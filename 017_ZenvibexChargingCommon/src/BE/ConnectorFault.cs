@@ -36,6 +36,7 @@ namespace Zenvibex.Charging.Common.BE
         OverCurrent,
         PowerSurvey,
         VehicleCircuitProblem,
+        ConnectorFault,
 
         // Other names for the members above.
         NoError = NoFault,

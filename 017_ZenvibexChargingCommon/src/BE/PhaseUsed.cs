@@ -15,6 +15,7 @@ namespace Zenvibex.Charging.Common.BE
         L123 = L1 | L2 | L3,
 
         // Other names for the members above.
+        None = Unknown,
         LINE1 = L1,
         LINE2 = L2,
         LINE3 = L3

@@ -259,7 +259,7 @@ namespace Zenvibex.Charging.Common.Comm
                 }
 
                 var response = handler.Func(this, request);
-                return isNotification ? null : new JArray(ResultCode, messageId, ToToken(response) ?? new JObject());
+                return isNotification ? null : new JArray(ResultCode, messageId, response == null ? new JObject() : ToToken(response));
             }
             catch (CommFaultException exception)
             {

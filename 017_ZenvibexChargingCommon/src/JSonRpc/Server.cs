@@ -18,7 +18,8 @@ namespace Zenvibex.CommonModules.JSonRpc
     /// go to that driver's handler: <c>{"jsonrpc":"2.0","method":"TemperatureSensor",
     /// "params":{"temperature":25},"id":1}</c> is answered with
     /// <c>{"jsonrpc":"2.0","result":{},"id":1}</c>. Messages from the drivers (Send) go to every
-    /// connected tool as notifications whose method is the message's "action".
+    /// connected tool as notifications whose method is the message's "action". A plain
+    /// <c>{"driver":"TemperatureSensor","temperature":25}</c> object is routed the same way.
     /// </summary>
     public class Server : IDisposable
     {
@@ -144,7 +145,7 @@ namespace Zenvibex.CommonModules.JSonRpc
             {
                 var request = JObject.Parse(text);
                 id = request["id"];
-                var method = request["method"]?.Value<string>();
+                var method = (request["method"] ?? request["driver"])?.Value<string>();
                 Func<JObject, JObject> handler;
                 lock (_handlers)
                 {
@@ -155,7 +156,7 @@ namespace Zenvibex.CommonModules.JSonRpc
                     return Error(id, -32601, $"Unknown driver `{method}`");
                 }
 
-                var result = handler(request["params"] as JObject ?? new JObject());
+                var result = handler(request["params"] as JObject ?? (request["driver"] != null ? request : new JObject()));
                 return id == null ? null : new JObject { ["jsonrpc"] = "2.0", ["result"] = result ?? new JObject(), ["id"] = id };
             }
             catch (JsonException exception)

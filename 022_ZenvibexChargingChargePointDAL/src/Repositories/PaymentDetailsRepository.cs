@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Zenvibex.Charging.ChargePoint.Common.BE;
 using Zenvibex.Charging.ChargePoint.Common.DiagnosticEvents;
-using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
 using Zenvibex.Charging.Common.DAL;

@@ -22,8 +22,9 @@ namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
         private int _target;
 
         public int ConnectorId => _settings.ConnectorId;
-        public int EvseConnectorId => _settings.EvseConnectorId;
-        public int EvseId => _settings.EvseId;
+        // As the real connector: one connector per EVSE, numbered like the connector.
+        public int EvseConnectorId => 1;
+        public int EvseId => _settings.ConnectorId;
         public LockingSettings Locking => _settings.Locking;
         /// <summary>
         /// Stored here but never read by this class.

@@ -10,9 +10,9 @@ namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
     {
         public NetworkState State { get; } = new NetworkState();
 
-        public event EventHandler<NetworkEventArgs>? GsmUp;
-        public event EventHandler? GsmDown;
-        public event EventHandler<NetworkEventArgs>? GsmChanged;
+        public event EventHandler<NetworkEventArgs>? GsmUp { add { } remove { } }
+        public event EventHandler? GsmDown { add { } remove { } }
+        public event EventHandler<NetworkEventArgs>? GsmChanged { add { } remove { } }
 
         public Task<bool> UpdatePrimary() => Task.FromResult(true);
 

@@ -167,7 +167,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem.Ocpp1_6
             {
                 connectorId = request.ConnectorId,
                 errorCode = Convert(request.ErrorCode),
-                info = obeyOcppInfoFieldLength && request.Info.Length > maxInfoFieldLength
+                info = obeyOcppInfoFieldLength && request.Info?.Length > maxInfoFieldLength
                     ? request.Info.Substring(0, maxInfoFieldLength)
                     : request.Info,
                 status = Convert(request.Status),
@@ -228,7 +228,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem.Ocpp1_6
         {
             var response = _client.StopTransaction(new Comm.Ocpp1_6.Messages.StopTransactionRequest
             {
-                idTag = request.IdTag.ToString(),
+                idTag = request.IdTag?.ToString(),
                 meterStop = request.MeterStop,
                 reason = Convert(request.Reason),
                 // Truncates the timestamp to avoid a backend problem:
@@ -277,19 +277,19 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem.Ocpp1_6
                 {
                     sampledValue = mv.SampledValue.Select(sv => new Comm.Ocpp1_6.Messages.SampledValue
                     {
-                        context = Convert(sv.Context.GetValueOrDefault()),
+                        context = sv.Context.HasValue ? Convert(sv.Context.Value) : default,
                         contextSpecified = sv.Context.HasValue,
 
-                        location = Convert(sv.Location.GetValueOrDefault()),
+                        location = sv.Location.HasValue ? Convert(sv.Location.Value) : default,
                         locationSpecified = sv.Location.HasValue,
 
-                        measurand = Convert(sv.Measurand.GetValueOrDefault()),
+                        measurand = sv.Measurand.HasValue ? Convert(sv.Measurand.Value) : default,
                         measurandSpecified = sv.Measurand.HasValue,
 
-                        phase = Convert(sv.Phase.GetValueOrDefault()),
+                        phase = sv.Phase.HasValue ? Convert(sv.Phase.Value) : default,
                         phaseSpecified = sv.Phase.HasValue,
 
-                        unit = Convert(sv.Unit.GetValueOrDefault()),
+                        unit = sv.Unit.HasValue ? Convert(sv.Unit.Value) : default,
                         unitSpecified = sv.Unit.HasValue,
 
                         value = sv.Value.ToString()
@@ -417,7 +417,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem.Ocpp1_6
         }
 
         /// <summary>
-        /// Only two reading contexts are mapped. Any other context throws when a sample specifies
+        /// Only the reading contexts the charge point uses are mapped. Any other context throws when a sample specifies
         /// it.
         /// </summary>
         private static Comm.Ocpp1_6.Messages.ReadingContext Convert(Zenvibex.Charging.ChargePoint.Settings.ReadingContext readingContext)
@@ -429,6 +429,9 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem.Ocpp1_6
 
                 case Zenvibex.Charging.ChargePoint.Settings.ReadingContext.SamplePeriodic:
                     return Comm.Ocpp1_6.Messages.ReadingContext.SamplePeriodic;
+
+                case Zenvibex.Charging.ChargePoint.Settings.ReadingContext.ClockAlignedDataInterval:
+                    return Comm.Ocpp1_6.Messages.ReadingContext.SampleClock;
 
                 default:
                     throw new ArgumentException("Invalid enum value for ReadingContext");
@@ -469,45 +472,31 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem.Ocpp1_6
         {
             switch (measurand)
             {
-                // All per-phase, max and min current variants collapse to the single protocol
+                // All per-phase current variants collapse to the single protocol
                 // measurand. Any phase distinction must come from the sample's Phase field.
-                case MeasurandType.CurrentImportL1:
-                case MeasurandType.CurrentImportL2:
-                case MeasurandType.CurrentImportL3:
-                case MeasurandType.CurrentImportL1Max:
-                case MeasurandType.CurrentImportL2Max:
-                case MeasurandType.CurrentImportL3Max:
-                case MeasurandType.CurrentImportL1Min:
-                case MeasurandType.CurrentImportL2Min:
-                case MeasurandType.CurrentImportL3Min:
+                case MeasurandType.Current_L1:
+                case MeasurandType.Current_L2:
+                case MeasurandType.Current_L3:
                     return Comm.Ocpp1_6.Messages.Measurand.CurrentImport;
 
-                case MeasurandType.EnergyActiveImportRegister:
+                case MeasurandType.Energy_Active_Import_Register:
                     return Comm.Ocpp1_6.Messages.Measurand.EnergyActiveImportRegister;
 
                 case MeasurandType.Frequency:
                     return Comm.Ocpp1_6.Messages.Measurand.Frequency;
 
-                case MeasurandType.CurrentOffered:
+                case MeasurandType.Current_Offered:
                     return Comm.Ocpp1_6.Messages.Measurand.CurrentOffered;
 
-                // All active-power variants, including per-phase and max/min ones, are sent as the
+                // All active-power variants, including per-phase ones, are sent as the
                 // same protocol measurand.
-                case MeasurandType.PowerActiveImport:
-                case MeasurandType.PowerActiveImportL1:
-                case MeasurandType.PowerActiveImportL2:
-                case MeasurandType.PowerActiveImportL3:
-                case MeasurandType.PowerActiveImportMax:
-                case MeasurandType.PowerActiveImportL1Max:
-                case MeasurandType.PowerActiveImportL2Max:
-                case MeasurandType.PowerActiveImportL3Max:
-                case MeasurandType.PowerActiveImportMin:
-                case MeasurandType.PowerActiveImportL1Min:
-                case MeasurandType.PowerActiveImportL2Min:
-                case MeasurandType.PowerActiveImportL3Min:
+                case MeasurandType.Power_Active_Total:
+                case MeasurandType.Power_Active_L1:
+                case MeasurandType.Power_Active_L2:
+                case MeasurandType.Power_Active_L3:
                     return Comm.Ocpp1_6.Messages.Measurand.PowerActiveImport;
 
-                case MeasurandType.PowerFactor:
+                case MeasurandType.Power_Factor:
                     return Comm.Ocpp1_6.Messages.Measurand.PowerFactor;
 
                 case MeasurandType.Temperature:
@@ -515,9 +504,9 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem.Ocpp1_6
 
                 // The per-phase voltages map to one protocol measurand. The phase is conveyed only
                 // through the Phase field.
-                case MeasurandType.VoltageL1:
-                case MeasurandType.VoltageL2:
-                case MeasurandType.VoltageL3:
+                case MeasurandType.Voltage_L1:
+                case MeasurandType.Voltage_L2:
+                case MeasurandType.Voltage_L3:
                     return Comm.Ocpp1_6.Messages.Measurand.Voltage;
 
                 default:

@@ -94,7 +94,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.BE
 
         /// <summary>
         /// Returns the earlier of ValidTo and the natural end; a null ValidTo never wins the
-        /// comparison.
+        /// comparison, and without a natural end ValidTo is returned.
         /// </summary>
         public DateTime? GetExpirationTime(DateTime epoch)
         {
@@ -114,7 +114,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.BE
                     break;
             }
 
-            if (ValidTo < recurrenceEndsAt)
+            if (ValidTo != null && (recurrenceEndsAt == null || ValidTo < recurrenceEndsAt))
                 return (DateTime)ValidTo;
             else
                 return recurrenceEndsAt;

@@ -65,7 +65,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.Http
 			for(int i = 1; i < pairs.Length; i += 2)
 			{
 				var name = pairs[i - 1];
-				var value = Uri.UnescapeDataString(pairs[i]);
+				var value = Uri.UnescapeDataString(pairs[i].Replace('+', ' '));
 				_args[name] = value;
 			}
 		}
@@ -79,8 +79,8 @@ namespace Zenvibex.Charging.ChargePoint.Common.Http
 			var pairs = query.Split(new[] { '?', '&', '=' });
 			for (int i = 2; i < pairs.Length; i += 2)
 			{
-				// Add throws on a repeated name, unlike FillParamsFromContent, which overwrites.
-				_args.Add(pairs[i - 1], Uri.UnescapeDataString(pairs[i]));
+				// A repeated name keeps the last value, as in FillParamsFromContent.
+				_args[pairs[i - 1]] = Uri.UnescapeDataString(pairs[i].Replace('+', ' '));
 			}
 			return pairs[0];
 		}

@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using static Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE;
+using Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE;
 
 namespace Zenvibex.Charging.ChargePoint.Services.ChargingProfiles
 {

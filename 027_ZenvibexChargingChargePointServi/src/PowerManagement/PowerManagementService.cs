@@ -233,13 +233,13 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
                     switch (item.CurrentSession.PhaseUsedByVehicle)
                     {
                         case PhaseUsed.LINE1:
-                            item.CurrentSession.PhaseUsedByVehicle = gridConnection.EvseL1ConnectedToPhase;
+                            item.CurrentSession.PhaseUsedByVehicle = (PhaseUsed)gridConnection.EvseL1ConnectedToPhase;
                             break;
                         case PhaseUsed.LINE2:
-                            item.CurrentSession.PhaseUsedByVehicle = gridConnection.EvseL2ConnectedToPhase;
+                            item.CurrentSession.PhaseUsedByVehicle = (PhaseUsed)gridConnection.EvseL2ConnectedToPhase;
                             break;
                         case PhaseUsed.LINE3:
-                            item.CurrentSession.PhaseUsedByVehicle = gridConnection.EvseL3ConnectedToPhase;
+                            item.CurrentSession.PhaseUsedByVehicle = (PhaseUsed)gridConnection.EvseL3ConnectedToPhase;
                             break;
                     }
                 }

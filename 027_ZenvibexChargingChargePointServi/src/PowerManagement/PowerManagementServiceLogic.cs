@@ -71,7 +71,7 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
 
         public void OnGetDepartureTimePrediction(GetChargingUserDepartureTimeResponse response)
         {
-            Option<DateTime?> departureTime = response.DepartureTime;
+            DateTime departureTime = response.DepartureTime;
             // Connector 0 and a default session id are passed because the master's answer carries
             // no connector.
             _internalEventQueue.Enqueue(new DepartureTimeChangedInternalEvent(connectorId: 0, chargingSessionId: default, departureTime: departureTime, calledByMaster: true));
@@ -239,9 +239,9 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
                         // values pass through unchanged.
                         datum.CurrentSession.PhaseUsedByVehicle = datum.CurrentSession.PhaseUsedByVehicle switch
                         {
-                            PhaseUsed.L1 => gridConnection.EvseL1ConnectedToPhase,
-                            PhaseUsed.L2 => gridConnection.EvseL2ConnectedToPhase,
-                            PhaseUsed.L3 => gridConnection.EvseL3ConnectedToPhase,
+                            PhaseUsed.L1 => (PhaseUsed)gridConnection.EvseL1ConnectedToPhase,
+                            PhaseUsed.L2 => (PhaseUsed)gridConnection.EvseL2ConnectedToPhase,
+                            PhaseUsed.L3 => (PhaseUsed)gridConnection.EvseL3ConnectedToPhase,
                             _ => datum.CurrentSession.PhaseUsedByVehicle,
                         };
                     }

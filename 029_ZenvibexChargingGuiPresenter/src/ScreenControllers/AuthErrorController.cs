@@ -2,7 +2,6 @@ using System;
 using Zenvibex.Charging.ChargePoint.Settings.Culture;
 using Zenvibex.Charging.Common.BE;
 using Zenvibex.Charging.Gui.Common;
-using Zenvibex.Charging.Gui.Common.StateDefinitions;
 
 namespace Zenvibex.Charging.Gui.Presenter.ScreenControllers
 {

@@ -1,6 +1,5 @@
 using System;
 using Zenvibex.Charging.Gui.Common;
-using Zenvibex.Charging.Gui.Common.StateDefinitions;
 
 namespace Zenvibex.Charging.Gui.Presenter.ScreenControllers
 {

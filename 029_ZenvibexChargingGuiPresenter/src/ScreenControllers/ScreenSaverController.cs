@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Zenvibex.Charging.ChargePoint.Settings;
+using Zenvibex.Charging.ChargePoint.Settings.Culture;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
-using Zenvibex.Charging.Common.Extensions;
 using Zenvibex.Charging.Common.Logging;
-using Zenvibex.Charging.Gui.Presenter.Utils;
 using Zenvibex.Charging.Gui.Common;
 
 namespace Zenvibex.Charging.Gui.Presenter.ScreenControllers
@@ -205,9 +204,9 @@ namespace Zenvibex.Charging.Gui.Presenter.ScreenControllers
         {
             public readonly string Image;
             public readonly string Icon;
-            public readonly Func<Culture.Culture, string> Text;
+            public readonly Func<Culture, string> Text;
 
-            public ScreenData(string image, string icon, Func<Culture.Culture, string> text)
+            public ScreenData(string image, string icon, Func<Culture, string> text)
             {
                 Image = image;
                 Icon = icon;

@@ -46,7 +46,7 @@ namespace Zalmetix.RTP.Native.Impl
             this.msgFormatLoader = msgFormatLoader;
         }
 
-        public RtpFrame(IMsgFormatLoader msgFormatLoader, string msgName, byte sequenceNum, Object[] fieldValues)
+        public RtpFrame(IMsgFormatLoader msgFormatLoader, string msgName, byte sequenceNum, params Object[] fieldValues)
         {
             this.msgFormatLoader = msgFormatLoader;
             MsgDefinition msgFormat = msgFormatLoader.GetMsgDefinitionForMsgName(msgName);
@@ -60,7 +60,7 @@ namespace Zalmetix.RTP.Native.Impl
             }
         }
 
-        public RtpFrame(IMsgFormatLoader msgFormatLoader, MsgDefinition msgFormat, byte sequenceNum, Object[] fieldValues)
+        public RtpFrame(IMsgFormatLoader msgFormatLoader, MsgDefinition msgFormat, byte sequenceNum, params Object[] fieldValues)
         {
             this.msgFormatLoader = msgFormatLoader;
             buildFrameFromFields(msgFormat, sequenceNum, fieldValues);
@@ -291,7 +291,9 @@ namespace Zalmetix.RTP.Native.Impl
                 CryptoStream cs = new CryptoStream(inputStream, decryptor, CryptoStreamMode.Read);
                 BinaryReader reader = new BinaryReader(cs);
                 byte[] temporary = new byte[length];
-                int tlen = cs.Read(temporary, 0, length);
+                // A single CryptoStream.Read may return only part of the plain text, so read on
+                // to the end.
+                int tlen = cs.ReadAtLeast(temporary, length, false);
 
                 output = new byte[12 + tlen];
                 Buffer.BlockCopy(frameBuffer, offset, output, 0, 12);

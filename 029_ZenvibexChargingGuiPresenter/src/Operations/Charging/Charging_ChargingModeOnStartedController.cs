@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Zenvibex.Charging.ChargePoint.Settings.Culture;
 using Zenvibex.Charging.Common.BE;
 using Zenvibex.Charging.Gui.Common;
-using Zenvibex.Charging.Gui.Model;
-using Zenvibex.Charging.Gui.Presenter.Models;
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
 
 namespace Zenvibex.Charging.Gui.Presenter.Operations.Charging

@@ -1,7 +1,5 @@
 using Zenvibex.Charging.Gui.Common;
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
-using Zenvibex.Charging.Gui.ViewContracts.Transactions;
-using Zenvibex.Charging.Gui.Presenter.StartModules.Elements;
 
 namespace Zenvibex.Charging.Gui.Presenter.Operations.Charging
 {

@@ -1,6 +1,5 @@
 using System;
 using Zenvibex.Charging.Gui.Common;
-using Zenvibex.Charging.Gui.Presenter.UiModule;
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
 
 namespace Zenvibex.Charging.Gui.Presenter.Operations.Duo

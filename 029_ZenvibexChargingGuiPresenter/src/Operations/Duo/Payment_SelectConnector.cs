@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Zenvibex.Charging.Gui.Common;
-using Zenvibex.Charging.Gui.Presenter.UiModule;
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
 
 namespace Zenvibex.Charging.Gui.Presenter.Operations.Duo

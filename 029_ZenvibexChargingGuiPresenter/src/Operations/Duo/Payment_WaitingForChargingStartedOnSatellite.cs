@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using Zenvibex.Charging.Common.Logging;
 using Zenvibex.Charging.Gui.Common;
-using Zenvibex.Charging.Gui.Presenter.UiModule;
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
 
 namespace Zenvibex.Charging.Gui.Presenter.Operations.Duo

@@ -4,7 +4,6 @@ using System.Drawing;
 
 using Zenvibex.Charging.Common.Logging;
 using Zenvibex.Charging.Gui.Common;
-using Zenvibex.Charging.Gui.Common.CheckDataImpl;
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
 
 namespace Zenvibex.Charging.Gui.Presenter.Operations.Duo

@@ -2,7 +2,6 @@ using Zenvibex.Charging.Common.Logging;
 using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.ChargePoint.Settings.Culture;
 using Zenvibex.Charging.Gui.Common;
-using Zenvibex.Charging.Gui.Common.Model.GuiProducts;
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
 using System;
 

@@ -1,5 +1,4 @@
 using Zenvibex.Charging.Gui.Common;
-using Zenvibex.Charging.Gui.Common.Model.GuiProducts;
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
 using System;
 using Zenvibex.Charging.ChargePoint.Settings;

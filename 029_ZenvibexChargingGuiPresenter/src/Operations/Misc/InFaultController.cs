@@ -3,8 +3,6 @@ using Zenvibex.Charging.Common.BE;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Gui.Common;
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
-using Zenvibex.Charging.Gui.Presenter.Utils;
-using static Zenvibex.Charging.ChargePoint.Settings.Configuration;
 using ChargerData = Zenvibex.Charging.Gui.Common.ChargerData;
 
 namespace Zenvibex.Charging.Gui.Presenter.Operations.Misc

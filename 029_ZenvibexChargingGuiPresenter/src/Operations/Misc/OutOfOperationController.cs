@@ -1,6 +1,5 @@
 using Zenvibex.Charging.ChargePoint.Settings.Culture;
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
-using static Zenvibex.Charging.ChargePoint.Settings.Configuration;
 
 namespace Zenvibex.Charging.Gui.Presenter.Operations.Misc
 {

@@ -1,5 +1,4 @@
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
-using Zenvibex.Charging.Gui.Presenter.Utils;
 
 namespace Zenvibex.Charging.Gui.Presenter.Operations.Misc
 {

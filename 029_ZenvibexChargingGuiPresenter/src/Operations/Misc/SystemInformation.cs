@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Zenvibex.Charging.Gui.Common;
 using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
-using Zenvibex.Charging.Gui.Presenter.Themes;
 
 namespace Zenvibex.Charging.Gui.Presenter.Operations.Misc
 {

@@ -1,0 +1,58 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Xunit;
+using Zenvibex.Charging.Common.Comm;
+
+namespace Common.Tests
+{
+    public class WireTests
+    {
+        public class Ping { public int Value; }
+        public class Pong { public int Value; public string From; }
+        public class Hello { public string Text; }
+        public class Fail { }
+
+        [Fact]
+        public async Task ClientAndServerCallAndNotify()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var server = new Server($"http://127.0.0.1:{port}/", "Test");
+            server.Register<Ping, Pong>((wire, ping) => new Pong { Value = ping.Value + 1, From = wire.RemoteAddress.ToString() });
+            server.Register<Fail, Pong>((_, _) => throw new CommFaultException(CommFaultCode.SecurityError, "denied"));
+            server.Serve();
+
+            var client = new Client(new Uri($"ws://127.0.0.1:{port}/"), "Test", reconnectTimeout: TimeSpan.FromMilliseconds(200));
+            var hello = new TaskCompletionSource<string>();
+            var connected = new TaskCompletionSource<bool>();
+            client.Register<Hello, object>((_, h) => { hello.TrySetResult(h.Text); return null; });
+            client.Connected += (_, _) => connected.TrySetResult(true);
+            try
+            {
+                client.Connect();
+                Assert.True(await connected.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+
+                var pong = await client.Call<Pong>(new Ping { Value = 41 }, TimeSpan.FromSeconds(5));
+                Assert.Equal(42, pong.Value);
+                Assert.Equal("127.0.0.1", pong.From);
+
+                var fault = await Assert.ThrowsAsync<CommFaultException>(() => client.Call<Pong>(new Fail(), TimeSpan.FromSeconds(5)));
+                Assert.Equal(CommFaultCode.SecurityError, fault.FaultCode);
+                Assert.Equal("denied", fault.Message);
+
+                await server.Broadcast(new Hello { Text = "hi" });
+                Assert.Equal("hi", await hello.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+            }
+            finally
+            {
+                client.Close();
+                server.Close();
+            }
+        }
+    }
+}

@@ -1,0 +1,231 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+using Zalmetix.RTP.Native;
+using Zalmetix.RTP.Native.Impl;
+using Zalmetix.RTP.Native.Msg;
+using Zenvibex.Charging.ChargePoint.Common.BE;
+using Zenvibex.Charging.ChargePoint.DAL;
+using Zenvibex.Charging.ChargePoint.DAL.Repositories;
+using Zenvibex.Charging.ChargePoint.Payment;
+using Zenvibex.Charging.ChargePoint.Settings;
+
+namespace Payment.Tests
+{
+    /// <summary>
+    /// Each test runs in its own temp folder as the current directory (the payment database lands
+    /// in its state/zenvibex); the providers are process-wide, hence one collection.
+    /// </summary>
+    [Collection("Payment")]
+    public class PaymentTerminalTests : IDisposable
+    {
+        private readonly string _oldDir = Directory.GetCurrentDirectory();
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "payment-" + Guid.NewGuid().ToString("N"));
+        private readonly IPaymentDetailsRepository _repo;
+        private readonly PaymentTerminalSettings _settings = new PaymentTerminalSettings { Ip = "127.0.0.1" };
+        private readonly List<(bool ok, string reason, uint amount)> _settlements = new List<(bool, string, uint)>();
+        private readonly List<PaymentExceptionCode> _alerts = new List<PaymentExceptionCode>();
+
+        public PaymentTerminalTests()
+        {
+            Directory.CreateDirectory(_dir);
+            Directory.SetCurrentDirectory(_dir);
+            DatabaseSettingsProvider.Reset();
+            PaymentTerminalProvider.Reset();
+            _repo = PaymentDetailsRepositoryFactory.Create();
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(_oldDir);
+            PaymentTerminalProvider.Reset();
+            PaymentTerminalProvider.UseFakeAdapter = false;
+            ChargePointSettingsProvider.Reset();
+            try { Directory.Delete(_dir, true); } catch { }
+        }
+
+        private IPaymentTerminal Watch(IPaymentTerminal terminal)
+        {
+            terminal.SettlementComplete += (t, center, txRef, sId, ok, reason, purchase, cur) => _settlements.Add((ok, reason, purchase.IntAmountWithVAT));
+            terminal.AlertEvent += (ex, t) => _alerts.Add(ex.Code);
+            return terminal;
+        }
+
+        private PaymentDetails Preauthorized(string txRef)
+        {
+            return _repo.Create(new PaymentDetails(7, new byte[] { 1, 2, 3 })
+            {
+                TransactionReference = txRef,
+                PreauthorizationStatus = PreauthorizationStatus.Authorized,
+                Preauthorization = new PaymentAmount(10m, 0m),
+                Currency = Currency.Eur
+            });
+        }
+
+        [Fact]
+        public void FakeTerminalPreauthorizesAndCapturesThePurchasedAmount()
+        {
+            var settings = new ChargePointSettings();
+            settings.Payment.CreditCard.IsEnabled = true;
+            settings.Payment.CreditCard.Terminal.IsInstalled = true;
+            settings.Payment.CreditCard.Terminal.IsEnabled = true;
+            ChargePointSettingsProvider.SetTestSettings(settings);
+            PaymentTerminalProvider.UseFakeAdapter = true;
+            var terminal = Watch(PaymentTerminalProvider.GetInstance());
+            Assert.IsType<PaymentTerminal>(terminal);
+
+            var pd = terminal.Preauthorize(new PaymentAmount(10m, 25m), Currency.Eur);
+
+            Assert.Equal(PreauthorizationStatus.Authorized, pd.PreauthorizationStatus);
+            var stored = _repo.Get(pd.Id.Value);
+            Assert.Equal(TransactionType.PREAUTHORIZATION, stored.TransactionType);
+            Assert.Equal(1250u, stored.Preauthorization.IntAmountWithVAT);
+            Assert.Equal(pd.TransactionReference, stored.TransactionReference);
+
+            // More than was reserved is capped at the reservation.
+            terminal.ExecutePurchase(pd.TransactionReference, 77, new PaymentAmount(20m, 25m));
+
+            stored = _repo.Get(pd.Id.Value);
+            Assert.Equal(TransactionType.PURCHASE, stored.TransactionType);
+            Assert.Equal(1250u, stored.Purchase.IntAmountWithVAT);
+            Assert.Equal(77, stored.CenterTransactionId);
+            Assert.Null(stored.RawData);
+            Assert.Equal(new[] { (true, "", 1250u) }, _settlements);
+        }
+
+        [Fact]
+        public void CancelAndZeroPurchaseReleaseTheReservation()
+        {
+            var terminal = Watch(new PaymentTerminal(new FakePaymentTerminalAdapter(), _repo, _settings));
+            var a = Preauthorized("tx-a");
+            var b = Preauthorized("tx-b");
+
+            terminal.CancelPreauthorization("tx-a");
+            terminal.ExecutePurchase("tx-b", 5, new PaymentAmount(0m, 0m));
+
+            foreach (var id in new[] { a.Id.Value, b.Id.Value })
+            {
+                var stored = _repo.Get(id);
+                Assert.Equal(TransactionType.CANCELPREAUTHORIZATION, stored.TransactionType);
+                Assert.Null(stored.RawData);
+            }
+            Assert.Empty(_settlements);
+            // A purchase of a cancelled reservation is refused and alerted.
+            terminal.ExecutePurchase(a.Id.Value);
+            Assert.Equal(new[] { PaymentExceptionCode.TransactionNotRepeated }, _alerts);
+        }
+
+        [Fact]
+        public void FailedPurchaseIsRetriedUntilItSucceeds()
+        {
+            var adapter = new FakePaymentTerminalAdapter { ShouldSucceed = false, CodeToFail = PaymentExceptionCode.PaymentError };
+            var terminal = new PaymentTerminal(adapter, _repo, _settings);
+            Watch(terminal);
+            var pd = Preauthorized("tx-r");
+
+            terminal.ExecutePurchase(pd.Id.Value);
+            var stored = _repo.Get(pd.Id.Value);
+            Assert.Equal(TransactionType.PURCHASE, stored.TransactionType);
+            Assert.Equal(3, stored.RetriesLeft);
+            Assert.Equal(PaymentExceptionCode.PaymentError, stored.LastErrorType);
+            Assert.Empty(_settlements);
+
+            terminal.RetryFailedTransactions();
+            Assert.Equal(2, _repo.Get(pd.Id.Value).RetriesLeft);
+
+            adapter.ShouldSucceed = true;
+            terminal.RetryFailedTransactions();
+            stored = _repo.Get(pd.Id.Value);
+            Assert.Equal(0, stored.RetriesLeft);
+            Assert.Null(stored.RawData);
+            Assert.Equal(new[] { (true, "", 1000u) }, _settlements);
+            Assert.Empty(_repo.GetFailedTransactionsForRetry());
+        }
+
+        [Fact]
+        public void LastFailedRetrySettlesAsFailedAndAlerts()
+        {
+            _settings.NumberOfRetriesForFailedTransactions = 1;
+            var adapter = new FakePaymentTerminalAdapter { ShouldSucceed = false, CodeToFail = PaymentExceptionCode.PaymentError };
+            var terminal = new PaymentTerminal(adapter, _repo, _settings);
+            Watch(terminal);
+            var pd = Preauthorized("tx-f");
+
+            terminal.ExecutePurchase(pd.Id.Value);
+            terminal.RetryFailedTransactions();
+
+            var stored = _repo.Get(pd.Id.Value);
+            Assert.Equal(0, stored.RetriesLeft);
+            Assert.Null(stored.RawData);
+            Assert.Equal(new[] { PaymentExceptionCode.PaymentError }, _alerts);
+            var s = Assert.Single(_settlements);
+            Assert.False(s.ok);
+            Assert.StartsWith("PaymentError", s.reason);
+        }
+
+        [Fact]
+        public void UnreachableZalmetixTerminalFailsWithConnectionErrorCode()
+        {
+            // A loopback port nobody listens on.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _settings.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            _settings.ConnectTimeout = TimeSpan.FromMilliseconds(300);
+            var adapter = new ZalmetixAdapter(_settings);
+
+            var ex = Assert.Throws<PaymentTerminalException>(() => adapter.ConnectTerminal());
+            Assert.Equal(PaymentExceptionCode.TERMINAL_CONNECTION_ERROR, ex.Code);
+
+            var terminal = Watch(new PaymentTerminal(adapter, _repo, _settings));
+            var pd = terminal.Preauthorize(new PaymentAmount(1m, 0m), Currency.Eur);
+            Assert.Equal(PreauthorizationStatus.Failed, pd.PreauthorizationStatus);
+            Assert.Equal(PaymentExceptionCode.TerminalNotConnected, pd.LastErrorType);
+            Assert.Null(pd.Id);
+            Assert.Equal(new[] { PaymentExceptionCode.TerminalNotConnected }, _alerts);
+        }
+    }
+
+    public class RtpFrameTests
+    {
+        private class Token : IConnectionToken
+        {
+            public int SessionId => 1;
+            public object PendingFrame { get; set; }
+        }
+
+        [Fact]
+        public void EncryptedEmvEventFrameArrivingInPiecesIsDecodedAndRaised()
+        {
+            var loader = new RtpMsgFormatLoader(new MsgDefinition("EMV-TRANSACTION-EVT", 0x0102, 0x33, MsgType.EVENT, 0,
+                new MsgField("RESULT-FLD", FieldDecoder.Byte), new MsgField("TLV-FLD", FieldDecoder.Bytes)));
+            var tlv = new byte[40];
+            for (int i = 0; i < tlv.Length; i++)
+                tlv[i] = (byte)(i * 7);
+            var frame = new RtpFrame(loader, "EMV-TRANSACTION-EVT", 9, (byte)0x18, tlv);
+            var wire = new byte[frame.Length];
+            Array.Copy(frame.MessageBuffer, wire, wire.Length);
+            // The body is AES encrypted: the TLV bytes do not show on the wire.
+            Assert.Equal(0, wire.AsSpan().IndexOf(tlv.AsSpan(0, 16)) + 1);
+
+            var pool = new RtpTerminalPool(loader);
+            var events = new List<(EmvTxnStatusType, byte[])>();
+            pool.EmvEvent += (sender, terminal, status, data) => events.Add((status, data));
+            var token = new Token();
+            pool.ReceiveBuffer(token, wire, 0, 5);
+            pool.ReceiveBuffer(token, wire, 5, wire.Length - 5);
+
+            var e = Assert.Single(events);
+            Assert.Equal(EmvTxnStatusType.Declined, e.Item1);
+            Assert.Equal(tlv, e.Item2);
+
+            // A changed body byte fails the CRC check and raises nothing.
+            wire[wire.Length - 1] ^= 0x01;
+            pool.ReceiveBuffer(token, wire, 0, wire.Length);
+            Assert.Single(events);
+        }
+    }
+}
