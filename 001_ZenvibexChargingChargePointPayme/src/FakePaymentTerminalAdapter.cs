@@ -10,9 +10,10 @@ namespace Zenvibex.Charging.ChargePoint.Payment
     {
         /// <summary>
         /// When false, every call except connect and disconnect throws a PaymentTerminalException
-        /// carrying CodeToFail.
+        /// carrying CodeToFail. False by default: as a stand-in for the terminal it answers unpaid
+        /// until a test sets it.
         /// </summary>
-        public bool ShouldSucceed { get; set; } = true;
+        public bool ShouldSucceed { get; set; } = false;
         public PaymentExceptionCode CodeToFail { get; set; } = PaymentExceptionCode.Unknown;
 
         private Random _random = new Random();

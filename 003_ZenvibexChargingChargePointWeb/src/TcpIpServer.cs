@@ -79,7 +79,7 @@ namespace Zenvibex.Charging.ChargePoint.Web
       try
       {
         _listener.Start();
-        _listenerTask = Task.Factory.StartNew(StartToListen, TaskCreationOptions.LongRunning);
+        _listenerTask = Task.Factory.StartNew(StartToListen, TaskCreationOptions.LongRunning).Unwrap();
       }
       catch (Exception e)
       {
@@ -89,8 +89,8 @@ namespace Zenvibex.Charging.ChargePoint.Web
     }
 
     /// <summary>
-    /// Close makes the pending GetContextAsync fail, which ends the loop. If Start failed before
-    /// the task was created, _listenerTask is null here.
+    /// Close makes the pending GetContextAsync fail, which ends the loop, and Wait waits for that
+    /// end. If Start failed before the task was created, _listenerTask is null here.
     /// </summary>
     public void Stop()
     {
@@ -106,14 +106,22 @@ namespace Zenvibex.Charging.ChargePoint.Web
     /// Each accepted request is handled on its own task, so requests run concurrently and the loop
     /// goes straight back to accepting.
     /// </summary>
-    private async void StartToListen()
+    private async Task StartToListen()
     {
       var prefixes = string.Join(", ", _listener.Prefixes);
 
       _log.Info("Starting HTTP listener for {0}", prefixes);
       while (_listener.IsListening)
       {
-        var context = await _listener.GetContextAsync();
+        HttpListenerContext context;
+        try
+        {
+          context = await _listener.GetContextAsync();
+        }
+        catch (Exception) when (!_listener.IsListening)
+        {
+          break;
+        }
         Task.Run(async () =>
         {
           try
@@ -123,8 +131,9 @@ namespace Zenvibex.Charging.ChargePoint.Web
               _log.Debug("Processing request {0} from {1}", context.Request.Url, context.Request.RemoteEndPoint?.Address);
               var req = HttpRequest.CreateFrom(context.Request);
               // Handlers are tried in registration order and the first whose pattern prefixes the
-              // path wins. If none matches, First throws, only a warning is logged, and the
-              // response stream is just closed.
+              // path wins. If none matches, First throws, a warning is logged, and the response
+              // is closed with the 500 set here.
+              context.Response.StatusCode = 500;
               var resp = _requestHandlers
                 .First(rh => req.Path.StartsWith(rh.UrlPattern))
                 .Handle(req);

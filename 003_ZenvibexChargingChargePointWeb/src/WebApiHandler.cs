@@ -46,12 +46,12 @@ namespace Zenvibex.Charging.ChargePoint.Web
       catch (WebApiException wax)
       {
         _log.Error(wax, "Web API fault");
-        return RequestHandler.BuildErrorResponse(500, wax.Message);
+        return RequestHandler.BuildErrorResponse(500, "{0}", wax.Message);
       }
       catch (Exception e)
       {
         _log.Error(e, "Web API error");
-        return RequestHandler.BuildErrorResponse(500);
+        return RequestHandler.BuildErrorResponse(500, "");
       }
     }
 

@@ -7,7 +7,6 @@ using Zenvibex.Charging.ChargePoint.Common.ChargePointService;
 using Zenvibex.Charging.ChargePoint.Common.Http;
 using Zenvibex.Charging.Common.BE;
 using Zenvibex.Charging.ChargePoint.Drivers;
-using Zenvibex.Charging.ChargePoint.Settings.BE;
 
 namespace Zenvibex.Charging.ChargePoint.WebApi
 {
@@ -35,7 +34,7 @@ namespace Zenvibex.Charging.ChargePoint.WebApi
             // Handlers built without arguments get none of the constructor's services.
             Data data = new Data();
             Culture culture = new Culture();
-            FirmwareUpdate firmwareUpdate = new FirmwareUpdate();
+            Handlers.FirmwareUpdate firmwareUpdate = new Handlers.FirmwareUpdate();
             // This instance serves the webOperator routes and is not the one handed to the base
             // constructor.
             WebOperator webOperator = new WebOperator();

@@ -441,7 +441,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                         // events in this batch. The stop is handled when the queued stopping event
                         // comes back in a later batch.
                         case ChargePointRebootRequestedInternalEvent rebootRequested:
-                            _guiInformant.RebootRequestedEventProposeForDisplay(GuiTrigger.REBOOT);
+                            _guiInformant.RebootRequestedEventProposeForDisplay(GuiTrigger.REBOOT, new GuiTriggerData());
                             StopSessions.StopAllChargingSessions();
 
                             var stopEvent = new ChargePointStoppingInternalEvent(rebootRequested.Reason);
@@ -669,8 +669,8 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
             IEventRepository eventRepository = EventRepositoryFactory.Create();
             // offset 1 skips the newest event and takes the second newest by eventId. The result
             // may be null when fewer than two events exist.
-            var lastChargerEvent = eventRepository.ListEvents(sortField: "eventId", direction: OrderDirection.DESCENDING,
-                    limit: 1, offset: 1)
+            var lastChargerEvent = eventRepository.ListEvents(orderByColumn: "eventId", orderDirection: OrderDirection.DESCENDING,
+                    pageSize: 1, pageNumber: 2)
                 .FirstOrDefault();
             var lastChargerEventTimestamp = lastChargerEvent?.Timestamp;
 

@@ -26,6 +26,7 @@ using Zenvibex.Charging.Common.PowerManagement.BE.Pmc;
 using Zenvibex.Charging.Gui.Common;
 using Phase3 = Zenvibex.Charging.Common.BE.Phase3;
 using Phase3Total = Zenvibex.Charging.Common.BE.Phase3Total;
+using AuthorizationStatus = Zenvibex.Charging.ChargePoint.Common.CentralSystemService.BE.AuthorizationStatus;
 
 namespace Zenvibex.Charging.ChargePoint.EventThread
 {
@@ -1093,7 +1094,6 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
 
                     case ConnectorEventType.PlugIn:
                         ReportEvent(EventTypeEnum.PlugIn, "");
-                        HandleCableDisconnected(connector);
                         break;
 
                     case ConnectorEventType.CableDetected:
@@ -1873,7 +1873,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                 IdentificationCode = token.IdTag.ToString(),
                 ChargingMode = token.ChargingMode,
                 ChargingReservationId = token.ReservationId,
-                ChargingSessionStatus = Zenvibex.Charging.Common.BE.ChargingSessionStatus.Started,
+                ChargingSessionStatus = Zenvibex.Charging.Common.BE.ChargingSessionStatus.Charging,
                 ChargingStartedTime = chargingStartedTime,
                 VehicleConnectedTime = token.VehicleConnectedTime,
                 ConnectorId = connectorId,

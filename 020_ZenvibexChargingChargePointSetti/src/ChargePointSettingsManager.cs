@@ -149,7 +149,10 @@ namespace Zenvibex.Charging.ChargePoint.Settings
 					{
 						Option<string> dirFacory = FactoryOperatorsFile();
 						if (dirFacory.HasValue)
+						{
 							File.Copy(dirFacory.Value, dirTarget);
+							settings.Operators = Read<OperatorsSettings>(dir);
+						}
 						else
 						{
 							_log.Warn($"Missing factory defaults for operators");

@@ -487,11 +487,12 @@ namespace Zenvibex.Charging.ChargePoint.Services
             var updater = new SettingsUpdater(settings);
             switch (updater.Update(prop.Node, prop.PropName, valueString))
             {
-                case SettingsUpdaterResult.Accepted:
+                case SettingsUpdaterResult.NoChange:
                     return ConfigurationStatus.Accepted;
-                case SettingsUpdaterResult.RebootRequired:
+                case SettingsUpdaterResult.Success:
                     ChargePointSettingsProvider.Save(settings);
                     return ConfigurationStatus.Accepted;
+                case SettingsUpdaterResult.RestartRequired:
                 case SettingsUpdaterResult.AcceptedComFailed:
                     ChargePointSettingsProvider.Save(settings);
                     return ConfigurationStatus.RebootRequired;
@@ -563,11 +564,12 @@ namespace Zenvibex.Charging.ChargePoint.Services
             var updater = new ChargePointSettingsUpdater(settings, svc);
             switch (updater.Update(key, value))
             {
-                case SettingsUpdaterResult.Accepted:
+                case SettingsUpdaterResult.NoChange:
                     return ConfigurationStatus.Accepted;
-                case SettingsUpdaterResult.RebootRequired:
+                case SettingsUpdaterResult.Success:
                     ChargePointSettingsProvider.Save(settings);
                     return ConfigurationStatus.Accepted;
+                case SettingsUpdaterResult.RestartRequired:
                 case SettingsUpdaterResult.AcceptedComFailed:
                     ChargePointSettingsProvider.Save(settings);
                     return ConfigurationStatus.RebootRequired;
@@ -607,9 +609,10 @@ namespace Zenvibex.Charging.ChargePoint.Services
                     });
                 switch (callResult.Result)
                 {
-                    case SettingsUpdaterResult.Accepted:
-                    case SettingsUpdaterResult.RebootRequired:
+                    case SettingsUpdaterResult.NoChange:
+                    case SettingsUpdaterResult.Success:
                         return ConfigurationStatus.Accepted;
+                    case SettingsUpdaterResult.RestartRequired:
                     case SettingsUpdaterResult.AcceptedComFailed:
                         return ConfigurationStatus.RebootRequired;
                     case SettingsUpdaterResult.ReadOnly:

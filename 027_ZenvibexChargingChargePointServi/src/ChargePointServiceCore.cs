@@ -979,8 +979,8 @@ namespace Zenvibex.Charging.ChargePoint.Services
             try
             {
                 // The connector id is parsed before the switch, so even message types that do not
-                // use it are rejected when it is malformed.
-                connectorId = Int32.Parse(triggerMessageParams.ConnectorId);
+                // use it are rejected when it is malformed; it is optional in OCPP, absent reads as 0.
+                connectorId = triggerMessageParams.ConnectorId == null ? 0 : Int32.Parse(triggerMessageParams.ConnectorId);
             }
             catch (Exception ex)
             {

@@ -22,7 +22,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         var taskStore = new TaskStore();
                         var commHandler = CommHandlerProvider.Instance;
                         var queue = InternalEventQueueAccessProvider.Get();
-                        var diagnosticsUploadService = new DiagnosticsUploadService(DiagnosticEventQueueProvider.GetQueue());
+                        var diagnosticsUploadService = DiagnosticsUploadServiceProvider.GetService();
                         var reservationManager = ReservationManagerProvider.GetInstance();
                         var firmwareStatusUpdater = FirmwareStatusUpdaterFactory.Create();
 

@@ -1,6 +1,7 @@
 using Zenvibex.Charging.Common.BE;
 using System;
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace Zenvibex.Charging.Gui.Common
 {
@@ -32,6 +33,10 @@ namespace Zenvibex.Charging.Gui.Common
         public AppId AppId;
         public string StateName;
         public UiLevel Level;
+        /// <summary>
+        /// Sent with its type name, so the receiver gets the GuiTriggerData subclass that was sent.
+        /// </summary>
+        [JsonProperty(TypeNameHandling = TypeNameHandling.Auto)]
         public GuiTriggerData Data;
         /// <summary>
         /// Full charger snapshot delivered together with the state change, so the receiver does not
@@ -140,6 +145,7 @@ namespace Zenvibex.Charging.Gui.Common
     public class GuiTriggerEvent
     {
         public GuiTrigger GuiTrigger;
+        [JsonProperty(TypeNameHandling = TypeNameHandling.Auto)]
         public GuiTriggerData Data;
         public bool IsInternal;
 
@@ -648,19 +654,15 @@ namespace Zenvibex.Charging.Gui.Common
         CarDisconnected,
         CardNotWorking,
         ChargerCancelSetDeparture,
-        ChargerCommercialsResult,
-        ChargerCommercialsSetDeparture,
         ChargerPlugged,
         ChargerRemoteUnplugged,
         ChargerResumed,
-        ChargerSetDeparture,
         ChargerStopped,
         ChargerStoppedRemotely,
         ChargerSuspendedEv,
         ChargerSuspendedEvse,
         ChargerUnplugged,
         ChargingEnded,
-        CleanUpTimeout,
         DetectCable,
         DetectCableCar,
         DetectCar,
@@ -677,7 +679,6 @@ namespace Zenvibex.Charging.Gui.Common
         PaymentApiSessionCreated,
         PaymentConfirmed,
         PaymentRequested,
-        PlugCheckTimedOut,
         PluggingTimedOut,
         PreparationStarted,
         PrepaymentKeyAccepted,
@@ -691,7 +692,6 @@ namespace Zenvibex.Charging.Gui.Common
         RfidAuthorizationInProgress,
         ScreenTimedOut,
         SessionCompleted,
-        ShowDepartureSelection,
         SmartChargingPluginAuthenticationStarted,
         Start,
         StartAuthorizationSucceeded,
@@ -745,19 +745,27 @@ namespace Zenvibex.Charging.Gui.Common
 
         ResetCharger,
 
+        // touch events as the Operations workflows (015) name them
+        ChargerCommercialsResult = CloseCommercials,
+        ChargerCommercialsSetDeparture = SelectChargingMode,
+        ChargerSetDeparture = AcceptDepartureTime,
+        ShowDepartureSelection = SelectDepartureTime,
+        PlugCheckTimedOut = FinishedNotificationConfirmed,
+        CleanUpTimeout = ThankYouForChargingConfirmed,
+
         // touch events as the presenter (029) names them
+        Queue = CloseCommercials,
+        Stage2_Continue = SelectChargingMode,
+        Stage2_SetDeparture = SelectDepartureTime,
+        Continue = AcceptDepartureTime,
+        ContinueFromSessionCompletion = ThankYouForChargingConfirmed,
+        StopTransactionEvseWaiting = CancelAuthorisation,
+        PhysicalTokenRemoved = CancelAuthorisation,
         AuthenticationCancelled = CancelAuthorisation,
         AckNotification = FinishedNotificationConfirmed,
         Cancel = BackFromStopCharging,
         AckFinished = ResetCharger + 1,
-        Continue,
-        ContinueFromSessionCompletion,
-        Next,
-        PhysicalTokenRemoved,
-        Queue,
-        Stage2_Continue,
-        Stage2_SetDeparture,
-        StopTransactionEvseWaiting
+        Next
 
         #endregion all the other triggers send by the Gui, not just ChargingWindowOperation
     }

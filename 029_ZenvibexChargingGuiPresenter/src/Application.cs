@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using CommandLine;
+using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.Logging;
 using Zenvibex.Charging.Gui.Common;

@@ -25,7 +25,8 @@ namespace Zenvibex.Charging.Gui.Presenter
             switch (id)
             {
                 case AppId.Operations:   return new OperationsScreenControllerFactory(model);
-                case AppId.Presenter:    return new PresenterScreenControllerFactory();
+                case AppId.Presenter:
+                case AppId.System:       return new PresenterScreenControllerFactory();
                 // Shell and any unlisted id have no factory here and throw.
                 case AppId.Shell:
                 default:

@@ -124,7 +124,7 @@ namespace Zenvibex.Charging.Gui.Presenter
                 var msg = message.ToString();
                 Console.WriteLine($"Notify {appId}: {msg}");
                 _log.Verbose($"Notify {appId}: {msg}");
-                wire.Notify(message).Wait();
+                wire.Notify(message.GetType().Name, message).Wait();
             }
         }
 

@@ -9,6 +9,7 @@ namespace Zenvibex.Charging.Gui.Presenter
     [Flags]
     public enum LabelFlags
     {
+        None = 0,
         Markup = 0x0001,
         BlankButton = 0x0002,
         FastButton = 0x0004,
@@ -22,6 +23,7 @@ namespace Zenvibex.Charging.Gui.Presenter
         WhiteButton = 0x0400,
         TallButton = 0x0800,
         FullBullet = 0x1000,
-        EmptyBullet = 0x2000
+        EmptyBullet = 0x2000,
+        Selected = WhiteButton
     }
 }

@@ -8,5 +8,6 @@ namespace Zenvibex.Charging.Gui.Presenter
         G7,
         G7_V2,
         G6P,
+        G7v2 = G7_V2
     }
 }

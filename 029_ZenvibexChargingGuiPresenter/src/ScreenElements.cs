@@ -133,7 +133,7 @@ namespace Zenvibex.Charging.Gui.Presenter
         public int W;
         public int H;
 
-        public Rect(int x, int y, int w, int h)
+        public Rect(int x, int y, int w = 300, int h = 160)
         {
             X = x;
             Y = y;

@@ -15,7 +15,7 @@ namespace Common.Tests
             var log = LoggerFactory.CreateLogger("Mod");
             LoggerFactory.Configure("Test", LoggingLevel.Info, LoggerFactory.WriterType.Event);
             var lines = new List<string>();
-            LoggerFactory.SubscribeToLogEvents((_, e) => lines.Add(e.Message));
+            LoggerFactory.SubscribeToLogEvents((_, e) => { if (e.Message.Contains("[Mod]")) lines.Add(e.Message); });
 
             log.Info("hello {0}", 5);
             log.Debug("hidden");

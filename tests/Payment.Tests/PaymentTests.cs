@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Collections.Concurrent;
 using Xunit;
 using Zalmetix.RTP.Native;
+using Zalmetix.RTP.Native.Client;
 using Zalmetix.RTP.Native.Impl;
 using Zalmetix.RTP.Native.Msg;
 using Zenvibex.Charging.ChargePoint.Common.BE;
@@ -66,7 +68,7 @@ namespace Payment.Tests
         }
 
         [Fact]
-        public void FakeTerminalPreauthorizesAndCapturesThePurchasedAmount()
+        public void UseFakeZalmetixTerminalAnswersUnpaidAndNothingIsStored()
         {
             var settings = new ChargePointSettings();
             settings.Payment.CreditCard.IsEnabled = true;
@@ -75,7 +77,19 @@ namespace Payment.Tests
             ChargePointSettingsProvider.SetTestSettings(settings);
             PaymentTerminalProvider.UseFakeAdapter = true;
             var terminal = Watch(PaymentTerminalProvider.GetInstance());
-            Assert.IsType<PaymentTerminal>(terminal);
+
+            var pd = terminal.Preauthorize(new PaymentAmount(10m, 25m), Currency.Eur);
+
+            Assert.Equal(PreauthorizationStatus.Failed, pd.PreauthorizationStatus);
+            Assert.Equal(PaymentExceptionCode.Unknown, pd.LastErrorType);
+            Assert.Null(pd.Id);
+            Assert.Equal(new[] { PaymentExceptionCode.TransactionNotRepeated }, _alerts);
+        }
+
+        [Fact]
+        public void FakeTerminalPreauthorizesAndCapturesThePurchasedAmount()
+        {
+            var terminal = Watch(new PaymentTerminal(new FakePaymentTerminalAdapter { ShouldSucceed = true }, _repo, _settings));
 
             var pd = terminal.Preauthorize(new PaymentAmount(10m, 25m), Currency.Eur);
 
@@ -99,7 +113,7 @@ namespace Payment.Tests
         [Fact]
         public void CancelAndZeroPurchaseReleaseTheReservation()
         {
-            var terminal = Watch(new PaymentTerminal(new FakePaymentTerminalAdapter(), _repo, _settings));
+            var terminal = Watch(new PaymentTerminal(new FakePaymentTerminalAdapter { ShouldSucceed = true }, _repo, _settings));
             var a = Preauthorized("tx-a");
             var b = Preauthorized("tx-b");
 
@@ -121,7 +135,7 @@ namespace Payment.Tests
         [Fact]
         public void FailedPurchaseIsRetriedUntilItSucceeds()
         {
-            var adapter = new FakePaymentTerminalAdapter { ShouldSucceed = false, CodeToFail = PaymentExceptionCode.PaymentError };
+            var adapter = new FakePaymentTerminalAdapter { CodeToFail = PaymentExceptionCode.PaymentError };
             var terminal = new PaymentTerminal(adapter, _repo, _settings);
             Watch(terminal);
             var pd = Preauthorized("tx-r");
@@ -149,7 +163,7 @@ namespace Payment.Tests
         public void LastFailedRetrySettlesAsFailedAndAlerts()
         {
             _settings.NumberOfRetriesForFailedTransactions = 1;
-            var adapter = new FakePaymentTerminalAdapter { ShouldSucceed = false, CodeToFail = PaymentExceptionCode.PaymentError };
+            var adapter = new FakePaymentTerminalAdapter { CodeToFail = PaymentExceptionCode.PaymentError };
             var terminal = new PaymentTerminal(adapter, _repo, _settings);
             Watch(terminal);
             var pd = Preauthorized("tx-f");
@@ -189,7 +203,9 @@ namespace Payment.Tests
         }
     }
 
-    public class RtpFrameTests
+    // RtpClientAdapter's connect signal is static, so its users run one at a time.
+    [Collection("Payment")]
+    public class RtpTests
     {
         private class Token : IConnectionToken
         {
@@ -209,7 +225,7 @@ namespace Payment.Tests
             var wire = new byte[frame.Length];
             Array.Copy(frame.MessageBuffer, wire, wire.Length);
             // The body is AES encrypted: the TLV bytes do not show on the wire.
-            Assert.Equal(0, wire.AsSpan().IndexOf(tlv.AsSpan(0, 16)) + 1);
+            Assert.Equal(-1, wire.AsSpan().IndexOf(tlv.AsSpan(0, 16)));
 
             var pool = new RtpTerminalPool(loader);
             var events = new List<(EmvTxnStatusType, byte[])>();
@@ -226,6 +242,39 @@ namespace Payment.Tests
             wire[wire.Length - 1] ^= 0x01;
             pool.ReceiveBuffer(token, wire, 0, wire.Length);
             Assert.Single(events);
+        }
+
+        [Fact]
+        public void ClientLearnsTheSerialFromTheVersionReplyAndReportsThePeerClosing()
+        {
+            var loader = new RtpMsgFormatLoader(
+                new MsgDefinition("VERSION-CMD", 1, 1, MsgType.COMMAND, 0, new MsgField("OPT-FLD", FieldDecoder.Byte)),
+                new MsgDefinition("VERSION-MSG", 1, 1, MsgType.MESSAGE, 0,
+                    new MsgField("RESULT-FLD", FieldDecoder.Byte), new MsgField("VERSION-FLD", FieldDecoder.String)));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var pool = new RtpTerminalPool(loader);
+            var events = new BlockingCollection<(ConnectEventType, string)>();
+            pool.ConnectionEvent += (sender, terminal, type) => events.Add((type, terminal.SerialNumber));
+
+            new RtpClientAdapter(pool).Connect((IPEndPoint)listener.LocalEndpoint, 2000);
+            using (var peer = listener.AcceptTcpClient())
+            {
+                var request = new RtpFrame(loader);
+                request.Write(peer.GetStream());
+                Assert.Equal("VERSION-CMD", request.RtpHeader.Definition.Name);
+                var reply = new RtpFrame(loader, "VERSION-MSG", request.RtpHeader.SequenceNum, (byte)0, "model=\"x\" serialnr=\"AB12\"");
+                peer.GetStream().Write(reply.MessageBuffer, 0, (int)reply.Length);
+
+                Assert.True(events.TryTake(out var connected, 5000));
+                Assert.Equal((ConnectEventType.Connect, "AB12"), connected);
+                Assert.NotNull(pool.GetTerminal("AB12"));
+            }
+            listener.Stop();
+
+            Assert.True(events.TryTake(out var closed, 5000));
+            Assert.Equal((ConnectEventType.Disconnect, "AB12"), closed);
+            Assert.Null(pool.GetTerminal("AB12"));
         }
     }
 }

@@ -7,7 +7,6 @@ using Zenvibex.Charging.Common.BE;
 using Zenvibex.Charging.Common.PowerManagement;
 using Zenvibex.Charging.Common.PowerManagement.BE;
 using Zenvibex.Charging.Common.PowerManagement.BE.Pmc;
-using Zenvibex.Charging.Common.PowerManagement.BE.QS;
 
 namespace Zenvibex.Charging.ChargePoint.WebApi.BE
 {

@@ -1,5 +1,4 @@
 using Zenvibex.Charging.Common.BE;
-using Zenvibex.Charging.Common.Exceptions;
 
 namespace Zenvibex.Charging.ChargePoint.WebApi.BE
 {

@@ -1,6 +1,5 @@
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
-using Zenvibex.Charging.Common.Exceptions;
 
 namespace Zenvibex.Charging.ChargePoint.WebApi.BE
 {

@@ -69,19 +69,19 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.BE
             }
         }
 
-        public void FillFromModel(Status value)
+        public void FillFromModel(WifiStatus value)
         {
             isUp = value.LinkIsUp;
             quality = value.LinkQuality;
             uptime = value.ReportedUptime;
 
             hasDhcp = value.WanHasDhcp;
-            address = value.WanAddress.ToString();
-            mask = value.WanMask.ToString();
-            gateway = value.WanGateway.ToString();
+            address = value.WanAddress?.ToString();
+            mask = value.WanMask?.ToString();
+            gateway = value.WanGateway?.ToString();
 
-            primaryDns = value.WanPrimaryDns.ToString();
-            secondaryDns = value.WanSecondaryDns.ToString();
+            primaryDns = value.WanPrimaryDns?.ToString();
+            secondaryDns = value.WanSecondaryDns?.ToString();
 
             mac = value.WanMac;
         }

@@ -61,8 +61,8 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
         #endregion
 
         public DashboardData GetDashboardData(DateTime from, DateTime to, bool getAdditionalData = true) {
-            int numberOfSessions = _chargingSessionRepository.CountChargingSessions(from: from, to: to);
-            float energy = _chargingSessionRepository.ListChargingSessions(from: from, to: to).Sum(x => x.ActiveEnergyConsumed) ?? 0f;
+            int numberOfSessions = _chargingSessionRepository.CountChargingSessions(chargingStartedTimeFrom: from, chargingStartedTimeTo: to);
+            float energy = _chargingSessionRepository.ListChargingSessions(chargingStartedTimeFrom: from, chargingStartedTimeTo: to).Sum(x => x.ActiveEnergyConsumed) ?? 0f;
             DashboardData data = new DashboardData {
                 NumberOfSessions = numberOfSessions,
                 Energy = energy,
@@ -138,8 +138,8 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
                 for (DateTime currentDay = firstDayOfCurrentMonth; currentDay < endDate; currentDay = currentDay.AddMonths(1))
                 {
                     DateTime currentDayEndTime = currentDay.AddMonths(1);
-                    float energy = _chargingSessionRepository.ListChargingSessions(from: currentDay, to: currentDayEndTime).Sum(x => x.ActiveEnergyConsumed) ?? 0f;
-                    float enerycost = _chargingSessionRepository.ListChargingSessions(from: currentDay, to: currentDayEndTime).Sum(x => x.EnergyCosts) ?? 0f;
+                    float energy = _chargingSessionRepository.ListChargingSessions(chargingStartedTimeFrom: currentDay, chargingStartedTimeTo: currentDayEndTime).Sum(x => x.ActiveEnergyConsumed) ?? 0f;
+                    float enerycost = _chargingSessionRepository.ListChargingSessions(chargingStartedTimeFrom: currentDay, chargingStartedTimeTo: currentDayEndTime).Sum(x => x.EnergyCosts) ?? 0f;
                     monthlyDashboardAggregates.Add (new MonthlyDashboardAggregates(currentDay, energy, enerycost));
 
                 }
@@ -181,12 +181,12 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
             if (!pageSize.HasValue)
                 return BuildErrorResponse(1602, "Missing pageSize");
 
-            int totalCount = _chargingSessionRepository.CountChargingSessions(userId: userId, identificationType: identificationType,
-                identificationSource: identificationSource, chargingSessionStopReason: chargingSessionStopReason,
-                from: fromDateTime, to: toDateTime);
+            int totalCount = _chargingSessionRepository.CountChargingSessions(userId: userId, userIdentificationType: identificationType,
+                userIdentificationSource: identificationSource, chargingSessionStopReason: chargingSessionStopReason,
+                chargingStartedTimeFrom: fromDateTime, chargingStartedTimeTo: toDateTime);
             IList<ChargingSessionWithUserIdentification> items = _chargingSessionRepository.ListChargingSessions(userId: userId,
-                identificationType: identificationType, identificationSource: identificationSource, chargingSessionStopReason: chargingSessionStopReason,
-                from: fromDateTime, to: toDateTime,
+                userIdentificationType: identificationType, userIdentificationSource: identificationSource, chargingSessionStopReason: chargingSessionStopReason,
+                chargingStartedTimeFrom: fromDateTime, chargingStartedTimeTo: toDateTime,
                 orderByColumn: orderByColumn, orderDirection: orderDirection,
                 pageNumber: pageNumber, pageSize: pageSize);
             return BuildSuccessResponse(0, "content", items.ToArray(), "pagingInfo", new PagingInfo(totalCount, pageSize.Value));
@@ -208,10 +208,10 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
             if (!pageSize.HasValue)
                 return BuildErrorResponse(1602, "Missing pageSize");
 
-            int totalCount = _chargingAuthorizationRepository.CountChargingAuthorizations(from: fromDateTime, to: toDateTime,
-                userId: userId, identificationType: identificationType, identificationSource: identificationSource, authorizationStatus: authorizationStatus);
-            IList<ChargingAuthorizationWithUserIdentification> items = _chargingAuthorizationRepository.ListChargingAuthorizations(from: fromDateTime, to: toDateTime,
-                userId: userId, identificationType: identificationType, identificationSource: identificationSource, authorizationStatus: authorizationStatus,
+            int totalCount = _chargingAuthorizationRepository.CountChargingAuthorizations(startedTimeFrom: fromDateTime, startedTimeTo: toDateTime,
+                userId: userId, userIdentificationType: identificationType, userIdentificationSource: identificationSource, authorizationStatus: authorizationStatus);
+            IList<ChargingAuthorizationWithUserIdentification> items = _chargingAuthorizationRepository.ListChargingAuthorizations(startedTimeFrom: fromDateTime, startedTimeTo: toDateTime,
+                userId: userId, userIdentificationType: identificationType, userIdentificationSource: identificationSource, authorizationStatus: authorizationStatus,
                 orderByColumn: orderByColumn, orderDirection: orderDirection,
                 pageNumber: pageNumber, pageSize: pageSize);
             return BuildSuccessResponse(0, "content", items.ToArray(), "pagingInfo", new PagingInfo(totalCount, pageSize.Value));
@@ -230,7 +230,7 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
                     return BuildErrorResponse(1604, "Invalid period (Day, Week)");
             }
             return BuildGetResponse(
-                _chargingAuthorizationRepository.ListChargingAuthorizations(from: fromDateTime, orderByColumn: "startedTime",
+                _chargingAuthorizationRepository.ListChargingAuthorizations(startedTimeFrom: fromDateTime, orderByColumn: "startedTime",
                 orderDirection: OrderDirection.DESC, pageNumber: 1, pageSize: 1).ToArray()
             );
         }
@@ -252,9 +252,9 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
                 return BuildErrorResponse(1602, "Missing pageSize");
 
             int totalCount = _eventRepository.CountEvents(timestampFrom: timestampFrom, timestampTo: timestampTo, connectorId: connectorId,
-                type: eventType, category: eventCategory, priority: eventPriority);
+                eventType: eventType, eventCategory: eventCategory, eventPriority: eventPriority);
             IList<Event> items = _eventRepository.ListEvents(timestampFrom: timestampFrom, timestampTo: timestampTo, connectorId: connectorId,
-                type: eventType, category: eventCategory, priority: eventPriority,
+                eventType: eventType, eventCategory: eventCategory, eventPriority: eventPriority,
                 orderByColumn: orderByColumn, orderDirection: orderDirection,
                 pageNumber: pageNumber, pageSize: pageSize);
             return BuildSuccessResponse(0, "content", items.ToArray(), "pagingInfo", new PagingInfo(totalCount, pageSize.Value));

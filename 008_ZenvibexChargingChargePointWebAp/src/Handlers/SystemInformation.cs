@@ -15,7 +15,7 @@ using Zenvibex.Charging.Common.PowerManagement;
 using Zenvibex.Charging.Common.PowerManagement.BE.Pmc;
 using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.ChargePoint.WebApi.BE;
-using Zenvibex.Charging.ChargePoint.Common.Communication;
+using IWifi = Zenvibex.Charging.ChargePoint.Wifi.IWifi;
 
 namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
 {

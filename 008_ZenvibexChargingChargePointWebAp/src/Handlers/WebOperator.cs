@@ -5,7 +5,6 @@ using Zenvibex.Charging.ChargePoint.WebApi.BE;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
 using System.Linq;
-using Zenvibex.Charging.Common.Communication;
 using Zenvibex.Charging.Common.Logging;
 
 namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers

@@ -559,7 +559,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.ConnectorLogic
             _measuringCurrentCounter++;
             (Phase3N current, DataQuality dataQuality) = _energyMeter.GetCurrent();
             _current = current;
-            _log.Verbose("CheckMeasuredCurrent #{0} current: {1}", _measuringCurrentCounter - 1, _current.Serialize());
+            _log.Verbose("CheckMeasuredCurrent #{0} current: {1}", _measuringCurrentCounter - 1, JsonHelper.Serialize(_current));
             // After the last sample the timer is stopped here and completion is forced, whatever
             // the measured value.
             if (_measuringCurrentCounter >= MeasuringCurrentCounterMax)
@@ -677,13 +677,13 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.ConnectorLogic
             if (isMaxCurrentFixed)
             {
                 DiscoveredLimits.DiscoveryStep = ChargingLimitsDiscoveryStep.Finished;
-                _log.Info("Car minimum discovered: {0}", DiscoveredLimits.Serialize());
+                _log.Info("Car minimum discovered: {0}", JsonHelper.Serialize(DiscoveredLimits));
                 Apply(ChargingLimitsTrigger.AllLimitsDiscovered);
             }
             else
             {
                 DiscoveredLimits.DiscoveryStep = ChargingLimitsDiscoveryStep.WaitingToDiscoverMaximum;
-                _log.Info("Car minimum discovered: {0}", DiscoveredLimits.Serialize());
+                _log.Info("Car minimum discovered: {0}", JsonHelper.Serialize(DiscoveredLimits));
                 Apply(ChargingLimitsTrigger.MinimumDiscovered);
             }
         }

@@ -384,7 +384,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.ConnectorLogic
                 {
                     // The meter is sampled at most once per calculation and only when a watt
                     // setpoint exists.
-                    var bar = voltage ?? (voltage = _energyMeterService.GetSample().Voltage);
+                    var bar = voltage ?? (voltage = _energyMeterService.GetSample().Voltage).Value;
                     current = (int)(current / (bar * _chargingLimits.PhaseUsedByVehicle.Unit()).Sum());
                 }
 

@@ -207,7 +207,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.EventQueue
         /// </summary>
         public List<InternalEvent> GetEventsFromConnectorStatuses(ConnectorState[] connectorStates)
         {
-            if (_log.LoggingLevel >= LogLevelEnum.Debug6)
+            if (_log.LoggingLevel >= LoggingLevel.Debug)
             {
                 _log.Debug("connectorStatuses: {0}", JsonHelper.Serialize(connectorStates));
             }

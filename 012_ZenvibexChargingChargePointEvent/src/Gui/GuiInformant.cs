@@ -171,7 +171,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.Gui
                 .Select(p => new GuiTriggerEvent(p.GuiTrigger, p.Data)));
 
             // The check is at Trace level but the message is logged at Debug.
-            if (_log.LoggingLevel >= LogLevelEnum.Trace)
+            if (_log.LoggingLevel >= LoggingLevel.Trace)
             {
                 _log.Debug("Sending GuiTriggerEvents:\n{0}", JsonHelper.Serialize(events));
             }
@@ -239,7 +239,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.Gui
                     }
                 }
             }
-            if (_log.LoggingLevel >= LogLevelEnum.Trace)
+            if (_log.LoggingLevel >= LoggingLevel.Trace)
             {
                 _log.Debug("ChooseDisplayProposal chose: \n{0}\nWhile IsTopLevelEventActive={1} IsAuthActive={2} IsPfcActive={3}\nAll proposals:\n{4}", JsonHelper.Serialize(chosenProposal), IsTopLevelEventActive, IsAuthActive, IsPfcActive, JsonHelper.Serialize(_displayProposals));
             }

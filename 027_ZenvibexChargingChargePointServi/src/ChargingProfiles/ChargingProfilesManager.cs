@@ -358,6 +358,7 @@ namespace Zenvibex.Charging.ChargePoint.Services.ChargingProfiles
 
         public void StartServices()
         {
+            ChargingStarted(CONNECTOR_0);
         }
 
         public void StopServices()

@@ -110,12 +110,12 @@ namespace Zenvibex.Charging.ChargePoint.Services.ChargingProfiles
                     }
                     lock (this._lockThis)
                     {
-                      // Does not return here: the limit is still reported once, and the finally
-                      // block leaves the timer disarmed.
+                      // A stopped service reports nothing and leaves the timer disarmed.
                       if (!this._isServiceRunning)
                       {
                         this._chargingScheduleTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         this._log.Debug("CheckChargingScheduleLimit has been aborted (service is stopped).");
+                        return;
                       }
                       AbsolutePeriod activePeriod = null;
                       try

@@ -22,8 +22,8 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
         private IPMCommunicator _pmCommunicator;
         private bool _enabled;
 
-        public bool IsPrimaryMasterConnected => _enabled && _pmCommunicator.IsPrimaryMasterConnected;
-        public bool IsSecondaryMasterConnected => _enabled && _pmCommunicator.IsSecondaryMasterConnected;
+        public bool IsPrimaryMasterConnected => _enabled && _pmCommunicator?.IsPrimaryMasterConnected == true;
+        public bool IsSecondaryMasterConnected => _enabled && _pmCommunicator?.IsSecondaryMasterConnected == true;
 
         public event EventHandler<SetConnectorMaxOutputEventArgs> SetConnectorMaxOutput;
         public event EventHandler<MeasureMaxCurrentEventArgs> MeasureMaxCurrent;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Zenvibex.Charging.Gui.Common;
 
 namespace Zenvibex.Charging.Gui.Presenter.ScreenControllers
@@ -6,10 +7,17 @@ namespace Zenvibex.Charging.Gui.Presenter.ScreenControllers
     abstract class ScreenControllerFactory : IScreenControllerFactory
     {
         protected string[] Namespaces;
-        
+
+        /// <summary>
+        /// Screen (controller) names for the state names an application sends that name no
+        /// controller themselves; the controller keeps the state name it was sent.
+        /// </summary>
+        protected IReadOnlyDictionary<string, string> Screens = new Dictionary<string, string>();
+
         public ScreenController Create(string stateName, UiLevel level, AppId appId, GuiTriggerData payload)
         {
-            Type controllerType = Type.GetType(stateName);
+            string screenName = Screens.TryGetValue(stateName, out var screen) ? screen : stateName;
+            Type controllerType = Type.GetType(screenName);
 
             ScreenController CreateScreenController()
             {
@@ -32,7 +40,7 @@ namespace Zenvibex.Charging.Gui.Presenter.ScreenControllers
             }
 
             // try namespace + State + "Controller" and namespace + State as full type names in all namespaces
-            string controllerName = stateName + "Controller";
+            string controllerName = screenName + "Controller";
 
             foreach(string ns in Namespaces)
             {
@@ -42,7 +50,7 @@ namespace Zenvibex.Charging.Gui.Presenter.ScreenControllers
                     return CreateScreenController();
                 }
 
-                controllerType = Type.GetType($"{ns}{stateName}");
+                controllerType = Type.GetType($"{ns}{screenName}");
                 if (controllerType != null)
                 {
                     return CreateScreenController();

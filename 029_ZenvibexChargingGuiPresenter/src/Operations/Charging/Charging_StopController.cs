@@ -28,7 +28,7 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Charging
         private void StopCharging()
         {
             // Only the stop request is sent here; this controller does not change screens itself.
-            CommHandler.Notify(AppId, new StopChargingUiEvent(EvseId: 1));
+            CommHandler.Notify(AppId, new StopChargingUiEvent(evseId: 1));
         }
 
         private void Cancel()

@@ -20,7 +20,7 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Charging
         private const int EvseId = 1;
         private readonly ScreenControllerTimer _timer;
 
-        public Finished_PluggedController(ScreenControllerParams args) : base(args)
+        public Finished_PluggedController(ScreenControllerParams args) : base(args, Array.Empty<ScreenDefinition>())
         {
             _timer = CreateTimer();
             // Charger data is read once, when the controller is built, and the slides keep this

@@ -37,9 +37,9 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Charging
 
         private void Next()
         {
-            // The display language goes back to English before the screen saver, so the next user
+            // The display language goes back to the first configured one (English by default) before the screen saver, so the next user
             // does not inherit the previous user's choice.
-            CultureProvider.Set(CultureId.English);
+            CultureProvider.Set(0);
 
             SendTrigger(GuiTrigger.ResetScreenSaver);
         }

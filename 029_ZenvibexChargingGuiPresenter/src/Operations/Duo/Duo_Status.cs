@@ -117,7 +117,7 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Duo
 		{
 			base.Activate();
 			OnStatusUpdate();
-			_statusTimer.Set(StatusUpdateInterval, OnStatusUpdate, repeat:true);
+			_statusTimer.Set(StatusUpdateInterval, OnStatusUpdate, recurring:true);
 		}
 
 

@@ -162,7 +162,8 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Duo
             Map(12, Backspace);
             // The confirm transition passes the code as typed. It is reachable only while the OK
             // button is shown, that is while the code is complete.
-            Map(13, () => TransitionTo("Payment_CheckingConnector", UiLevel.Popup, new PaymentConnectorData(_paymentCode.ChargerCode, _paymentCode.ConnectorCode)));
+            // Navigational lies above the Payment level, and Operations' next payment state closes it.
+            Map(13, () => TransitionTo("Payment_CheckingConnector", UiLevel.Navigational, new PaymentConnectorData(_paymentCode.ChargerCode, _paymentCode.ConnectorCode)));
         }
 
         protected override void BackFromPopup()

@@ -113,7 +113,7 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Duo
             }
             else
             {
-                TransitionTo("Payment_ConnectVehicle", UiLevel.Popup, new EvseGuiTriggerData(evseId));
+                TransitionTo("Payment_ConnectVehicle", UiLevel.Navigational, new EvseGuiTriggerData(evseId));
             }
         }
 

@@ -45,7 +45,7 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Login
             // Checks once right away so an already plugged vehicle skips the wait; the timer is
             // set with no first delay as well.
             OnStatusUpdate();
-            _statusTimer.Set(StatusUpdateInterval, OnStatusUpdate, autorepeat: true, doDelay: false);
+            _statusTimer.Set(StatusUpdateInterval, OnStatusUpdate, recurring: true);
         }
 
         private void OnStatusUpdate()

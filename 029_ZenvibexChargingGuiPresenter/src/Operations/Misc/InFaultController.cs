@@ -49,17 +49,17 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Misc
         /// </summary>
         public static string GetFaultText(Culture c, Common.ChargerData data, int evseId)
         {
-            if ((data.FaultFlags & ChargerFaultFlags.RebootRequired) != 0)
+            if ((data.FaultFlags & FaultFlags.StartFailed) != 0)
             {
                 return c.Messages.ScreenSaver_InFault_StartFailed;
             }
 
-            if ((data.FaultFlags & ChargerFaultFlags.EnergyMeterFailure) != 0)
+            if ((data.FaultFlags & FaultFlags.EnergyMeterSetupFailure) != 0)
             {
                 return c.Messages.ScreenSaver_InFault_EnergyMeterFailure;
             }
 
-            if ((data.FaultFlags & ChargerFaultFlags.LowVoltage) != 0)
+            if ((data.FaultFlags & FaultFlags.LowVoltage) != 0)
             {
                 return c.Messages.ScreenSaver_InFault_LowVoltage;
             }
