@@ -50,6 +50,8 @@ namespace Zenvibex.Charging.ChargePoint.WebApi
             Operation operation = new Operation();
             Log log = new Log();
             Reboot reboot = new Reboot();
+            // Enqueues an internal event given as JSON, or sets a charging profile through the core.
+            FakeEvent fakeEvent = new FakeEvent(powerManagementService, chargePointServiceCore);
 
             Routes = new Dictionary<Route, RouteConfig>()
             {
@@ -167,7 +169,8 @@ namespace Zenvibex.Charging.ChargePoint.WebApi
                 { new Route("setMIDCounterAddress", HttpMethod.Post), new RouteConfig(configuration.SetMidCounterAddress, OperatorRole.Admin) },
 
                 { new Route("restart", HttpMethod.Post), new RouteConfig(reboot.PostReboot, OperatorRole.Admin) },
-                { new Route("testBender", HttpMethod.Post), new RouteConfig(operation.TestBender, OperatorRole.Admin) }
+                { new Route("testBender", HttpMethod.Post), new RouteConfig(operation.TestBender, OperatorRole.Admin) },
+                { new Route("fakeEvent", HttpMethod.Post), new RouteConfig(fakeEvent.Post, OperatorRole.Admin) }
             };
         }
     }

@@ -99,7 +99,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
                             ChargePointSettingsProvider.ForceSaveAll(new ChargePointSettings(), destFolder);
                             CultureProvider.DumpFallbackCulture(destFolder);
                             ChargePointSettings settings = new ChargePointSettings();
-                            settings.Authorization.Identifications.EnsureGoodSettings();
+                            settings.Authorization.Identifications.EnsureGoodSettings(ChargePointSettingsProvider.Model);
                             SettingsLister.SaveSettingsDescriptionsToFile(settings, Path.Combine(destFolder, "SettingsDescriptions.txt"));
                         }
 
@@ -287,24 +287,18 @@ namespace Zenvibex.Charging.ChargePoint.Operations
 
         private static void SetUpNetwork(INetwork network)
         {
-            // When Ethernet comes up, GSM stays primary if it is already connected; otherwise
-            // Ethernet becomes primary.
-            network.Eth0Up += async (sender, args) =>
-            {
-                NetworkInterfaceEnum primary = args.State.Gsm.Connected ? NetworkInterfaceEnum.Gsm : NetworkInterfaceEnum.Eth0;
-                await network.SetPrimary(primary);
-            };
-
+            // The driver picks the primary interface itself (GSM before Wi-Fi before Ethernet),
+            // also when Ethernet comes up.
             network.GsmUp += async (sender, args) =>
             {
                 ReportGsmAddress(args.State.Gsm);
-                await network.SetPrimary(NetworkInterfaceEnum.Gsm);
+                await network.UpdatePrimary();
             };
 
             network.GsmChanged += async (sender, args) =>
             {
                 ReportGsmAddress(args.State.Gsm);
-                await network.SetPrimary(NetworkInterfaceEnum.Gsm);
+                await network.UpdatePrimary();
             };
 
             // This blocks until the settings are applied, so the GSM state read on the next line
@@ -318,8 +312,8 @@ namespace Zenvibex.Charging.ChargePoint.Operations
 
         private static void ReportGsmAddress(NetworkInterfaceState state)
         {
-            IPAddress newGsmAddress4 = state.IPv4.Address;
-            IPAddress newGsmAddress6 = state.IPv6.Address;
+            IPAddress newGsmAddress4 = state.Ipv4.Address;
+            IPAddress newGsmAddress6 = state.Ipv6.Address;
             // Exchange swaps in the new address and returns the old one atomically, because the
             // network events may call this from several threads at once.
             IPAddress gsmAddress4 = Interlocked.Exchange(ref _lastGsmAddress4, newGsmAddress4);
@@ -334,7 +328,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
             }
 
             string message =
-                $"GSM address changed: IPv4: {state.IPv4.Address}, IPv6: {state.IPv6.Address}"; //ReSharper disable once StructuredMessageTemplateProblem - explicitly don't want structured
+                $"GSM address changed: IPv4: {state.Ipv4.Address}, IPv6: {state.Ipv6.Address}"; //ReSharper disable once StructuredMessageTemplateProblem - explicitly don't want structured
             _log.Info("{0}", message);
             DiagnosticEventQueueProvider.GetQueue().EnqueueOtherEvent(EventTypeEnum.InterfaceState, message);
         }
@@ -354,7 +348,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
                     _log.Info(
                         $"Modem:\n  Name:         {mi.Name}\n  Manufacturer: {mi.Manufacturer}\n  Model:        {mi.Model}\n  Revision:     {mi.Revision}\n  Serial:       {mi.Serial}");
                 }
-                modem.Apply(gsmSettings);
+                modem.Apply();
             }
             else
             {

@@ -218,7 +218,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
 
         private GuiTriggerCombo HandlePaymentPreauthorized(PaymentPreauthorizedInternalEvent evt)
         {
-            if (ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.None)
+            if (ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.PlugAndCharge)
                 return null;
 
             // Preauthorized payment is ignored when every EVSE is faulted, since no connector
@@ -229,14 +229,14 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                 return null;
             }
 
-            var authentication = new Authentication(UserIdentificationType.Paypass)
+            var authentication = new Authentication(UserIdentificationType.Bank_CreditCard)
                                  {
                                      IdTag           = evt.IdTag,
                                      Status          = AuthenticationStatus.Success
                                  };
             _authenticationList.Add(authentication);
 
-            var eventData = new AuthorizationEventData(evt.IdTag, UserIdentificationType.Paypass, evt.ConnectorId);
+            var eventData = new AuthorizationEventData(evt.IdTag, UserIdentificationType.Bank_CreditCard, evt.ConnectorId);
 
             // The timeout timer starts only once authorization succeeds; it is skipped entirely
             // when authorization type is None.
@@ -269,7 +269,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
             ChargePointSettings settings = ChargePointSettingsProvider.Settings;
             // With authorization type None no timer is added and _timerId keeps its previous
             // value.
-            if (settings.Authorization.Type != AuthorizationType.None)
+            if (settings.Authorization.Type != AuthorizationType.PlugAndCharge)
             {
                 TimerSpecification timerSpecification = new TimerSpecification
                                                         {
@@ -465,7 +465,8 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                 return ConditionallyExecute(AuthTrigger.AuthorizationAccepted, () =>
                 {
                     AuthorizationEventData d = e.Data;
-                    d.ConnectorId = canOccupy1 ? (int?)1 : canOccupy2 ? (int?)2 : null;
+                    // A connector given with the identification (Modbus, EVSE of the reader) is kept.
+                    d.ConnectorId = d.ConnectorId ?? (canOccupy1 ? (int?)1 : canOccupy2 ? (int?)2 : null);
                     Authentication authentication = new Authentication(e.Data.UserIdentificationType)
                                                     {
                                                         UserId = e.Data.UserId,
@@ -586,7 +587,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
 
         private TriggerCombo ConditionallyHandleRfidCardSwiped(RfidCardSwipedInternalEvent e)
         {
-            if (ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.None)
+            if (ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.PlugAndCharge)
                 return null;
 
             if (!_evses.Where(ev => ev.State != EvseState.Faulted).Any())

@@ -516,7 +516,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                                 {
                                     foreach (var cn in evse.Connectors)
                                     {
-                                        _diagnosticEventQueue.EnqueueStatusChange((int)cn.ConnectorId, EvseState.Unavailable.ToString(), "");
+                                        _diagnosticEventQueue.EnqueueStatusChange((int)cn.ConnectorId, EvseState.Unavailable.Name(), "");
                                     }
                                 }
 

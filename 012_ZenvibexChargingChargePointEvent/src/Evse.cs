@@ -419,7 +419,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                 DAL.Repositories.IChargingReservationRepository repository = DAL.Repositories.ChargingReservationRepositoryFactory.Create();
                 foreach (var reservation in repository.ListChargingReservations(status: ChargingReservationStatus.Accepted))
                 {
-                    if (reservation.ConnectorId == EvseId)
+                    if (Connectors.Any(c => c.ConnectorId == reservation.ConnectorId))
                     {
                         repository.CancelChargingReservation(reservation.ChargingReservationId, ChargingReservationStatus.CancelledLocally);
                     }
@@ -862,7 +862,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                             // The session id is cast to int for the diagnostic queue.
                             int? sessionId = _chargingSession.IsActive ? (int)_chargingSession.Id : (int?)null;
 
-                            _diagnosticEventQueue.EnqueueStatusChange(connector.ConnectorId, evseState.ToString(), "TriggerMessage", sessionId);
+                            _diagnosticEventQueue.EnqueueStatusChange(connector.ConnectorId, evseState.Name(), "TriggerMessage", sessionId);
                         }
                     }
 
@@ -1223,6 +1223,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                     break;
 
                 case ConnectorStateEnum.Occupied:
+                case ConnectorStateEnum.Charging:
                 case ConnectorStateEnum.Finishing:
                 case ConnectorStateEnum.Preparing:
                 case ConnectorStateEnum.SuspendedEV:
@@ -1479,8 +1480,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                     // on its own to pass the 0.02 consumption margin.
                     var consumptionValue = meterValue.Diff(_chargingSession.MeterValueAtStart) / 1000000.0f;
 
-                    // The snapshot is looked up by connector id.
-                    double ltV = EventThreadStateSnapshotProvider.Get().GetEvseInfo(connector.ConnectorId).ChargingData.TargetCurrentOnConnector;
+                    double ltV = EventThreadStateSnapshotProvider.Get().GetEvseInfo(EvseId).ChargingData.TargetCurrentOnConnector;
 
                     // Only report when a value has moved by more than its margin since the last
                     // report. Current and power use 0.2 and consumption uses 0.02, compared per
@@ -2002,7 +2002,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
         {
             long sessionId = 0;
             int? connectorId = null;
-            string state = GetReportingState(settings).ToString();
+            string state = GetReportingState(settings).Name();
 
             if (_chargingSession.IsActive)
             {
@@ -2036,13 +2036,13 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
             // Without a session, events are charged to the first connector.
             int connectorId = _chargingSession.IsActive ? _chargingSession.ConnectorId : Connectors[0].ConnectorId;
 
-            var eventReportState = State.ToString();
+            var eventReportState = State.Name();
             // Handlers set the OverCurrent flag before reporting, but State is only recomputed
             // after the handler returns in ProcessEvents. So this event is forced to report
             // Faulted rather than the stale state.
             if (eventType == EventTypeEnum.OvercurrentProtectionOvercurrentDetected)
             {
-                eventReportState = EvseState.Faulted.ToString();
+                eventReportState = EvseState.Faulted.Name();
             }
 
             _diagnosticEventQueue.EnqueueEvseEvent(

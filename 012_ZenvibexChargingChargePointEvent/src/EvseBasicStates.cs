@@ -23,9 +23,10 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
 
             switch (ConnectorState)
             {
-                // With no connector reading, the administrative flags decide, checked in order:
+                // With no connector reading or a free socket, the administrative flags decide, checked in order:
                 // inoperative, then firmware installing, then reserved. The first one set wins.
                 case ConnectorStateEnum.Undefined:
+                case ConnectorStateEnum.Available:
                     if (Inoperative)
                         return EvseState.Unavailable;
                     if (FirmwareInstalling)
@@ -34,21 +35,31 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                         return EvseState.Reserved;
                     return EvseState.Available;
 
-                // States A and B both map to Preparing, and so does Connected below.
+                // States A and B, and the controller's two waiting states, map to Preparing, and so
+                // does Connected below.
                 case ConnectorStateEnum.A_StateA:
                     return EvseState.Preparing;
                 case ConnectorStateEnum.B_StateB:
+                case ConnectorStateEnum.WaitingForCableInCar:
+                case ConnectorStateEnum.WaitingForCarToStart:
                     return EvseState.Preparing;
                 case ConnectorStateEnum.C_StateC:
+                case ConnectorStateEnum.Charging:
                     return EvseState.Charging;
                 case ConnectorStateEnum.D_StateD:
+                case ConnectorStateEnum.SuspendedEV:
                     return EvseState.SuspendedEV;
                 case ConnectorStateEnum.E_StateE:
+                case ConnectorStateEnum.SuspendedEVSE:
                     return EvseState.SuspendedEVSE;
                 case ConnectorStateEnum.F_StateF:
+                case ConnectorStateEnum.Finishing:
                     return EvseState.Finishing;
                 case ConnectorStateEnum.FStoresInDB:
+                case ConnectorStateEnum.Faulted:
                     return EvseState.Faulted;
+                case ConnectorStateEnum.Unavailable:
+                    return EvseState.Unavailable;
                 case ConnectorStateEnum.Unknown:
                     return EvseState.SuspendedEV;
                 // Error is resolved exactly like Undefined, from the administrative flags and not

@@ -30,6 +30,7 @@ using Zenvibex.Charging.ChargePoint.EventThread.EventQueue;
 using Zenvibex.Charging.ChargePoint.FirmwareUpdate;
 using Zenvibex.Charging.ChargePoint.Settings;
 using ExceptionCode = Zenvibex.Charging.Common.Modbus.ExceptionCode;
+using ChargingRateUnitType = Zenvibex.Charging.ChargePoint.Common.BE.ChargingRateUnitType;
 
 namespace Zenvibex.Charging.ChargePoint.Logic
 {
@@ -476,7 +477,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic
         private static Option<ExceptionCode> SetCurrentSetpointFromPower(IModbusServer s, int connectorId)
         {
             var connectorSettings = ChargePointSettingsProvider.Settings.Evses.GetConnectorById(connectorId);
-            var evseSettings = ChargePointSettingsProvider.Settings.Evses.GetEvseById(connectorId);
+            var evseSettings = ChargePointSettingsProvider.Settings.Evses.GetEvseByConnectorId(connectorId);
             var register = connectorId == 1 ? HoldingRegister.Connector1AlterCurrentSetpoint : HoldingRegister.Connector2AlterCurrentSetpoint;
 
             s.GetHolding(register, out float power);

@@ -533,7 +533,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
             // throwing. It is -1 when the local list is disabled.
             return userIdentificationRepository.ListUserIdentifications(Option.None,
                                                 Option.None,
-                                                Option.Some(UserIdentificationSource.Ocpp),
+                                                Option.Some(UserIdentificationSource.OcppAuthList),
                                                 Option.None,
                                                 Option.None,
                                                 Option.None,
@@ -835,7 +835,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         userIdentificationRepository.SaveLocalUserIdentification(new UserIdentification
                         {
                             IdentificationCode = authorizationData.IdTag,
-                            UserIdentificationSource = UserIdentificationSource.Ocpp,
+                            UserIdentificationSource = UserIdentificationSource.OcppAuthList,
                             UserIdentificationStatus = Convert(authorizationData.IdTagInfo.Status),
                             WhiteListVersion = sendLocalListParams.ListVersion,
                             ExpirationDate = authorizationData.IdTagInfo.ExpiryDate
@@ -851,7 +851,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                 // them back.
                 int currentCount = userIdentificationRepository.ListUserIdentifications(                                                Option.None,
                                                                                         Option.None,
-                                                                                        Option.Some(UserIdentificationSource.Ocpp),
+                                                                                        Option.Some(UserIdentificationSource.OcppAuthList),
                                                                                         Option.None,
                                                                                         Option.None,
                                                                                         Option.None,
@@ -863,7 +863,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                 {
                     UserIdentification currentUserIdentification = userIdentificationRepository.ListUserIdentifications(                                                Option.None,
                                                                                         Option.None,
-                                                                                        Option.Some(UserIdentificationSource.Ocpp),
+                                                                                        Option.Some(UserIdentificationSource.OcppAuthList),
                                                                                         Option.None,
                                                                                         Option.Some(authorizationData.IdTag),
                                                                                         Option.None,
@@ -881,7 +881,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         userIdentificationRepository.SaveLocalUserIdentification(new UserIdentification
                         {
                             IdentificationCode = authorizationData.IdTag,
-                            UserIdentificationSource = UserIdentificationSource.Ocpp,
+                            UserIdentificationSource = UserIdentificationSource.OcppAuthList,
                             UserIdentificationStatus = Convert(authorizationData.IdTagInfo.Status),
                             WhiteListVersion = sendLocalListParams.ListVersion,
                             ExpirationDate = authorizationData.IdTagInfo.ExpiryDate
@@ -908,7 +908,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                 // update old entries which were not included in the differential update
                 foreach (var userIdentification in userIdentificationRepository.ListUserIdentifications(                                                Option.None,
                                                                                                     Option.None,
-                                                                                                    Option.Some(UserIdentificationSource.Ocpp),
+                                                                                                    Option.Some(UserIdentificationSource.OcppAuthList),
                                                                                                     Option.None,
                                                                                                     Option.None,
                                                                                                     Option.None,

@@ -191,7 +191,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
             }
             catch (Exception e)
             {
-                _log.Error("", e);
+                _log.Error(e);
             }
         }
 

@@ -867,7 +867,7 @@ namespace Zenvibex.Charging.Gui.Common
         UserAuthorization = Authorization,
 
         // the presenter's (029) levels, in drawing order; the screen saver layer stays the highest
-        Navigational,
+        Navigational = ScreenSaver + 1,
         Welcome,
         Level2,
         Configuration,

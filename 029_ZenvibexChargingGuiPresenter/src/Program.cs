@@ -14,8 +14,10 @@ namespace Zenvibex.Charging.Gui.Presenter
     {
         public static void Main(string[] args)
         {
-            // Invariant culture keeps number and date formatting independent of the device locale.
+            // Invariant culture keeps number and date formatting independent of the device locale,
+            // on this thread and on the layer manager's and the pool's.
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 
             LoggerFactory.WriterType? loggingTarget = null;
             LoggingLevel? loggingLevel = null;

@@ -14,12 +14,13 @@ using Zenvibex.Charging.Common.Comm;
 using Zenvibex.Charging.Common.Fakes;
 using Zenvibex.Charging.Gui.Common;
 using Zenvibex.Charging.Gui.Presenter;
+using Zenvibex.Charging.Gui.Presenter.ScreenControllers;
 using Event = Zenvibex.Charging.Gui.Presenter.Event;
 
 namespace Gui.Tests
 {
     /// <summary>One screen as the window got it: images, buttons and the labels' ids and texts.</summary>
-    public record Shot(string Bg, string Icon, ButtonFlags Buttons, (int Id, string Text)[] Labels)
+    public record Shot(string Controller, string Bg, string Icon, ButtonFlags Buttons, (int Id, string Text)[] Labels)
     {
         public string Text => string.Join("\n", Labels.Select(l => l.Text));
     }
@@ -36,7 +37,15 @@ namespace Gui.Tests
         public void SetScreen(int index, ScreenDef def, Culture culture)
         {
             var labels = def.Labels?.Select(l => new NativeLabel(l, culture)).Select(l => (l.Id, l.Text)).ToArray() ?? new (int, string)[0];
-            lock (Shots) Shots.Add(new Shot(def.Background, def.Icon, def.ButtonFlags, labels));
+            lock (Shots) Shots.Add(new Shot(From(def), def.Background, def.Icon, def.ButtonFlags, labels));
+        }
+
+        /// <summary>The active controller when the screen is the one it last asked for, else null.</summary>
+        private static string From(ScreenDef def)
+        {
+            var active = RendererProvider.Get()?.ActiveScreenController;
+            var request = (RenderRequest)typeof(ScreenController).GetField("LastRenderRequest", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(active);
+            return request != null && ReferenceEquals(request.Screen.Labels, def.Labels) && request.Screen.Images.Contains(def.Background) ? active.GetType().Name : null;
         }
 
         public void Present(int offset) { }
@@ -79,6 +88,7 @@ namespace Gui.Tests
                 File.Copy(file, Path.Combine(cultures, Path.GetFileName(file)));
             Directory.SetCurrentDirectory(_dir);
             PrivilegeHelperProvider.SetForTest(new PrivilegeHelper());
+            Zenvibex.Charging.Common.Logging.LoggerFactory.Configure("GuiTests", Zenvibex.Charging.Common.Logging.LoggingLevel.Warning, Zenvibex.Charging.Common.Logging.LoggerFactory.WriterType.Console);
             ChargePointModelProvider.Model = ChargePointModel.G7;
 
             var run = typeof(Window).Assembly.GetType("Zenvibex.Charging.Gui.Presenter.Program")
@@ -148,7 +158,8 @@ namespace Gui.Tests
 
         public Shot Last { get { lock (Window.Shots) return Window.Shots.LastOrDefault(); } }
 
-        public void WaitActive(string controller) => Wait(() => Active == controller, controller);
+        /// <summary>Waits until the controller is active and its screen is shown, so touches reach it.</summary>
+        public void WaitActive(string controller) => Wait(() => Active == controller && Last?.Controller == controller, controller);
 
         public T Expect<T>(Func<T, bool> match = null)
         {

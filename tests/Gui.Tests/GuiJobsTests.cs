@@ -100,23 +100,27 @@ namespace Gui.Tests
             _gui.Begin(ChargePointModel.G7);
             GuiSettingsProvider.Settings.Gui.ScreenSaverTimeout = TimeSpan.FromMilliseconds(500);
 
-            _gui.State(nameof(ChargerState.Available));
-            _gui.WaitActive("Login_SelectModeController");
-            _gui.Window.Touch(ButtonFlags.ChangeLanguage);
-            GuiFixture.Wait(() => _gui.Last?.Labels.FirstOrDefault().Text == Texts.LangCode, "language choice");
-            _gui.Window.Touch(label: 1);
-            _gui.WaitActive("Login_SelectModeController");
-
             // the screen saver after its timeout, and back on a tap
+            _gui.State(nameof(ChargerState.Available));
             _gui.WaitActive("ScreenSaverController");
             GuiSettingsProvider.Settings.Gui.ScreenSaverTimeout = TimeSpan.FromMinutes(1);
             _gui.Window.Touch();
             _gui.WaitActive("Login_SelectModeController");
 
+            _gui.State(nameof(ChargerState.WaitingForCable));
+            _gui.WaitActive("AtCh_ConnectVehicleController");
+            _gui.Window.Touch(ButtonFlags.ChangeLanguage);
+            _gui.WaitActive("LanguageScreenController");
+            Assert.Equal(Texts.LangCode, _gui.Last.Labels[0].Text);
+            _gui.Window.Touch(label: 1);
+            _gui.WaitActive("AtCh_ConnectVehicleController");
+
             _gui.State(nameof(ChargerState.Faulted));
             _gui.WaitActive("InFaultController");
             _gui.Window.Touch(ButtonFlags.Help);
             _gui.WaitActive("HelpScreenController");
+            _gui.Window.Touch(ButtonFlags.BackFromPopup);
+            _gui.WaitActive("InFaultController");
 
             _gui.State(nameof(ChargerState.ServiceMenu));
             _gui.WaitActive("SystemInformation");

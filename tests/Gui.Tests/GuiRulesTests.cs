@@ -11,7 +11,9 @@ namespace Gui.Tests
     [Collection("gui")]
     public class GuiRulesTests
     {
-        public GuiRulesTests(GuiFixture gui) => gui.Begin(ChargePointModel.G7);
+        private readonly GuiFixture _gui;
+
+        public GuiRulesTests(GuiFixture gui) => _gui = gui;
 
         [Theory]
         [InlineData(ChargePointModel.G7, "WaitingForCable", "AtCh_ConnectVehicleController")]
@@ -20,6 +22,7 @@ namespace Gui.Tests
         [InlineData(ChargePointModel.G6P, "Idle", "Duo_Status")]
         public void Factory_FindsTheScreenForAStateOrScreenName_AndKeepsTheStateName(ChargePointModel model, string state, string controller)
         {
+            _gui.Begin(model);
             var created = new OperationsScreenControllerFactory(model).Create(state, UiLevel.ChargePoint, AppId.Gui, null);
 
             Assert.Equal((controller, state), (created.GetType().Name, created.StateName));
@@ -30,6 +33,7 @@ namespace Gui.Tests
         [InlineData(ChargePointModel.G6P, "Charging_Stop")]
         public void Factory_RejectsAScreenOfTheOtherModel(ChargePointModel model, string state)
         {
+            _gui.Begin(model);
             Assert.Throws<ArgumentException>(() => new OperationsScreenControllerFactory(model).Create(state, UiLevel.ChargePoint, AppId.Gui, null));
         }
 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using LoadGuardSender;
 using Xunit;
 using Zenvibex.Charging.Common.LoadGuard;
 using Zenvibex.Charging.Common.LoadGuard.Messages;
@@ -24,17 +25,6 @@ namespace PowerManagementLibs.Tests
             settings.BuildingPowerSupplyLimits.LoadGuard.IsInstalled = true;
             configure(settings.BuildingPowerSupplyLimits.LoadGuard);
             PowerManagementSettingsProvider.SetTestSettings(settings);
-        }
-
-        /// <summary>The device's header: 8-byte ms timestamp, 2-byte packet number, 1-byte type.</summary>
-        private static byte[] Packet(int length, byte type, params (int Offset, long Value, int Size)[] fields)
-        {
-            var data = new byte[length];
-            BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()).CopyTo(data, 0);
-            data[10] = type;
-            foreach (var f in fields)
-                BitConverter.GetBytes(f.Value).Take(f.Size).ToArray().CopyTo(data, f.Offset);
-            return data;
         }
 
         private static byte[] Receive(UdpClient device, params byte[] skipTypes)
@@ -61,14 +51,13 @@ namespace PowerManagementLibs.Tests
                 device.Client.ReceiveTimeout = 3000;
                 device.Connect(IPAddress.Loopback, port);
 
-                // Boot: load guard serial at 19, charge point serial at 47.
-                device.Send(Packet(55, 0x03, (19, 8, 8), (47, 123456789, 8)));
+                device.Send(LoadGuardPackets.BootMsg(0, 8, 123456789));
                 Assert.Equal(0x04, Receive(device)[10]);
 
-                // MeasurementAll: current L2 (mA) at 37, active power L1 (W) at 49, frequency (cHz) at 109.
-                // A packet short of the 441 bytes is not parsed or acked; the full one (number 2) is.
-                var measurement = Packet(441, 0x11, (8, 2, 2), (37, 12000, 4), (49, 2300, 4), (109, 5000, 2));
-                device.Send(Packet(437, 0x11, (8, 1, 2)));
+                // MeasurementAll: 10 A on L1 at 230 V is 2300 W on the wire. A packet short of the
+                // 441 bytes is not parsed or acked; the full one (number 2) is.
+                var measurement = LoadGuardPackets.MeasurementAllMsg(2, new double[] { 10, 12, 0 }, 230, 50);
+                device.Send(LoadGuardPackets.MeasurementAllMsg(1, new double[] { 10, 12, 0 }, 230, 50)[..437]);
                 device.Send(measurement);
                 var ack = Receive(device, 0x7E);
                 Assert.Equal(0x14, ack[10]);

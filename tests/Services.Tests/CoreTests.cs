@@ -171,5 +171,54 @@ namespace Services.Tests
             Assert.Equal(ClearChargingProfileStatus.Accepted, _core.ClearChargingProfile(new ClearChargingProfileParams(2, null, null, null)));
             Assert.Equal(16m, _core.GetCompositeSchedule(new GetCompositeScheduleParams(1, TimeSpan.FromHours(1), ChargingRateUnitType.A)).ChargingSchedule.ChargingSchedulePeriod[0].Limit);
         }
+
+        [Fact]
+        public void TriggerMessageWithoutConnectorIdIsAcceptedWhereNoneIsNeeded()
+        {
+            Assert.Equal(TriggerMessageStatus.Accepted, _core.TriggerMessage(new TriggerMessageParams(MessageTrigger.Heartbeat, null)));
+            Assert.Equal(TriggerMessageStatus.Rejected, _core.TriggerMessage(new TriggerMessageParams(MessageTrigger.Heartbeat, "x")));
+        }
+
+        [Fact]
+        public void GetDiagnosticsUploadsTheZipByHttpPut()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var http = new System.Net.HttpListener();
+            http.Prefixes.Add($"http://127.0.0.1:{port}/");
+            http.Start();
+            var received = http.GetContextAsync();
+
+            string name = _core.GetDiagnostics(new GetDiagnosticsParams($"http://127.0.0.1:{port}/up", default, default, 1, TimeSpan.Zero));
+            Assert.StartsWith("INCH-Operations-", name);
+            Assert.True(received.Wait(10000));
+            var ctx = received.Result;
+            Assert.Equal("PUT", ctx.Request.HttpMethod);
+            Assert.EndsWith("/up/" + name, ctx.Request.Url.AbsolutePath);
+            var body = new MemoryStream();
+            ctx.Request.InputStream.CopyTo(body);
+            Assert.Equal("PK", System.Text.Encoding.ASCII.GetString(body.ToArray(), 0, 2));
+            ctx.Response.Close();
+        }
+        [Fact]
+        public void AuthorizationFromTheLocalList()
+        {
+            var settings = ChargePointSettingsProvider.Settings;
+            settings.Authorization.Type = AuthorizationType.CentralSystemOnly;
+            settings.CentralSystem.CommunicationEnabled = false;
+            settings.Authorization.OcppLocalAuthListEnabled = true;
+            Zenvibex.Charging.ChargePoint.Drivers.DriverProvider.InitialiseFake(settings, false);
+            Assert.Equal(UpdateStatus.Accepted, _core.SendLocalList(new SendLocalListParams(1,
+                new[] { Entry("A", AuthorizationStatus.Accepted), Entry("B", AuthorizationStatus.Blocked) }, UpdateType.Full)));
+
+            bool Authorize(string tag) => AuthorizationServiceFactory.GetService().Authorize(new AuthorizationEventData(new IdTag(tag), UserIdentificationType.RfidCard));
+            Assert.True(Authorize("A"));
+            Assert.False(Authorize("B"));
+            Assert.False(Authorize("C"));
+            settings.Authorization.AllowOfflineTxForUnknownId = true;
+            Assert.True(Authorize("C"));
+        }
     }
 }

@@ -65,11 +65,15 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
                         restartRequired = true;
                         break;
                     case SettingsUpdaterResult.Readonly:
-                        return BuildErrorResponse(1002, "Setting " + pair.Key + " is read-only", updater.LastError);
+                        return BuildErrorResponse(1002, "Setting {0} is read-only", pair.Key);
                     case SettingsUpdaterResult.NotFound:
-                        return BuildErrorResponse(1003, "Unknown setting " + pair.Key, updater.LastError);
+                        return BuildErrorResponse(1003, "Unknown setting {0}", pair.Key);
                     default:
-                        return BuildErrorResponse(1001, "Invalid value for " + pair.Key, updater.LastError);
+                        // LastError describes a value refused by its check; a value that does not
+                        // parse leaves it unset.
+                        return updater.LastError == null
+                            ? BuildErrorResponse(1001, "Invalid value for {0}", pair.Key)
+                            : BuildErrorResponse(1001, "Invalid value for " + pair.Key, updater.LastError);
                 }
             }
             ChargePointSettingsProvider.Save(settings);

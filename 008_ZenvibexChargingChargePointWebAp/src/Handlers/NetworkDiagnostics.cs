@@ -74,7 +74,7 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
             {
                 // Any failure stops the remaining steps, and the fields keep whatever was set
                 // before it.
-                _log.Error("",ex);
+                _log.Error(ex, "Network diagnostics of {0} failed", hostname);
                 Console.WriteLine(string.Format("Ping failed: {0} , {1}", ex.Message, ex));
             }
         }

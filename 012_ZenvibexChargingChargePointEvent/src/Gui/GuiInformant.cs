@@ -91,9 +91,9 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.Gui
 
         public void AuthProposeForDisplay(GuiTrigger guiTrigger, GuiTriggerData displayInfo)
         {
-            // With authorisation type None, auth proposals are dropped and IsAuthActive is left as
+            // In plug-and-charge mode, auth proposals are dropped and IsAuthActive is left as
             // it was.
-            if (ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.None)
+            if (ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.PlugAndCharge)
             {
                 return;
             }

@@ -88,7 +88,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.Pfc
                 var authSettings = ChargePointSettingsProvider.Settings.Authorization;
                 // A null Authentication is allowed only when the station runs with NoAuth. In that
                 // case GenerateSessionToken builds the token from the plug-and-charge id tag.
-                if (auth == null && authSettings.Type != AuthorizationType.NoAuth)
+                if (auth == null && authSettings.Type != AuthorizationType.PlugAndCharge)
                 {
                     _log.Error("Charging started, authorization is required, but no successful authorization was found.");
 
@@ -366,8 +366,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.Pfc
                 // says.
                 int? connectorId = (Connectors.Count == 1) ? 1 : ActiveConnector?.Id;
 
-                // Temporary fix: use id = 1 for both connectors
-                int? authConnectorId = (Session?.Authentication?.ConnectorId != null) ? 1 : (int?)null;
+                int? authConnectorId = Session?.Authentication?.ConnectorId;
 
                 int? startConnectorId = null;
                 // In single connector mode ignore the auth connector id.

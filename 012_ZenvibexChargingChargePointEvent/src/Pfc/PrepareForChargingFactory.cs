@@ -32,7 +32,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.Pfc
             // The diagnostics queue is only used by the variant with authentication.
             var diagnosticsQueue = DiagnosticEventQueueProvider.GetQueue();
 
-            if (ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.NoAuth)
+            if (ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.PlugAndCharge)
             {
                 return new PrepareForChargingNoAuth(guiInformant, connectorLogicCollection,
                     pmService, internalEventQueue, threadCreator);

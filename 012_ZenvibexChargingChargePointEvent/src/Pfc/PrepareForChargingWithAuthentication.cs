@@ -158,11 +158,12 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.Pfc
                     {
                         // DueTime takes CableConnectedTimeout as given, and the diagnostic text
                         // reads this same value as seconds.
-                        _timerService.AddTimer(
+                        Session.CableConnectedTimerId = _timerService.AddTimer(
                             new TimerSpecification
                             {
                                 Type = TimerType.PfcCableConnectedTimer,
-                                DueTime = ChargePointSettingsProvider.Settings.Authorization.CableConnectedTimeout
+                                DueTime = ChargePointSettingsProvider.Settings.Authorization.CableConnectedTimeout,
+                                RemoveTimerAfterRing = true
                             });
                     }
                 }

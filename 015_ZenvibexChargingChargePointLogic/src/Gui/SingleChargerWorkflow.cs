@@ -344,7 +344,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
         /// <returns>true if no authentication is needed; otherwise false</returns>
         private static bool IsAuthorized()
         {
-            return ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.None;
+            return ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.PlugAndCharge;
         }
 
         /// <summary>
@@ -353,8 +353,8 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
         /// <returns>true if plug and charge mode is selected; otherwise false</returns>
         private static bool IsPlugAndCharge()
         {
-            // Uses the same check as IsAuthorized: plug-and-charge means authorization type None.
-            return ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.None;
+            // Uses the same check as IsAuthorized: plug-and-charge needs no authorization.
+            return ChargePointSettingsProvider.Settings.Authorization.Type == AuthorizationType.PlugAndCharge;
         }
 
         /// <summary>

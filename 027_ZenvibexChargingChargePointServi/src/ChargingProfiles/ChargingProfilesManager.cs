@@ -227,7 +227,7 @@ namespace Zenvibex.Charging.ChargePoint.Services.ChargingProfiles
                     // Skip box service
                     if (cId == CONNECTOR_0) continue;
 
-                    allConnectorsSucceeded |= cProfileService.Insert(profile);
+                    allConnectorsSucceeded |= cProfileService.Insert(profile.Clone());
                 }
 
                 return allConnectorsSucceeded;

@@ -60,7 +60,7 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Duo
             // also takes one second off straight away: with a 120 s timeout the first display is
             // 1:59.
             OnTimerTick();
-            _countdownTimer.Set(TimeSpan.FromSeconds(1), OnTimerTick);
+            _countdownTimer.Set(TimeSpan.FromSeconds(1), OnTimerTick, recurring: true);
         }
 
         void OnTimerTick()
