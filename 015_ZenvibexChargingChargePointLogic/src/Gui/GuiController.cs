@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Zenvibex.Charging.ChargePoint.Common;
@@ -16,6 +17,25 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 	internal class GuiController : IGuiController
 	{
 		private static readonly ILogger _log = LoggerFactory.CreateLogger();
+
+		/// <summary>
+		/// The event thread names its triggers after the charger's states, the charge point
+		/// workflow after its screens. An event-thread trigger listed here is offered to the
+		/// workflow as these triggers, the first one it permits being applied.
+		/// </summary>
+		private static readonly Dictionary<GuiTrigger, GuiTrigger[]> WorkflowTriggers = new Dictionary<GuiTrigger, GuiTrigger[]>
+		{
+			[GuiTrigger.EVSE_Preparing] = new[] { GuiTrigger.CablePlugged, GuiTrigger.ChargerPlugged },
+			[GuiTrigger.EVSE_ChargingStarted] = new[] { GuiTrigger.ChargingStarted },
+			[GuiTrigger.EVSE_ChargingResumed] = new[] { GuiTrigger.ChargerResumed },
+			[GuiTrigger.EVSE_ChargingSuspendedByEv] = new[] { GuiTrigger.ChargerSuspendedEv },
+			[GuiTrigger.EVSE_ChargingSuspendedByEvse] = new[] { GuiTrigger.ChargerSuspendedEvse },
+			[GuiTrigger.EVSE_ChargingStopped] = new[] { GuiTrigger.ChargerStopped },
+			[GuiTrigger.EVSE_Available] = new[] { GuiTrigger.ChargerUnplugged },
+			[GuiTrigger.EVSE_Faulted] = new[] { GuiTrigger.ToFaulted },
+			[GuiTrigger.Auth_AuthorizationAccepted] = new[] { GuiTrigger.UserAuthorized },
+			[GuiTrigger.PFC_WaitingForCarToStart] = new[] { GuiTrigger.CablePluggedInCar },
+		};
 
 		private readonly GuiCommunicator _guiCommunicator;
 		private readonly IGuiWorkflow _workflow;
@@ -169,7 +189,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 					// event refers to.
 					UpdateActiveEvse(guiTriggerEvent.Data);
 
-					if (_workflow.ApplyTrigger(guiTriggerEvent.GuiTrigger) == TransitionResult.Applied)
+					if (ApplyWorkflowTrigger(guiTriggerEvent.GuiTrigger) == TransitionResult.Applied)
 					{
 						_guiCommunicator.SendStateChange(_workflow.CurrentState, UiLevel.ChargePoint, guiTriggerEvent.Data);
 					}
@@ -208,6 +228,18 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 			{
 				_log.Error(e, "MakeTransitionDueToInternalEvent(trigger: {0}) failed miserably.", guiTriggerEvent.GuiTrigger);
 			}
+		}
+
+		private TransitionResult ApplyWorkflowTrigger(GuiTrigger trigger)
+		{
+			if (!WorkflowTriggers.TryGetValue(trigger, out var workflowTriggers))
+			{
+				return _workflow.ApplyTrigger(trigger);
+			}
+
+			return workflowTriggers.Any(t => _workflow.ApplyTrigger(t) == TransitionResult.Applied)
+				? TransitionResult.Applied
+				: TransitionResult.ForbiddenTrigger;
 		}
 
 		public void MakeChargePointStartedTransition()

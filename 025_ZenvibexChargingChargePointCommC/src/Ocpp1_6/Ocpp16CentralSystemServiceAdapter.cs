@@ -560,6 +560,15 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem.Ocpp1_6
                 case Common.CentralSystemService.BE.UnitOfMeasure.KW:
                     return Comm.Ocpp1_6.Messages.UnitOfMeasure.KW;
 
+                case Common.CentralSystemService.BE.UnitOfMeasure.A:
+                    return Comm.Ocpp1_6.Messages.UnitOfMeasure.A;
+
+                case Common.CentralSystemService.BE.UnitOfMeasure.V:
+                    return Comm.Ocpp1_6.Messages.UnitOfMeasure.V;
+
+                case Common.CentralSystemService.BE.UnitOfMeasure.Celsius:
+                    return Comm.Ocpp1_6.Messages.UnitOfMeasure.Celsius;
+
                 default:
                     throw new ArgumentException("Invalid enum value for UnitOfMeasure");
             }
