@@ -42,7 +42,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
         private const float ConsumptionReportMargin = 0.02f;
 
         /// <summary>
-        /// Period of the current-from-power adjustment, started by ampere setpoints.
+        /// Period of the current-from-power adjustment, started by watt setpoints.
         /// </summary>
         private static readonly TimeSpan CurrentFromPowerAdjustmentPeriod = TimeSpan.FromMinutes(1);
 
@@ -1645,9 +1645,9 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
             {
                 connector.ConnectorMaxOutputReceived(connectorMaxOutputEvent);
 
-                // An ampere setpoint starts a single periodic adjustment every minute. A watt
-                // setpoint stops it.
-                if (connectorMaxOutputEvent.Setpoint.Unit == ChargingRateUnitType.Amperes && _currentFormPowerAdjustmentTimerId == null)
+                // A watt setpoint starts a single periodic adjustment of the current every minute.
+                // An ampere setpoint stops it.
+                if (connectorMaxOutputEvent.Setpoint.Unit == ChargingRateUnitType.Watts && _currentFormPowerAdjustmentTimerId == null)
                 {
                     _currentFormPowerAdjustmentTimerId = _timerService.AddTimer(new TimerSpecification
                     {
@@ -1658,7 +1658,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                         RemoveTimerAfterRing = false
                     });
                 }
-                else if (connectorMaxOutputEvent.Setpoint.Unit == ChargingRateUnitType.Watts && _currentFormPowerAdjustmentTimerId != null)
+                else if (connectorMaxOutputEvent.Setpoint.Unit == ChargingRateUnitType.Amperes && _currentFormPowerAdjustmentTimerId != null)
                 {
                     _timerService.RemoveTimer(_currentFormPowerAdjustmentTimerId.Value);
                     _currentFormPowerAdjustmentTimerId = null;

@@ -8,6 +8,7 @@ using Zenvibex.Charging.ChargePoint.Common;
 using Zenvibex.Charging.ChargePoint.Common.BE;
 using Zenvibex.Charging.ChargePoint.Common.ChargePointService;
 using Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE;
+using Zenvibex.Charging.ChargePoint.Common.DiagnosticEvents;
 using Zenvibex.Charging.ChargePoint.Common.InternalEvents;
 using Zenvibex.Charging.ChargePoint.Services;
 using Zenvibex.Charging.ChargePoint.Services.ChargingProfiles;
@@ -62,6 +63,9 @@ namespace Services.Tests
             ReservationManagerProvider.Reset();
             TaskSchedulerServiceProvider.Reset();
             ChargingProfilesManagerProvider.Reset();
+            // Nothing drains the diagnostic queue here (16 places), so each test takes a fresh one.
+            DiagnosticEventQueueProvider.Reset();
+            DiagnosticsUploadServiceProvider.Reset();
             InternalEventQueueAccessProvider.Set(new EventThread());
             _core = ChargePointServiceCoreProvider.GetCore();
         }
@@ -180,7 +184,7 @@ namespace Services.Tests
         }
 
         [Fact]
-        public void GetDiagnosticsUploadsTheZipByHttpPut()
+        public async Task GetDiagnosticsUploadsTheZipByHttpPut()
         {
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();
@@ -193,8 +197,8 @@ namespace Services.Tests
 
             string name = _core.GetDiagnostics(new GetDiagnosticsParams($"http://127.0.0.1:{port}/up", default, default, 1, TimeSpan.Zero));
             Assert.StartsWith("INCH-Operations-", name);
-            Assert.True(received.Wait(10000));
-            var ctx = received.Result;
+            Assert.Same(received, await Task.WhenAny(received, Task.Delay(10000)));
+            var ctx = await received;
             Assert.Equal("PUT", ctx.Request.HttpMethod);
             Assert.EndsWith("/up/" + name, ctx.Request.Url.AbsolutePath);
             var body = new MemoryStream();
