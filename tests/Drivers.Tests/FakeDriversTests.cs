@@ -40,10 +40,12 @@ namespace Drivers.Tests
             using var ws = new ClientWebSocket();
             await ws.ConnectAsync(new Uri("ws://localhost:37939/"), Timeout);
 
-            var id = 0;
-            async Task Send(string driver, object request) => await ws.SendAsync(Encoding.UTF8.GetBytes(
-                new JObject { ["jsonrpc"] = "2.0", ["method"] = driver, ["params"] = JObject.FromObject(request), ["id"] = ++id }.ToString()),
-                WebSocketMessageType.Text, true, Timeout);
+            async Task Send(string driver, object request)
+            {
+                var body = JObject.FromObject(request);
+                body["driver"] = driver;
+                await ws.SendAsync(Encoding.UTF8.GetBytes(body.ToString()), WebSocketMessageType.Text, true, Timeout);
+            }
 
             // Cable plugged into charger and vehicle, car ready: state C on connector 1.
             await Send("ConnectorsController", new { id = 1, cableStatus = 3, status = (int)ConnectorStateEnum.C });
