@@ -24,6 +24,11 @@ namespace Zenvibex.Charging.ChargePoint.WebApi
         /// <summary>
         /// Plain 200 with no body and no MIME type.
         /// </summary>
+        /// <summary>
+        /// The id after "action/", without the arguments that Query.IdAsString keeps.
+        /// </summary>
+        protected static string IdOf(Query query) => query.IdAsString?.Split('?')[0];
+
         public static HttpResponse BuildGetResponse()
         {
             return new HttpResponse

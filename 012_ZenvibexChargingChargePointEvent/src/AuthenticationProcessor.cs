@@ -522,6 +522,8 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                 return null;
             }
 
+            // Without a connector id (0) the first connector of a free EVSE that can be occupied is taken, as for a card.
+            if (remoteStartTransactionTask.Parameters.ConnectorId == 0) remoteStartTransactionTask.Parameters.ConnectorId = _evses.Where(ev => ev.State == EvseState.Available || ev.State == EvseState.Preparing || ev.State == EvseState.Reserved).SelectMany(ev => ev.Connectors).Select(c => c.ConnectorId).FirstOrDefault(id => _reservationManager.TryOccupy(id, remoteStartTransactionTask.Parameters.IdTag, null, out _));
             // The reservation manager is asked first, so a connector held for another tag rejects
             // the request before any EVSE is looked up.
             if (!_reservationManager.TryOccupy(remoteStartTransactionTask.Parameters.ConnectorId,

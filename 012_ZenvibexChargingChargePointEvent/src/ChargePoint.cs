@@ -504,6 +504,9 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                                     case ChargePointStopReason.ServiceWindowRequestedShutdown:
                                     case ChargePointStopReason.SoftReset:
                                     case ChargePointStopReason.TimeChanged:
+                                    case ChargePointStopReason.RestartToUpdateFirmware:
+                                    case ChargePointStopReason.UserRequestedReset:
+                                    case ChargePointStopReason.ConfigurationFactoryReset:
                                         break;
 
                                     default:

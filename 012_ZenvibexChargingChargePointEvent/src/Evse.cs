@@ -1406,7 +1406,14 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
             {
                 var cdata = new ConnectorStatusData {
                     ConnectorId = connector.ConnectorId,
-                    Status = connector.LastState.State,
+                    // The power management service reads Active, Preparing and Suspended.
+                    Status = connector.LastState.State switch
+                    {
+                        ConnectorStateEnum.Charging => ConnectorStateEnum.Active,
+                        ConnectorStateEnum.WaitingForCarToStart or ConnectorStateEnum.ChargingPausedByEvse => ConnectorStateEnum.Preparing,
+                        ConnectorStateEnum.ChargingPausedByEv => ConnectorStateEnum.Suspended,
+                        var state => state
+                    },
                 };
 
                 if (_chargingSession.IsActive && _chargingSession.ConnectorId == connector.ConnectorId)

@@ -373,7 +373,8 @@ namespace Zenvibex.Charging.ChargePoint.Logic
 
             _modbus.SetHandler(HoldingRegister.Connector1AlterFallbackCurrentLimit, s =>
             {
-                InternalEventQueueAccessProvider.Get().Enqueue(new ConnectorMaxOutputInternalEvent(1, 0, ChargingRateUnitType.Current, SetpointSource.Modbus));
+                s.GetHolding(HoldingRegister.Connector1AlterFallbackCurrentLimit, out float value);
+                InternalEventQueueAccessProvider.Get().Enqueue(new ConnectorMaxOutputInternalEvent(1, (int)value, ChargingRateUnitType.Current, SetpointSource.Modbus));
 
                 return Option.None;
             });
@@ -433,7 +434,8 @@ namespace Zenvibex.Charging.ChargePoint.Logic
 
                 _modbus.SetHandler(HoldingRegister.Connector2AlterFallbackCurrentLimit, s =>
                 {
-                    InternalEventQueueAccessProvider.Get().Enqueue(new ConnectorMaxOutputInternalEvent(2, 0, ChargingRateUnitType.Current, SetpointSource.Modbus));
+                    s.GetHolding(HoldingRegister.Connector2AlterFallbackCurrentLimit, out float value);
+                    InternalEventQueueAccessProvider.Get().Enqueue(new ConnectorMaxOutputInternalEvent(2, (int)value, ChargingRateUnitType.Current, SetpointSource.Modbus));
 
                     return Option.None;
                 });

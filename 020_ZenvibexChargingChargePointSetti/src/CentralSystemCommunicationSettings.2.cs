@@ -5,12 +5,7 @@ namespace Zenvibex.Charging.ChargePoint.Settings
         Undefined,
         OCPP1_6S,
         OCPP1_6J,
-        Soap = OCPP1_6S,
-        ChargePointProtocol = OCPP1_6S,
-        Ocpp1_6 = OCPP1_6S,
-        Ocpp1_6SOAP = OCPP1_6S,
-        OcppSoap = OCPP1_6S,
-        Ocpp1_6WebSocket = OCPP1_6J
+        ChargePointProtocol = OCPP1_6S
     }
 
     public enum SOAPDynamicIPInterfaceEnum

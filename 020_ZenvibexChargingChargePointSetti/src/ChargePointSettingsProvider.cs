@@ -18,8 +18,7 @@ namespace Zenvibex.Charging.ChargePoint.Settings
         private static readonly ILogger _log = LoggerFactory.CreateLogger();
         private static readonly object _lockThis = new object();
         private static ChargePointSettings _settings;
-        private static string _model;
-        private static bool _modelRead;
+        private static readonly Lazy<string> _model = new Lazy<string>(ReadModel);
         private static IChargePointSettingsManager _manager = CreateSettingsManager();
 
         private static IChargePointSettingsManager CreateSettingsManager()
@@ -50,26 +49,17 @@ namespace Zenvibex.Charging.ChargePoint.Settings
         /// The board's model name (its characters give the fitted options), read once from sysfs;
         /// null where it cannot be read.
         /// </summary>
-        public static string Model
-        {
-            get
-            {
-                lock (_lockThis)
-                {
-                    if (!_modelRead)
-                    {
-                        try
-                        {
-                            _model = File.ReadAllText(Directory.EnumerateDirectories(SysfsRootPath, "spi*").First() + "/info/model_name").Trim().Replace("\n", "");
-                        }
-                        catch
-                        {
-                        }
-                        _modelRead = true;
-                    }
+        public static string Model => _model.Value;
 
-                    return _model;
-                }
+        private static string ReadModel()
+        {
+            try
+            {
+                return File.ReadAllText(Directory.EnumerateDirectories(SysfsRootPath, "spi*").First() + "/info/model_name").Trim().Replace("\n", "");
+            }
+            catch
+            {
+                return null;
             }
         }
 
@@ -143,8 +133,7 @@ namespace Zenvibex.Charging.ChargePoint.Settings
                     }
                 }
 
-                _settings = null;
-                _manager = CreateSettingsManager();
+                Reset();
             }
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Newtonsoft.Json;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.Logging;
 
@@ -34,8 +33,7 @@ namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
                 {
                     if (File.Exists(Const.OverallInstallStatusPath))
                     {
-                        var json = SafeFileStream.ReadAllText(Const.OverallInstallStatusPath);
-                        return JsonConvert.DeserializeObject<OverallInstallStatus>(json) ?? new OverallInstallStatus();
+                        return JsonHelper.ReadFromFile<OverallInstallStatus>(Const.OverallInstallStatusPath) ?? new OverallInstallStatus();
                     }
                 }
                 catch (Exception ex)
@@ -48,8 +46,7 @@ namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
 
         public static void Save(OverallInstallStatus status)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Const.OverallInstallStatusPath));
-            SafeFileStream.WriteAllText(Const.OverallInstallStatusPath, JsonConvert.SerializeObject(status));
+            JsonHelper.WriteToFile(Const.OverallInstallStatusPath, status);
         }
     }
 }

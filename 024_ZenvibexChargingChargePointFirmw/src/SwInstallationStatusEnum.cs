@@ -1,7 +1,7 @@
 namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
 {
     /// <summary>
-    /// Overall firmware installation state; persisted by number in the install status file.
+    /// Overall firmware installation state; persisted in the install status file.
     /// </summary>
     public enum SwInstallationStatusEnum
     {

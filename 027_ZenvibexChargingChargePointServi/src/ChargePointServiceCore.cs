@@ -586,7 +586,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                     return RemoteStartStopStatus.Rejected;
                 }
 
-                if (chargePointSettings.Evses.GetEvseByConnectorId(remoteStartTransactionParams.ConnectorId) == null)
+                if (remoteStartTransactionParams.ConnectorId != 0 && chargePointSettings.Evses.GetEvseByConnectorId(remoteStartTransactionParams.ConnectorId) == null)
                 {
                     reason = String.Format("RemoteStartTransaction was requested at connector {0} which doesn't exist.", remoteStartTransactionParams.ConnectorId);
                     _log.Warn(reason);

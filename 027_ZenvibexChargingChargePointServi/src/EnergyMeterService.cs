@@ -758,12 +758,12 @@ namespace Zenvibex.Charging.ChargePoint.Services
                             // not the absolute register.
                             var energyConsumption = energyValue - sessionData.StartMeterValue.Total;
                             sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.kWh;
-                            sampledValue.Value = (energyConsumption / 1000.0).ToString(CultureInfo.InvariantCulture); // in kWh
+                            sampledValue.Value = (energyConsumption / 1000000.0).ToString(CultureInfo.InvariantCulture); // in kWh (the meter counts mWh)
                         }
                         else
                         {
                             sampledValue.Unit = Common.CentralSystemService.BE.UnitOfMeasure.Wh;
-                            sampledValue.Value = (energyValue / 1000000.0).ToString(CultureInfo.InvariantCulture); // in Wh
+                            sampledValue.Value = (energyValue / 1000.0).ToString(CultureInfo.InvariantCulture); // in Wh
                         }
                         break;
                     case MeasurandType.Frequency:

@@ -70,6 +70,7 @@ namespace Zenvibex.Charging.Gui.Common
         WaitingForRfidScan,
         WaitingForSmartChargingPluginAuthentication,
         WaitingForUserToClosePaymentUi,
+        ChargingStopConfirmation,
         WaitingForAuthentication = WaitingForAuth
     }
 }

@@ -71,9 +71,6 @@ namespace Drivers.Tests
         }
 
         public void DiscardInBuffer() => _reply.Clear();
-        public int InfiniteTimeout => -1;
-        public int ReadTimeout { get; set; }
-        public int WriteTimeout { get; set; }
         public void Dispose() { }
     }
 

@@ -51,7 +51,149 @@ namespace Operations.Tests
             Assert.Equal(2.5f, session.ActiveEnergyConsumed);
 
             run.Cs.SendCommand("Reset", JObject.Parse("{\"type\":\"Hard\"}"), TimeSpan.FromSeconds(5)).Wait();
-            Assert.True(run.Main.Join(TimeSpan.FromSeconds(15)), "Main did not return after Reset");
+            Assert.True(run.Join(TimeSpan.FromSeconds(15)), "Main did not return after Reset");
+        }
+
+        /// <summary>
+        /// A card sent in the local list charges while the central system is unreachable.
+        /// </summary>
+        [Fact]
+        public void LocalListCardChargesOffline()
+        {
+            using var run = new OperationsRun(s =>
+            {
+                s.Authorization.OcppLocalAuthListEnabled = true;
+                s.Authorization.LocalAuthorizeOffline = true;
+            });
+            run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
+            var answer = run.Cs.SendCommand("SendLocalList", JObject.Parse(
+                "{\"listVersion\":1,\"updateType\":\"Full\",\"localAuthorizationList\":[{\"idTag\":\"TAG3\",\"idTagInfo\":{\"status\":\"Accepted\"}}]}"),
+                TimeSpan.FromSeconds(5)).Result;
+            Assert.Contains("Accepted", answer);
+            run.Cs.Dispose();
+
+            run.Rfid("TAG3");
+            run.Connector(2, ConnectorStateEnum.WaitingForCableInCar);
+            run.WaitNotification(15, "StartChargingMessage");
+        }
+
+        /// <summary>
+        /// Remote commands reach the event thread: a reservation is honoured and cancelled,
+        /// availability, TriggerMessage without a connector, a charging profile's limit, a remote
+        /// start without a connector id and UnlockConnector ending the session.
+        /// </summary>
+        [Fact]
+        public void RemoteCommandsChangeTheCharger()
+        {
+            using var run = new OperationsRun(null);
+            run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
+            string Cmd(string action, string json) => run.Cs.SendCommand(action, JObject.Parse(json), TimeSpan.FromSeconds(5)).Result;
+
+            Assert.Contains("Accepted", Cmd("ReserveNow", "{\"connectorId\":1,\"expiryDate\":\"2099-01-01T00:00:00Z\",\"idTag\":\"TAG3\",\"reservationId\":7}"));
+            run.WaitFrame(5, "StatusNotification", "\"status\":\"Reserved\"");
+            Assert.Contains("Rejected", Cmd("RemoteStartTransaction", "{\"idTag\":\"TAG1\"}"));
+            Assert.Contains("Accepted", Cmd("CancelReservation", "{\"reservationId\":7}"));
+            run.WaitFrame(5, "StatusNotification", "\"status\":\"Available\"");
+
+            Assert.Contains("Accepted", Cmd("ChangeAvailability", "{\"connectorId\":1,\"type\":\"Inoperative\"}"));
+            run.WaitFrame(5, "StatusNotification", "\"status\":\"Unavailable\"");
+            Assert.Contains("Accepted", Cmd("ChangeAvailability", "{\"connectorId\":1,\"type\":\"Operative\"}"));
+            run.WaitFrame(5, "StatusNotification", "\"status\":\"Available\"");
+
+            Assert.Contains("Accepted", Cmd("TriggerMessage", "{\"requestedMessage\":\"BootNotification\"}"));
+            run.WaitFrame(5, "BootNotification");
+
+            Assert.Contains("Accepted", Cmd("SetChargingProfile", "{\"connectorId\":1,\"csChargingProfiles\":{\"chargingProfileId\":1,\"stackLevel\":1," +
+                "\"chargingProfilePurpose\":\"TxDefaultProfile\",\"chargingProfileKind\":\"Absolute\",\"chargingSchedule\":{\"chargingRateUnit\":\"A\"," +
+                "\"chargingSchedulePeriod\":[{\"startPeriod\":0,\"limit\":10}]}}}"));
+            Assert.Contains("Accepted", Cmd("RemoteStartTransaction", "{\"idTag\":\"TAG1\"}"));
+            run.Connector(2, ConnectorStateEnum.WaitingForCableInCar);
+            run.WaitNotification(5, "StartChargingMessage");
+            run.Connector(4, ConnectorStateEnum.Charging);
+            run.WaitFrame(10, "StartTransaction", "TAG1");
+            // The profile's limit applies once the session runs.
+            if (!run.Notifications.Any(n => n.Contains("\"target\":10")))
+                run.WaitNotification(5, "\"target\":10");
+
+            Assert.Contains("Unlocked", Cmd("UnlockConnector", "{\"connectorId\":1}"));
+            Assert.Contains("\"reason\":\"UnlockCommand\"", run.WaitFrame(10, "StopTransaction"));
+        }
+
+        /// <summary>
+        /// Modbus TCP: the status registers read; a start written as an id tag, the setpoint, the
+        /// fallback current, the departure time, the system time and the stop take effect.
+        /// </summary>
+        [Fact]
+        public void ModbusWritesTakeEffect()
+        {
+            using var run = new OperationsRun(null);
+            run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
+            Assert.NotEqual(0, run.Modbus(4, 1000, 2)[0]);
+            var status = run.Modbus(4, 50, 1)[0];
+
+            run.Modbus(16, 12, 5, 0x5441, 0x4731, 0, 0, 0);
+            run.WaitFrame(5, "Authorize", "TAG1");
+            run.Connector(2, ConnectorStateEnum.WaitingForCableInCar);
+            run.WaitNotification(5, "StartChargingMessage");
+            run.Connector(4, ConnectorStateEnum.Charging);
+            run.WaitFrame(10, "StartTransaction", "TAG1");
+            Assert.NotEqual(status, run.Modbus(4, 50, 1)[0]);
+
+            run.Modbus(16, 4, 2, OperationsRun.FloatWords(8));
+            run.WaitNotification(5, "\"target\":8");
+            run.Modbus(16, 8, 2, OperationsRun.FloatWords(7));
+            run.WaitNotification(5, "\"target\":7");
+
+            long departure = DateTimeOffset.UtcNow.AddHours(5).ToUnixTimeSeconds();
+            run.Modbus(16, 20, 4, 0, 0, (ushort)(departure >> 16), (ushort)departure);
+            System.Threading.Thread.Sleep(500);
+            var words = run.Modbus(4, 36, 4);
+            Assert.Equal(departure, ((long)words[2] << 16) | words[3]);
+            run.Modbus(16, 1002, 4, 0, 0, 0x6000, 0);
+            run.WaitLog(5, $"inch-priv time {0x60000000}");
+
+            run.Modbus(16, 10, 2, 0, 1);
+            run.WaitFrame(10, "StopTransaction");
+        }
+
+        /// <summary>
+        /// With power management on, Operations reports its charging connector to the PM service
+        /// (019), which gives it the cluster's 10 A as the connector's setpoint.
+        /// </summary>
+        [Fact]
+        public void PowerManagementLimitIsApplied()
+        {
+            using var run = new OperationsRun(s => s.PowerManagement.PrimaryMaster.IsEnabled = true);
+            File.WriteAllText("config/zenvibex/PowerManagement_ClusterSettings_v7.json", "{\"IsEnabled\":true,\"Slaves\":[]}");
+            File.WriteAllText("config/zenvibex/PowerManagement_BuildingPowerSupplyLimitsSettings_v7.json", "{\"MaxBuildingCurrentL1\":10,\"MaxBuildingCurrentL2\":10," +
+                "\"MaxBuildingCurrentL3\":10,\"MaxClusterCurrentL1\":10,\"MaxClusterCurrentL2\":10,\"MaxClusterCurrentL3\":10}");
+            run.StartProgram("Zenvibex.Charging.PowerManagement.Service", "-T", "Console");
+            run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
+
+            run.Rfid("TAG1");
+            run.Connector(2, ConnectorStateEnum.WaitingForCableInCar);
+            run.WaitNotification(5, "StartChargingMessage");
+            run.Connector(4, ConnectorStateEnum.Charging);
+            run.Meter(16, 1000000);
+            run.WaitFrame(10, "StartTransaction", "TAG1");
+            // Applied once the initial charging period is over; received at once.
+            run.WaitLog(15, "10 A from SmartCluster");
+        }
+
+        /// <summary>G6P: two EVSEs start; a card swiped after the cable went into connector 2 charges there.</summary>
+        [Fact]
+        public void G6PChargesOnConnector2()
+        {
+            using var run = new OperationsRun(null, "--model", "G6P");
+            run.Send("{\"driver\":\"EnergyMeterDispatcher\",\"evseId\":2,\"frequency\":50,\"voltage\":{\"L1\":230,\"L2\":230,\"L3\":230}}");
+            run.Send("{\"driver\":\"ConnectorsController\",\"id\":2,\"cableStatus\":0,\"status\":1}");
+            run.WaitFrame(20, "StatusNotification", "\"connectorId\":2", "\"status\":\"Available\"");
+            run.Send("{\"driver\":\"ConnectorsController\",\"id\":2,\"cableStatus\":2,\"status\":2}");
+            System.Threading.Thread.Sleep(500);
+            run.Rfid("TAG1");
+            Assert.Contains("\"id\":2", run.WaitNotification(5, "StartChargingMessage"));
+            run.Send("{\"driver\":\"ConnectorsController\",\"id\":2,\"cableStatus\":4,\"status\":4}");
+            Assert.Contains("\"connectorId\":2", run.WaitFrame(10, "StartTransaction", "TAG1"));
         }
     }
 }

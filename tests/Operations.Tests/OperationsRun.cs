@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using Stubs.CentralSystem;
@@ -19,8 +18,9 @@ namespace Operations.Tests
     }
 
     /// <summary>
-    /// Operations' Main on a thread, in a temporary current directory, beside the central system
-    /// stand-in; the board is driven through the fake drivers' WebSocket (37939).
+    /// Operations in its own process, in a temporary current directory, beside the central system
+    /// stand-in; the board is driven through the fake drivers' WebSocket (37939). The programs'
+    /// console goes to Log and, at the end, to operations.log there.
     /// </summary>
     internal sealed class OperationsRun : IDisposable
     {
@@ -29,7 +29,7 @@ namespace Operations.Tests
         private ClientWebSocket _fake = new ClientWebSocket();
         private readonly List<string> _frames = new List<string>();
         public readonly CentralSystemServer Cs = new CentralSystemServer(CsPort);
-        public readonly Thread Main;
+        public readonly System.Diagnostics.Process Main;
 
         public OperationsRun(Action<ChargePointSettings> configure, params string[] args)
         {
@@ -51,15 +51,17 @@ namespace Operations.Tests
             ChargePointSettingsProvider.ForceSaveAll(settings, "cfg");
             Directory.CreateDirectory("config/zenvibex");
             foreach (var file in Directory.GetFiles("cfg", "Operations_*Authorization*").Concat(Directory.GetFiles("cfg", "Operations_CentralSystem*"))
-                         .Concat(configure == null ? new string[0] : Directory.GetFiles("cfg", "Operations_*").Where(f => !f.Contains("Evses"))))
+                         .Concat(configure == null ? new string[0] : Directory.GetFiles("cfg", "Operations_*").Where(f => !f.Contains("Evses"))).Distinct())
                 File.Copy(file, Path.Combine("config/zenvibex", Path.GetFileName(file)));
             ChargePointSettingsProvider.Reset();
 
             Cs.AcceptedIdTags.Add("TAG1");
             Cs.Start();
-            var mainArgs = args.Concat(new[] { "--useFakeDrivers", "--model", "G7", "-T", "Null" }).ToArray();
-            Main = new Thread(() => Assembly.Load("Zenvibex.Charging.ChargePoint.Operations").EntryPoint.Invoke(null, new object[] { mainArgs }));
-            Main.Start();
+            var mainArgs = args.Concat(new[] { "--useFakeDrivers", "-T", "Console", "-L", "Verbose" }).ToArray();
+            if (!mainArgs.Contains("--model"))
+                mainArgs = mainArgs.Concat(new[] { "--model", "G7" }).ToArray();
+            // Main in its own process: the program's providers are process-wide singletons.
+            Main = StartProgram("Zenvibex.Charging.ChargePoint.Operations", mainArgs);
 
             for (int i = 0; i < 100 && _fake.State != WebSocketState.Open; i++)
             {
@@ -85,7 +87,7 @@ namespace Operations.Tests
         /// <summary>Phase current in A and the meter reading (mWh).</summary>
         public void Meter(float current, ulong meterValue) =>
             Send("{\"driver\":\"EnergyMeterDispatcher\",\"evseId\":1,\"frequency\":50,\"voltage\":{\"L1\":230,\"L2\":230,\"L3\":230}," +
-                 $"\"current\":{{\"L1\":{current},\"L2\":{current},\"L3\":{current},\"N\":0}},\"meterValue\":{{\"L1\":0,\"L2\":0,\"L3\":0,\"Total\":{meterValue}}}}}");
+                 "\"powerFactor\":{\"L1\":1,\"L2\":1,\"L3\":1,\"Total\":1}," + $"\"current\":{{\"L1\":{current},\"L2\":{current},\"L3\":{current},\"N\":0}},\"meterValue\":{{\"L1\":0,\"L2\":0,\"L3\":0,\"Total\":{meterValue}}}}}");
 
         /// <summary>The next frame from the charge point that contains all the texts.</summary>
         public string WaitFrame(int seconds, params string[] texts)
@@ -102,6 +104,43 @@ namespace Operations.Tests
 
         public IEnumerable<string> SeenFrames => _frames;
 
+        public readonly List<string> Notifications = new List<string>();
+        public readonly List<string> Log = new List<string>();
+
+        /// <summary>Waits for a line of the program's console log holding the text.</summary>
+        public string WaitLog(int seconds, string text)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(100))
+                lock (Log)
+                    if (Log.FirstOrDefault(l => l != null && l.Contains(text)) is string line)
+                        return line;
+            throw new TimeoutException("no log line with " + text);
+        }
+
+        /// <summary>One Modbus TCP request to 37933 (function, start, count or value, data words); the reply's words.</summary>
+        public ushort[] Modbus(byte function, int start, int count, params ushort[] words)
+        {
+            using var client = new System.Net.Sockets.TcpClient("127.0.0.1", 37933);
+            var pdu = new List<byte> { function, (byte)(start >> 8), (byte)start, (byte)(count >> 8), (byte)count };
+            if (function == 16)
+                pdu.Add((byte)(2 * words.Length));
+            pdu.AddRange(words.SelectMany(w => new[] { (byte)(w >> 8), (byte)w }));
+            var frame = new byte[] { 0, 1, 0, 0, (byte)((pdu.Count + 1) >> 8), (byte)(pdu.Count + 1), 1 }.Concat(pdu).ToArray();
+            var stream = client.GetStream();
+            stream.Write(frame);
+            var reply = new byte[260];
+            int n = stream.Read(reply);
+            Assert.Equal(function, reply[7]);
+            return function != 3 && function != 4 ? new ushort[0]
+                : Enumerable.Range(0, reply[8] / 2).Select(i => (ushort)((reply[9 + 2 * i] << 8) | reply[10 + 2 * i])).ToArray();
+        }
+
+        public static ushort[] FloatWords(float value)
+        {
+            int bits = BitConverter.SingleToInt32Bits(value);
+            return new[] { (ushort)(bits >> 16), (ushort)bits };
+        }
+
         /// <summary>The next message of the fake drivers that contains the text.</summary>
         public string WaitNotification(int seconds, string text)
         {
@@ -111,13 +150,36 @@ namespace Operations.Tests
             {
                 var result = _fake.ReceiveAsync(buffer, cancel.Token).Result;
                 var message = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                Notifications.Add(message);
                 if (message.Contains(text))
                     return message;
             }
         }
 
+        /// <summary>Starts a program of the build in the current directory; its console goes to Log.</summary>
+        public System.Diagnostics.Process StartProgram(string assembly, params string[] args)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, assembly + ".dll"));
+            foreach (var arg in args)
+                start.ArgumentList.Add(arg);
+            var process = System.Diagnostics.Process.Start(start);
+            process.OutputDataReceived += (_, e) => { lock (Log) Log.Add(e.Data); };
+            process.BeginOutputReadLine();
+            _programs.Add(process);
+            return process;
+        }
+
+        private readonly List<System.Diagnostics.Process> _programs = new List<System.Diagnostics.Process>();
+
+        public bool Join(TimeSpan timeout) => Main.WaitForExit(timeout);
+
         public void Dispose()
         {
+            foreach (var program in _programs.Where(p => !p.HasExited))
+                program.Kill();
+            lock (Log)
+                File.WriteAllLines("operations.log", Log.Where(l => l != null));
             _fake.Dispose();
             Cs.Dispose();
             Directory.SetCurrentDirectory(_oldDir);

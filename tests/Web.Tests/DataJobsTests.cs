@@ -13,6 +13,7 @@ namespace Web.Tests
         {
             var auth = "?auth=" + Login();
             var userId = (long)Api(HttpMethod.Post, "evUser" + auth, ("firstName", "Ana"), ("lastName", "Novak")).Json["evUser"]["userId"];
+            Assert.NotEqual(0L, userId);
             Assert.Equal(1103, (int)Api(HttpMethod.Post, "evUser" + auth, ("firstName", "Ana"), ("lastName", "Novak")).Json["errorCode"]);
             Api(HttpMethod.Post, "evUserVehicle" + auth, ("userId", userId.ToString()), ("brandName", "Zeta"));
             var identification = Api(HttpMethod.Post, "evUserIdentification" + auth, ("userId", userId.ToString()),

@@ -69,7 +69,7 @@ namespace Web.Tests
 
             Directory.CreateDirectory("app/share/zenvibex/cultures");
             Raw(HttpMethod.Post, "/api/culture/sl-SI" + auth, Encoding.UTF8.GetBytes("{\"Messages\":{\"LangName\":\"Slovenscina\"}}"), "application/json");
-            Assert.Equal("Slovenscina", (string)Api(HttpMethod.Get, "culture").Json.Single()["title"]);
+            Assert.Equal("Slovenscina", (string)Api(HttpMethod.Get, "culture/sl-SI").Json["Messages"]["LangName"]);
             Api(HttpMethod.Delete, "culture/sl-SI" + auth);
             Assert.Empty(Api(HttpMethod.Get, "culture").Json);
 

@@ -63,9 +63,8 @@ CREATE TABLE userVehicle (
     `deleted` BOOLEAN NOT NULL DEFAULT 0
 );
 
--- The default user 0 and its vehicle 1: a session whose user is unknown or has no vehicle takes
--- vehicle of user 0 (012 Evse); upgrades 7 to 8 and 10 to 11 set its range and capacity.
-INSERT INTO user (userId, firstName, lastName, blocked, insertedTime) VALUES (0, 'Default', 'User', 0, datetime());
+-- The default vehicle 1 of user 0 (no user row: userId 0 means a new user to 008 EVUser): a session
+-- whose user is unknown or has no vehicle takes it (012 Evse); upgrades 7 to 8 and 10 to 11 set its range and capacity.
 INSERT INTO userVehicle (userVehicleId, userId, brandName, modelName, modelVersionName, hasCustomSettings, minCurrent, maxCurrent,
     numberOfPhases, maximumRange, batteryCapacity, supportsIEC15118, preferredChargingStandard, kmPerKWh, insertedTime, insertedByOperatorId)
     VALUES (1, 0, 'Default', 'Default', 'Default', 0, 6, 32, 3, 580, 100, 0, 0, 5.8, datetime(), 0);

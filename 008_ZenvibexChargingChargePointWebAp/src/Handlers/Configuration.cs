@@ -143,7 +143,7 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
 
         public HttpResponse DeleteRootCA(HttpRequest request, Query query)
         {
-            var path = query.IdAsString == null ? null : Path.Combine(Const.SslRootCaDir, Path.GetFileName(query.IdAsString) + ".pem");
+            var path = IdOf(query) == null ? null : Path.Combine(Const.SslRootCaDir, Path.GetFileName(IdOf(query)) + ".pem");
             if (path == null || !File.Exists(path))
             {
                 return BuildErrorResponse(1006, "Nonexistent ID");

@@ -21,12 +21,12 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
         {
             Directory.CreateDirectory(Const.CulturesStateDir);
             var cultures = CultureProvider.List();
-            if (query.IdAsString == null)
+            if (IdOf(query) == null)
             {
                 return BuildGetResponse(cultures.Select(c => new culture { id = c.Id, title = c.Messages.LangName }).ToArray());
             }
 
-            var found = cultures.FirstOrDefault(c => c.Id == query.IdAsString);
+            var found = cultures.FirstOrDefault(c => c.Id == IdOf(query));
             return found == null ? BuildGetResponse() : BuildGetResponse(CultureDescription.FromCulture(found));
         }
 
@@ -35,25 +35,25 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
         /// </summary>
         public HttpResponse Post(HttpRequest request, Query query)
         {
-            if (query.IdAsString == null)
+            if (IdOf(query) == null)
             {
                 return BuildErrorResponse(1201, "Missing ID");
             }
 
             var description = JsonHelper.Deserialize<CultureDescription>(request.ReadContentAsString());
             Directory.CreateDirectory(Const.CulturesStateDir);
-            CultureProvider.Save(description.ToCulture(query.IdAsString));
+            CultureProvider.Save(description.ToCulture(IdOf(query)));
             return BuildSuccessResponse(0);
         }
 
         public HttpResponse Delete(HttpRequest request, Query query)
         {
-            if (query.IdAsString == null)
+            if (IdOf(query) == null)
             {
                 return BuildErrorResponse(1201, "Missing ID");
             }
 
-            CultureProvider.Delete(query.IdAsString);
+            CultureProvider.Delete(IdOf(query));
             return BuildSuccessResponse(0);
         }
     }

@@ -88,13 +88,13 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
         /// </summary>
         public HttpResponse DeleteClusterSlave(HttpRequest request, Query query)
         {
-            if (query.IdAsString == null)
+            if (IdOf(query) == null)
             {
                 return BuildErrorResponse(2003, "Missing serialNumber");
             }
             try
             {
-                _pms.CallMasterSync<RemoveClusterSlaveResponse>(new RemoveClusterSlaveRequest { SerialNumber = query.IdAsString });
+                _pms.CallMasterSync<RemoveClusterSlaveResponse>(new RemoveClusterSlaveRequest { SerialNumber = IdOf(query) });
                 return BuildSuccessResponse(0);
             }
             catch (IOException)

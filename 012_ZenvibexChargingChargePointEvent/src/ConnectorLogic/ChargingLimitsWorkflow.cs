@@ -551,7 +551,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.ConnectorLogic
         private void CheckMeasuredCurrent()
         {
             // Don't measure current if car is not in state "Waiting for charging to start" and "Charging"
-            if (_connector.Status.State != ConnectorStateEnum.Occupied)
+            if (_connector.Status.State != ConnectorStateEnum.WaitingForCarToStart && _connector.Status.State != ConnectorStateEnum.Charging)
             {
                 return;
             }

@@ -266,7 +266,8 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.Pfc
                 UserId = e.Data.UserId,
                 UserIdentificationId = e.Data.UserIdentificationId
             };
-            ActiveConnector.Id = e.Data.ConnectorId;
+            // A connector whose cable is already in the socket keeps precedence, as in SendStartCharging.
+            ActiveConnector.Id ??= e.Data.ConnectorId;
 
             AuthorizationAcceptedActions();
 

@@ -200,13 +200,6 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 		{
 			Console.WriteLine($"StateChange: {state} Level: {uiLevel}");
 
-			// Until the event thread has produced a snapshot there is no charger data to attach,
-			// so nothing is sent or cached.
-			if (EventThreadState == null)
-			{
-				return;
-			}
-
 			var appStateChange = new AppStateChange
 			{
 				AppId = _appId,

@@ -20,21 +20,43 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 
 		/// <summary>
 		/// The event thread names its triggers after the charger's states, the charge point
-		/// workflow after its screens. An event-thread trigger listed here is offered to the
-		/// workflow as these triggers, the first one it permits being applied.
+		/// workflows (single charger, multi charger, authentication) after their screens. A trigger
+		/// listed here is offered to each workflow as these triggers, the first one it permits being
+		/// applied.
 		/// </summary>
 		private static readonly Dictionary<GuiTrigger, GuiTrigger[]> WorkflowTriggers = new Dictionary<GuiTrigger, GuiTrigger[]>
 		{
-			[GuiTrigger.EVSE_Preparing] = new[] { GuiTrigger.CablePlugged, GuiTrigger.ChargerPlugged },
-			[GuiTrigger.EVSE_ChargingStarted] = new[] { GuiTrigger.ChargingStarted },
+			[GuiTrigger.ChargePointStarted] = new[] { GuiTrigger.Start },
+			[GuiTrigger.EVSE_Preparing] = new[] { GuiTrigger.CablePlugged, GuiTrigger.ChargerPlugged, GuiTrigger.DetectCable },
+			[GuiTrigger.EVSE_ChargingStarted] = new[] { GuiTrigger.ChargingStarted, GuiTrigger.CarConnected },
 			[GuiTrigger.EVSE_ChargingResumed] = new[] { GuiTrigger.ChargerResumed },
 			[GuiTrigger.EVSE_ChargingSuspendedByEv] = new[] { GuiTrigger.ChargerSuspendedEv },
 			[GuiTrigger.EVSE_ChargingSuspendedByEvse] = new[] { GuiTrigger.ChargerSuspendedEvse },
-			[GuiTrigger.EVSE_ChargingStopped] = new[] { GuiTrigger.ChargerStopped },
-			[GuiTrigger.EVSE_Available] = new[] { GuiTrigger.ChargerUnplugged },
-			[GuiTrigger.EVSE_Faulted] = new[] { GuiTrigger.ToFaulted },
-			[GuiTrigger.Auth_AuthorizationAccepted] = new[] { GuiTrigger.UserAuthorized },
+			[GuiTrigger.EVSE_ChargingStopped] = new[] { GuiTrigger.ChargerStopped, GuiTrigger.FinishCleanUp },
+			[GuiTrigger.EVSE_ChargingFinishing] = new[] { GuiTrigger.ChargerStopped, GuiTrigger.FinishCleanUp },
+			[GuiTrigger.EVSE_Available] = new[] { GuiTrigger.ChargerUnplugged, GuiTrigger.Stop },
+			[GuiTrigger.EVSE_Faulted] = new[] { GuiTrigger.ToFaulted, GuiTrigger.LidOpen },
+			[GuiTrigger.Auth_WaitingForAuthResponse] = new[] { GuiTrigger.Authenticate, GuiTrigger.AuthenticationStarted },
+			[GuiTrigger.Auth_AuthorizationAccepted] = new[] { GuiTrigger.UserAuthorized, GuiTrigger.AuthorizationAccepted, GuiTrigger.Authenticated },
+			[GuiTrigger.Auth_AuthorizationFailed] = new[] { GuiTrigger.CardNotWorking, GuiTrigger.AuthenticationTimeout },
+			[GuiTrigger.AuthTimedOut] = new[] { GuiTrigger.AuthenticationTimeout },
+			[GuiTrigger.PFC_WaitingForCableInCar] = new[] { GuiTrigger.CablePlugged, GuiTrigger.DetectCable },
 			[GuiTrigger.PFC_WaitingForCarToStart] = new[] { GuiTrigger.CablePluggedInCar },
+		};
+
+		/// <summary>
+		/// The payment service's triggers as the payment workflow names them. The payment workflow
+		/// gets only these, so a charging session without payment never opens the payment screens.
+		/// </summary>
+		private static readonly Dictionary<GuiTrigger, GuiTrigger> PaymentWorkflowTriggers = new Dictionary<GuiTrigger, GuiTrigger>
+		{
+			[GuiTrigger.Payment_CheckingConnector] = GuiTrigger.StartSessionConfirmed,
+			[GuiTrigger.Payment_PreauthorizationRunning] = GuiTrigger.PaymentRequested,
+			[GuiTrigger.Payment_WaitingForChargingStartedOnSatellite] = GuiTrigger.PreparationStarted,
+			[GuiTrigger.Payment_ChargingStarted] = GuiTrigger.ChargingStarted,
+			[GuiTrigger.Payment_Error] = GuiTrigger.ApplicationError,
+			[GuiTrigger.Payment_StartChargingTimeout] = GuiTrigger.ApplicationError,
+			[GuiTrigger.Payment_PreauthCanceled] = GuiTrigger.UserClosedPaymentUi,
 		};
 
 		private readonly GuiCommunicator _guiCommunicator;
@@ -100,6 +122,10 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 				// the cancel trigger.
 				case GuiTriggerEvent authEvent when authEvent.GuiTrigger == GuiTrigger.AuthenticationCancelled:
 					_internalQueue.Enqueue(new AuthenticationCancelledInternalEvent());
+					break;
+				// After the starting connector status the Duo shows its main status screen again.
+				case GuiTriggerEvent nextEvent when nextEvent.GuiTrigger == GuiTrigger.Next:
+					_guiCommunicator.SendStateChange(ChargerState.Online, UiLevel.ChargePoint, nextEvent.Data);
 					break;
 				case UserClosedPaymentUiEvent _:
 					PaymentServiceProvider.GetService().UserClosedPaymentUi();
@@ -169,6 +195,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 		private void StopCharging(StopChargingUiEvent evt)
 		{
 			_internalQueue.Enqueue(new StopChargingInternalEvent(evt.EvseId, ChargingSessionStopReason.Local));
+			_guiCommunicator.CloseLevel(UiLevel.UserAuthorization);
 		}
 
 		private void MakeTransitionDueToInternalEvent(GuiTriggerEvent guiTriggerEvent)
@@ -189,7 +216,10 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 					// event refers to.
 					UpdateActiveEvse(guiTriggerEvent.Data);
 
-					if (ApplyWorkflowTrigger(guiTriggerEvent.GuiTrigger) == TransitionResult.Applied)
+					// Once the charge point has started, its workflow's state replaces the first
+					// screen even when the workflow stays where it started.
+					if (ApplyWorkflowTrigger(guiTriggerEvent.GuiTrigger, _workflow.ApplyTrigger) == TransitionResult.Applied
+						|| guiTriggerEvent.GuiTrigger == GuiTrigger.ChargePointStarted)
 					{
 						_guiCommunicator.SendStateChange(_workflow.CurrentState, UiLevel.ChargePoint, guiTriggerEvent.Data);
 					}
@@ -197,7 +227,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 					// The same trigger is offered to all three workflows. Each workflow reacts
 					// only to its own triggers, and every one that applies updates its own UI
 					// level.
-					if (_authWorkflow.ApplyTrigger(guiTriggerEvent) == TransitionResult.Applied)
+					if (ApplyWorkflowTrigger(guiTriggerEvent.GuiTrigger, t => _authWorkflow.ApplyTrigger(new GuiTriggerEvent(t, guiTriggerEvent.Data))) == TransitionResult.Applied)
 					{
 						// WaitingForAuth is the idle auth state, so the auth overlay is closed
 						// rather than shown.
@@ -211,7 +241,19 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 						}
 					}
 
-					if (_paymentWorkflow.ApplyTrigger(guiTriggerEvent) == TransitionResult.Applied)
+					// A card accepted while charging asks whether to stop that EVSE's charging; the
+					// answer (a stop request or Cancel) closes the question.
+					if (guiTriggerEvent.GuiTrigger == GuiTrigger.AuthAcceptedWhileCharging)
+					{
+						_guiCommunicator.SendStateChange(ChargerState.ChargingStopConfirmation, UiLevel.UserAuthorization, guiTriggerEvent.Data);
+					}
+					else if (guiTriggerEvent.GuiTrigger == GuiTrigger.BackFromStopCharging)
+					{
+						_guiCommunicator.CloseLevel(UiLevel.UserAuthorization);
+					}
+
+					if (PaymentWorkflowTriggers.TryGetValue(guiTriggerEvent.GuiTrigger, out var paymentTrigger)
+						&& _paymentWorkflow.ApplyTrigger(new GuiTriggerEvent(paymentTrigger, guiTriggerEvent.Data)) == TransitionResult.Applied)
 					{
 						if (_paymentWorkflow.CurrentState == ChargerState.WaitingForUserToClosePaymentUi)
 						{
@@ -230,14 +272,14 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 			}
 		}
 
-		private TransitionResult ApplyWorkflowTrigger(GuiTrigger trigger)
+		private static TransitionResult ApplyWorkflowTrigger(GuiTrigger trigger, Func<GuiTrigger, TransitionResult> applyTrigger)
 		{
 			if (!WorkflowTriggers.TryGetValue(trigger, out var workflowTriggers))
 			{
-				return _workflow.ApplyTrigger(trigger);
+				return applyTrigger(trigger);
 			}
 
-			return workflowTriggers.Any(t => _workflow.ApplyTrigger(t) == TransitionResult.Applied)
+			return workflowTriggers.Any(t => applyTrigger(t) == TransitionResult.Applied)
 				? TransitionResult.Applied
 				: TransitionResult.ForbiddenTrigger;
 		}

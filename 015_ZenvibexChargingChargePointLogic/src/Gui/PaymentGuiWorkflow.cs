@@ -48,6 +48,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
                 GuiTrigger.ApplicationError => ChargerState.SessionEnded,
                 GuiTrigger.ChargingStarted => ChargerState.ChargingInProgress,
                 GuiTrigger.FinishingStarted => ChargerState.ChargingFinishing,
+                GuiTrigger.UserClosedPaymentUi => ChargerState.WaitingForUserToClosePaymentUi,
                 _ => null
             };
 

@@ -254,12 +254,14 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
                 .Permit(GuiTrigger.ChargerUnplugged, ChargerState.PlugEvConnectionLost)
                 .Permit(GuiTrigger.ChargerRemoteUnplugged, ChargerState.PlugEvConnectionLost)
                 .Permit(GuiTrigger.ChargerPlugged, ChargerState.PlugEvConnectionLost)
-                .Ignore(GuiTrigger.ChargerStoppedRemotely);
+                .Ignore(GuiTrigger.ChargerStoppedRemotely)
+                .Permit(GuiTrigger.ResetScreenSaver, ChargerState.Available);
                 
             _workflow.Configure(ChargerState.PlugEvConnectionLost)
                 .Ignore(GuiTrigger.ChargerUnplugged)
                 .Ignore(GuiTrigger.ChargerRemoteUnplugged)
                 .Ignore(GuiTrigger.ChargerPlugged)
+                .Permit(GuiTrigger.ResetScreenSaver, ChargerState.Available)
                 .SubstateOf(ChargerState.Plugging);
 
             // SoftWarning and Faulted sit outside the Preparing tree, so only the triggers listed
@@ -267,7 +269,8 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
             _workflow.Configure(ChargerState.SoftWarning)
                     .Permit(GuiTrigger.ChargerUnplugged, ChargerState.Preparing)
                     .Permit(GuiTrigger.ChargerRemoteUnplugged, ChargerState.Preparing)
-                    .Permit(GuiTrigger.ToFaulted, ChargerState.Faulted);
+                    .Permit(GuiTrigger.ToFaulted, ChargerState.Faulted)
+                    .Permit(GuiTrigger.AckFinished, ChargerState.Available);
 
             // Almost any charger event brings the display back to Preparing, which picks the right
             // screen again.

@@ -17,7 +17,6 @@ namespace Zenvibex.Charging.Common.BE
         RegistrationProcedure,
 
         // Other names for the members above.
-        NoAuth = None,
         Disabled = None,
         NotActive = None,
         RFID = Rfid,

@@ -11,7 +11,6 @@ namespace Zenvibex.Charging.Common.BE
         AC_1Phase,
 
         // Other names for the members above.
-        EVSupplyEnergyTransferMode = Fast,
         Normal = Smart,
         Scheduled = Smart,
         Pidr = Smart

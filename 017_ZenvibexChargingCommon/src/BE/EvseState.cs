@@ -23,7 +23,7 @@ namespace Zenvibex.Charging.Common.BE
         Absent = Unknown,
         NoVehicleConnected = Available,
         Unplugged = Available,
-        Session = Charging,
+        Session = Preparing,
         SuspendedEv = SuspendedEV,
         SuspendedEvse = SuspendedEVSE,
         PausedByEv = SuspendedEV,

@@ -20,7 +20,6 @@ namespace Zenvibex.Charging.Common.BE
         /// Backend validated the user's identity against its cache
         /// </summary>
         OcppCache,
-        Ocpp,
         RemoteStartList,
 
         // Other names for the members above.

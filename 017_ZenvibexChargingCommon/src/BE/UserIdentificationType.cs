@@ -11,7 +11,6 @@ namespace Zenvibex.Charging.Common.BE
         CarId,
         PlugAndCharge,
         CreditCard,
-        Paypass,
         IdToken,
         Local_Central,
         Local_IdTag,

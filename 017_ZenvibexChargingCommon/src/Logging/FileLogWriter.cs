@@ -4,7 +4,8 @@ using System.IO;
 namespace Zenvibex.Charging.Common.Logging
 {
     /// <summary>
-    /// Appends lines to log/zenvibex/{application}.log. When the flash is nearly full, lines are
+    /// Appends lines to log/zenvibex/{date}_{application}.log, dated by the writer's start as the
+    /// log download (026 LogResponseWriter) expects. When the flash is nearly full, lines are
     /// dropped and the flash-full callback gets the remaining free bytes.
     /// </summary>
     internal class FileLogWriter : ILogWriter
@@ -25,7 +26,7 @@ namespace Zenvibex.Charging.Common.Logging
             LoggingLevel = loggingLevel;
             _reportFlashFull = reportFlashFull;
             Directory.CreateDirectory(LogDirectory);
-            _path = Path.Combine(LogDirectory, application + ".log");
+            _path = Path.Combine(LogDirectory, DateTime.Now.ToString("yyyy-MM-dd") + "_" + application + ".log");
             _writer = new StreamWriter(new FileStream(_path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
         }
 

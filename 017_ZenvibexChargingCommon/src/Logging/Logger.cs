@@ -10,7 +10,6 @@ namespace Zenvibex.Charging.Common.Logging
     {
         private readonly ILogWriter _initialWriter;
         private readonly string _module;
-        private bool _hasIssues;
 
         internal Logger(ILogWriter writer, string module)
         {
@@ -25,11 +24,7 @@ namespace Zenvibex.Charging.Common.Logging
 
         public LoggingLevel LoggingLevel => _writer.LoggingLevel;
 
-        public bool HasIssues
-        {
-            get => _hasIssues;
-            set => _hasIssues = value;
-        }
+        public bool HasIssues { get; set; }
 
         public void Verbose(string message, params object[] args) => Write(LoggingLevel.Verbose, null, message, args);
         public void Debug(string message, params object[] args) => Write(LoggingLevel.Debug, null, message, args);

@@ -142,6 +142,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
         /// </summary>
         public bool StartCharging(ConnectorStateMachine stateMachine, bool shouldLockConnector)
         {
+            lock (_thisLock) _locked |= shouldLockConnector;
             _connectorsController.Server.Send(new StartChargingMessage { Id = ConnectorId, LockConnector = shouldLockConnector });
             return true;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Zenvibex.Charging.ChargePoint.Common.InternalEvents;
 using Zenvibex.Charging.ChargePoint.Settings;
@@ -28,15 +29,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
             server.Register("EnergyMeterDispatcher", Handle);
         }
 
-        public IDictionary<int, IEnergyMeter> GenerateMeters()
-        {
-            var meters = new Dictionary<int, IEnergyMeter>();
-            foreach (var (evseId, meter) in _meters)
-            {
-                meters[evseId] = meter;
-            }
-            return meters;
-        }
+        public IDictionary<int, IEnergyMeter> GenerateMeters() => _meters.ToDictionary(m => m.Key, m => (IEnergyMeter)m.Value);
 
         private JObject Handle(JObject request)
         {

@@ -1,28 +1,11 @@
 namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
 {
     /// <summary>
-    /// Simulated fan that keeps the state last switched to.
+    /// Simulated fan: the driver's fan, which keeps the state last switched to, with the fakes'
+    /// version.
     /// </summary>
-    internal class Fan : IFan
+    internal class Fan : Drivers.Fan, IFan
     {
-        private volatile bool _turnedOn;
-
-        public string GetDriverVersion() => "0";
-
-        public bool GetState() => _turnedOn;
-
-        public bool IsTurnedOn() => _turnedOn;
-
-        public bool TurnOn()
-        {
-            _turnedOn = true;
-            return true;
-        }
-
-        public bool TurnOff()
-        {
-            _turnedOn = false;
-            return true;
-        }
+        public new string GetDriverVersion() => "0";
     }
 }

@@ -1,6 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
+using System.Collections.Concurrent;
 using Newtonsoft.Json.Linq;
 using Zenvibex.Charging.ChargePoint.Common.InternalEvents;
 using Zenvibex.Charging.Common.BE;
@@ -13,8 +12,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
     /// </summary>
     internal class NfcRfidReader : INfcRfidReader
     {
-        private readonly object _eventsLock = new object();
-        private readonly List<InternalEvent> _events = new List<InternalEvent>();
+        private readonly ConcurrentQueue<InternalEvent> _events = new ConcurrentQueue<InternalEvent>();
 
         public NfcRfidReader(Server server)
         {
@@ -26,18 +24,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
         /// <summary>
         /// Returns events oldest first, or null when none are queued.
         /// </summary>
-        public InternalEvent PollEvent()
-        {
-            lock (_eventsLock)
-            {
-                if (_events.Count == 0)
-                    return null;
-
-                var e = _events.First();
-                _events.RemoveAt(0);
-                return e;
-            }
-        }
+        public InternalEvent PollEvent() => _events.TryDequeue(out var e) ? e : null;
 
         private JObject Handle(JObject request)
         {
@@ -52,10 +39,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
                     return response;
                 }
 
-                lock (_eventsLock)
-                {
-                    _events.Add(new RfidCardSwipedInternalEvent(new IdTag(idTag)));
-                }
+                _events.Enqueue(new RfidCardSwipedInternalEvent(new IdTag(idTag)));
             }
             catch (Exception exception)
             {

@@ -42,6 +42,7 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations
             [nameof(ChargerState.WaitingForCard)] = "Auth_AuthorizationFailed",
             [nameof(ChargerState.AuthenticationServiceUnavailable)] = "Auth_AuthorizationFailed",
             [nameof(ChargerState.WaitingForBlueApp)] = "Login_App",
+            [nameof(ChargerState.ChargingStopConfirmation)] = "Charging_Stop",
         };
 
         /// <summary>
@@ -80,7 +81,8 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations
             [nameof(ChargerState.ChargingInProgress)] = "Payment_ChargingStarted",
             [nameof(ChargerState.ChargingFinishing)] = "Payment_ChargingStarted",
             [nameof(ChargerState.ChargingStopped)] = Misc + "TODOController",
-            [nameof(ChargerState.SessionEnded)] = Misc + "TODOController",
+            [nameof(ChargerState.SessionEnded)] = "Payment_Error",
+            [nameof(ChargerState.ChargingStopConfirmation)] = "Duo_Stop",
         };
 
         public OperationsScreenControllerFactory(ChargePointModel model) : base()

@@ -32,6 +32,7 @@ namespace Zenvibex.Charging.Gui.Presenter.ScreenControllers
                     text = c => c.Messages.AuthError_Blocked;
                     break;
                 case ChargingAuthorizationStatus.CardBlocked:
+                case ChargingAuthorizationStatus.LocallyBlocked:
                     text = c => c.Messages.AuthError_Blocked;
                     break;
                 case ChargingAuthorizationStatus.ConcurrentTx:
@@ -41,12 +42,15 @@ namespace Zenvibex.Charging.Gui.Presenter.ScreenControllers
                     text = c => c.Messages.AuthError_Expired;
                     break;
                 case ChargingAuthorizationStatus.Expired:
+                case ChargingAuthorizationStatus.ExpiredLocal:
                     text = c => c.Messages.AuthError_Expired;
                     break;
                 case ChargingAuthorizationStatus.InternalError:
                     text = c => c.Messages.AuthError_InternalError;
                     break;
                 case ChargingAuthorizationStatus.Invalid:
+                case ChargingAuthorizationStatus.LocallyInvalid:
+                case ChargingAuthorizationStatus.LocallyRejected:
                     text = c => c.Messages.AuthError_UnknownCard;
                     buttonText = c => c.Messages.AuthError_Button_Register;
                     buttonId = RegisterButtonId;

@@ -3,6 +3,8 @@
 // loopback at any path (ws://127.0.0.1:<port>/<anything>/<Identity>). OCPP-S: answers SOAP 1.2 POSTs
 // on the same port. Each CALL is answered from what it carries; every frame is printed; CS->CP
 // commands can be sent to the connected charge point (OCPP-J) or POSTed to its SOAP server.
+// Also the back end's file server: GET /files/<name> serves FilesDir/<name> (firmware images),
+// PUT /files/<name> stores the body there (diagnostics uploads).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -54,6 +56,8 @@ namespace Stubs.CentralSystem
         /// <summary>Every frame or SOAP body, prefixed "<< " received or ">> " sent.</summary>
         public BlockingCollection<string> Frames { get; } = new BlockingCollection<string>();
         public TextWriter Log { get; set; } = TextWriter.Null;
+        /// <summary>Folder behind /files/ (firmware to download, diagnostics uploaded).</summary>
+        public string FilesDir { get; set; } = "cs-files";
 
         public CentralSystemServer(int port)
         {
@@ -92,6 +96,8 @@ namespace Stubs.CentralSystem
             {
                 if (context.Request.IsWebSocketRequest)
                     await ServeWebSocket(context);
+                else if (context.Request.Url.AbsolutePath.StartsWith("/files/"))
+                    ServeFile(context);
                 else
                     ServeSoap(context);
             }
@@ -255,6 +261,25 @@ namespace Stubs.CentralSystem
         private JObject IdTagInfo(string idTag)
         {
             return new JObject { ["status"] = idTag != null && AcceptedIdTags.Contains(idTag) ? "Accepted" : "Invalid" };
+        }
+
+        private void ServeFile(HttpListenerContext context)
+        {
+            var path = Path.Combine(FilesDir, Path.GetFileName(context.Request.Url.AbsolutePath));
+            var method = context.Request.HttpMethod;
+            if (method == "PUT")
+            {
+                Directory.CreateDirectory(FilesDir);
+                using (var file = File.Create(path))
+                    context.Request.InputStream.CopyTo(file);
+            }
+            else if (File.Exists(path))
+                using (var file = File.OpenRead(path))
+                    file.CopyTo(context.Response.OutputStream);
+            else
+                context.Response.StatusCode = 404;
+            Print($"== {method} {path}: {(File.Exists(path) ? new FileInfo(path).Length + " bytes" : "not found")}");
+            context.Response.Close();
         }
 
         // ---------------------------------------------------------------- OCPP-S

@@ -28,9 +28,10 @@ namespace Stubs.CentralSystem
                     case "--interval": server.Interval = int.Parse(value); break;
                     case "--fail": foreach (var a in value.Split(',')) server.FailActions.Add(a); break;
                     case "--cp-soap": server.ChargePointSoapUrl = value; break;
+                    case "--files": server.FilesDir = value; break;
                     default:
                         Console.Error.WriteLine("usage: CentralSystem [--port 8180] [--ids TAG1,TAG2] [--boot Pending,Accepted] " +
-                                                "[--interval 300] [--fail Action,...] [--cp-soap http://127.0.0.1:8080/OCPP1.6/]");
+                                                "[--interval 300] [--fail Action,...] [--cp-soap http://127.0.0.1:8080/OCPP1.6/] [--files cs-files]");
                         return 2;
                 }
             }

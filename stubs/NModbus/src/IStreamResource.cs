@@ -6,12 +6,6 @@ namespace NModbus.IO
 {
     public interface IStreamResource : IDisposable
     {
-        int InfiniteTimeout { get; }
-
-        int ReadTimeout { get; set; }
-
-        int WriteTimeout { get; set; }
-
         void DiscardInBuffer();
 
         int Read(byte[] buffer, int offset, int count);

@@ -19,7 +19,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.ChargePointService.BE
 			_chargingProfile = chargingProfile;
 		}
 
-		public int ConnectorId { get { return _connectorId; } }
+		public int ConnectorId { get { return _connectorId; } set { _connectorId = value; } }
 		public IdTag IdTag { get { return _idTag; } }
 		public ChargingProfile ChargingProfile { get { return _chargingProfile; } }
 	}

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Concurrent;
+using Xunit;
+using Zenvibex.Charging.ChargePoint.EventThread.EventQueue;
+using Zenvibex.Charging.ChargePoint.Logic.Gui;
+using Zenvibex.Charging.ChargePoint.Services.PowerManagement;
+using Zenvibex.Charging.Common;
+using Zenvibex.Charging.Common.BE;
+using Zenvibex.Charging.Common.Comm;
+using Zenvibex.Charging.Common.PowerManagement;
+using Zenvibex.Charging.Common.PowerManagement.BE.Pmc;
+using Zenvibex.Charging.Gui.Common;
+using Zenvibex.Charging.Gui.Presenter;
+
+namespace Gui.Tests
+{
+    /// <summary>Operations' own GUI side (015 GuiController and its workflows) against the presenter.</summary>
+    [Collection("gui")]
+    public class GuiControllerTests
+    {
+        private readonly GuiFixture _gui;
+
+        public GuiControllerTests(GuiFixture gui) => _gui = gui;
+
+        private class NoMaster : IPowerManagementService
+        {
+            public bool IsPrimaryMasterConnected => false;
+            public bool IsSecondaryMasterConnected => false;
+            public event EventHandler<SetConnectorMaxOutputEventArgs> SetConnectorMaxOutput { add { } remove { } }
+            public event EventHandler<MeasureMaxCurrentEventArgs> MeasureMaxCurrent { add { } remove { } }
+            public void ReportStatusToMaster(ConnectorStatusData[] connectorStatuses) { }
+            public void ReportStatusToMaster(ConnectorShortStatusData[] connectorShortStatuses) { }
+            public void GetDepartureTimePrediction(IdTag idTag) { }
+            public TResponse CallMasterSync<TResponse>(RequestBase request) where TResponse : ResponseBase, new() => new();
+            public void Start() { }
+            public void Stop() { }
+            public void SwitchActive() { }
+        }
+
+        [Fact]
+        public void DuoController_SendsPreInitWithChargerData_AndJoinsEventThreadTriggers()
+        {
+            _gui.Begin(ChargePointModel.G6P);
+            PowerManagementServiceProvider.SetForTest(new NoMaster());
+            var queue = new BlockingCollection<GuiTriggerEvent>();
+            var focus = new GuiWorkflowFocus();
+            var communicator = new GuiCommunicator(new Client(new Uri("ws://localhost:37936"), "Gui"), TimeSpan.FromSeconds(5), AppId.Gui, null, queue);
+            var controller = new GuiController(communicator, new MultiChargerWorkflow(focus), focus, new MultiAuthenticationGuiWorkflow(),
+                new PaymentGuiWorkflow(), queue, InternalEventQueueProvider.GetQueueAccess());
+            try
+            {
+                controller.Start();
+                _gui.WaitActive("LoadingController");
+
+                // no event thread runs here, so the screens get no EVSEs to draw: only the controller is checked
+                controller.MakeChargePointStartedTransition();
+                GuiFixture.Wait(() => GuiFixture.Active == "Duo_Status", "Duo status");
+                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
+                GuiFixture.Wait(() => GuiFixture.Active == "Duo_WaitingForAuthResponse", "waiting for authorization");
+                Assert.Equal(ChargerState.CheckingAuthentication, controller.GetChargerState());
+            }
+            finally
+            {
+                controller.Stop(ChargePointStopReason.Reboot);
+            }
+        }
+    }
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+using Zenvibex.Charging.ChargePoint.Comm.CentralSystem;
+using Zenvibex.Charging.ChargePoint.Common;
+using Zenvibex.Charging.ChargePoint.DAL.Repositories;
+using Zenvibex.Charging.ChargePoint.Drivers;
+using Zenvibex.Charging.ChargePoint.Services;
+using Zenvibex.Charging.ChargePoint.Settings;
+using Zenvibex.Charging.Common.BE;
+using Zenvibex.Charging.Common.Modbus;
+using Zenvibex.Charging.Common.PowerManagement;
+
+namespace Services.Tests
+{
+    /// <summary>Any interface: records the calls, answers Answer(method) or the return type's default.</summary>
+    public class Stub : DispatchProxy
+    {
+        public readonly List<object[]> Calls = new List<object[]>();
+        public Func<MethodInfo, object> Answer = m => null;
+
+        protected override object Invoke(MethodInfo m, object[] args)
+        {
+            Calls.Add(args);
+            return Answer(m) ?? (m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null);
+        }
+
+        public static T Of<T>(Func<MethodInfo, object> answer = null)
+        {
+            var t = DispatchProxy.Create<T, Stub>();
+            if (answer != null)
+                ((Stub)(object)t).Answer = answer;
+            return t;
+        }
+    }
+
+    [Collection("core")]
+    public class MeterValuesTests
+    {
+        [Fact]
+        public void MeterValuesSendTheRegisterInWhAsStartTransactionDoes()
+        {
+            var old = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("services-tests").FullName);
+            ChargePointSettingsProvider.Reset();
+            var settings = ChargePointSettingsProvider.Settings;
+            settings.CentralSystem.Client.MeterValues.SampledData = new[] { MeasurandType.Energy_Active_Import_Register };
+            DriverProvider.InitialiseFake(settings, false);
+            var comm = Stub.Of<ICommHandler>();
+            // The meter counts mWh: 12,345,000 is 12345 Wh (StartTransaction's meterStart is Total / 1000).
+            var meter = Stub.Of<IEnergyMeter>(m => m.Name == "GetMeterValue" ? (new Phase3TotalUL { Total = 12_345_000 }, DataQuality.Good) : null);
+            using (var service = new EnergyMeterService(1, comm, Stub.Of<IPowerManagementService>(), Stub.Of<IInternalEventQueueAccess>(), meter,
+                       Stub.Of<ITemperatureSensor>(), Stub.Of<IModbusServer>(), null, Stub.Of<IEnergyConsumptionRepository>(), Stub.Of<IPowerRepository>()))
+                service.ReadAndSendMeasurements();
+
+            var call = (MeterValuesCall)((Stub)(object)comm).Calls.Single()[0];
+            var value = call.Request.MeterValue.Single().SampledValue.Single();
+            Assert.Equal("12345", value.Value);
+            Assert.Equal("Wh", value.Unit.ToString());
+            Directory.SetCurrentDirectory(old);
+            ChargePointSettingsProvider.Reset();
+        }
+    }
+}
