@@ -63,10 +63,16 @@ namespace Operations.Tests
             // Main in its own process: the program's providers are process-wide singletons.
             Main = StartProgram("Zenvibex.Charging.ChargePoint.Operations", mainArgs);
 
-            for (int i = 0; i < 100 && _fake.State != WebSocketState.Open; i++)
+            // A loaded machine may take long to start the program; stop both programs if it never serves.
+            for (int i = 0; i < 600 && _fake.State != WebSocketState.Open; i++)
             {
                 try { _fake.ConnectAsync(new Uri("ws://localhost:37939/"), CancellationToken.None).Wait(); }
                 catch (AggregateException) { _fake = new ClientWebSocket(); Thread.Sleep(100); }
+            }
+            if (_fake.State != WebSocketState.Open)
+            {
+                Dispose();
+                throw new TimeoutException("Operations did not serve its fake drivers");
             }
             // The meter shows mains voltage from the start, so the installation check passes.
             Meter(0, 1000000);
