@@ -93,7 +93,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                 Network = new Fakes.Network(),
                 NfcRfidReader = new Fakes.NfcRfidReader(server),
                 Plc = new Fakes.Plc(),
-                ServiceButton = new Fakes.ServiceButton(),
+                ServiceButton = new Fakes.ServiceButton(server),
                 TemperatureSensor = new Fakes.TemperatureSensor(server),
                 WatchdogFeeder = new Fakes.WatchdogFeeder(),
                 Wifi = new Fakes.Wifi(),

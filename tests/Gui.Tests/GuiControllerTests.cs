@@ -4,6 +4,7 @@ using Xunit;
 using Zenvibex.Charging.ChargePoint.EventThread.EventQueue;
 using Zenvibex.Charging.ChargePoint.Logic.Gui;
 using Zenvibex.Charging.ChargePoint.Services.PowerManagement;
+using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
 using Zenvibex.Charging.Common.Comm;
@@ -62,6 +63,39 @@ namespace Gui.Tests
             finally
             {
                 controller.Stop(ChargePointStopReason.Reboot);
+            }
+        }
+
+        private class Unplugged : IGuiWorkflowFocus
+        {
+            public int EvseId { get; set; } = 1;
+            public bool IsCharging => false;
+            public bool IsCablePluggedInCar => false;
+            public bool IsDepartureSelected => false;
+            public bool IsReserved => false;
+            public bool IsInFault => false;
+        }
+
+        [Fact]
+        public void CancelledAuthorization_WhileWaitingForCable_AsksForAuthenticationAgain()
+        {
+            var settings = new ChargePointSettings();
+            settings.Authorization.Type = AuthorizationType.Rfid;
+            ChargePointSettingsProvider.SetTestSettings(settings);
+            try
+            {
+                var workflow = new SingleChargerWorkflow(new Unplugged());
+                workflow.ApplyTrigger(GuiTrigger.CablePlugged);
+                workflow.ApplyTrigger(GuiTrigger.UserAuthorized);
+                Assert.Equal(ChargerState.WaitingForCable, workflow.CurrentState);
+
+                // the event thread's name for a cancelled authorization (the presenter's back button, a second swipe)
+                Assert.Equal(TransitionResult.Applied, workflow.ApplyTrigger(GuiTrigger.AuthDeferred));
+                Assert.Equal(ChargerState.Authenticated, workflow.CurrentState);
+            }
+            finally
+            {
+                ChargePointSettingsProvider.Reset();
             }
         }
     }

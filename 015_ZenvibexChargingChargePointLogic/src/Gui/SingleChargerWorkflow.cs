@@ -133,7 +133,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
             // State 1.1: Cable is not plugged in vehicle
             _workflow.Configure(ChargerState.WaitingForCable)
                 .SubstateOf(ChargerState.Starting)
-                .PermitIf(GuiTrigger.AuthenticationRequested, ChargerState.Authenticating, () => !IsPlugAndCharge(), "Requires Auth");
+                .PermitIf(GuiTrigger.AuthDeferred, ChargerState.Authenticating, () => !IsPlugAndCharge(), "Requires Auth");
 
             // State 1.2: Cable is plugged in vehicle
             _workflow.Configure(ChargerState.WaitingForCharging)
