@@ -1239,6 +1239,12 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                         // plug-and-charge token with the configured tag is used.
                         SessionToken sessionToken = _sessionTokenShell.Take();
 
+                        // Without one, only plug and charge starts a session, and not from the end of a stopped charge.
+                        if (sessionToken == null && (settings.Authorization.Type != AuthorizationType.PlugAndCharge || connectorStatus == ConnectorStateEnum.Finishing))
+                        {
+                            break;
+                        }
+
                         if (sessionToken == null)
                         {
                             sessionToken = new SessionToken {

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using Xunit;
+using Zenvibex.Charging.ChargePoint.Settings.Culture;
 using Zenvibex.Charging.Common;
+using Zenvibex.Charging.Common.BE;
 using Zenvibex.Charging.Gui.Common;
 using Zenvibex.Charging.Gui.Presenter.Operations;
 
@@ -35,6 +37,15 @@ namespace Gui.Tests
         {
             _gui.Begin(model);
             Assert.Throws<ArgumentException>(() => new OperationsScreenControllerFactory(model).Create(state, UiLevel.ChargePoint, AppId.Gui, null));
+        }
+
+        [Fact]
+        public void AuthError_ARemoteRefusalTheAuthorizationServiceGives_ShowsTheUnknownCardScreen()
+        {
+            _gui.Begin(ChargePointModel.G7);
+            _gui.State(nameof(ChargerState.WaitingForCard), UiLevel.UserAuthorization, new AuthGuiTriggerData(ChargingAuthorizationStatus.Other_IdTagNotDeactivated));
+
+            GuiFixture.Wait(() => _gui.Last?.Text.Contains(CultureProvider.Current.Messages.AuthError_UnknownCard) == true, "unknown card screen");
         }
 
         [Fact]

@@ -120,6 +120,29 @@ namespace Operations.Tests
         }
 
         /// <summary>
+        /// A remote stop stops the fake connector too, and its end of charging starts no session
+        /// without a new authorization.
+        /// </summary>
+        [Fact]
+        public void RemoteStopStartsNoUnauthorizedSession()
+        {
+            using var run = new OperationsRun(null);
+            run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
+            run.Rfid("TAG1");
+            run.Connector(2, ConnectorStateEnum.WaitingForCableInCar);
+            run.WaitNotification(5, "StartChargingMessage");
+            run.Connector(4, ConnectorStateEnum.Charging);
+            run.WaitFrame(10, "StartTransaction", "TAG1");
+            run.WaitFrame(10, "StatusNotification", "\"status\":\"Charging\"");
+
+            Assert.Contains("Accepted", run.Cs.SendCommand("RemoteStopTransaction", JObject.Parse("{\"transactionId\":1}"), TimeSpan.FromSeconds(5)).Result);
+            run.WaitFrame(10, "StopTransaction");
+            Assert.Contains($"\"state\":{(int)ConnectorStateEnum.Finishing}", run.WaitNotification(5, "SetStateMessage"));
+            run.Connector(4, ConnectorStateEnum.ChargingEnded);
+            Assert.Throws<TimeoutException>(() => run.WaitFrame(3, "StartTransaction"));
+        }
+
+        /// <summary>
         /// Modbus TCP: the status registers read; a start written as an id tag, the setpoint, the
         /// fallback current, the departure time, the system time and the stop take effect.
         /// </summary>

@@ -25,7 +25,6 @@ namespace Zenvibex.Charging.Common.BE
         Unknown,
         Inoperative,
         LocallyRejected,
-        Other_IdTagNotDeactivated,
         REJECTED,
 
         // Other names for the members above.
@@ -37,6 +36,7 @@ namespace Zenvibex.Charging.Common.BE
         CardBlocked = BlockedRemote,
         Expired = ExpiredRemote,
         Invalid = InvalidRemote,
+        Other_IdTagNotDeactivated = InvalidRemote,
         ConcurrentTx = ConcurrentNotAllowedRemote,
         Other_ConcurrentTx = ConcurrentNotAllowedRemote,
         CommunicationTimeout = RejectedSinceRemoteAuthorizationCommunicationFailed,

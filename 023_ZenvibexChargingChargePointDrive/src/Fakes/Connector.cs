@@ -166,7 +166,10 @@ namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
                 {
                     case ConnectorStateEnum.C:
                     case ConnectorStateEnum.D:
+                    case ConnectorStateEnum.Charging:
                     case ConnectorStateEnum.Suspended:
+                    case ConnectorStateEnum.SuspendedEV:
+                    case ConnectorStateEnum.SuspendedEVSE:
                     case ConnectorStateEnum.Finishing:
                     case ConnectorStateEnum.I:
                         _state.State = ConnectorStateEnum.Finishing;
@@ -179,7 +182,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
         }
 
         /// <summary>
-        /// Only charging states C and D may be suspended.
+        /// Only the charging states (C, D and Charging) may be suspended.
         /// </summary>
         public bool SuspendCharging()
         {
@@ -189,6 +192,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers.Fakes
                 {
                     case ConnectorStateEnum.C:
                     case ConnectorStateEnum.D:
+                    case ConnectorStateEnum.Charging:
                         _state.State = ConnectorStateEnum.Suspended;
                         SendStateUpdate();
                         _connectorsController.Server.Send(new SetStateMessage { Id = ConnectorId, State = (int)ConnectorStateEnum.Suspended });
