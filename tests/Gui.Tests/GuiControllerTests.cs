@@ -59,6 +59,11 @@ namespace Gui.Tests
                 queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
                 GuiFixture.Wait(() => GuiFixture.Active == "Duo_WaitingForAuthResponse", "waiting for authorization");
                 Assert.Equal(ChargerState.CheckingAuthentication, controller.GetChargerState());
+
+                // a card accepted while charging asks to stop it, and the workflow leaves the check
+                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthAcceptedWhileCharging, new EvseGuiTriggerData(1)));
+                GuiFixture.Wait(() => GuiFixture.Active == "Duo_Stop", "stop confirmation");
+                Assert.NotEqual(ChargerState.CheckingAuthentication, controller.GetChargerState());
             }
             finally
             {

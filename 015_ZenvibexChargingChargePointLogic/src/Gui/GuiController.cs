@@ -38,6 +38,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 			[GuiTrigger.EVSE_Faulted] = new[] { GuiTrigger.ToFaulted, GuiTrigger.LidOpen },
 			[GuiTrigger.Auth_WaitingForAuthResponse] = new[] { GuiTrigger.Authenticate, GuiTrigger.AuthenticationStarted },
 			[GuiTrigger.Auth_AuthorizationAccepted] = new[] { GuiTrigger.UserAuthorized, GuiTrigger.AuthorizationAccepted, GuiTrigger.Authenticated },
+			[GuiTrigger.AuthAcceptedWhileCharging] = new[] { GuiTrigger.AuthorizationAccepted },
 			[GuiTrigger.Auth_AuthorizationFailed] = new[] { GuiTrigger.CardNotWorking, GuiTrigger.AuthenticationTimeout },
 			[GuiTrigger.AuthTimedOut] = new[] { GuiTrigger.AuthenticationTimeout },
 			[GuiTrigger.PFC_WaitingForCableInCar] = new[] { GuiTrigger.CablePlugged, GuiTrigger.DetectCable },
