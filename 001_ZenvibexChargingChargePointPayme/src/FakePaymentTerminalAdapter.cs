@@ -10,8 +10,7 @@ namespace Zenvibex.Charging.ChargePoint.Payment
     {
         /// <summary>
         /// When false, every call except connect and disconnect throws a PaymentTerminalException
-        /// carrying CodeToFail. False by default: as a stand-in for the terminal it answers unpaid
-        /// until a test sets it.
+        /// carrying CodeToFail. False by default, so the adapter answers unpaid unless it is set.
         /// </summary>
         public bool ShouldSucceed { get; set; } = false;
         public PaymentExceptionCode CodeToFail { get; set; } = PaymentExceptionCode.Unknown;

@@ -22,13 +22,13 @@ namespace Zenvibex.Charging.ChargePoint.WebApi
         /// </summary>
         static readonly JsonSerializer _serializer = JsonSerializer.Create(_serializerSettings);
         /// <summary>
-        /// Plain 200 with no body and no MIME type.
-        /// </summary>
-        /// <summary>
         /// The id after "action/", without the arguments that Query.IdAsString keeps.
         /// </summary>
         protected static string IdOf(Query query) => query.IdAsString?.Split('?')[0];
 
+        /// <summary>
+        /// Plain 200 with no body and no MIME type.
+        /// </summary>
         public static HttpResponse BuildGetResponse()
         {
             return new HttpResponse

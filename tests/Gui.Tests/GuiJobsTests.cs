@@ -10,7 +10,7 @@ using Zenvibex.Charging.Gui.Presenter;
 namespace Gui.Tests
 {
     /// <summary>
-    /// The jobs: Operations' states and touches through the real CommHandler (loopback) and
+    /// Screens for Operations' states and touches, through the real CommHandler (loopback) and
     /// LayerManager, the window replaced by a recording one.
     /// </summary>
     [Collection("gui")]

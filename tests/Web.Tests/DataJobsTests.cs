@@ -9,7 +9,7 @@ namespace Web.Tests
     public class DataJobsTests : WebTestBase
     {
         [Fact]
-        public void Job3_EvUserVehicleAndIdentificationCreateListDelete()
+        public void EvUserVehicleAndIdentificationCreateListDelete_DuplicateUserIsRefused_DeletedIdentificationStaysListedAsDeleted()
         {
             var auth = "?auth=" + Login();
             var userId = (long)Api(HttpMethod.Post, "evUser" + auth, ("firstName", "Ana"), ("lastName", "Novak")).Json["evUser"]["userId"];
@@ -32,7 +32,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void Job4_ReportsArePagedAndProfilesAreBinned()
+        public void ReportsArePagedAndNeedAPageSize_UnknownAuthorizationsOnlyByDay_LoadAndPowerProfilesAreBinned_DashboardHasTwelveMonths()
         {
             var auth = "?auth=" + Login();
             foreach (var report in new[] { "chargingSession", "chargingAuthorization", "event" })
@@ -56,7 +56,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void Job5_CommercialAndEnergyPriceCreateListDelete()
+        public void CommercialAndEnergyPriceCreateListDelete_DeletingAPriceTwiceIsRefused()
         {
             var auth = "?auth=" + Login();
             var commercial = Api(HttpMethod.Post, "commercial" + auth, ("image", "ad.png"), ("onWeb", "true")).Json["commercial"];

@@ -30,7 +30,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void Job6_InitialDataGeneralStatusSystemInformationLoadGuardAndClusterStatus()
+        public void InitialDataGeneralStatusSystemInformationLoadGuardStatusAndClusterStatusAreServed()
         {
             var initial = Api(HttpMethod.Get, "initialData").Json;
             Assert.True((bool)initial["firstConfiguration"]);
@@ -51,7 +51,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void Job7_ConfigurationBackupRestorePowerManagementCultureTimeAndFlavours()
+        public void OperationsConfigurationChangeBackupAndRestore_PowerManagementConfiguration_CultureUploadAndDelete_TimeAndTimeServers_GuiFlavours()
         {
             var auth = "?auth=" + Login();
             Assert.Equal(0, (int)Api(HttpMethod.Post, "configurationOperations" + auth, ("Gui.ChargePointFriendlyCode", "7")).Json["errorCode"]);
@@ -81,7 +81,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void Job8_FirmwareWifiGsmCentralSystemAndNetworkDiagnostics()
+        public void BadFirmwareUploadIsRefused_FirmwareWifiGsmAndCentralSystemStatus_NetworkDiagnosticsResolvesTheHost()
         {
             var auth = "?auth=" + Login();
             Assert.NotNull(Api(HttpMethod.Get, "firmwareUpdateStatus" + auth).Json["status"]);
@@ -96,7 +96,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void Job9_OperationsLogAndRestartReachTheEventThread()
+        public void ChargingCommandsRestartAndFakeEventReachTheEventThread_LogDownloadHoldsTheLogFiles_OperationsLogsAreIncreased()
         {
             var auth = "?auth=" + Login();
             Assert.Equal(0, (int)Api(HttpMethod.Post, "stopCharging" + auth, ("connectorId", "1")).Json["errorCode"]);
@@ -124,7 +124,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void Job10_OcppSoapEndpointAnswersAPostedCommand()
+        public void OcppSoapEndpointAnswersAPostedUnlockConnectorAndQueuesTheTask()
         {
             var request =
                 "<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:a=\"http://www.w3.org/2005/08/addressing\">" +

@@ -9,7 +9,7 @@ namespace Web.Tests
     public class LoginAndOperatorTests : WebTestBase
     {
         [Fact]
-        public void Job1_DefaultOperatorLogsIn_WrongPasswordIsRefused_RouteAboveRoleIsRefused()
+        public void DefaultOperatorLogsIn_WrongPasswordAndMissingTokenAreRefused_ReadOnlyOperatorReadsOperatorsButCannotDeleteOrReadGeneralStatus()
         {
             var admin = Login();
             Assert.Equal(16, admin.Length);
@@ -27,7 +27,7 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void Job2_WebOperatorListCreateChangePasswordDelete()
+        public void WebOperatorCreateListChangePasswordDelete_DuplicateEmailAndDeletingTheDefaultOperatorAreRefused()
         {
             var auth = "?auth=" + Login();
             var created = Api(HttpMethod.Post, "webOperator" + auth, ("email", "tech@x"), ("password", "one"), ("operatorRole", "Technician")).Json;

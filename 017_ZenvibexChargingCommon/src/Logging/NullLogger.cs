@@ -30,11 +30,11 @@ namespace Zenvibex.Charging.Common.Logging
         public void Warn(string message, params object[] args) { HasIssues = true; }
         public void Error(string message, params object[] args) { HasIssues = true; }
         public void Fatal(string message, params object[] args) { HasIssues = true; }
+        public void Debug(Exception exception) { }
+        public void Error(Exception exception) { HasIssues = true; }
         /// <summary>
         /// Debug with an exception is the only exception overload that leaves HasIssues unchanged.
         /// </summary>
-        public void Debug(Exception exception) { }
-        public void Error(Exception exception) { HasIssues = true; }
         public void Debug(Exception exception, string message, params object[] args) { }
         public void Verbose(Exception exception, string message, params object[] args) { HasIssues = true; }
         public void Notice(Exception exception, string message, params object[] args) { HasIssues = true; }
