@@ -665,6 +665,9 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
         {
             switch (chargePointSettingsReloadInternalEvent.ChangedSetting)
             {
+                case ChangedSetting.CustomMaxCurrent:
+                case ChangedSetting.CustomMaxCurrentSinglePhase:
+                case ChangedSetting.UseDifferentLimitForSinglePhaseCharging:
                 case ChangedSetting.Lighting:
                 case ChangedSetting.Beeps:
                 case ChangedSetting.ChargingLimits:

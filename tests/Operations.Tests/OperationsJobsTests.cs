@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zenvibex.Charging.ChargePoint.DAL.Repositories;
@@ -178,6 +179,29 @@ namespace Operations.Tests
             run.WaitFrame(10, "StartTransaction", "TAG1");
             // Applied once the initial charging period is over; received at once.
             run.WaitLog(15, "10 A from SmartCluster");
+        }
+
+        /// <summary>
+        /// A connector's maximum current set over the web API during a charge reaches the controller at once.
+        /// </summary>
+        [Fact]
+        public void WebSettingChangeReachesTheChargingConnector()
+        {
+            using var run = new OperationsRun(null);
+            run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
+            run.Rfid("TAG1");
+            run.Connector(2, ConnectorStateEnum.WaitingForCableInCar);
+            run.WaitNotification(5, "StartChargingMessage");
+            run.Connector(4, ConnectorStateEnum.Charging);
+            run.Meter(16, 1000000);
+            run.WaitLog(45, "Initial charging complete");
+
+            using var web = new HttpClient();
+            JObject Post(string path, params string[] form) => JObject.Parse(web.PostAsync("http://localhost:37935/api/" + path, new FormUrlEncodedContent(
+                Enumerable.Range(0, form.Length / 2).ToDictionary(i => form[2 * i], i => form[2 * i + 1]))).Result.Content.ReadAsStringAsync().Result);
+            var auth = "?auth=" + Post("login", "email", "admin", "password", "admin")["token"];
+            Assert.Equal(0, (int)Post("configurationOperations" + auth, "Evses[0].Connectors[0].CustomMaxCurrent", "10")["errorCode"]);
+            run.WaitNotification(5, "\"target\":10");
         }
 
         /// <summary>G6P: two EVSEs start; a card swiped after the cable went into connector 2 charges there.</summary>

@@ -49,7 +49,9 @@ namespace Operations.Tests
             settings.CentralSystem.Client.RetryInterval = TimeSpan.FromSeconds(1);
             configure?.Invoke(settings);
             ChargePointSettingsProvider.ForceSaveAll(settings, "cfg");
-            Directory.CreateDirectory("config/zenvibex");
+            Directory.CreateDirectory("config/zenvibex/Factory");
+            // The factory operator (admin/admin) for the web API.
+            File.Copy(Path.Combine(root, "config/zenvibex/Factory/Operations_OperatorsSettings_v9.json"), "config/zenvibex/Factory/Operations_OperatorsSettings_v9.json");
             foreach (var file in Directory.GetFiles("cfg", "Operations_*Authorization*").Concat(Directory.GetFiles("cfg", "Operations_CentralSystem*"))
                          .Concat(configure == null ? new string[0] : Directory.GetFiles("cfg", "Operations_*").Where(f => !f.Contains("Evses"))).Distinct())
                 File.Copy(file, Path.Combine("config/zenvibex", Path.GetFileName(file)));

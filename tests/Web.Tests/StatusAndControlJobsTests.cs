@@ -4,7 +4,10 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Zenvibex.Charging.ChargePoint.Common;
 using Zenvibex.Charging.ChargePoint.Common.InternalEvents;
@@ -78,6 +81,21 @@ namespace Web.Tests
             Api(HttpMethod.Post, "timeServers" + auth, ("timeServers", "a.ntp, b.ntp"));
             Assert.Equal(new[] { "a.ntp", "b.ntp" }, Api(HttpMethod.Get, "timeServers" + auth).Json.Select(s => (string)s));
             Assert.Contains("Demo", Api(HttpMethod.Get, "listGuiFlavours" + auth).Json.Select(s => (string)s));
+        }
+
+        /// <summary>
+        /// Two posted CA certificates are listed with their thumbprints; one is deleted by its thumbprint.
+        /// </summary>
+        [Fact]
+        public void RootCAsAreListedAndDeletedByThumbprint()
+        {
+            var auth = "?auth=" + Login();
+            string Post(string name) => (string)JToken.Parse(Raw(HttpMethod.Post, "/api/caCertificate" + auth, Encoding.UTF8.GetBytes(new CertificateRequest("CN=" + name, RSA.Create(2048),
+                HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1)).ExportCertificatePem()), "application/x-pem-file").Text)["certificate"]["thumbprint"];
+            var thumbprints = new[] { Post("ca1"), Post("ca2") };
+            Assert.Equal(thumbprints.OrderBy(t => t), Api(HttpMethod.Get, "caCertificate" + auth).Json.Select(c => (string)c["thumbprint"]).OrderBy(t => t));
+            Assert.Equal(0, (int)Api(HttpMethod.Delete, $"caCertificate/{thumbprints[0]}" + auth).Json["errorCode"]);
+            Assert.Equal(thumbprints[1], (string)Api(HttpMethod.Get, "caCertificate" + auth).Json.Single()["thumbprint"]);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using Zenvibex.Charging.ChargePoint.Common;
 using Zenvibex.Charging.ChargePoint.Common.Http;
 using Zenvibex.Charging.ChargePoint.Drivers;
 using Zenvibex.Charging.ChargePoint.Settings;
@@ -76,6 +77,13 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
                             : BuildErrorResponse(1001, "Invalid value for " + pair.Key, updater.LastError);
                 }
             }
+            // All passed: applied again to the settings in use, which the connectors reload from.
+            settings = ChargePointSettingsProvider.Settings;
+            var liveUpdater = new ChargePointSettingsUpdater(settings, InternalEventQueueAccessProvider.Get());
+            foreach (var pair in query.Where(p => p.Key != "auth"))
+            {
+                liveUpdater.Update(pair.Key, pair.Value);
+            }
             ChargePointSettingsProvider.Save(settings);
             return BuildSuccessResponse(0, "restartRequired", restartRequired);
         }
@@ -122,7 +130,7 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
             {
                 return BuildGetResponse(new certificate[0]);
             }
-            return BuildGetResponse(Directory.GetFiles(Const.SslRootCaDir, "*.pem").Select(f => ToCertificate(X509Certificate2.CreateFromPemFile(f))).ToArray());
+            return BuildGetResponse(Directory.GetFiles(Const.SslRootCaDir, "*.pem").Select(f => ToCertificate(X509Certificate2.CreateFromPem(File.ReadAllText(f)))).ToArray());
         }
 
         public HttpResponse PostRootCA(HttpRequest request, Query query)
