@@ -227,11 +227,22 @@ namespace Operations.Tests
             run.WaitNotification(5, "\"target\":10");
         }
 
-        /// <summary>G6P: two EVSEs start; a card swiped after the cable went into connector 2 charges there.</summary>
+        /// <summary>
+        /// G6P: two EVSEs start; while connector 1 charges with one card, another card swiped after
+        /// the cable went into connector 2 charges there and leaves the first session running.
+        /// </summary>
         [Fact]
         public void G6PChargesOnConnector2()
         {
             using var run = new OperationsRun(null, "--model", "G6P");
+            run.Cs.AcceptedIdTags.Add("TAG2");
+            run.WaitFrame(20, "StatusNotification", "\"connectorId\":1", "\"status\":\"Available\"");
+            run.Connector(2, ConnectorStateEnum.WaitingForCableInCar);
+            System.Threading.Thread.Sleep(500);
+            run.Rfid("TAG2");
+            Assert.Contains("\"id\":1", run.WaitNotification(5, "StartChargingMessage"));
+            run.Connector(4, ConnectorStateEnum.Charging);
+            run.WaitFrame(10, "StartTransaction", "TAG2");
             run.Send("{\"driver\":\"EnergyMeterDispatcher\",\"evseId\":2,\"frequency\":50,\"voltage\":{\"L1\":230,\"L2\":230,\"L3\":230}}");
             run.Send("{\"driver\":\"ConnectorsController\",\"id\":2,\"cableStatus\":0,\"status\":1}");
             run.WaitFrame(20, "StatusNotification", "\"connectorId\":2", "\"status\":\"Available\"");
@@ -241,6 +252,7 @@ namespace Operations.Tests
             Assert.Contains("\"id\":2", run.WaitNotification(5, "StartChargingMessage"));
             run.Send("{\"driver\":\"ConnectorsController\",\"id\":2,\"cableStatus\":4,\"status\":4}");
             Assert.Contains("\"connectorId\":2", run.WaitFrame(10, "StartTransaction", "TAG1"));
+            Assert.DoesNotContain(run.SeenFrames, f => f.Contains("StopTransaction"));
         }
     }
 }

@@ -256,7 +256,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem.Ocpp1_6
             return new IdTagInfo
             {
                 ExpiryDate = idTagInfo.expiryDateSpecified ? idTagInfo.expiryDate : (DateTime?)null,
-                ParentIdTag = new IdTag(idTagInfo.parentIdTag),
+                ParentIdTag = IdTag.Maybe(idTagInfo.parentIdTag),
                 Status = Convert(idTagInfo.status)
             };
         }

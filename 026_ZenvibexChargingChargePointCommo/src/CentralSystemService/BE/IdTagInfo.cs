@@ -10,7 +10,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.CentralSystemService.BE
         /// </summary>
         public AuthorizationStatus Status { get; set; }
         public DateTime? ExpiryDate { get; set; }
-        public IdTag ParentIdTag { get; set; }
+        public IdTag? ParentIdTag { get; set; }
 
     }
 }
