@@ -71,6 +71,41 @@ namespace Gui.Tests
             }
         }
 
+        [Fact]
+        public void DuoController_RefusedCard_BringsTheStatusBack()
+        {
+            _gui.Begin(ChargePointModel.G6P);
+            PowerManagementServiceProvider.SetForTest(new NoMaster());
+            var queue = new BlockingCollection<GuiTriggerEvent>();
+            var focus = new GuiWorkflowFocus();
+            var communicator = new GuiCommunicator(new Client(new Uri("ws://localhost:37936"), "Gui"), TimeSpan.FromSeconds(5), AppId.Gui, null, queue);
+            var controller = new GuiController(communicator, new MultiChargerWorkflow(focus), focus, new MultiAuthenticationGuiWorkflow(),
+                new PaymentGuiWorkflow(), queue, InternalEventQueueProvider.GetQueueAccess());
+            try
+            {
+                controller.Start();
+                controller.MakeChargePointStartedTransition();
+                GuiFixture.Wait(() => GuiFixture.Active == "Duo_Status", "Duo status");
+
+                // the failure screen's back button takes the workflow out of it
+                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
+                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthRejected, new AuthGuiTriggerData(ChargingAuthorizationStatus.Invalid)));
+                _gui.WaitActive("Duo_AuthorizationFailed");
+                _gui.Window.Touch(ButtonFlags.Back);
+                GuiFixture.Wait(() => GuiFixture.Active == "Duo_Status", "Duo status after back");
+
+                // a card refused while charging ends there too
+                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
+                GuiFixture.Wait(() => GuiFixture.Active == "Duo_WaitingForAuthResponse", "waiting for authorization");
+                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthRejectedWhileCharging, new AuthGuiTriggerData(ChargingAuthorizationStatus.REJECTED)));
+                GuiFixture.Wait(() => GuiFixture.Active == "Duo_Status", "Duo status after a refusal while charging");
+            }
+            finally
+            {
+                controller.Stop(ChargePointStopReason.Reboot);
+            }
+        }
+
         private class Unplugged : IGuiWorkflowFocus
         {
             public int EvseId { get; set; } = 1;

@@ -19,6 +19,14 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Duo
                 new Label { GetText = getAuthFailedSupplementaryError},
                 new Label { Rect = new Rect(220, 400, 360, 66), GetText = getNextAttemptText, Style = FontStyle.Title, Flags = LabelFlags.WhiteButton, Colour = Colour.Black, Id = buttonId}
             }, ButtonFlags.Back);
+            // Back and the timeout tell Operations, whose workflow then shows the status again.
+            TimeoutAction = Leave;
+            Map(ButtonFlags.Back, Leave);
+        }
+
+        private void Leave()
+        {
+            CommHandler.Notify(AppId, new GuiTriggerEvent(GuiTrigger.AuthenticationTimeoutExpired) { IsInternal = true });
         }
     }
 }
