@@ -106,6 +106,31 @@ namespace Gui.Tests
             }
         }
 
+        [Fact]
+        public void SingleController_CardRefusedWhileCharging_ClosesTheAuthorizationScreen()
+        {
+            _gui.Begin(ChargePointModel.G7);
+            PowerManagementServiceProvider.SetForTest(new NoMaster());
+            var queue = new BlockingCollection<GuiTriggerEvent>();
+            var focus = new GuiWorkflowFocus();
+            var communicator = new GuiCommunicator(new Client(new Uri("ws://localhost:37936"), "Gui"), TimeSpan.FromSeconds(5), AppId.Gui, null, queue);
+            var controller = new GuiController(communicator, new SingleChargerWorkflow(focus), focus, new SingleAuthenticationGuiWorkflow(),
+                new PaymentGuiWorkflow(), queue, InternalEventQueueProvider.GetQueueAccess());
+            try
+            {
+                controller.Start();
+                controller.MakeChargePointStartedTransition();
+                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
+                GuiFixture.Wait(() => GuiFixture.Active == "Auth_WaitingForAuthResponseController", "waiting for authorization");
+                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthRejectedWhileCharging, new AuthGuiTriggerData(ChargingAuthorizationStatus.REJECTED)));
+                GuiFixture.Wait(() => GuiFixture.Active != "Auth_WaitingForAuthResponseController", "the authorization screen closed");
+            }
+            finally
+            {
+                controller.Stop(ChargePointStopReason.Reboot);
+            }
+        }
+
         private class Unplugged : IGuiWorkflowFocus
         {
             public int EvseId { get; set; } = 1;
