@@ -39,7 +39,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 			[GuiTrigger.Auth_WaitingForAuthResponse] = new[] { GuiTrigger.Authenticate, GuiTrigger.AuthenticationStarted },
 			[GuiTrigger.Auth_AuthorizationAccepted] = new[] { GuiTrigger.UserAuthorized, GuiTrigger.AuthorizationAccepted, GuiTrigger.Authenticated },
 			[GuiTrigger.AuthAcceptedWhileCharging] = new[] { GuiTrigger.AuthorizationAccepted },
-			[GuiTrigger.AuthRejectedWhileCharging] = new[] { GuiTrigger.AuthenticationServiceTimeout, GuiTrigger.AuthenticationTimeout },
+			[GuiTrigger.AuthRejectedWhileCharging] = new[] { GuiTrigger.AuthenticationServiceTimeout, GuiTrigger.AuthenticationFailed },
 			[GuiTrigger.Auth_AuthorizationFailed] = new[] { GuiTrigger.CardNotWorking, GuiTrigger.AuthenticationTimeout },
 			[GuiTrigger.AuthTimedOut] = new[] { GuiTrigger.AuthenticationTimeout },
 			[GuiTrigger.PFC_WaitingForCableInCar] = new[] { GuiTrigger.CablePlugged, GuiTrigger.DetectCable },
