@@ -54,12 +54,14 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void OperationsConfigurationChangeBackupAndRestore_PowerManagementConfiguration_CultureUploadAndDelete_TimeAndTimeServers_GuiFlavours()
+        public void OperationsConfigurationChangeBackupAndRestore_EvseAndConnectorPathsListed_PowerManagementConfiguration_CultureUploadAndDelete_TimeAndTimeServers_GuiFlavours()
         {
             var auth = "?auth=" + Login();
             Assert.Equal(0, (int)Api(HttpMethod.Post, "configurationOperations" + auth, ("Gui.ChargePointFriendlyCode", "7")).Json["errorCode"]);
             Assert.Equal(1001, (int)Api(HttpMethod.Post, "configurationOperations" + auth, ("Gui.ChargingModeTimeout", "x")).Json["errorCode"]);
-            Assert.Equal("7", (string)Api(HttpMethod.Get, "configurationOperations" + auth).Json.Single(s => (string)s["Key"] == "Gui.ChargePointFriendlyCode")["Value"]);
+            var settings = Api(HttpMethod.Get, "configurationOperations" + auth).Json;
+            Assert.Equal("7", (string)settings.Single(s => (string)s["Key"] == "Gui.ChargePointFriendlyCode")["Value"]);
+            Assert.Contains(settings, s => ((string)s["Key"]).StartsWith("Evses[0].Connectors[0]."));
 
             var backup = Raw(HttpMethod.Get, "/api/configurationBackup" + auth);
             Assert.Contains(new ZipArchive(new MemoryStream(backup.Body)).Entries, e => e.Name.StartsWith("Operations_GuiSettings"));

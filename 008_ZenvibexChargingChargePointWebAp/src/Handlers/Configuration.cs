@@ -39,10 +39,8 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
         {
             var settings = ChargePointSettingsProvider.Settings;
             var list = new List<ConfigurationSetting>();
-            foreach (var section in typeof(ChargePointSettings).GetProperties().Where(p => p.Name != nameof(ChargePointSettings.Operators)))
-            {
-                SettingsLister.GetPropertyValues(list, section.GetValue(settings), section.Name + ".");
-            }
+            SettingsLister.GetPropertyValues(list, settings, "");
+            list.RemoveAll(s => s.Key.StartsWith(nameof(ChargePointSettings.Operators) + "["));
             return BuildGetResponse(list);
         }
 
