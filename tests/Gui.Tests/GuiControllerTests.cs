@@ -38,16 +38,24 @@ namespace Gui.Tests
             public void SwitchActive() { }
         }
 
+        private readonly BlockingCollection<GuiTriggerEvent> _queue = new BlockingCollection<GuiTriggerEvent>();
+
+        /// <summary>The model's GUI controller and workflows, as Operations joins them, on the presenter.</summary>
+        private GuiController Controller(ChargePointModel model)
+        {
+            _gui.Begin(model);
+            PowerManagementServiceProvider.SetForTest(new NoMaster());
+            var focus = new GuiWorkflowFocus();
+            var communicator = new GuiCommunicator(new Client(new Uri("ws://localhost:37936"), "Gui"), TimeSpan.FromSeconds(5), AppId.Gui, null, _queue);
+            IGuiWorkflow workflow = model == ChargePointModel.G6P ? new MultiChargerWorkflow(focus) : new SingleChargerWorkflow(focus);
+            IAuthenticationGuiWorkflow authWorkflow = model == ChargePointModel.G6P ? new MultiAuthenticationGuiWorkflow() : new SingleAuthenticationGuiWorkflow();
+            return new GuiController(communicator, workflow, focus, authWorkflow, new PaymentGuiWorkflow(), _queue, InternalEventQueueProvider.GetQueueAccess());
+        }
+
         [Fact]
         public void DuoController_SendsPreInitWithChargerData_AndJoinsEventThreadTriggers()
         {
-            _gui.Begin(ChargePointModel.G6P);
-            PowerManagementServiceProvider.SetForTest(new NoMaster());
-            var queue = new BlockingCollection<GuiTriggerEvent>();
-            var focus = new GuiWorkflowFocus();
-            var communicator = new GuiCommunicator(new Client(new Uri("ws://localhost:37936"), "Gui"), TimeSpan.FromSeconds(5), AppId.Gui, null, queue);
-            var controller = new GuiController(communicator, new MultiChargerWorkflow(focus), focus, new MultiAuthenticationGuiWorkflow(),
-                new PaymentGuiWorkflow(), queue, InternalEventQueueProvider.GetQueueAccess());
+            var controller = Controller(ChargePointModel.G6P);
             try
             {
                 controller.Start();
@@ -56,12 +64,12 @@ namespace Gui.Tests
                 // no event thread runs here, so the screens get no EVSEs to draw: only the controller is checked
                 controller.MakeChargePointStartedTransition();
                 GuiFixture.Wait(() => GuiFixture.Active == "Duo_Status", "Duo status");
-                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
+                _queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
                 GuiFixture.Wait(() => GuiFixture.Active == "Duo_WaitingForAuthResponse", "waiting for authorization");
                 Assert.Equal(ChargerState.CheckingAuthentication, controller.GetChargerState());
 
                 // a card accepted while charging asks to stop it, and the workflow leaves the check
-                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthAcceptedWhileCharging, new EvseGuiTriggerData(1)));
+                _queue.Add(new GuiTriggerEvent(GuiTrigger.AuthAcceptedWhileCharging, new EvseGuiTriggerData(1)));
                 GuiFixture.Wait(() => GuiFixture.Active == "Duo_Stop", "stop confirmation");
                 Assert.NotEqual(ChargerState.CheckingAuthentication, controller.GetChargerState());
             }
@@ -74,13 +82,7 @@ namespace Gui.Tests
         [Fact]
         public void DuoController_RefusedCard_BringsTheStatusBack()
         {
-            _gui.Begin(ChargePointModel.G6P);
-            PowerManagementServiceProvider.SetForTest(new NoMaster());
-            var queue = new BlockingCollection<GuiTriggerEvent>();
-            var focus = new GuiWorkflowFocus();
-            var communicator = new GuiCommunicator(new Client(new Uri("ws://localhost:37936"), "Gui"), TimeSpan.FromSeconds(5), AppId.Gui, null, queue);
-            var controller = new GuiController(communicator, new MultiChargerWorkflow(focus), focus, new MultiAuthenticationGuiWorkflow(),
-                new PaymentGuiWorkflow(), queue, InternalEventQueueProvider.GetQueueAccess());
+            var controller = Controller(ChargePointModel.G6P);
             try
             {
                 controller.Start();
@@ -88,16 +90,16 @@ namespace Gui.Tests
                 GuiFixture.Wait(() => GuiFixture.Active == "Duo_Status", "Duo status");
 
                 // the failure screen's back button takes the workflow out of it
-                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
-                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthRejected, new AuthGuiTriggerData(ChargingAuthorizationStatus.Invalid)));
+                _queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
+                _queue.Add(new GuiTriggerEvent(GuiTrigger.AuthRejected, new AuthGuiTriggerData(ChargingAuthorizationStatus.Invalid)));
                 _gui.WaitActive("Duo_AuthorizationFailed");
                 _gui.Window.Touch(ButtonFlags.Back);
                 GuiFixture.Wait(() => GuiFixture.Active == "Duo_Status", "Duo status after back");
 
                 // a card refused while charging ends there too
-                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
+                _queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
                 GuiFixture.Wait(() => GuiFixture.Active == "Duo_WaitingForAuthResponse", "waiting for authorization");
-                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthRejectedWhileCharging, new AuthGuiTriggerData(ChargingAuthorizationStatus.REJECTED)));
+                _queue.Add(new GuiTriggerEvent(GuiTrigger.AuthRejectedWhileCharging, new AuthGuiTriggerData(ChargingAuthorizationStatus.REJECTED)));
                 GuiFixture.Wait(() => GuiFixture.Active == "Duo_Status", "Duo status after a refusal while charging");
             }
             finally
@@ -109,20 +111,14 @@ namespace Gui.Tests
         [Fact]
         public void SingleController_CardRefusedWhileCharging_ClosesTheAuthorizationScreen()
         {
-            _gui.Begin(ChargePointModel.G7);
-            PowerManagementServiceProvider.SetForTest(new NoMaster());
-            var queue = new BlockingCollection<GuiTriggerEvent>();
-            var focus = new GuiWorkflowFocus();
-            var communicator = new GuiCommunicator(new Client(new Uri("ws://localhost:37936"), "Gui"), TimeSpan.FromSeconds(5), AppId.Gui, null, queue);
-            var controller = new GuiController(communicator, new SingleChargerWorkflow(focus), focus, new SingleAuthenticationGuiWorkflow(),
-                new PaymentGuiWorkflow(), queue, InternalEventQueueProvider.GetQueueAccess());
+            var controller = Controller(ChargePointModel.G7);
             try
             {
                 controller.Start();
                 controller.MakeChargePointStartedTransition();
-                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
+                _queue.Add(new GuiTriggerEvent(GuiTrigger.AuthStarted, new EvseGuiTriggerData(1)));
                 GuiFixture.Wait(() => GuiFixture.Active == "Auth_WaitingForAuthResponseController", "waiting for authorization");
-                queue.Add(new GuiTriggerEvent(GuiTrigger.AuthRejectedWhileCharging, new AuthGuiTriggerData(ChargingAuthorizationStatus.REJECTED)));
+                _queue.Add(new GuiTriggerEvent(GuiTrigger.AuthRejectedWhileCharging, new AuthGuiTriggerData(ChargingAuthorizationStatus.REJECTED)));
                 GuiFixture.Wait(() => GuiFixture.Active != "Auth_WaitingForAuthResponseController", "the authorization screen closed");
             }
             finally

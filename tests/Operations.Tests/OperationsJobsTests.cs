@@ -129,10 +129,7 @@ namespace Operations.Tests
         {
             using var run = new OperationsRun(null);
             run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
-            run.Rfid("TAG1");
-            run.Connector(2, ConnectorStateEnum.WaitingForCableInCar);
-            run.WaitNotification(5, "StartChargingMessage");
-            run.Connector(4, ConnectorStateEnum.Charging);
+            run.ChargeWith("TAG1");
             run.WaitFrame(10, "StartTransaction", "TAG1");
             run.WaitFrame(10, "StatusNotification", "\"status\":\"Charging\"");
 
@@ -194,10 +191,7 @@ namespace Operations.Tests
             run.StartProgram("Zenvibex.Charging.PowerManagement.Service", "-T", "Console");
             run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
 
-            run.Rfid("TAG1");
-            run.Connector(2, ConnectorStateEnum.WaitingForCableInCar);
-            run.WaitNotification(5, "StartChargingMessage");
-            run.Connector(4, ConnectorStateEnum.Charging);
+            run.ChargeWith("TAG1");
             run.Meter(16, 1000000);
             run.WaitFrame(10, "StartTransaction", "TAG1");
             // Applied once the initial charging period is over; received at once.
@@ -212,10 +206,7 @@ namespace Operations.Tests
         {
             using var run = new OperationsRun(null);
             run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
-            run.Rfid("TAG1");
-            run.Connector(2, ConnectorStateEnum.WaitingForCableInCar);
-            run.WaitNotification(5, "StartChargingMessage");
-            run.Connector(4, ConnectorStateEnum.Charging);
+            run.ChargeWith("TAG1");
             run.Meter(16, 1000000);
             run.WaitLog(45, "Initial charging complete");
 

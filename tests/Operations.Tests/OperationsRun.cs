@@ -92,6 +92,15 @@ namespace Operations.Tests
 
         public void Rfid(string idTag) => Send($"{{\"driver\":\"NfcRfidReader\",\"idTag\":\"{idTag}\"}}");
 
+        /// <summary>The card, then the cable, until connector 1 charges.</summary>
+        public void ChargeWith(string idTag)
+        {
+            Rfid(idTag);
+            Connector(2, ConnectorStateEnum.WaitingForCableInCar);
+            WaitNotification(5, "StartChargingMessage");
+            Connector(4, ConnectorStateEnum.Charging);
+        }
+
         /// <summary>Phase current in A and the meter reading (mWh).</summary>
         public void Meter(float current, ulong meterValue) =>
             Send("{\"driver\":\"EnergyMeterDispatcher\",\"evseId\":1,\"frequency\":50,\"voltage\":{\"L1\":230,\"L2\":230,\"L3\":230}," +
