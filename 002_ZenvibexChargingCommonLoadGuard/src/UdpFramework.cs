@@ -67,8 +67,13 @@ namespace Zenvibex.Charging.Common.LoadGuard
             {
                 theLen = _socket!.EndReceiveFrom(ar, ref theMsg.endpoint);
             }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
             catch
             {
+                ReceiveNextMessage(theSocket);
                 return;
             }
 
