@@ -9,7 +9,7 @@ namespace Zenvibex.Charging.Common.DAL
 {
     /// <summary>
     /// Opens the working database, or rebuilds it from the embedded init script when it is missing
-    /// or cannot be opened.
+    /// or corrupt.
     /// </summary>
     internal static class SqlConnectionFactory
     {
@@ -20,6 +20,17 @@ namespace Zenvibex.Charging.Common.DAL
 
         private static readonly ILogger _log = LoggerFactory.CreateLogger();
         private static readonly object _createDbLock = new object();
+
+        private static bool IsCorrupt(Exception ex)
+        {
+            var sqliteException = ex as SQLiteException;
+            if (sqliteException == null)
+            {
+                return false;
+            }
+            var primaryCode = (SQLiteErrorCode)((int)sqliteException.ResultCode & 0xFF);
+            return primaryCode == SQLiteErrorCode.Corrupt || primaryCode == SQLiteErrorCode.NotADb;
+        }
 
         internal static SQLiteConnection CreateConnection(DatabaseSettings settings)
         {
@@ -44,9 +55,13 @@ namespace Zenvibex.Charging.Common.DAL
                     connection.Open();
                     return connection;
                 }
-                catch
+                catch (Exception openException)
                 {
                     _log.Warn("Cannot open working database from {0}", settings.Path);
+                    if (File.Exists(settings.Path) && !IsCorrupt(openException))
+                    {
+                        throw new SqlConnectionException("Cannot open working database " + settings.Path, openException);
+                    }
 
                     // Attempt to replace existing working database with initial working database
                     try
@@ -66,16 +81,16 @@ namespace Zenvibex.Charging.Common.DAL
                         }
 
                         // Rename the broken file
-                        try
+                        if (File.Exists(settings.Path))
                         {
                             // Keeps the unreadable file for diagnosis. If a ".broken" file already
-                            // exists, the move fails, and the delete below removes the file
-                            // instead.
-                            File.Move(settings.Path, settings.Path + ".broken");
-                        }
-                        catch
-                        {
-                            // ignored
+                            // exists, a unique suffix is added; if the move fails, the rebuild stops.
+                            string brokenPath = settings.Path + ".broken";
+                            if (File.Exists(brokenPath))
+                            {
+                                brokenPath += "." + DateTime.Now.Ticks;
+                            }
+                            File.Move(settings.Path, brokenPath);
                         }
 
                         // RemoveFile - just in case
