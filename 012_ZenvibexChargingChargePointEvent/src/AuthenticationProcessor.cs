@@ -189,7 +189,10 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                         break;
 
                     case RemoteStartTransactionTask remoteStartTransactionTask:
-                        t = ConditionallyExecute(AuthTrigger.RemoteStartAuthorized, () => HandleRemoteStartTransaction(remoteStartTransactionTask));
+                        if (_workflow.CanFire(AuthTrigger.RemoteStartAuthorized))
+                            t = ConditionallyExecute(AuthTrigger.RemoteStartAuthorized, () => HandleRemoteStartTransaction(remoteStartTransactionTask));
+                        else
+                            HandleRemoteStartTransaction(remoteStartTransactionTask);
                         break;
 
                     case PaymentPreauthorizedInternalEvent paymentPreauthorizedInternalEvent:
