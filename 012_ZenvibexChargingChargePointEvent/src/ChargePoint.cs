@@ -108,11 +108,11 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
             {
                 if (_faultFlags == value)
                     return;
-                // The report runs before _faultFlags is assigned, so GetChargePointState still
-                // sees the old flags. The state transition caused by this change is therefore
-                // picked up by the next report, not this one.
-                ReportChargePointState("Fault state changed: " + value.ToString());
+                // The report runs after _faultFlags is assigned, so GetChargePointState sees the
+                // new flags. The state transition caused by this change is therefore reported
+                // by this report.
                 _faultFlags = value;
+                ReportChargePointState("Fault state changed: " + value.ToString());
             }
         }
 
@@ -459,7 +459,9 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                                 switch (stoppingEvent.Reason)
                                 {
                                     case ChargePointStopReason.PowerFailure:
-                                        FaultFlags |= FaultFlags.PowerLoss;
+                                        // The flags are set without the setter, so the stop is
+                                        // reported once below, as Unavailable.
+                                        _faultFlags |= FaultFlags.PowerLoss;
                                         // Save current info about charging session(s) to later recognize what charging was interrupted (for OCPP StopTransaction.Reason).
                                         lock (PersistentChargePointStateManager.Lock)
                                         {
@@ -472,11 +474,12 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                                                     case EvseState.Charging:
                                                     case EvseState.SuspendedEV:
                                                     case EvseState.SuspendedEVSE:
-                                                        // Uses First, not FirstOrDefault, so an EVSE missing
-                                                        // from the persisted state throws here. The
-                                                        // exception is caught per event and logged, and then
-                                                        // the Save below never runs for any EVSE.
-                                                        persistentChargePointState.Evses.First(es => es.EvseId == evse.EvseId).CurrentCharging.PowerLossTimeStamp = DateTime.UtcNow;
+                                                        // An EVSE missing from the persisted state, or
+                                                        // without a saved session, is skipped.
+                                                        var persistentEvse = persistentChargePointState.Evses.FirstOrDefault(es => es.EvseId == evse.EvseId);
+                                                        if (persistentEvse?.CurrentCharging == null)
+                                                            continue;
+                                                        persistentEvse.CurrentCharging.PowerLossTimeStamp = DateTime.UtcNow;
                                                         changed = true;
                                                         break;
                                                     default:
@@ -489,7 +492,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                                         break;
 
                                     case ChargePointStopReason.PowerSupplyError:
-                                        FaultFlags |= FaultFlags.PowerSupplyError;
+                                        _faultFlags |= FaultFlags.PowerSupplyError;
                                         break;
 
                                     case ChargePointStopReason.PowerOff:
@@ -511,7 +514,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
 
                                     default:
                                         _log.Error("Unrecognized ChargePointStopping reason: " + stoppingEvent.Reason.ToString());
-                                        FaultFlags |= FaultFlags.PowerSupplyError;
+                                        _faultFlags |= FaultFlags.PowerSupplyError;
                                         break;
                                 }
 
@@ -603,9 +606,10 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                             evse.CancelReservations();
                         }
                     }
-                    // The flag is overwritten by the most recent task of any connector, not only
-                    // connector 0. Only connector-0 tasks are answered here with Accepted.
-                    _temporarilyInoperative = changeAvailabilityTask.Parameters.Type == AvailabilityType.Inoperative;
+                    // The flag is overwritten only by connector-0 tasks. Only connector-0 tasks
+                    // are answered here with Accepted.
+                    if (changeAvailabilityTask.Parameters.ConnectorId == 0)
+                        _temporarilyInoperative = changeAvailabilityTask.Parameters.Type == AvailabilityType.Inoperative;
                     if (changeAvailabilityTask.Parameters.ConnectorId == 0)
                         changeAvailabilityTask.TaskFinished(new ChangeAvailabilityTaskResult(AvailabilityStatus.Accepted), null);
                 }
