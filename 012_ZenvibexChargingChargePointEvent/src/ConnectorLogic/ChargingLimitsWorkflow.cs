@@ -318,6 +318,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.ConnectorLogic
 
             DiscoveredLimits.VehicleMaxCurrentA = vehicleActualMaxA;
             DiscoveredLimits.IsVehicleMaxCurrentFixed = true;
+            DiscoveredLimits.DiscoveryStep = ChargingLimitsDiscoveryStep.Finished;
             // The trigger is fired before the register write. The register is still updated after
             // the move to NotRunning, because ResetWorkflow does not touch the limits.
             Apply(ChargingLimitsTrigger.AllLimitsDiscovered);
