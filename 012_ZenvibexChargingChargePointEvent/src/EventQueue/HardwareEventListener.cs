@@ -98,12 +98,13 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.EventQueue
                     // The list is cleared every pass, including the first, so dropped events are
                     // not sent later.
                     eventsToEnqueue.Clear();
-                    // Polls every 100 ms; an exception skips the sleep and retries at once.
+                    // Polls every 100 ms; after an exception it also waits before retrying.
                     Thread.Sleep(100);
                 }
                 catch(Exception e)
                 {
                     _log.Error(e, "");
+                    Thread.Sleep(100);
                 }
             }
             _log.Info("Listen: stopped.");
