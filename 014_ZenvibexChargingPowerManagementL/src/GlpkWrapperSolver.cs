@@ -40,6 +40,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
             // Opcode 0 asks the wrapper to quit, and waiting for exit afterwards keeps the process
             // from outliving this object.
             Write(_process.StandardInput.BaseStream, 0);
+            _process.StandardInput.BaseStream.Flush();
             _process.WaitForExit();
             _process = null;
         }
@@ -122,9 +123,19 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 
         private double ReadDouble(Stream stream)
         {
-            // Assumes each Read returns all 8 bytes; a short read from the pipe would misalign
-            // every later value.
-            stream.Read(_numberBuffer, 0, 8);
+            // Keeps reading until all 8 bytes arrive; a short read from the pipe would otherwise
+            // misalign every later value.
+            int read = 0;
+            while (read < 8)
+            {
+                int n = stream.Read(_numberBuffer, read, 8 - read);
+                if (n == 0)
+                {
+                    throw new EndOfStreamException();
+                }
+
+                read += n;
+            }
             return BitConverter.ToDouble(_numberBuffer, 0);
         }
     }
