@@ -145,7 +145,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 			{
 				// Duration is wrapped to one week of samples; a zero or negative length still gets
 				// one sample so the session has an active interval.
-				var duration = TimeSeq.DeltaSamples(c.PlannedDeparture - c.Arrival) % 168;
+				var duration = TimeSeq.DeltaSamples(c.PlannedDeparture - (c.Arrival < beginTime ? beginTime : c.Arrival)) % 168;
 				if (duration <= 0)
 					duration = 1;
 				// Session start is relative to the schedule begin; arrivals in the past are
