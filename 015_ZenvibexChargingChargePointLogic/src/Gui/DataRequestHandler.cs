@@ -212,9 +212,9 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
                         }
                     }
 
-                    // With no configured client server this is null, and reading its Protocol
-                    // throws into the outer catch, so page 1 comes back empty.
-                    var ccsc = settings.CentralSystem.Client.Servers.FirstOrDefault();
+                    // With no configured client server this is null, and the communication type
+                    // is left empty.
+                    var ccsc = settings.CentralSystem.Client.Servers?.FirstOrDefault();
 
                     var eth0Connected = false;
                     var eth0Ip = "";
@@ -249,7 +249,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
                             GsmOperator = gsmOperator,
                             GsmStrength = gsmStrength,
                             CentralSystemConnected = commHandler.CommunicationStatus == CentralSystemCommunicationStatus.Connected,
-                            CentralSystemCommunicationType = ccsc.Protocol.ToString()
+                            CentralSystemCommunicationType = ccsc?.Protocol.ToString() ?? ""
                         }
                     };
                 }
