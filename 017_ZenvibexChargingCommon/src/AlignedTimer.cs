@@ -21,6 +21,8 @@ namespace Zenvibex.Charging.Common
 
         private bool _isDisposed = false;
 
+        private bool _isRunning = false;
+
         private readonly object _nextAndPeriodLock = new object();
 
         public AlignedTimer(Action<DateTime> action)
@@ -59,6 +61,7 @@ namespace Zenvibex.Charging.Common
                 // If now already sits exactly on a multiple, AlignedUp returns now and the first
                 // tick fires immediately.
                 _next = now.AlignedUp(_period);
+                _isRunning = true;
 
                 // One-shot due time with period zero; OnElapsed re-arms the timer itself so each
                 // tick is recomputed from the clock rather than drifting.
@@ -68,7 +71,11 @@ namespace Zenvibex.Charging.Common
 
         public void Stop()
         {
-            _timer.Change(Timeout.Infinite, Timeout.Infinite);
+            lock (this._nextAndPeriodLock)
+            {
+                _isRunning = false;
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
+            }
         }
 
         private void OnElapsed(object state)
@@ -90,16 +97,19 @@ namespace Zenvibex.Charging.Common
                             // long stall missed slots are skipped, not replayed.
                             this._next = now.AlignNext(this._period);
                             // The action receives the scheduled slot time, not the actual firing
-                            // time, and runs while the lock is held, so Start blocks until it
-                            // returns.
+                            // time, and runs while the lock is held, so Start and Stop block until
+                            // it returns.
                             _action(reference);
                         }
                     }
                     finally
                     {
                         // Re-armed in finally so an exception from the action does not stop the
-                        // timer.
-                        _timer.Change(_next - now, TimeSpan.Zero);
+                        // timer; once Stop has run it is left disarmed.
+                        if (_isRunning)
+                        {
+                            _timer.Change(_next - now, TimeSpan.Zero);
+                        }
                     }
                 }
             }
