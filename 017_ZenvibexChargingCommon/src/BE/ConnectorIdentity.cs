@@ -81,6 +81,10 @@ namespace Zenvibex.Charging.Common.BE
 		/// </summary>
 		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
 		{
+			if (reader.TokenType == JsonToken.Null)
+			{
+				return objectType == typeof(ConnectorIdentity?) ? null : (object)default(ConnectorIdentity);
+			}
 			// Any property missing from the JSON stays at its default: Identity null, ConnectorId
 			// 0.
 			ConnectorIdentity ret = default;
