@@ -100,6 +100,10 @@ namespace Zenvibex.Charging.Common.BE
 			// Starts from January 1st rather than default, so a missing field never leaves month
 			// or day at 0.
 			var ret = new MonthDay(1, 1);
+			if (reader.TokenType == JsonToken.Null)
+			{
+				return objectType == typeof(MonthDay?) ? null : (object)ret;
+			}
 			while (reader.Read() && reader.TokenType == JsonToken.PropertyName)
 			{
 				var propertyName = (string)reader.Value;
