@@ -182,6 +182,8 @@ namespace Zenvibex.Charging.Common.BE
 		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
 		{
 			Phase3 ret = default;
+			if (reader.TokenType == JsonToken.Null)
+				return objectType == typeof(Phase3?) ? null : (object)ret;
 			while (reader.Read() && reader.TokenType == JsonToken.PropertyName)
 			{
 				var propertyName = (string)reader.Value;
