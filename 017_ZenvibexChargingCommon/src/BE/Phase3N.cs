@@ -223,6 +223,8 @@ namespace Zenvibex.Charging.Common.BE
 		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
 		{
 			Phase3N ret = default;
+			if (reader.TokenType == JsonToken.Null)
+				return objectType == typeof(Phase3N?) ? null : (object)ret;
 			while (reader.Read() && reader.TokenType == JsonToken.PropertyName)
 			{
 				var propertyName = (string)reader.Value;
