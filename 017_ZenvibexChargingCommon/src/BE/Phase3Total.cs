@@ -178,6 +178,8 @@ namespace Zenvibex.Charging.Common.BE
 		}
 		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
 		{
+			if (reader.TokenType == JsonToken.Null)
+				return objectType == typeof(Phase3Total) ? (object)default(Phase3Total) : null;
 			Phase3Total ret = default;
 			while (reader.Read() && reader.TokenType == JsonToken.PropertyName)
 			{
