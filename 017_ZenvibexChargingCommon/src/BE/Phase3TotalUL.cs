@@ -111,6 +111,8 @@ namespace Zenvibex.Charging.Common.BE
 		}
 		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
 		{
+			if (reader.TokenType == JsonToken.Null)
+				return objectType == typeof(Phase3TotalUL?) ? null : (object)default(Phase3TotalUL);
 			Phase3TotalUL ret = default;
 			while (reader.Read() && reader.TokenType == JsonToken.PropertyName)
 			{
