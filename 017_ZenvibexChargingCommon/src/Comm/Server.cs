@@ -106,9 +106,12 @@ namespace Zenvibex.Charging.Common.Comm
                 try {
                     await wire.ReceiveLoopAsync(_cancellation.Token);
                 } finally {
-                    // This can remove a newer wire from the same address that replaced this one in
-                    // the table.
-                    RemoveWire(remoteAddress);
+                    // Removes the entry only while it still refers to this wire, so a newer wire
+                    // from the same address stays in the table.
+                    lock (_wiresLock) {
+                        Wire current;
+                        if (_wires.TryGetValue(remoteAddress, out current) && current == wire) RemoveWire(remoteAddress);
+                    }
                     Disconnected?.Invoke(this, new DisconnectedEventArgs(wire));
                 }
             } catch (OperationCanceledException) {
