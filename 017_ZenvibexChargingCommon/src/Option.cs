@@ -70,8 +70,8 @@ namespace Zenvibex.Charging.Common
             }
 
             T value = _value;
-            // A present null value throws NullReferenceException here.
-            return value.ToString();
+            // A present null value is shown as "(null)".
+            return value == null ? "(null)" : value.ToString();
         }
     }
 
