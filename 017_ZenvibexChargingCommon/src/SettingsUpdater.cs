@@ -331,8 +331,8 @@ namespace Zenvibex.Charging.Common
     }
 
     /// <summary>
-    /// Parses with the invariant culture only for float, double and decimal; other numbers and
-    /// DateTime use the current culture.
+    /// Parses with the invariant culture only for float, double, decimal and TimeSpan seconds; other
+    /// numbers and DateTime use the current culture.
     /// </summary>
     private bool ParseAndCheck(Type type, object[] attrs, string rawValue, out object parsedValue)
     {
@@ -366,7 +366,7 @@ namespace Zenvibex.Charging.Common
       else if (type == typeof(DateTime))
         parsedValue = DateTime.Parse(rawValue);
       else if (type == typeof(TimeSpan))
-        parsedValue = double.TryParse(rawValue, out var tsSeconds) ? TimeSpan.FromSeconds(tsSeconds) : TimeSpan.Parse(rawValue);
+        parsedValue = double.TryParse(rawValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var tsSeconds) ? TimeSpan.FromSeconds(tsSeconds) : TimeSpan.Parse(rawValue);
       else
       {
         // Dots become underscores so dotted names map to enum members; the match is
