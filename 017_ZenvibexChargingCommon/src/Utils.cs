@@ -146,12 +146,13 @@ namespace Zenvibex.Charging.Common
 
     public static byte[] Sha512(byte[] input)
     {
-      return _sha512.ComputeHash(input);
+      lock (_sha512)
+        return _sha512.ComputeHash(input);
     }
 
     public static string Sha512AndBase64(string text)
     {
-      var bytes = _sha512.ComputeHash(Encoding.UTF8.GetBytes(text));
+      var bytes = Sha512(Encoding.UTF8.GetBytes(text));
       return Convert.ToBase64String(bytes);
     }
 
