@@ -2,6 +2,7 @@ using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.Logging;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -37,11 +38,11 @@ namespace Zenvibex.Charging.ChargePoint.Platform
             // The first three space-separated fields of the load file are the 1, 5 and 15 minute
             // load averages.
             var parts = File.ReadAllText("/proc/loadavg").Split(' ');
-            // Parsing follows the current culture, so a culture with a decimal comma would misread
-            // a value like "0.52".
-            var index1 = float.Parse(parts[0]);
-            var index5 = float.Parse(parts[1]);
-            var index15 = float.Parse(parts[2]);
+            // Parsing uses the invariant culture, so a value like "0.52" is read the same under
+            // any current culture.
+            var index1 = float.Parse(parts[0], CultureInfo.InvariantCulture);
+            var index5 = float.Parse(parts[1], CultureInfo.InvariantCulture);
+            var index15 = float.Parse(parts[2], CultureInfo.InvariantCulture);
             return (index1, index5, index15);
         }
 
