@@ -50,8 +50,7 @@ namespace Zenvibex.Charging.ChargePoint.DAL.Repositories
         /// <summary>
         /// Counts rows matching the same filters as ListChargingAuthorizations, without ordering or
         /// paging. Keep the two filter lists matching, or page counts will not agree with the
-        /// listed rows. userIdentificationId and connectorId are accepted here but never added to
-        /// the WHERE clause, so they do not narrow the count.
+        /// listed rows.
         /// </summary>
         public int CountChargingAuthorizations(Option<long> chargingAuthorizationId = default,
             Option<string> identificationCode = default, Option<UserIdentificationType> userIdentificationType = default,
@@ -132,6 +131,18 @@ namespace Zenvibex.Charging.ChargePoint.DAL.Repositories
                         c.AddParameter(authorizationStatus.Value);
                         or = " AND ";
                     }
+                    if (userIdentificationId.HasValue)
+                    {
+                        c.Text += or + "chargingAuthorization.userIdentificationId = ?";
+                        c.AddParameter(userIdentificationId.Value);
+                        or = " AND ";
+                    }
+                    if (connectorId.HasValue)
+                    {
+                        c.Text += or + "chargingAuthorization.connectorId = ?";
+                        c.AddParameter(connectorId.Value);
+                        or = " AND ";
+                    }
                     // This is the last filter, so the separator is not moved on. Any filter added
                     // after it must reset the separator first.
                     if (authorizationSource.HasValue)
@@ -158,8 +169,7 @@ namespace Zenvibex.Charging.ChargePoint.DAL.Repositories
 
         /// <summary>
         /// Returns authorizations matching every filter that is set, joined with their user
-        /// identification, then ordered and paged. userIdentificationId and connectorId are
-        /// accepted but not applied as filters.
+        /// identification, then ordered and paged.
         /// </summary>
         public IList<ChargingAuthorizationWithUserIdentification> ListChargingAuthorizations(
             Option<long> chargingAuthorizationId = default, Option<string> identificationCode = default,
@@ -257,6 +267,18 @@ namespace Zenvibex.Charging.ChargePoint.DAL.Repositories
                     {
                         c.Text += or + "chargingAuthorization.authorizationStatusId = ?";
                         c.AddParameter(authorizationStatus.Value);
+                        or = " AND ";
+                    }
+                    if (userIdentificationId.HasValue)
+                    {
+                        c.Text += or + "chargingAuthorization.userIdentificationId = ?";
+                        c.AddParameter(userIdentificationId.Value);
+                        or = " AND ";
+                    }
+                    if (connectorId.HasValue)
+                    {
+                        c.Text += or + "chargingAuthorization.connectorId = ?";
+                        c.AddParameter(connectorId.Value);
                         or = " AND ";
                     }
                     if (authorizationSource.HasValue)
