@@ -138,8 +138,8 @@ FROM chargingSession WHERE chargingSessionId = ?", chargingSessionId))
         {
             try
             {
-                // Picks the session with the latest connectedTime, whatever its status or end
-                // time. It returns null only when the table is empty.
+                // Picks the session with the latest connectedTime among those with no end time.
+                // It returns null when every session has ended or the table is empty.
                 using (var c = CreateCommand(@"SELECT
     chargingSessionId,
     connectorId,
@@ -176,7 +176,7 @@ FROM chargingSession WHERE chargingSessionId = ?", chargingSessionId))
     backendTransactionId,
     sentToPrimaryMaster,
     sentToSecondaryMaster
-FROM chargingSession ORDER BY connectedTime DESC LIMIT 1"))
+FROM chargingSession WHERE chargingEndedTime IS NULL ORDER BY connectedTime DESC LIMIT 1"))
                 using (var reader = c.ExecuteReader())
                 {
                     return reader.Read() ? ReadChargingSession(reader, new ChargingSession()) : null;
