@@ -144,15 +144,15 @@ SELECT last_insert_rowid()";
 
         /// <summary>
         /// Keeps the numberLeft newest messages of one type, ordered by timestamp. The outer query
-        /// matches on timestamp, not callId, so an older message that has the same timestamp as a
-        /// kept one is kept too.
+        /// matches on callId, not timestamp, so a message that shares a timestamp with a kept one
+        /// does not change how many are kept.
         /// </summary>
         public void Trim(CentralSystemCallType callType, int numberLeft)
         {
             const string query =
 @"DELETE FROM unsentMessage
-WHERE centralSystemCallType = ? AND timestamp IN (
-    SELECT timestamp
+WHERE centralSystemCallType = ? AND callId IN (
+    SELECT callId
     FROM unsentMessage
     WHERE centralSystemCallType = ?
     ORDER BY timestamp DESC LIMIT -1 OFFSET ?)";
@@ -230,8 +230,8 @@ WHERE callId IN (
         {
             const string query =
 @"DELETE FROM unsentMessage
-WHERE (centralSystemCallType = ? OR centralSystemCallType = ?) AND timestamp IN (
-    SELECT timestamp
+WHERE (centralSystemCallType = ? OR centralSystemCallType = ?) AND callId IN (
+    SELECT callId
     FROM unsentMessage
     WHERE centralSystemCallType = ? OR centralSystemCallType = ?
     ORDER BY timestamp DESC LIMIT -1 OFFSET ?)";
