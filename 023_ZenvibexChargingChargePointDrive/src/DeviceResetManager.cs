@@ -145,6 +145,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                         _log.Warn("Reboot count too high ({0} >= {1}), aborting reboot", newCount, MaxRebootCount);
                         return;
                     }
+                    UpdateReloadDriversRestartCount(reason);
                 }
             }
             catch (Exception e)
