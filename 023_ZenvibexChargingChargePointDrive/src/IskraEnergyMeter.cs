@@ -692,6 +692,15 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                 return null;
             }
 
+            if (_counterExponents == null)
+            {
+                _counterExponents = ReadCounterExponents(3);
+                if (_counterExponents == null)
+                {
+                    return null;
+                }
+            }
+
             var cv = ConvertT3Values(res, fase);
 
             ShowValues(cv, "C: ");
@@ -713,8 +722,8 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
 
             for (int i = 0; i < nValues; i++)
             {
-                // Needs _counterExponents to hold at least nValues entries; after a failed init it
-                // may be null.
+                // Needs _counterExponents to hold at least nValues entries; after a failed init
+                // ReadEnergyCounters reads them again before coming here.
                 int exponent = _counterExponents[i] + 3;
 
                 double powof = Math.Pow(10, exponent);
