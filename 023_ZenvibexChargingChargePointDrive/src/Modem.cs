@@ -233,7 +233,12 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                         return;
                 }
 
-                IConnectionContext context = _activeContext!;
+                IConnectionContext? context = _activeContext;
+                if (context == null)
+                {
+                    return;
+                }
+
                 IDictionary<string, object> contextProps = await context.GetPropertiesAsync();
                 // A context without an "Active" property is left alone until the next tick.
                 if (!contextProps.TryGetValue("Active", out object activeObject))
