@@ -327,10 +327,17 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                     }
                 }
 
-                _serialPort.DiscardInBuffer();
-                _serialPort.Write("050020\r"); // card search
-                Thread.Sleep(1000);
-                var bytesRead = _serialPort.Read(buffer, 0, 127);
+                var bytesRead = 0;
+                try
+                {
+                    _serialPort.DiscardInBuffer();
+                    _serialPort.Write("050020\r"); // card search
+                    Thread.Sleep(1000);
+                    bytesRead = _serialPort.Read(buffer, 0, 127);
+                }
+                catch (TimeoutException)
+                {
+                }
                 if (bytesRead > 14 && buffer[bytesRead - 1] == 0xd && buffer[3] == '1')
                 {
                     var id = new byte[bytesRead - 11];
