@@ -129,11 +129,6 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             int pidx = 13;
             for (int j = pidx; j < (pidx + nbull14443B_uid); j++)
             {
-                if ((b[j] == 10) || (b[j] == 13))
-                {
-                    continue;
-                }
-
                 result += b[j].ToString("X2");
             }
 
