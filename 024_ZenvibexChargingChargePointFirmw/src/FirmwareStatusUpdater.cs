@@ -179,6 +179,7 @@ namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
                 overallInstallStatus.Status == SwInstallationStatusEnum.DownloadFailed ||
                 overallInstallStatus.Status == SwInstallationStatusEnum.InvalidFile ||
                 overallInstallStatus.Status == SwInstallationStatusEnum.InstallationFailed ||
+                overallInstallStatus.Status == SwInstallationStatusEnum.InstallVerificationFailed ||
                 overallInstallStatus.Status == SwInstallationStatusEnum.PartialUploadFailure ||
                 overallInstallStatus.Status == SwInstallationStatusEnum.InstallationComplete)
             {
