@@ -425,6 +425,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
                 foreach (CallInfo remainingInfo in _firstSendingQueue.ToArray())
                 {
                     _resendingQueue.Enqueue(remainingInfo.Call);
+                    remainingInfo.Completed?.Set();
                 }
             }
         }
