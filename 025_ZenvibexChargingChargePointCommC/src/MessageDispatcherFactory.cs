@@ -34,6 +34,10 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
         {
             var result = new List<ICentralSystemServiceAdapter>();
             var interfaceInfo = new InterfaceInfo();
+            if (settings.CentralSystem.Client?.Servers == null)
+            {
+                return result;
+            }
 
             // Only the first adapter that is created without error is marked primary; if the first
             // server's adapter throws, the next one becomes primary.
