@@ -150,7 +150,7 @@ namespace Zenvibex.Charging.ChargePoint.Common
         }
 
         /// <summary>
-        /// Returns true only if at least as many matches as required names are found. Matching is a
+        /// Returns true only if every required name matches at least one entry. Matching is a
         /// case-insensitive substring test.
         /// </summary>
         public static bool CheckForMissingFiles(string zipFilename, string password, System.Collections.Generic.IList<string> requiredFileNames)
@@ -170,6 +170,7 @@ namespace Zenvibex.Charging.ChargePoint.Common
 
                 var reqCount = requiredFileNames.Count;
                 var foundCount = 0;
+                var foundReq = new bool[reqCount];
 
                 foreach (ZipEntry e in zf)
                 {
@@ -177,13 +178,14 @@ namespace Zenvibex.Charging.ChargePoint.Common
                     {
                         string entryFileName = e.Name;
 
-                        foreach (var reqFn in requiredFileNames) 
+                        for (var i = 0; i < reqCount; i++) 
                         {
-                            // Each match counts, so one required name matching two entries can
-                            // make up for another name that is missing. For example, with required
-                            // names "a" and "b", entries "a1" and "a2" give 2 of 2.
-                            if (entryFileName.ToLower().Contains(reqFn.ToLower()))
+                            // Each required name counts once, however many entries it matches.
+                            if (!foundReq[i] && entryFileName.ToLower().Contains(requiredFileNames[i].ToLower()))
+                            {
+                                foundReq[i] = true;
                                 foundCount++;
+                            }
                         }
                     }
                 }
