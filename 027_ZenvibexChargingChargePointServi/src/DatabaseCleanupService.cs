@@ -1,6 +1,7 @@
 using Zenvibex.Charging.ChargePoint.DAL.Repositories;
 using Zenvibex.Charging.ChargePoint.Settings;
 using System;
+using Zenvibex.Charging.Common.Logging;
 using System.Threading;
 using Zenvibex.Charging.Common;
 
@@ -11,6 +12,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
     /// </summary>
     internal class DatabaseCleanupService : IDatabaseCleanupService
     {
+        private static readonly ILogger _log = LoggerFactory.CreateLogger();
         private readonly IChargingAuthorizationRepository _chargingAuthorizationRepository;
         private readonly IChargingReservationRepository _chargingReservationRepository;
         private readonly IChargingSessionRepository _chargingSessionRepository;
@@ -57,13 +59,25 @@ namespace Zenvibex.Charging.ChargePoint.Services
         {
             // Settings are read on every tick, so changed limits apply without a restart.
             DalSettings dalSettings = ChargePointSettingsProvider.Settings.Dal;
-            // An exception in one delete stops the remaining deletes for this tick and escapes the
-            // timer callback.
-            _chargingAuthorizationRepository.DeleteOldAuthorizations(dalSettings.MaxChargingAuthorizations);
-            _chargingReservationRepository.DeleteOldReservations(dalSettings.MaxChargingReservations);
-            _chargingSessionRepository.DeleteOldSessions(dalSettings.MaxChargingSessions);
-            _energyConsumptionRepository.DeleteOldConsumptions(dalSettings.MaxEnergyConsumptions);
-            _eventRepository.DeleteOldEvents(dalSettings.MaxEvents);
+            // An exception in one delete is caught and logged, so the remaining deletes for this
+            // tick still run.
+            TryRun(() => _chargingAuthorizationRepository.DeleteOldAuthorizations(dalSettings.MaxChargingAuthorizations));
+            TryRun(() => _chargingReservationRepository.DeleteOldReservations(dalSettings.MaxChargingReservations));
+            TryRun(() => _chargingSessionRepository.DeleteOldSessions(dalSettings.MaxChargingSessions));
+            TryRun(() => _energyConsumptionRepository.DeleteOldConsumptions(dalSettings.MaxEnergyConsumptions));
+            TryRun(() => _eventRepository.DeleteOldEvents(dalSettings.MaxEvents));
+        }
+
+        private static void TryRun(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex, "Database cleanup failed");
+            }
         }
     }
 }
