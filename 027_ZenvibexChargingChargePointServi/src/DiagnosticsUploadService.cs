@@ -125,6 +125,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
         private void HttpUpload(LogResponseWriter logWriter, Uri uri, string fileName)
         {
             bool uploaded = false;
+            bool written = false;
             // The file name is appended with "/" to the full URI text, so a location ending in "/"
             // yields a double slash.
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri + "/" + fileName);
@@ -137,20 +138,28 @@ namespace Zenvibex.Charging.ChargePoint.Services
                 {
                     logWriter.WriteZipped(requestStream);
                 }
+                written = true;
             }
             finally
             {
-                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                if (!written)
                 {
-                    // Only 200 counts as success; 201 or 204 are reported as failures.
-                    uploaded = response.StatusCode == HttpStatusCode.OK;
-                    if (uploaded)
+                    request.Abort();
+                }
+                else
+                {
+                    using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
-                        _diagnosticEventQueue.EnqueueOtherEvent(EventTypeEnum.DiagnosticLogFileUploaded, "");
-                    }
-                    else
-                    {
-                        _diagnosticEventQueue.EnqueueOtherEvent(EventTypeEnum.DiagnosticLogFileUploadFailure, $"Reason: HTTP {response.StatusCode}");
+                        // Only 200 counts as success; 201 or 204 are reported as failures.
+                        uploaded = response.StatusCode == HttpStatusCode.OK;
+                        if (uploaded)
+                        {
+                            _diagnosticEventQueue.EnqueueOtherEvent(EventTypeEnum.DiagnosticLogFileUploaded, "");
+                        }
+                        else
+                        {
+                            _diagnosticEventQueue.EnqueueOtherEvent(EventTypeEnum.DiagnosticLogFileUploadFailure, $"Reason: HTTP {response.StatusCode}");
+                        }
                     }
                 }
             }

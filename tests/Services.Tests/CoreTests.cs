@@ -194,6 +194,7 @@ namespace Services.Tests
             http.Prefixes.Add($"http://127.0.0.1:{port}/");
             http.Start();
             var received = http.GetContextAsync();
+            Directory.CreateDirectory("log/zenvibex");
 
             string name = _core.GetDiagnostics(new GetDiagnosticsParams($"http://127.0.0.1:{port}/up", default, default, 1, TimeSpan.Zero));
             Assert.StartsWith("INCH-Operations-", name);
