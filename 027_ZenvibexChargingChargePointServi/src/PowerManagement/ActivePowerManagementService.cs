@@ -31,6 +31,8 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
         public bool IsSecondaryMasterConnected => _pmCommunicator.IsSecondaryMasterConnected;
 
         private readonly Timer _statusReportTimer;
+        private readonly object _timerLock = new object();
+        private bool _isRunning;
         private readonly string _model;
         private const int WaitForEventThreadMs = 10000;
 
@@ -84,7 +86,11 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
                 _pmCommunicator.SwitchedToSecondaryMaster += OnMasterSwitched;
                 // A zero period makes this a one-shot timer. ReportStatusToMaster re-arms it after
                 // each run, so reports never overlap.
-                _statusReportTimer.Change(settings.PowerManagement.StatusSendInterval, TimeSpan.Zero);
+                lock (_timerLock)
+                {
+                    _isRunning = true;
+                    _statusReportTimer.Change(settings.PowerManagement.StatusSendInterval, TimeSpan.Zero);
+                }
             }
             catch (Exception ex)
             {
@@ -117,9 +123,13 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
 
             try
             {
-                // -1 is Timeout.Infinite, which disarms the timer. A callback already running can
-                // still re-arm it in its finally block.
-                _statusReportTimer.Change(-1, -1);
+                // -1 is Timeout.Infinite, which disarms the timer. A callback already running sees
+                // the cleared flag and does not re-arm it in its finally block.
+                lock (_timerLock)
+                {
+                    _isRunning = false;
+                    _statusReportTimer.Change(-1, -1);
+                }
                 _pmCommunicator.SwitchedToSecondaryMaster -= OnMasterSwitched;
                 _pmCommunicator.SwitchedToPrimaryMaster -= OnMasterSwitched;
             }
@@ -260,7 +270,7 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
 
         /// <summary>
         /// Runs on the timer thread and also on master switches, so two reports may run at once.
-        /// The finally block always re-arms the timer, so any failure keeps reporting alive.
+        /// While the service runs, the finally block re-arms the timer, so any failure keeps reporting alive.
         /// </summary>
         private void ReportStatusToMaster()
         {
@@ -300,7 +310,13 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
             }
             finally
             {
-                _statusReportTimer.Change(settings.PowerManagement.StatusSendInterval, TimeSpan.Zero);
+                lock (_timerLock)
+                {
+                    if (_isRunning)
+                    {
+                        _statusReportTimer.Change(settings.PowerManagement.StatusSendInterval, TimeSpan.Zero);
+                    }
+                }
             }
         }
 
