@@ -23,6 +23,7 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
         /// </summary>
         public event EventHandler SwitchedToPrimaryMaster;
         public event EventHandler SwitchedToSecondaryMaster;
+        public event EventHandler BothMastersDisconnected;
 
         public void Register<TRequest, TResponse>(Func<TRequest, TResponse> handler)
         {
