@@ -68,7 +68,14 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
         /// </summary>
         private void OnTimeout(object state)
         {
-            SendUnsent(true, true);
+            try
+            {
+                SendUnsent(true, true);
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex);
+            }
         }
 
         private void OnSwitchToPrimary(object sender, EventArgs e)
@@ -191,7 +198,7 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
             }
 
             // Every session read at the start is updated, even one filtered out above because that
-            // controller already had it. The flags passed are this run's results, not each
+            // controller already had it. The flags passed combine this run's results with each
             // session's previous state.
             if (sentToPrimary || sentToSecondary)
             {
@@ -199,8 +206,8 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
                 {
                     _chargingSessionRepository.UpdateChargingSessionMasterSync(
                         session.ChargingSessionId,
-                        sentToPrimary,
-                        sentToSecondary);
+                        sentToPrimary || session.SentToPrimaryMaster == true,
+                        sentToSecondary || session.SentToSecondaryMaster == true);
                 }
             }
         }
