@@ -85,7 +85,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         try {
                             HandleTask(task);
                         }
-                        catch (OperationCanceledException) {
+                        catch (OperationCanceledException) when (_cancellationTokenSource.Token.IsCancellationRequested) {
                             return;
                         }
                         catch (Exception ex) {
