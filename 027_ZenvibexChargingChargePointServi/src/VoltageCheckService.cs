@@ -172,10 +172,10 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         phasesRegained = phasesRegained.Substring(0, phasesRegained.Length - 2);
                     }
 
-                    // Only a fresh loss on L1 raises the socket fault; losses on L2 or L3 produce
+                    // Only a dead L1 raises or holds the socket fault; losses on L2 or L3 produce
                     // diagnostic events only.
                     int phase1 = 0;
-                    if (voltages[phase1] <= minVoltage && _voltageOld[phase1] > minVoltage)
+                    if (voltages[phase1] <= minVoltage)
                     {
                         // L1 lost voltage
                         errorOnSocket = true;
