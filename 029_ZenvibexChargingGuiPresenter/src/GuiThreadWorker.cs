@@ -190,7 +190,7 @@ namespace Zenvibex.Charging.Gui.Presenter
                 {
                     case EventKind.Quit:
                         _cancellation.Cancel();
-                        break;
+                        return;
 
                     case EventKind.TouchUp:
                         // Touch duration runs from TouchDown; Reset stops the watch, so a TouchUp
