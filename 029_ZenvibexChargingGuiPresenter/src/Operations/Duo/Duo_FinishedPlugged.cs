@@ -148,8 +148,8 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Duo
             }
 
             // A card payment is recognised by the identification code containing "nfcpay",
-            // case-insensitive. A null code throws here.
-            if (lastSession.IdentificationCode.ToLower().Contains("nfcpay"))
+            // case-insensitive. A null code counts as not paid by card.
+            if (lastSession.IdentificationCode != null && lastSession.IdentificationCode.ToLower().Contains("nfcpay"))
             {
                 return true;
             }
