@@ -12,8 +12,8 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Login
     internal class Login_PossibilitiesController : MinimalScreenController
     {
         /// <summary>
-        /// Row n-1 holds the positions for n visible options, so at most four options can be laid
-        /// out. A fifth enabled option would index past this table in AddIcon.
+        /// Row n-1 holds the positions for n visible options, so at most five options can be laid
+        /// out. A sixth enabled option would index past this table in AddIcon.
         /// </summary>
         private static readonly Point[][] IconPositions = new[]
         {
@@ -23,6 +23,11 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Login
             new[]
             {
                 new Point(80, 30), new Point(180, 30),
+                new Point(80, 120), new Point(180, 120)
+            },
+            new[]
+            {
+                new Point(50, 30), new Point(130, 30), new Point(210, 30),
                 new Point(80, 120), new Point(180, 120)
             },
         };
