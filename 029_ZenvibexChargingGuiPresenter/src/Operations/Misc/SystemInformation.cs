@@ -17,9 +17,9 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Misc
             const int labelLeft = 10;
             int currentLabelTop = 30;
             const int labelWidth = 300;
-            const int labelHeight = 50;
-            // The 40-pixel step is smaller than the 50-pixel label height, so neighbouring label
-            // rectangles overlap by 10 pixels; the tops are 30, 70, 110, 150 and 190.
+            const int labelHeight = 40;
+            // The 40-pixel step equals the 40-pixel label height, so neighbouring label
+            // rectangles do not overlap; the tops are 30, 70, 110, 150 and 190.
             const int verticalStep = 40;
 
             Label menuLabel1 = new Label
