@@ -88,7 +88,7 @@ namespace Zalmetix.RTP.Native
                     if (tokens[0].CompareTo(app) != 0)
                     {
                         if (newApp)
-                            return bv.Encode();
+                            newApp = false;
 
                         app = tokens[0];
                         set = tokens[1];
