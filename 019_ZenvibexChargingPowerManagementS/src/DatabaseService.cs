@@ -1,5 +1,6 @@
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
+using Zenvibex.Charging.Common.Logging;
 using Zenvibex.Charging.Common.PowerManagement.BE;
 using Zenvibex.Charging.Common.PowerManagement.Settings;
 using Zenvibex.Charging.PowerManagement.DAL.Repositories;
@@ -16,6 +17,7 @@ namespace Zenvibex.Charging.PowerManagement.Service
     /// </summary>
     class DatabaseService : IDisposable
     {
+        private static readonly ILogger _log = LoggerFactory.CreateLogger();
         private readonly AlignedTimer _saveConsumptionTimer;
         private readonly AlignedTimer _savePowerTimer;
         private readonly Timer _cleanupTimer;
@@ -100,10 +102,23 @@ namespace Zenvibex.Charging.PowerManagement.Service
             var dal = settings.Dal;
 
             // Limits and settings are read on every run, so configuration changes take effect at
-            // the next cleanup.
-            _clusterChargingSessionRepository.DeleteOldSessions(dal.MaxClusterChargingSessions);
-            _clusterPowerRepository.DeleteOldSamples(dal.MaxClusterPowerSamples);
-            _clusterEnergyConsumptionRepository.DeleteOldConsumptions(dal.MaxClusterEnergyConsumptions);
+            // the next cleanup. An exception in one delete is caught and logged, so the remaining
+            // deletes still run.
+            TryRun(() => _clusterChargingSessionRepository.DeleteOldSessions(dal.MaxClusterChargingSessions));
+            TryRun(() => _clusterPowerRepository.DeleteOldSamples(dal.MaxClusterPowerSamples));
+            TryRun(() => _clusterEnergyConsumptionRepository.DeleteOldConsumptions(dal.MaxClusterEnergyConsumptions));
+        }
+
+        private static void TryRun(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex, "Database cleanup failed");
+            }
         }
 
         private void OnSaveHistory(object state)
