@@ -34,6 +34,8 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
         private readonly IInternalEventQueueAccess _internalEventQueue;
         private readonly System.Threading.Timer _statusReportTimer;
         private readonly System.Threading.Timer _sessionSyncTimer;
+        private readonly object _timerLock = new object();
+        private bool _isRunning;
         private const int SessionSyncIntervalMs = 30000;
         private readonly string _model;
         private IPMCommunicator _pmCommunicator;
@@ -97,16 +99,24 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
             _pmCommunicator = pmCommunicator;
             // Period zero makes this a one-shot timer; ReportStatusToMaster re-arms it each time,
             // so reports never overlap.
-            _statusReportTimer.Change(settings.PowerManagement.StatusSendInterval, TimeSpan.Zero);
+            lock (_timerLock)
+            {
+                _isRunning = true;
+                _statusReportTimer.Change(settings.PowerManagement.StatusSendInterval, TimeSpan.Zero);
+            }
             _sessionSyncTimer.Change(SessionSyncIntervalMs, SessionSyncIntervalMs);
         }
 
         public void Stop()
         {
-            // -1 is Timeout.Infinite and disables both timers. A report already running still
-            // re-arms the status timer in its finally block.
+            // -1 is Timeout.Infinite and disables both timers. A report already running sees the
+            // cleared flag and does not re-arm the status timer in its finally block.
             _sessionSyncTimer.Change(-1, -1);
-            _statusReportTimer.Change(-1, -1);
+            lock (_timerLock)
+            {
+                _isRunning = false;
+                _statusReportTimer.Change(-1, -1);
+            }
         }
 
         private void OnStatusSendElapsed(object state)
@@ -157,9 +167,15 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
                     }
                 }
 
-                // Re-arms the next single report only after this one finished, so the interval
-                // counts from the end of the last report.
-                _statusReportTimer.Change(settings.PowerManagement.StatusSendInterval, TimeSpan.Zero);
+                // While the service runs, re-arms the next single report only after this one
+                // finished, so the interval counts from the end of the last report.
+                lock (_timerLock)
+                {
+                    if (_isRunning)
+                    {
+                        _statusReportTimer.Change(settings.PowerManagement.StatusSendInterval, TimeSpan.Zero);
+                    }
+                }
             }
         }
 
@@ -250,6 +266,18 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
         }
 
         private void OnSessionSyncElapsed(object state)
+        {
+            try
+            {
+                SyncSessions();
+            }
+            catch (Exception exception)
+            {
+                _log.Error(exception, "Error syncing charging sessions");
+            }
+        }
+
+        private void SyncSessions()
         {
             IPMCommunicator pmCommunicator = _pmCommunicator;
             if (pmCommunicator == null)
