@@ -17,6 +17,8 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 		private readonly Scheduler _scheduler;
 		private readonly ClusterStatusManager _clusterStatusManager;
 		private readonly Timer _instantTimer;
+		private readonly object _instantLock = new object();
+		private bool _instantRunning;
 		private readonly AlignedTimer _schedulerTimer;
 		private readonly IHistory _history;
 		private readonly IPriceResampler _priceResampler;
@@ -39,16 +41,24 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 		{
 			// One-shot timer re-armed at the end of each callback, so a slow update never overlaps
 			// the next one.
-			_instantTimer.Change(InstantUpdatePeriod, Timeout.InfiniteTimeSpan);
+			lock (_instantLock)
+			{
+				_instantRunning = true;
+				_instantTimer.Change(InstantUpdatePeriod, Timeout.InfiniteTimeSpan);
+			}
 			_schedulerTimer.Start(ScheduleInterval);
 		}
 
 		public void Stop()
 		{
 			_schedulerTimer.Stop();
-			// -1 disables the one-shot timer; a callback already running still re-arms it in its
-			// finally block.
-			_instantTimer.Change(-1, -1);
+			// -1 disables the one-shot timer; a callback already running sees the cleared flag and
+			// does not re-arm it in its finally block.
+			lock (_instantLock)
+			{
+				_instantRunning = false;
+				_instantTimer.Change(-1, -1);
+			}
 		}
 
 		private void OnInstantUpdate(object state)
@@ -82,8 +92,12 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 			}
 			finally
 			{
-				// Rearming in finally keeps the loop alive after an exception.
-				_instantTimer.Change(InstantUpdatePeriod, Timeout.InfiniteTimeSpan);
+				// Rearming in finally keeps the loop alive after an exception, until Stop.
+				lock (_instantLock)
+				{
+					if (_instantRunning)
+						_instantTimer.Change(InstantUpdatePeriod, Timeout.InfiniteTimeSpan);
+				}
 			}
 		}
 
