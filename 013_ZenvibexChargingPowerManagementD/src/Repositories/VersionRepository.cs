@@ -28,14 +28,14 @@ namespace Zenvibex.Charging.PowerManagement.DAL.Repositories
             catch (Exception exception)
             {
                 ReportDatabaseError(exception);
-                // Any query failure is treated as the table being absent rather than rethrown.
-                return false;
+                // A query failure is rethrown, so an unreadable database is not taken for version 0
+                // and deleted.
+                throw;
             }
         }
 
         /// <summary>
-        /// Returns 0 both when no row exists and when the query fails, so 0 cannot tell those cases
-        /// apart.
+        /// Returns 0 when no row exists; a query failure is rethrown.
         /// </summary>
         public int Get()
         {
@@ -53,7 +53,7 @@ namespace Zenvibex.Charging.PowerManagement.DAL.Repositories
             catch (Exception exception)
             {
                 ReportDatabaseError(exception);
-                return 0;
+                throw;
             }
         }
 

@@ -6,8 +6,7 @@ namespace Zenvibex.Charging.PowerManagement.DAL.Repositories
     public static class VersionRepositoryFactory
     {
         /// <summary>
-        /// Errors are passed to a null reporter, so TableExists and Get fail silently to false and
-        /// 0.
+        /// Errors are passed to a null reporter; TableExists and Get rethrow them.
         /// </summary>
         public static IVersionRepository Create()
         {
