@@ -125,7 +125,7 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
             var commHandler = CommHandlerProvider.Instance;
             return BuildGetResponse(new CentralSystemStatusResponse
             {
-                endpoint = settings.Client.Servers.FirstOrDefault()?.Url,
+                endpoint = settings.Client.Servers?.FirstOrDefault()?.Url,
                 protocol = settings.GetPrimaryCenterProtocol(),
                 status = commHandler.CommunicationStatus,
                 lastReceivedMessage = commHandler.LastMessageTime
