@@ -211,6 +211,24 @@ INSERT INTO operator (email, encodedPassword, operatorRoleId, insertedTime) VALU
         }
 
         [Fact]
+        public void UnsentMessagesTrimKeepsExactlyNumberLeftWhenTimestampsTie()
+        {
+            var repo = UnsentMessageRepositoryFactory.Create();
+            foreach (var type in new[] { CentralSystemCallType.MeterValues, CentralSystemCallType.MeterValues,
+                                         CentralSystemCallType.StartTransaction, CentralSystemCallType.StopTransaction })
+                repo.Save(new SerializedCentralSystemCall { Type = type, ConnectorId = 1, Timestamp = TimeSpan.FromSeconds(5), SerializedContent = "{}" });
+
+            repo.Trim(CentralSystemCallType.MeterValues, 1);
+            repo.TrimStartStopTransactions(1);
+
+            var left = new System.Collections.Generic.List<CentralSystemCallType>();
+            for (var call = repo.Peek(); call != null && repo.Remove(call.CallId); call = repo.Peek())
+                left.Add(call.Type);
+            // (left by Trim, left by TrimStartStopTransactions)
+            Assert.Equal((1, 1), (left.Count(t => t == CentralSystemCallType.MeterValues), left.Count(t => t != CentralSystemCallType.MeterValues)));
+        }
+
+        [Fact]
         public void EventsAreListedWithTheirTypeAndFilteredByCategory()
         {
             var repo = EventRepositoryFactory.Create();

@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
@@ -14,6 +15,12 @@ namespace Common.Tests
             public int After;
         }
 
+        public class Holder<T>
+        {
+            public T Value;
+            public int After;
+        }
+
         [Fact]
         public void ConvertersRoundTrip()
         {
@@ -27,6 +34,20 @@ namespace Common.Tests
             Assert.Equal(4, back.After);
 
             Assert.Equal(new MonthDay(1, 20), JsonHelper.Deserialize<Sample>("{\"Start\": {\"Day\": 20}}").Start);
+        }
+
+        [Theory]
+        [InlineData(typeof(ConnectorIdentity))]
+        [InlineData(typeof(MonthDay))]
+        [InlineData(typeof(Phase3))]
+        [InlineData(typeof(Phase3N))]
+        [InlineData(typeof(Phase3Total))]
+        [InlineData(typeof(Phase3TotalUL))]
+        public void NullStructMemberKeepsTheFollowingPropertiesAndNullableRootStaysNull(Type type)
+        {
+            Assert.Null(JsonHelper.Deserialize("null", typeof(Nullable<>).MakeGenericType(type)));
+            dynamic holder = JsonHelper.Deserialize("{\"Value\": null, \"After\": 4}", typeof(Holder<>).MakeGenericType(type));
+            Assert.Equal(4, (int)holder.After);
         }
     }
 }

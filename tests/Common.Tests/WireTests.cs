@@ -54,5 +54,49 @@ namespace Common.Tests
                 server.Close();
             }
         }
+
+        [Fact]
+        public async Task BroadcastReachesTheNewerClientAfterTheOlderOneFromTheSameAddressLeaves()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            var server = new Server($"http://127.0.0.1:{port}/", "Test");
+            server.Register<Ping, Pong>((_, ping) => new Pong { Value = ping.Value });
+            var dropped = new TaskCompletionSource<bool>();
+            server.Disconnected += (_, _) => dropped.TrySetResult(true);
+            server.Serve();
+
+            var hello = new TaskCompletionSource<string>();
+            async Task<Client> Connect(Action<string> onHello)
+            {
+                var client = new Client(new Uri($"ws://127.0.0.1:{port}/"), "Test", reconnectTimeout: TimeSpan.FromMilliseconds(200));
+                var connected = new TaskCompletionSource<bool>();
+                client.Register<Hello, object>((_, h) => { onHello(h.Text); return null; });
+                client.Connected += (_, _) => connected.TrySetResult(true);
+                client.Connect();
+                await connected.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                // The server answers only once it has put this client's wire in its table.
+                Assert.Equal(7, (await client.Call<Pong>(new Ping { Value = 7 }, TimeSpan.FromSeconds(5))).Value);
+                return client;
+            }
+
+            var older = await Connect(_ => { });
+            var newer = await Connect(text => hello.TrySetResult(text));
+            try
+            {
+                older.Close();
+                await dropped.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                await server.Broadcast(new Hello { Text = "hi" });
+                Assert.Equal("hi", await hello.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+            }
+            finally
+            {
+                newer.Close();
+                server.Close();
+            }
+        }
     }
 }
