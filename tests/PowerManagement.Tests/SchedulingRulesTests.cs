@@ -88,6 +88,24 @@ namespace PowerManagement.Tests
             Assert.True(connector.Schedule[0] >= 6);
         }
 
+        [Fact]
+        public void CreateSchedule_VehicleArrivedBeforeBegin_PlansNoChargeAfterDeparture()
+        {
+            var cluster = new ClusterStatus(new PowerManagementSettings()) { Max = new Phase3(20, 20, 20), MainFuseMax = new Phase3(20, 20, 20) };
+            var now = new DateTime(2026, 3, 4, 10, 0, 0, DateTimeKind.Utc);
+            var connector = Connector(1, ConnectorState.Active);
+            connector.Arrival = now.AddHours(-6);
+            connector.PlannedDeparture = now.AddHours(3);
+            // More than fits before departure, so a too-long session shows as charge after it.
+            connector.RequiredCharge = 16 * 3 * 3600 * 8;
+            cluster.Connectors.Add(connector);
+            using var scheduler = new Scheduler(new SolverFactory(SolverType.CoinOrCbc));
+
+            scheduler.CreateSchedule(cluster, new History(new TimeSettings()), now, now);
+
+            Assert.All(connector.Schedule.Skip(3), a => Assert.Equal(0, a));
+        }
+
         private class LoadLog : IHistory
         {
             public readonly List<(int n1, int n3)> Loads = new();
