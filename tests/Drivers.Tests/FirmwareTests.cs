@@ -68,6 +68,12 @@ namespace Drivers.Tests
             OverallInstallStatusProvider.Save(new OverallInstallStatus { Status = SwInstallationStatusEnum.InstallationFailed });
             Assert.Equal(DownloadFirmwareResult.InvalidImage, downloader.UploadFirmware(new MemoryStream(new byte[10])));
             Assert.Equal(SwInstallationStatusEnum.InstallVerificationFailed, OverallInstallStatusProvider.OverallStatus.Status);
+            Assert.False(OverallInstallStatusProvider.OverallStatus.InstallationInProgress);
+
+            // After the restart the failed install is not reported as installed.
+            var updater = FirmwareStatusUpdaterFactory.Create();
+            updater.CheckForUpgrade(new Board());
+            Assert.Equal(FirmwareStatus.InstallationFailed, updater.GetCurrentStatus());
         }
 
         private class Board : Zenvibex.Charging.ChargePoint.Drivers.IBoardInfo

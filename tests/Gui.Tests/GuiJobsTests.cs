@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using Zenvibex.Charging.ChargePoint.Settings;
 using Zenvibex.Charging.ChargePoint.Settings.Culture;
 using Zenvibex.Charging.Common;
 using Zenvibex.Charging.Common.BE;
@@ -54,6 +55,21 @@ namespace Gui.Tests
             // the failure reason arrives typed, so the screen names it
             _gui.State(nameof(ChargerState.WaitingForCard), UiLevel.UserAuthorization, new AuthGuiTriggerData(ChargingAuthorizationStatus.Invalid));
             GuiFixture.Wait(() => _gui.Last?.Text.Contains(Texts.AuthError_UnknownCard) == true, "authorization failure reason");
+        }
+
+        [Fact]
+        public void LoginPossibilities_ShowsAllFiveEnabledIdentifications()
+        {
+            _gui.Begin(ChargePointModel.G7);
+            var identifications = GuiSettingsProvider.Settings.Authorization.Identifications;
+            var types = new[] { IdentificationType.Pin, IdentificationType.Rfid, IdentificationType.Sms, IdentificationType.MobileApp, IdentificationType.BankCard };
+            for (int i = 0; i < types.Length; i++)
+                identifications[types[i]] = new IdentificationTypeSettings { Type = types[i], DisplayOrder = i, IsInstalled = true, IsEnabled = true };
+
+            _gui.State(nameof(ChargerState.Authenticated));
+            _gui.WaitActive("Login_PossibilitiesController");
+
+            Assert.Equal(new[] { "g7/pin", "g7/rfid", "g7/sms", "g7/app", "g7/bankCard" }, _gui.Last.Labels.Where((_, i) => i % 2 == 0).Select(l => l.Text));
         }
 
         [Fact]
