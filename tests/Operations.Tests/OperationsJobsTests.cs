@@ -121,6 +121,40 @@ namespace Operations.Tests
         }
 
         /// <summary>
+        /// G6P: connector 1 made inoperative leaves connector 2 usable; a remote start there is accepted.
+        /// </summary>
+        [Fact]
+        public void G6PInoperativeConnector1LeavesConnector2Usable()
+        {
+            using var run = new OperationsRun(null, "--model", "G6P");
+            run.WaitFrame(20, "StatusNotification", "\"connectorId\":1", "\"status\":\"Available\"");
+            run.Send("{\"driver\":\"EnergyMeterDispatcher\",\"evseId\":2,\"frequency\":50,\"voltage\":{\"L1\":230,\"L2\":230,\"L3\":230}}");
+            run.Send("{\"driver\":\"ConnectorsController\",\"id\":2,\"cableStatus\":0,\"status\":1}");
+            run.WaitFrame(20, "StatusNotification", "\"connectorId\":2", "\"status\":\"Available\"");
+            // Longer than the service's own 5 s wait, so its answer is seen.
+            string Cmd(string action, string json) => run.Cs.SendCommand(action, JObject.Parse(json), TimeSpan.FromSeconds(8)).Result;
+
+            Assert.Contains("Accepted", Cmd("ChangeAvailability", "{\"connectorId\":1,\"type\":\"Inoperative\"}"));
+            run.WaitFrame(5, "StatusNotification", "\"connectorId\":1", "\"status\":\"Unavailable\"");
+            Assert.Contains("Accepted", Cmd("RemoteStartTransaction", "{\"connectorId\":2,\"idTag\":\"TAG1\"}"));
+        }
+
+        /// <summary>
+        /// A second remote start while the first one's authorization is accepted is rejected at once.
+        /// </summary>
+        [Fact]
+        public void SecondRemoteStartIsRejectedAtOnce()
+        {
+            using var run = new OperationsRun(null);
+            run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
+            string Cmd(string json, int seconds) => run.Cs.SendCommand("RemoteStartTransaction", JObject.Parse(json), TimeSpan.FromSeconds(seconds)).Result;
+
+            Assert.Contains("Accepted", Cmd("{\"connectorId\":1,\"idTag\":\"TAG1\"}", 5));
+            // The event thread answers within 3 s; the service itself gives up only after 5 s.
+            Assert.Contains("Rejected", Cmd("{\"connectorId\":1,\"idTag\":\"TAG1\"}", 3));
+        }
+
+        /// <summary>
         /// A remote stop stops the fake connector too, and its end of charging starts no session
         /// without a new authorization.
         /// </summary>
