@@ -4,7 +4,7 @@ namespace Zalmetix.RTP.Native
     {
         Connect,
         Disconnect,
-        // the payment adapter's (001) names
+        // the payment adapter's (ChargePoint.Payment) names
         CONNECT = Connect,
         DISCONNECT = Disconnect,
     }
@@ -64,7 +64,7 @@ namespace Zalmetix.RTP.Native
         NoCard,
         CardRead,
         Declined,
-        // the payment adapter's (001) names
+        // the payment adapter's (ChargePoint.Payment) names
         UserAbort,
         AbortFromTerminalPanel,
         Failure,

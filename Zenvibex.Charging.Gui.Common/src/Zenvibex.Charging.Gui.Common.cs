@@ -578,7 +578,7 @@ namespace Zenvibex.Charging.Gui.Common
         Payment_PreauthCanceled,
         Payment_PreauthTimedOut,
 
-        // names the event thread (012) sends for the states above
+        // names the event thread (ChargePoint.EventThread) sends for the states above
         RebootRequested = ChargePointRebootRequested,
         REBOOT = ChargePointRebootRequested,
         AuthStarted = Auth_WaitingForAuthResponse,
@@ -605,7 +605,7 @@ namespace Zenvibex.Charging.Gui.Common
         ChargingModeChanged = EVSE_ChargingModeChanged,
         NewDepartureTime = EVSE_DepartureTimeChanged,
         OvercurrentProtection = EVSE_OvercurrentDetected,
-        // names the payment service (027) sends for the payment states above
+        // names the payment service (ChargePoint.Services) sends for the payment states above
         PaymentConnectorCheckRequested = Payment_CheckingConnector,
         PaymentPreauthorizationRunning = Payment_PreauthorizationRunning,
         PaymentPreauthorizationSucceeded = Payment_WaitingForChargingStartedOnSatellite,
@@ -614,7 +614,7 @@ namespace Zenvibex.Charging.Gui.Common
         PaymentCreditCardStartChargingTimedOut = Payment_StartChargingTimeout,
         PaymentCreditCardCancelRequest = Payment_PreauthCanceled,
 
-        // further event thread (012) triggers
+        // further event thread (ChargePoint.EventThread) triggers
         AuthTimedOut = Payment_PreauthTimedOut + 1,
         AuthAcceptedWhileCharging,
         AuthRejectedWhileCharging,
@@ -631,7 +631,7 @@ namespace Zenvibex.Charging.Gui.Common
         PfcAveragePowerPeak,
         PfcError,
 
-        // triggers of the Operations GUI workflows (015)
+        // triggers of the Operations GUI workflows (ChargePoint.Logic)
         ChargePointStarted = ChargePointHasStarted,
         None = PfcError + 1,
         ApplicationError,
@@ -745,7 +745,7 @@ namespace Zenvibex.Charging.Gui.Common
 
         ResetCharger,
 
-        // touch events as the Operations workflows (015) name them
+        // touch events as the Operations workflows (ChargePoint.Logic) name them
         ChargerCommercialsResult = CloseCommercials,
         ChargerCommercialsSetDeparture = SelectChargingMode,
         ChargerSetDeparture = AcceptDepartureTime,
@@ -753,7 +753,7 @@ namespace Zenvibex.Charging.Gui.Common
         PlugCheckTimedOut = FinishedNotificationConfirmed,
         CleanUpTimeout = ThankYouForChargingConfirmed,
 
-        // touch events as the presenter (029) names them
+        // touch events as the presenter (Gui.Presenter) names them
         Queue = CloseCommercials,
         Stage2_Continue = SelectChargingMode,
         Stage2_SetDeparture = SelectDepartureTime,
@@ -812,7 +812,7 @@ namespace Zenvibex.Charging.Gui.Common
         ChargingStartedOnSatelliteRejected,
         NoConnectorAvailable,
 
-        // the same errors as the presenter (029) names them
+        // the same errors as the presenter (Gui.Presenter) names them
         CommunicationError = CommunicationErrorTryAgain,
         ConnectorError = TryAnotherConnector,
         TransactionNotPossible = PaymentNotPossible,
@@ -831,7 +831,7 @@ namespace Zenvibex.Charging.Gui.Common
         ChargingOnSatelliteRejected = ChargingStartedOnSatelliteRejected,
         AllConnectorsBusy = NoConnectorAvailable,
 
-        // the same errors as the payment service (027) names them
+        // the same errors as the payment service (ChargePoint.Services) names them
         NoError = None,
         DecliendByCenter = CenterRejectedPreauth,
         DecliendByPaymentProvider = Declined,
@@ -862,11 +862,11 @@ namespace Zenvibex.Charging.Gui.Common
         SystemInfo,        // info
         ScreenSaver,
 
-        // the levels as Operations (015) names them
+        // the levels as Operations (ChargePoint.Logic) names them
         ChargePoint = MainWindow,
         UserAuthorization = Authorization,
 
-        // the presenter's (029) levels, in drawing order; the screen saver layer stays the highest
+        // the presenter's (Gui.Presenter) levels, in drawing order; the screen saver layer stays the highest
         Navigational = ScreenSaver + 1,
         Welcome,
         Level2,

@@ -1,5 +1,5 @@
 // Stand-in for the Phoenix EEM-24DX load guard device (the UDP meter the PM service's
-// 002 Loadguard/UdpFramework listen for on port 10105). Builds the device's packets:
+// Common.LoadGuard's Loadguard/UdpFramework listen for on port 10105). Builds the device's packets:
 // header = 8-byte ms timestamp, 2-byte packet number, 1-byte type (little endian).
 using System;
 

@@ -1,5 +1,5 @@
-// Stand-in for a charger (the charge point's 027 ActivePowerManagementService) talking to the
-// Power Management service over its communicator (ws://127.0.0.1:37931), with 017's Comm.Client.
+// Stand-in for a charger (the charge point's ActivePowerManagementService, in ChargePoint.Services) talking to the
+// Power Management service over its communicator (ws://127.0.0.1:37931), with Common's Comm.Client.
 // It reports one charging three-phase connector every 2 s, prints each SetConnectorMaxOutput and
 // MeasureMaxCurrent it gets and answers them, then prints the cluster status, measurements and
 // energy consumption, and with --shutdown sends MasterShuttingDown as a charger does on stop.

@@ -2,7 +2,7 @@
  * Stand-in for libinch-gui.so, the GUI Presenter's native SDL/Pango renderer (the touch display of
  * the charge point), for runs without a display.
  *
- * It exports the functions 029's Window.cs imports with the same struct layouts. Instead of
+ * It exports the functions Gui.Presenter's Window.cs imports with the same struct layouts. Instead of
  * drawing, it prints each screen it is given to stdout (background, icon, buttons, carousel and the
  * labels with id, kind, rect and text). Instead of a touch panel it reads lines from the FIFO named
  * by INCH_GUI_FIFO, or from stdin when that is unset, and turns them into events:

@@ -213,7 +213,7 @@ namespace Operations.Tests
 
         /// <summary>
         /// With power management on, Operations reports its charging connector to the PM service
-        /// (019), which gives it the cluster's 10 A as the connector's setpoint.
+        /// (PowerManagement.Service), which gives it the cluster's 10 A as the connector's setpoint.
         /// </summary>
         [Fact]
         public void PowerManagementLimitIsApplied()

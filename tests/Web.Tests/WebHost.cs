@@ -109,7 +109,7 @@ namespace Web.Tests
     /// <summary>
     /// Runs one test in a fresh temp current directory holding the shipped factory operators file,
     /// with fake drivers, and serves /api/ (and /OCPP1.6/ where the central system protocol is
-    /// SOAP) on a free loopback port through the handlers WebServer (015) configures, the way
+    /// SOAP) on a free loopback port through the handlers WebServer (ChargePoint.Logic) configures, the way
     /// TcpIpServer serves them.
     /// </summary>
     public abstract class WebTestBase : IDisposable

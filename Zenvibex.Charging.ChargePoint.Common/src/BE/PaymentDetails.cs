@@ -138,7 +138,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.BE
         Error = 6,
         DataError = 7,
 
-        // the payment terminal's (001) and the payment service's (027) names
+        // the payment terminal's (ChargePoint.Payment) and the payment service's (ChargePoint.Services) names
         Authorized = Approved,
         Cancelled = Canceled,
         UserAbort = Canceled,

@@ -5,7 +5,7 @@ namespace Zenvibex.Charging.Common.Logging
 {
     /// <summary>
     /// Appends lines to log/zenvibex/{date}_{application}.log, dated by the writer's start as the
-    /// log download (026 LogResponseWriter) expects. When the flash is nearly full, lines are
+    /// log download (ChargePoint.Common's LogResponseWriter) expects. When the flash is nearly full, lines are
     /// dropped and the flash-full callback gets the remaining free bytes.
     /// </summary>
     internal class FileLogWriter : ILogWriter
