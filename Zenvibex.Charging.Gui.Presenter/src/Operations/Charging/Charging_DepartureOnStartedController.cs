@@ -78,12 +78,12 @@ namespace Zenvibex.Charging.Gui.Presenter.Operations.Charging
         {
             // True only when the hour and minute still equal the values read at construction. The
             // flag is sent to the charger as it is.
-            var newDeparture = _hour == _departureLocal.Hour && _minute == _departureLocal.Minute;
+            var isProposed = _hour == _departureLocal.Hour && _minute == _departureLocal.Minute;
             // Only a time of day is sent, as an offset from midnight: 07:30 is sent as 7 h 30 min.
             // The date is not included.
             var departureOffset = new TimeSpan(_hour, _minute, 0);
 
-            CommHandler.Notify(AppId, new SetDepartureTimeUiEvent(EvseId, departureOffset, newDeparture));
+            CommHandler.Notify(AppId, new SetDepartureTimeUiEvent(EvseId, departureOffset, isProposed));
             SendTrigger(GuiTrigger.Continue);
         }
 
