@@ -330,9 +330,9 @@ namespace Zalmetix.RTP.Native.Impl
 			writer.Write(sequenceNum);
             byte flags = msgFormat.KeyID;
             if (msgFormat.Type == MsgType.MESSAGE)
-                flags |= 0x80;
+                flags |= RtpFrameHeader.RTP_HEADER_MSG_FLAG;
             if (msgFormat.Type == MsgType.EVENT)
-                flags |= 0x40;
+                flags |= RtpFrameHeader.RTP_HEADER_EVT_FLAG;
 			writer.Write(flags); // flags
 			writer.Write((byte)0); // reserved
 			writer.Write((UInt16)0);
