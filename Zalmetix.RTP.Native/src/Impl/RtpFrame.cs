@@ -170,11 +170,11 @@ namespace Zalmetix.RTP.Native.Impl
 
             if (this.Header == null)
             {
-                if (frameBytesWritePos < 12)
+                if (frameBytesWritePos < RtpFrameHeader.RTP_HEADER_LENGTH)
                 {
-                    frameBytesWritePos += stream.Read(frameBytes, frameBytesWritePos, (int)(12 - frameBytesWritePos));
+                    frameBytesWritePos += stream.Read(frameBytes, frameBytesWritePos, (int)(RtpFrameHeader.RTP_HEADER_LENGTH - frameBytesWritePos));
                 }
-                if (frameBytesWritePos >= 12)
+                if (frameBytesWritePos >= RtpFrameHeader.RTP_HEADER_LENGTH)
                 {
                     rtpFrameHeader = new RtpFrameHeader(this.msgFormatLoader, frameBytes);
                 }
@@ -182,11 +182,11 @@ namespace Zalmetix.RTP.Native.Impl
 
             if (this.Header != null)
             {
-                if (frameBytesWritePos < 12 + rtpFrameHeader.Length)
+                if (frameBytesWritePos < RtpFrameHeader.RTP_HEADER_LENGTH + rtpFrameHeader.Length)
                 {
-                    frameBytesWritePos += stream.Read(frameBytes, frameBytesWritePos, (int)(12 + rtpFrameHeader.Length - frameBytesWritePos));
+                    frameBytesWritePos += stream.Read(frameBytes, frameBytesWritePos, (int)(RtpFrameHeader.RTP_HEADER_LENGTH + rtpFrameHeader.Length - frameBytesWritePos));
                 }
-                if (frameBytesWritePos == 12 + rtpFrameHeader.Length)
+                if (frameBytesWritePos == RtpFrameHeader.RTP_HEADER_LENGTH + rtpFrameHeader.Length)
                 {
                     byte[] plainFrame = decryptFrame(frameBytes, 0, (int)frameBytesWritePos);
                     rtpFrameHeader = new RtpFrameHeader(this.msgFormatLoader, plainFrame);
@@ -203,7 +203,7 @@ namespace Zalmetix.RTP.Native.Impl
 
                     try
                     {
-                        BinaryReader reader = new BinaryReader(new MemoryStream(plainFrame, 12, (int)rtpFrameHeader.Length));
+                        BinaryReader reader = new BinaryReader(new MemoryStream(plainFrame, RtpFrameHeader.RTP_HEADER_LENGTH, (int)rtpFrameHeader.Length));
                         foreach (var f in rtpFrameHeader.Definition.Fields)
                         {
                             try
@@ -224,7 +224,7 @@ namespace Zalmetix.RTP.Native.Impl
                     }
                     isComplete = true;
                 }
-                else if (frameBytesWritePos > 12 + rtpFrameHeader.Length)
+                else if (frameBytesWritePos > RtpFrameHeader.RTP_HEADER_LENGTH + rtpFrameHeader.Length)
                 {
                     throw new OperationProtocolException("Read more bytes from input stream than required!");
                 }
@@ -251,10 +251,10 @@ namespace Zalmetix.RTP.Native.Impl
                     throw new OperationProtocolException("No key in active key store with id " + keyId);
                 }
                 ICryptoTransform encryptor = Aes.Create().CreateEncryptor(Keys[keyId], iv);
-                byte[] temporary = encryptor.TransformFinalBlock(frameBuffer, offset + 12, length - 12);
-                output = new byte[12 + temporary.Length];
-                Buffer.BlockCopy(frameBuffer, offset, output, 0, 12);
-                Buffer.BlockCopy(temporary, 0, output, 12, temporary.Length); // only header data not encrypted.
+                byte[] temporary = encryptor.TransformFinalBlock(frameBuffer, offset + RtpFrameHeader.RTP_HEADER_LENGTH, length - RtpFrameHeader.RTP_HEADER_LENGTH);
+                output = new byte[RtpFrameHeader.RTP_HEADER_LENGTH + temporary.Length];
+                Buffer.BlockCopy(frameBuffer, offset, output, 0, RtpFrameHeader.RTP_HEADER_LENGTH);
+                Buffer.BlockCopy(temporary, 0, output, RtpFrameHeader.RTP_HEADER_LENGTH, temporary.Length); // only header data not encrypted.
 
                 output[6] = (byte)(temporary.Length & 0xFF);
                 output[7] = (byte)((temporary.Length >> 8) & 0xFF);
@@ -287,7 +287,7 @@ namespace Zalmetix.RTP.Native.Impl
                 }
 
                 ICryptoTransform decryptor = Aes.Create().CreateDecryptor(Keys[keyId], iv);
-                MemoryStream inputStream = new MemoryStream(frameBuffer, offset + 12, length - 12);
+                MemoryStream inputStream = new MemoryStream(frameBuffer, offset + RtpFrameHeader.RTP_HEADER_LENGTH, length - RtpFrameHeader.RTP_HEADER_LENGTH);
                 CryptoStream cs = new CryptoStream(inputStream, decryptor, CryptoStreamMode.Read);
                 BinaryReader reader = new BinaryReader(cs);
                 byte[] temporary = new byte[length];
@@ -295,9 +295,9 @@ namespace Zalmetix.RTP.Native.Impl
                 // to the end.
                 int tlen = cs.ReadAtLeast(temporary, length, false);
 
-                output = new byte[12 + tlen];
-                Buffer.BlockCopy(frameBuffer, offset, output, 0, 12);
-                Buffer.BlockCopy(temporary, 0, output, 12, tlen); // only header data not encrypted.
+                output = new byte[RtpFrameHeader.RTP_HEADER_LENGTH + tlen];
+                Buffer.BlockCopy(frameBuffer, offset, output, 0, RtpFrameHeader.RTP_HEADER_LENGTH);
+                Buffer.BlockCopy(temporary, 0, output, RtpFrameHeader.RTP_HEADER_LENGTH, tlen); // only header data not encrypted.
 
                 output[6] = (byte)(tlen & 0xFF);
                 output[7] = (byte)((tlen >> 8) & 0xFF);
@@ -350,7 +350,7 @@ namespace Zalmetix.RTP.Native.Impl
 
 			frameBytesWritePos = (int)ms.Position;
 			ms.Position = MSG_LENGTH_FIELD_IDX; // write payload length
-			writer.Write((UInt16)(frameBytesWritePos - 12));
+			writer.Write((UInt16)(frameBytesWritePos - RtpFrameHeader.RTP_HEADER_LENGTH));
 
 			uint computedCRC = ~Crc32.Compute(frameBytes, 0, frameBytesWritePos);
 
