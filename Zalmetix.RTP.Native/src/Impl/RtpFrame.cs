@@ -172,7 +172,7 @@ namespace Zalmetix.RTP.Native.Impl
             {
                 if (frameBytesWritePos < RtpFrameHeader.RTP_HEADER_LENGTH)
                 {
-                    frameBytesWritePos += stream.Read(frameBytes, frameBytesWritePos, (int)(RtpFrameHeader.RTP_HEADER_LENGTH - frameBytesWritePos));
+                    frameBytesWritePos += stream.Read(frameBytes, frameBytesWritePos, RtpFrameHeader.RTP_HEADER_LENGTH - frameBytesWritePos);
                 }
                 if (frameBytesWritePos >= RtpFrameHeader.RTP_HEADER_LENGTH)
                 {
@@ -184,11 +184,11 @@ namespace Zalmetix.RTP.Native.Impl
             {
                 if (frameBytesWritePos < RtpFrameHeader.RTP_HEADER_LENGTH + rtpFrameHeader.Length)
                 {
-                    frameBytesWritePos += stream.Read(frameBytes, frameBytesWritePos, (int)(RtpFrameHeader.RTP_HEADER_LENGTH + rtpFrameHeader.Length - frameBytesWritePos));
+                    frameBytesWritePos += stream.Read(frameBytes, frameBytesWritePos, RtpFrameHeader.RTP_HEADER_LENGTH + rtpFrameHeader.Length - frameBytesWritePos);
                 }
                 if (frameBytesWritePos == RtpFrameHeader.RTP_HEADER_LENGTH + rtpFrameHeader.Length)
                 {
-                    byte[] plainFrame = decryptFrame(frameBytes, 0, (int)frameBytesWritePos);
+                    byte[] plainFrame = decryptFrame(frameBytes, 0, frameBytesWritePos);
                     rtpFrameHeader = new RtpFrameHeader(this.msgFormatLoader, plainFrame);
                     plainFrame[8] = 0xFF;
                     plainFrame[9] = 0xFF;

@@ -680,7 +680,7 @@ namespace Zalmetix.RTP.Native.Impl
 
                             sizesent += (uint)readsize;
                             // A zero-length file gives 0/0, which is NaN percent.
-                            handler.fireFirmwareProgressEvent(this, "Uploading", (float)(sizesent / (float)filesize * 100));
+                            handler.fireFirmwareProgressEvent(this, "Uploading", sizesent / (float)filesize * 100);
                         }
                         else
                         {
