@@ -86,8 +86,7 @@ namespace Zalmetix.RTP.Native.Impl
         {
             try
             {
-                Object result = msgFieldValues[fieldName];
-                return result;
+                return msgFieldValues[fieldName];
             }
             catch (KeyNotFoundException)
             {
