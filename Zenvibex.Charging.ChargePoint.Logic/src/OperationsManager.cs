@@ -79,7 +79,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic
 
             var guiEventQueue = GuiEventQueueProvider.Get();
 
-            const int guiServerPort = 37936;
+            const int guiServerPort = Const.GuiPort;
             var serverName = $"ws://localhost:{guiServerPort}";
 
             var guiCommunicator = new GuiCommunicator(new Client(new Uri(serverName), "Gui"), CommTimeout, AppId.Gui, driverCollection, guiEventQueue);
@@ -165,7 +165,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic
             _guiController = s.GuiController;
 
             var threadCreator = ThreadCreatorProvider.GetThreadCreator();
-            _eventThread = threadCreator.StartBackgroundThread("EVT", RunOnEventThread);
+            _eventThread = threadCreator.StartBackgroundThread(Const.EventThreadName, RunOnEventThread);
 
             _serviceWindowComm = ServiceWindowCommunicatorProvider.GetCommunicator();
             _serviceWindowComm.Start();

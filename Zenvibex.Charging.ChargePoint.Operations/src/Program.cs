@@ -94,7 +94,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
                     {
                         if (o.CreateDefaultConfig)
                         {
-                            string destFolder = Path.Combine("config/zenvibex", "Default");
+                            string destFolder = Path.Combine(Const.ConfigDir, "Default");
                             Console.WriteLine("CreateDefaultConfig was set. Program will write configs to {0}", destFolder);
                             ChargePointSettingsProvider.ForceSaveAll(new ChargePointSettings(), destFolder);
                             CultureProvider.DumpFallbackCulture(destFolder);
@@ -182,7 +182,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
         {
             try
             {
-                Directory.CreateDirectory("state/zenvibex");
+                Directory.CreateDirectory(Const.StateDir);
             }
             catch
             {
@@ -190,7 +190,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
 
             try
             {
-                Directory.CreateDirectory("state/zenvibex/Cultures");
+                Directory.CreateDirectory(Const.CulturesStateDir);
             }
             catch
             {
@@ -198,7 +198,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
 
             try
             {
-                Directory.CreateDirectory("log/zenvibex");
+                Directory.CreateDirectory(Const.LogsDir);
             }
             catch
             {
@@ -206,7 +206,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
 
             try
             {
-                Directory.CreateDirectory("config/zenvibex"); // This returns an empty result when directory exists (and not an error).
+                Directory.CreateDirectory(Const.ConfigDir); // This returns an empty result when directory exists (and not an error).
             }
             catch
             {
@@ -214,7 +214,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
 
             try
             {
-                Directory.CreateDirectory("config/ssl/certs");
+                Directory.CreateDirectory(Const.SslRootCaDir);
             }
             catch
             {
@@ -222,7 +222,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
 
             try
             {
-                Directory.CreateDirectory("config/zenvibex/Factory");
+                Directory.CreateDirectory(Const.FactoryConfigDir);
             }
             catch
             {
@@ -230,7 +230,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
 
             try
             {
-                Directory.CreateDirectory("/run/app/zenvibex");
+                Directory.CreateDirectory(Const.RuntimeDir);
             }
             catch
             {
@@ -238,7 +238,7 @@ namespace Zenvibex.Charging.ChargePoint.Operations
 
             try
             {
-                Directory.CreateDirectory("/tmp/zenvibex");
+                Directory.CreateDirectory(Const.TempDir);
             }
             catch
             {

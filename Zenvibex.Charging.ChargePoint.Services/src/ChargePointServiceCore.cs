@@ -501,8 +501,8 @@ namespace Zenvibex.Charging.ChargePoint.Services
             // 08:30:00 on a given day gives that date followed by T083000Z. The name is returned
             // at once, while the upload itself runs later on the thread pool.
             string fileName = string.Format("INCH-Operations-" + Const.OneVersionToRuleThemAll + "_{0}-{1}.zip",
-                actualStartTime.ToString("yyyyMMddTHHmmssZ"),
-                actualStopTime.ToString("yyyyMMddTHHmmssZ"));
+                actualStartTime.ToString(Const.ShortIsoTimeDate),
+                actualStopTime.ToString(Const.ShortIsoTimeDate));
             getDiagnosticsParams.StartTime = actualStartTime;
             getDiagnosticsParams.StopTime = actualStopTime;
             _diagnosticEventQueue.EnqueueOtherEvent(EventTypeEnum.GetDiagnosticsRequest,

@@ -171,7 +171,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
         {
             using (WebClient client = new())
             {
-                const string tempFolder = "/tmp/zenvibex";
+                const string tempFolder = Const.TempDir;
                 string tempFolderFull = Path.GetFullPath(tempFolder);
                 string tempFile = Path.GetFullPath(Path.Combine(tempFolderFull, fileName));
                 // Rejects file names that resolve outside the temp folder, such as "../x" or an

@@ -22,7 +22,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                 // Cleared first, so a missing or unreadable file leaves the list empty rather than
                 // partly loaded.
                 tasks.Clear();
-                var taskFilepath = "state/zenvibex/Tasks.json";
+                var taskFilepath = Const.TaskStorePath;
                 if (!File.Exists(taskFilepath))
                 {
                     _log.Info("Task store file {0} does not exist", taskFilepath);
@@ -49,7 +49,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
         {
             try
             {
-                var taskFilepath = "state/zenvibex/Tasks.json";
+                var taskFilepath = Const.TaskStorePath;
                 var json = JsonConvert.SerializeObject(tasks);
                 SafeFileStream.WriteAllText(taskFilepath, json);
             }
