@@ -276,8 +276,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.CentralSystem
                 MeterSerialNumber = _energyMeterSerial
             };
 
-            var call = new BootNotificationCall { Request = request };
-            return call;
+            return new BootNotificationCall { Request = request };
         }
 
         private void OnBoot(object state)

@@ -177,8 +177,7 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
                 return new TResponse();
 
             // Only the primary master is asked; the secondary is never used here.
-            var result = communicator.CallSync<TResponse>(request, true, false);
-            return result;
+            return communicator.CallSync<TResponse>(request, true, false);
         }
 
         private static void Permute(System.Collections.Generic.IEnumerable<ConnectorShortStatusData> data,
