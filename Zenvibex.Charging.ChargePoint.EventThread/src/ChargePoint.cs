@@ -522,7 +522,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                                 {
                                     foreach (var cn in evse.Connectors)
                                     {
-                                        _diagnosticEventQueue.EnqueueStatusChange((int)cn.ConnectorId, EvseState.Unavailable.Name(), "");
+                                        _diagnosticEventQueue.EnqueueStatusChange(cn.ConnectorId, EvseState.Unavailable.Name(), "");
                                     }
                                 }
 
