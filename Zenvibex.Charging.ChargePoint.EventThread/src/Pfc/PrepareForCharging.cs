@@ -622,8 +622,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.Pfc
 
         internal string GetWorkflowGraph()
         {
-            var umlDotGraph = UmlDotGraph.Format(Workflow.GetInfo());
-            return umlDotGraph;
+            return UmlDotGraph.Format(Workflow.GetInfo());
         }
     }
     
