@@ -106,7 +106,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.EventQueue
                     var states = conEv.States;
                     for (var i = 0; i < states.Length; i++)
                     {
-                        //#6614 delay the faulted event if car was connected in 250ms. the car then reports the state as faulted
+                        //delay the faulted event if car was connected in 250ms. the car then reports the state as faulted
                         //so when the cable is connected press to early, then that results in delay for the faulted event
                         if (states[i].State == ConnectorStateEnum.Faulted)
                         {
