@@ -10,7 +10,7 @@ namespace Zenvibex.Charging.ChargePoint.Common
         /// <summary>
         /// upload firmware
         /// </summary>
-		DownloadFirmwareResult UploadFirmware (Stream ostream);
+		DownloadFirmwareResult UploadFirmware (Stream istream);
 
 		/// <summary>
 		/// Same result type as UploadFirmware; the source is given as URI text.

@@ -30,7 +30,7 @@ namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
         /// Same flow as DownloadFirmware but reads the image from the caller's stream. The stream
         /// is consumed by the copy, so the caller cannot reuse it afterwards.
         /// </summary>
-        public DownloadFirmwareResult UploadFirmware(Stream ostream)
+        public DownloadFirmwareResult UploadFirmware(Stream istream)
         {
             var status = _statusUpdater.GetOverallInstallationStatus();
             // Refuses to start while another download or install is under way, because both would
@@ -57,7 +57,7 @@ namespace Zenvibex.Charging.ChargePoint.FirmwareUpdate
                 {
                     // A length of -1 is passed because an uploaded stream has no known length;
                     // append is false so any leftover partial file is overwritten.
-                    ArchiveDownloader.Download(ostream, -1, "/tmp/zenvibex/update.itb", false);
+                    ArchiveDownloader.Download(istream, -1, "/tmp/zenvibex/update.itb", false);
                 }
                 catch (Exception e)
                 {
