@@ -13,7 +13,7 @@ namespace Zenvibex.Charging.ChargePoint.Common.BE
         DatabaseError = 6,
         CardNotPresented = 7,
 
-        // the payment terminal's (001) and the payment service's (027) names
+        // the payment terminal's (ChargePoint.Payment) and the payment service's (ChargePoint.Services) names
         TERMINAL_CONNECTION_ERROR = TerminalNotConnected,
         CommFailure = TerminalNotConnected,
         NoError = TerminalConnected,
