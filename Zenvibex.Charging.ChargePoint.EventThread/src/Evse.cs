@@ -255,7 +255,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
 
                 // EVSE 1 uses the register as defined. Any other EVSE id uses the register plus
                 // 100. The base constant is 0, so it adds nothing.
-                var registerAddress = EvseId == 1 ? InputRegister.ConnectorState : (connectorStateBaseRegister + InputRegister.ConnectorState + incrementPerPort);
+                var registerAddress = EvseId == EvseIds.Evse1Id ? InputRegister.ConnectorState : (connectorStateBaseRegister + InputRegister.ConnectorState + incrementPerPort);
                 _modbusServer.SetInput(registerAddress, (ushort)Connectors.First().LastState.State);
             }
 
@@ -755,7 +755,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                     const uint connectorStateBaseRegister = 0;
                     const uint incrementPerPort = 100;
 
-                    var registerAddress = EvseId == 1 ? InputRegister.ConnectorDepartureTime : (connectorStateBaseRegister + InputRegister.ConnectorDepartureTime + incrementPerPort);
+                    var registerAddress = EvseId == EvseIds.Evse1Id ? InputRegister.ConnectorDepartureTime : (connectorStateBaseRegister + InputRegister.ConnectorDepartureTime + incrementPerPort);
                     _modbusServer.SetInput(registerAddress, departureTime.Value);
 
                 }
@@ -1283,7 +1283,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
 
                 // Same addressing as at start-up. The connector's own last state is written, not
                 // the EVSE state.
-                var registerAddress = EvseId == 1 ? InputRegister.ConnectorState : (connectorStateBaseRegister + InputRegister.ConnectorState + incrementPerPort);
+                var registerAddress = EvseId == EvseIds.Evse1Id ? InputRegister.ConnectorState : (connectorStateBaseRegister + InputRegister.ConnectorState + incrementPerPort);
                 _modbusServer.SetInput(registerAddress, (ushort)connector.LastState.State);
             }
         }
@@ -1364,7 +1364,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
                 const uint connectorStateBaseRegister = 0;
                 const uint incrementPerPort = 100;
 
-                var registerAddress = EvseId == 1 ? InputRegister.ConnectorDepartureTime : (connectorStateBaseRegister + InputRegister.ConnectorDepartureTime + incrementPerPort);
+                var registerAddress = EvseId == EvseIds.Evse1Id ? InputRegister.ConnectorDepartureTime : (connectorStateBaseRegister + InputRegister.ConnectorDepartureTime + incrementPerPort);
                 _modbusServer.SetInput(registerAddress, departureTime);
             }
 
@@ -1984,7 +1984,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
             {
                 const uint connectorDepartureTimeBaseRegister = 0;
                 const uint incrementPerPort = 100;
-                var registerAddress = EvseId == 1 ? InputRegister.ConnectorDepartureTime : (connectorDepartureTimeBaseRegister + InputRegister.ConnectorDepartureTime + incrementPerPort);
+                var registerAddress = EvseId == EvseIds.Evse1Id ? InputRegister.ConnectorDepartureTime : (connectorDepartureTimeBaseRegister + InputRegister.ConnectorDepartureTime + incrementPerPort);
                 _modbusServer.SetInput(registerAddress, _chargingSession.SelectedDepartureTime ?? _chargingSession.ProposedDepartureTime);
             }
         }
@@ -2039,7 +2039,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
 
                 // The EVSE state register holds the raw State. The diagnostic reports above use
                 // the reporting state, which can differ in plug-and-charge mode.
-                var registerAddress = EvseId == 1 ? InputRegister.EvseState : (connectorStateBaseRegister + InputRegister.EvseState + incrementPerPort);
+                var registerAddress = EvseId == EvseIds.Evse1Id ? InputRegister.EvseState : (connectorStateBaseRegister + InputRegister.EvseState + incrementPerPort);
                 _modbusServer.SetInput(registerAddress, (ushort)State);
             }
 

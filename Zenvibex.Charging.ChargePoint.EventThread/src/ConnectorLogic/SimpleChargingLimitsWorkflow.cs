@@ -116,7 +116,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.ConnectorLogic
             {
                 // EVSE 1 uses the legacy Input1 and Input2 registers; any other id writes the
                 // Evse2 registers.
-                if (_evseId == 1)
+                if (_evseId == EvseIds.Evse1Id)
                 {
                     _modbus.SetInput(InputRegister.Input1, (ushort)DiscoveredLimits.PhaseUsedByVehicle.ToBackwardCompatiblePhaseUsed());
                     _modbus.SetInput(InputRegister.Input2, DiscoveredLimits.VehicleMaxCurrentA);
@@ -233,7 +233,7 @@ namespace Zenvibex.Charging.ChargePoint.EventThread.ConnectorLogic
                 // update backward compatibility modbus input registers
                 lock (_modbus.InputLock)
                 {
-                    if (_evseId == 1)
+                    if (_evseId == EvseIds.Evse1Id)
                     {
                         _modbus.SetInput(InputRegister.Input1, (ushort)DiscoveredLimits.PhaseUsedByVehicle.ToBackwardCompatiblePhaseUsed());
                         _modbus.SetInput(InputRegister.Input2, DiscoveredLimits.VehicleMaxCurrentA);
