@@ -40,13 +40,13 @@ namespace Zenvibex.Charging.ChargePoint.Comm.OcppWebSockets
 
             switch (messageCode)
             {
-            case 2: // request
+            case CallCode: // request
                 // Only incoming calls produce a reply frame; results and errors return null.
                 return HandleRequest(message, messageId);
-            case 3: // response
+            case ResultCode: // response
                 HandleResponse(message, messageId);
                 return null;
-            case 4: // fault
+            case FaultCode: // fault
                 try
                 {
                     HandleFault(message, messageId);
