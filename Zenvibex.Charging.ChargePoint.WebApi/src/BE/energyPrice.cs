@@ -41,7 +41,7 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.BE
                 validWholeYear = value.DateFrom == new MonthDay(1, 1) && value.DateTo == new MonthDay(12, 31),
                 weekDayFrom = (int) value.WeekDayFrom,
                 weekDayTo = (int) value.WeekDayTo,
-                validWholeWeek = (int) value.WeekDayFrom == (int) DayOfWeek.Sunday &&
+                validWholeWeek = value.WeekDayFrom == DayOfWeek.Sunday &&
                                  value.WeekDayTo == DayOfWeek.Saturday,
                 dayTimeFrom = value.DayTimeFrom,
                 dayTimeTo = value.DayTimeTo,
