@@ -73,81 +73,81 @@ namespace Zenvibex.Charging.ChargePoint.DAL.Repositories
                     // Holds the keyword for the next condition: " WHERE " before the first filter
                     // that is set, then " AND ". With no filters set, no WHERE clause is added and
                     // every row is counted.
-                    var or = " WHERE ";
+                    var separator = " WHERE ";
 
                     if (chargingAuthorizationId.HasValue)
                     {
                         // Each condition gets one placeholder, so AddParameter must follow its own
                         // text append to keep the positional parameters in step.
-                        c.Text += or + "chargingAuthorization.chargingAuthorizationId = ?";
+                        c.Text += separator + "chargingAuthorization.chargingAuthorizationId = ?";
                         c.AddParameter(chargingAuthorizationId.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
 
                     if (startedTimeFrom.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.startedTime >= ?";
+                        c.Text += separator + "chargingAuthorization.startedTime >= ?";
                         c.AddParameter(startedTimeFrom.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
 
                     if (startedTimeTo.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.startedTime <= ?";
+                        c.Text += separator + "chargingAuthorization.startedTime <= ?";
                         c.AddParameter(startedTimeTo.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
 
                     if (identificationCode.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.identificationCode = ?";
+                        c.Text += separator + "chargingAuthorization.identificationCode = ?";
                         c.AddParameter(identificationCode.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (userId.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.userId = ?";
+                        c.Text += separator + "chargingAuthorization.userId = ?";
                         c.AddParameter(userId.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (userIdentificationType.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.userIdentificationTypeId = ?";
+                        c.Text += separator + "chargingAuthorization.userIdentificationTypeId = ?";
                         c.AddParameter(userIdentificationType.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (userIdentificationSource.HasValue)
                     {
                         // This filter tests the joined table. Rows with no matching
                         // userIdentification have NULL here, so they are left out whenever the
                         // filter is set.
-                        c.Text += or + "userIdentification.userIdentificationSourceId = ?";
+                        c.Text += separator + "userIdentification.userIdentificationSourceId = ?";
                         c.AddParameter(userIdentificationSource.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (authorizationStatus.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.authorizationStatusId = ?";
+                        c.Text += separator + "chargingAuthorization.authorizationStatusId = ?";
                         c.AddParameter(authorizationStatus.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (userIdentificationId.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.userIdentificationId = ?";
+                        c.Text += separator + "chargingAuthorization.userIdentificationId = ?";
                         c.AddParameter(userIdentificationId.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (connectorId.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.connectorId = ?";
+                        c.Text += separator + "chargingAuthorization.connectorId = ?";
                         c.AddParameter(connectorId.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     // This is the last filter, so the separator is not moved on. Any filter added
                     // after it must reset the separator first.
                     if (authorizationSource.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.authorizationSourceId = ?";
+                        c.Text += separator + "chargingAuthorization.authorizationSourceId = ?";
                         c.AddParameter(authorizationSource.Value);
   
                     }
@@ -216,74 +216,74 @@ namespace Zenvibex.Charging.ChargePoint.DAL.Repositories
                                                        "LEFT JOIN userIdentification ON chargingAuthorization.userIdentificationId = userIdentification.userIdentificationId"))
                 {
 
-                    var or = " WHERE ";
+                    var separator = " WHERE ";
 
                     if (chargingAuthorizationId.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.chargingAuthorizationId = ?";
+                        c.Text += separator + "chargingAuthorization.chargingAuthorizationId = ?";
                         c.AddParameter(chargingAuthorizationId.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
 
                     if (startedTimeFrom.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.startedTime >= ?";
+                        c.Text += separator + "chargingAuthorization.startedTime >= ?";
                         c.AddParameter(startedTimeFrom.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
 
                     if (startedTimeTo.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.startedTime <= ?";
+                        c.Text += separator + "chargingAuthorization.startedTime <= ?";
                         c.AddParameter(startedTimeTo.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
 
                     if (identificationCode.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.identificationCode = ?";
+                        c.Text += separator + "chargingAuthorization.identificationCode = ?";
                         c.AddParameter(identificationCode.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (userId.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.userId = ?";
+                        c.Text += separator + "chargingAuthorization.userId = ?";
                         c.AddParameter(userId.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (userIdentificationType.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.userIdentificationTypeId = ?";
+                        c.Text += separator + "chargingAuthorization.userIdentificationTypeId = ?";
                         c.AddParameter(userIdentificationType.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (userIdentificationSource.HasValue)
                     {
-                        c.Text += or + "userIdentification.userIdentificationSourceId = ?";
+                        c.Text += separator + "userIdentification.userIdentificationSourceId = ?";
                         c.AddParameter(userIdentificationSource.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (authorizationStatus.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.authorizationStatusId = ?";
+                        c.Text += separator + "chargingAuthorization.authorizationStatusId = ?";
                         c.AddParameter(authorizationStatus.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (userIdentificationId.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.userIdentificationId = ?";
+                        c.Text += separator + "chargingAuthorization.userIdentificationId = ?";
                         c.AddParameter(userIdentificationId.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (connectorId.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.connectorId = ?";
+                        c.Text += separator + "chargingAuthorization.connectorId = ?";
                         c.AddParameter(connectorId.Value);
-                        or = " AND ";
+                        separator = " AND ";
                     }
                     if (authorizationSource.HasValue)
                     {
-                        c.Text += or + "chargingAuthorization.authorizationSourceId = ?";
+                        c.Text += separator + "chargingAuthorization.authorizationSourceId = ?";
                         c.AddParameter(authorizationSource.Value);
                         
                     }
