@@ -14,10 +14,10 @@ namespace Zenvibex.Charging.ChargePoint.Settings.Converters
             JArray root = JArray.Parse(oldSettings);
             // Only the first EVSE receives the default Overcurrent array taken from a new
             // EvseSettings. An empty array throws.
-            var session = root[0];
+            var firstEvse = root[0];
             var overcurrentSettings = new EvseSettings().Overcurrent;
-            session["Overcurrent"] = JArray.Parse(JsonHelper.Serialize(overcurrentSettings));
-            session["SWOvercurrentProtectionEnabled"] = false;
+            firstEvse["Overcurrent"] = JArray.Parse(JsonHelper.Serialize(overcurrentSettings));
+            firstEvse["SWOvercurrentProtectionEnabled"] = false;
 
             return JsonHelper.Serialize(root);
         }
