@@ -56,22 +56,22 @@ namespace Zenvibex.Charging.ChargePoint.Settings.Converters
 
             try
             {
-                var androidAppUrl = GetValue(loginSettings, "AndroidAppUrl");
-                if (!string.IsNullOrEmpty(androidAppUrl))
+                var url = GetValue(loginSettings, "AndroidAppUrl");
+                if (!string.IsNullOrEmpty(url))
                 {
-                    appUrl = androidAppUrl;
+                    appUrl = url;
                 }
 
-                androidAppUrl = GetValue(loginSettings, "IOSAppUrl");
-                if (!string.IsNullOrEmpty(androidAppUrl))
+                url = GetValue(loginSettings, "IOSAppUrl");
+                if (!string.IsNullOrEmpty(url))
                 {
-                    appUrl = androidAppUrl;
+                    appUrl = url;
                 }
 
-                androidAppUrl = GetValue(loginSettings, "WindowsPhoneAppUrl");
-                if (!string.IsNullOrEmpty(androidAppUrl))
+                url = GetValue(loginSettings, "WindowsPhoneAppUrl");
+                if (!string.IsNullOrEmpty(url))
                 {
-                    appUrl = androidAppUrl;
+                    appUrl = url;
                 }
 
             }
