@@ -106,7 +106,7 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
                     }
 
                     //TimedOut-ul intra in IF-ul de mai sus si nu mai intra in if-ul de mai jos si se produc buclele de excpetie
-                    if (sw.ElapsedMilliseconds + 7000 >= 59000 ||
+                    if (sw.ElapsedMilliseconds + timeout >= 59000 ||
                         (reply.Status != IPStatus.TtlExpired && reply.Status != IPStatus.TimedOut))
                         break;
                 }
