@@ -18,10 +18,8 @@ namespace Zenvibex.Charging.ChargePoint.DAL
                 {
                     if (!_instance.HasValue)
                     {
-                        var settings = new DatabaseSettings("Zenvibex.Charging.Common.DAL.Schemas.ChargePoint.sql",
+                        _instance = new DatabaseSettings("Zenvibex.Charging.Common.DAL.Schemas.ChargePoint.sql",
                             "state/zenvibex/ChargePoint.db", 11);
-
-                        _instance = settings;
                     }
                 }
             }

@@ -100,32 +100,29 @@ namespace Zenvibex.Charging.ChargePoint.WebApi
         /// </summary>
         public static HttpResponse BuildResponse(HttpStatus status)
         {
-            var resp = new HttpResponse
+            return new HttpResponse
             {
                 Status = status,
                 Mime = "application/json; charset=utf-8"
             };
-            return resp;
         }
         public static HttpResponse BuildResponse(HttpStatus status, object o)
         {
-            var resp = new HttpResponse
+            return new HttpResponse
             {
                 Status = status,
                 Mime = "application/json; charset=utf-8",
                 Content = Encoding.UTF8.GetBytes(JsonHelper.Serialize(o))
             };
-            return resp;
         }
         public static HttpResponse BuildJObjectResponse(HttpStatus status, JObject jobject)
         {
-            var resp = new HttpResponse
+            return new HttpResponse
             {
                 Status = status,
                 Mime = "application/json; charset=utf-8",
                 Content = Encoding.UTF8.GetBytes(jobject.ToString())
             };
-            return resp;
         }
     }
 }

@@ -52,8 +52,7 @@ namespace Zenvibex.Charging.ChargePoint.WebApi
             {
                 // The stop reason is Update, and the stop goes through the internal event queue
                 // rather than being done here.
-                var theEvent = new ChargePointStoppingInternalEvent(ChargePointStopReason.Update);
-                _internalEventQueue.Enqueue(theEvent);
+                _internalEventQueue.Enqueue(new ChargePointStoppingInternalEvent(ChargePointStopReason.Update));
             }
             return response;
         }

@@ -35,9 +35,7 @@ namespace Zenvibex.Charging.ChargePoint.Settings.Converters
 
             int hardwareMaxCurrentA = connector.Value<int>("HardwareMaxCurrent");
             connector["CustomMaxCurrent"] = hardwareMaxCurrentA;
-            newSettings = JsonHelper.Serialize(root);
-
-            return newSettings;
+            return JsonHelper.Serialize(root);
         }
     }
 }
