@@ -200,7 +200,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
                                    .ToList();
             }
 
-            int proCount = 0;
+            int nonProCount = 0;
             bool reconnect = false;
             foreach (string chargerIdentity in chargers)
             {
@@ -208,7 +208,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
                 // clusterReportingChargers.
                 if (!IsProCharger(clusterReportingChargers.First(n => n.Identity == chargerIdentity).Model))
                 {
-                    proCount++;
+                    nonProCount++;
                 }
 
                 if (identity == chargerIdentity)
@@ -226,7 +226,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
             // admitted; with any other manager the group is capped at two chargers.
             if (IsProCharger(pmModel))
             {
-                if (proCount >= 2 && !IsProCharger(model))
+                if (nonProCount >= 2 && !IsProCharger(model))
                 {
                     return true;
                 }
@@ -270,8 +270,8 @@ namespace Zenvibex.Charging.PowerManagement.Logic
                 DateTime updateTime = DateTime.UtcNow;
 
                 int num1Count = 0;
-                int proCnt = 0;
-                float proCurrent = 0;
+                int num3Count = 0;
+                float num3Current = 0;
                 float num1Current = 0;
 
                 lock (_statusLock)
@@ -402,8 +402,8 @@ namespace Zenvibex.Charging.PowerManagement.Logic
                                 }
                                 else
                                 {
-                                    proCnt++;
-                                    proCurrent += chargerConn.Current.Sum();
+                                    num3Count++;
+                                    num3Current += chargerConn.Current.Sum();
                                 }
                             }
 
@@ -415,7 +415,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
                     }
 
                     // One load sample per report, with the totals over all its connectors.
-                    _history.AddLoad(updateTime, num1Count, num1Current, proCnt, proCurrent);
+                    _history.AddLoad(updateTime, num1Count, num1Current, num3Count, num3Current);
                 }
 
                 _log.Debug("Connector statuses updated for {0}: {1}", identity, JsonHelper.Serialize(connectorStatuses));
