@@ -128,7 +128,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
                             byte[] responseData = null;
                             modbusClient.ReadInputRegister((ushort)1,
                                 (byte)1,
-                                (ushort)minStartAddress, (ushort)nRegisters, ref responseData);
+                                minStartAddress, nRegisters, ref responseData);
 
                             foreach (CounterInputSetting input in inputs)
                             {

@@ -163,7 +163,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 					Phase = c.Phase,
 					MinCurrent = c.VehicleMinCurrentA,
 					MaxCurrent = c.VehicleMaxCurrentA,
-					Charge = (double) c.RequiredCharge/3600
+					Charge = c.RequiredCharge/3600
 				});
 			}
 
