@@ -24,15 +24,15 @@ namespace Zenvibex.Charging.PowerManagement.Logic {
         private int _lastSample;
         private int _lastConsumptionSample;
         private int _lastProductionSample;
-        private readonly double[] _prices = new double[168];
+        private readonly double[] _prices = new double[TimeSeq.SamplesPerWeek];
 
-        private readonly Phase3[] _consumptions = new Phase3[168];
-        private readonly Phase3[] _productions = new Phase3[168];
-        private readonly Load[] _loads = new Load[168];
+        private readonly Phase3[] _consumptions = new Phase3[TimeSeq.SamplesPerWeek];
+        private readonly Phase3[] _productions = new Phase3[TimeSeq.SamplesPerWeek];
+        private readonly Load[] _loads = new Load[TimeSeq.SamplesPerWeek];
 
-        private readonly Phase3[] _consumptionVariances = new Phase3[168];
-        private readonly Phase3[] _productionVariances = new Phase3[168];
-        private readonly Load[] _loadVariances = new Load[168];
+        private readonly Phase3[] _consumptionVariances = new Phase3[TimeSeq.SamplesPerWeek];
+        private readonly Phase3[] _productionVariances = new Phase3[TimeSeq.SamplesPerWeek];
+        private readonly Load[] _loadVariances = new Load[TimeSeq.SamplesPerWeek];
 
         private readonly List<Phase3> _sampleConsumptions = new List<Phase3>();
         private readonly List<Phase3> _sampleProductions = new List<Phase3>();
@@ -142,7 +142,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic {
 
         public void SetPrices(IList<double> prices) {
             // Assumes prices holds at least 168 entries; fewer throws.
-            for (var i = 0; i < 168; ++i) {
+            for (var i = 0; i < TimeSeq.SamplesPerWeek; ++i) {
                 this._prices[i] = prices[i];
             }
         }

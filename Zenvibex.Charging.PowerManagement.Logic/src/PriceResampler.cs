@@ -15,7 +15,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic {
         private readonly IFixedEnergyTariffRepository _fixedEnergyTariffRepository;
         private readonly PowerManagementSettings _settings;
         private readonly object _pricesLock = new();
-        private readonly double[] _prices = new double[168];
+        private readonly double[] _prices = new double[TimeSeq.SamplesPerWeek];
 
         /// <summary>
         /// Hands out the internal array itself, so the lock covers only the reference read, not

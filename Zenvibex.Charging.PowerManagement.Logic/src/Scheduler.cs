@@ -145,14 +145,14 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 			{
 				// Duration is wrapped to one week of samples; a zero or negative length still gets
 				// one sample so the session has an active interval.
-				var duration = TimeSeq.DeltaSamples(c.PlannedDeparture - (c.Arrival < beginTime ? beginTime : c.Arrival)) % 168;
+				var duration = TimeSeq.DeltaSamples(c.PlannedDeparture - (c.Arrival < beginTime ? beginTime : c.Arrival)) % TimeSeq.SamplesPerWeek;
 				if (duration <= 0)
 					duration = 1;
 				// Session start is relative to the schedule begin; arrivals in the past are
 				// clamped to beginTime, and the +168 keeps the modulo non-negative.
-				var beginSess = (TimeSeq.ToSample(c.Arrival < beginTime ? beginTime : c.Arrival) - beginSample + 168) % 168;
+				var beginSess = (TimeSeq.ToSample(c.Arrival < beginTime ? beginTime : c.Arrival) - beginSample + TimeSeq.SamplesPerWeek) % TimeSeq.SamplesPerWeek;
 				// Clamped to the 24 planned samples, the width of the schedule's current table.
-				var endSess = Math.Min((beginSess + duration) % 168, TimeSeq.FutureSamples);
+				var endSess = Math.Min((beginSess + duration) % TimeSeq.SamplesPerWeek, TimeSeq.FutureSamples);
 
 				sessions.Add(new Session
 				{
@@ -171,10 +171,10 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 
 			var pred = new Prediction
 			{
-				Prices = history.GetPrices(beginTime, 24),
-				Consumptions = history.GetConsumptionPredictions(beginTime, 24),
-				Productions = history.GetProductionPredictions(beginTime, 24),
-				Loads = history.GetLoadPredictions(beginTime, 24)
+				Prices = history.GetPrices(beginTime, TimeSeq.FutureSamples),
+				Consumptions = history.GetConsumptionPredictions(beginTime, TimeSeq.FutureSamples),
+				Productions = history.GetProductionPredictions(beginTime, TimeSeq.FutureSamples),
+				Loads = history.GetLoadPredictions(beginTime, TimeSeq.FutureSamples)
 			};
 
 			_log.Debug("Scheduler update input prices: {0}", JsonHelper.Serialize(pred.Prices));
@@ -197,7 +197,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 				c.Schedule.Clear();
 				double scheduleCharge = 0;
 				var phaseFactor = c.Phase.Factor();
-				for (var n = 0; n < 24; n++)
+				for (var n = 0; n < TimeSeq.FutureSamples; n++)
 				{
 					scheduleCharge += schedule.Currents[i, n] * phaseFactor * 3600;
 					c.Schedule.Add(schedule.Currents[i, n]);

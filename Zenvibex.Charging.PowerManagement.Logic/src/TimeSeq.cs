@@ -24,7 +24,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
             // Integer division truncates, so 13:59:59 gives sample 13.
             var second = (int) time.TimeOfDay.TotalSeconds / SampleSeconds;
             // Sunday is day 0, so Monday 02:30 gives 1*24+2 = 26, within 0..SamplesPerWeek-1.
-            return (int) dayOfWeek * 24 + second;
+            return (int) dayOfWeek * SamplesPerDay + second;
         }
 
         public static int DeltaSamples(TimeSpan duration)
