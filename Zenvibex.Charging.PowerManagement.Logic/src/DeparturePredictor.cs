@@ -51,7 +51,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
         {
             // Durations are rounded to steps and clamped to 1..47, so indices run from 0 to 46;
             // e.g. 100 minutes rounds to 3 steps, giving index 2.
-            int durationIndex = Clamp((int) Math.Round((departureTime - arrivalTime).TotalMinutes / StepMinutes), 1, 47) - 1;
+            int durationIndex = Clamp((int) Math.Round((departureTime - arrivalTime).TotalMinutes / StepMinutes), 1, PeriodP.Ticks) - 1;
             _periodP.Depart(durationIndex, idTag, arrivalTime);
         }
 
