@@ -21,9 +21,9 @@ namespace Zenvibex.Charging.Common.LoadGuard
         {
             switch (msgType)
             {
-                case 18: return parseMeasurementCurrent(buffer, dataLen);
-                case 17: return parseMeasurementAll(buffer, dataLen);
-                case 25: return parseMeasurementEnergyBuffer(buffer, dataLen);
+                case (byte)UdpFrameworkMsgType.MeasurementCurrent: return parseMeasurementCurrent(buffer, dataLen);
+                case (byte)UdpFrameworkMsgType.MeasurementAll: return parseMeasurementAll(buffer, dataLen);
+                case (byte)UdpFrameworkMsgType.MeasurementEnergyBuffer: return parseMeasurementEnergyBuffer(buffer, dataLen);
                 default: return null;
             }
         }
@@ -33,7 +33,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
             if (count < 7 + 4 + 8 + 16 || data == null)
                 return null;
 
-            if (data[10] != 18)
+            if (data[10] != (byte)UdpFrameworkMsgType.MeasurementCurrent)
                 return null;
 
             var msg = new MeasurementCurrentMsg();
@@ -62,7 +62,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
             if (count < 7 + 434 || data == null)
                 return null;
 
-            if (data[10] != 17)
+            if (data[10] != (byte)UdpFrameworkMsgType.MeasurementAll)
                 return null;
 
             var msg = new MeasurementAllMsg();
@@ -262,7 +262,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
             if (count < 7 + 5 || data == null)
                 return null;
 
-            if (data[10] != 25)
+            if (data[10] != (byte)UdpFrameworkMsgType.MeasurementEnergyBuffer)
                 return null;
 
             var energyRecordCount = data[11];

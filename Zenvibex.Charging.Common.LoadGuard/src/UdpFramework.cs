@@ -89,10 +89,10 @@ namespace Zenvibex.Charging.Common.LoadGuard
 
                 switch (msgType)
                 {
-                    case 3:
+                    case (byte)UdpFrameworkMsgType.Boot:
                         msg = parseBootMsg(theBuffer, theLen, msgPeer!.Address);
                         break;
-                    case 126:
+                    case (byte)UdpFrameworkMsgType.SystemAbout:
                         msg = parseSystemAboutMsg(theBuffer, theLen, msgPeer!.Address);
                         break;
                     default:
@@ -118,7 +118,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
             if (msgLen < 7 + 40 || data == null)
                 return null;
 
-            if (data[10] != 3 && data[10] != 126)
+            if (data[10] != (byte)UdpFrameworkMsgType.Boot && data[10] != (byte)UdpFrameworkMsgType.SystemAbout)
                 return null;
 
             var info = new ClientInfo();
