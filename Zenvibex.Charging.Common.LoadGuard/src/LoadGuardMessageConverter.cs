@@ -33,7 +33,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
             if (count < 7 + 4 + 8 + 16 || data == null)
                 return null;
 
-            if (data[10] != (byte)UdpFrameworkMsgType.MeasurementCurrent)
+            if (data[UdpFramework.MsgTypeByte] != (byte)UdpFrameworkMsgType.MeasurementCurrent)
                 return null;
 
             var msg = new MeasurementCurrentMsg();
@@ -62,7 +62,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
             if (count < 7 + 434 || data == null)
                 return null;
 
-            if (data[10] != (byte)UdpFrameworkMsgType.MeasurementAll)
+            if (data[UdpFramework.MsgTypeByte] != (byte)UdpFrameworkMsgType.MeasurementAll)
                 return null;
 
             var msg = new MeasurementAllMsg();
@@ -262,7 +262,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
             if (count < 7 + 5 || data == null)
                 return null;
 
-            if (data[10] != (byte)UdpFrameworkMsgType.MeasurementEnergyBuffer)
+            if (data[UdpFramework.MsgTypeByte] != (byte)UdpFrameworkMsgType.MeasurementEnergyBuffer)
                 return null;
 
             var energyRecordCount = data[11];

@@ -81,7 +81,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
             {
                 var msgPeer = theMsg.endpoint as IPEndPoint;
 
-                var msgType = theBuffer[10];
+                var msgType = theBuffer[MsgTypeByte];
                 var packetTime = LoadGuardMessageConverter.GetTimestampFromBytes(theBuffer, 0);
                 var packetNumber = BitConverter.ToUInt16(theBuffer, 8);
 
@@ -118,7 +118,7 @@ namespace Zenvibex.Charging.Common.LoadGuard
             if (msgLen < 7 + 40 || data == null)
                 return null;
 
-            if (data[10] != (byte)UdpFrameworkMsgType.Boot && data[10] != (byte)UdpFrameworkMsgType.SystemAbout)
+            if (data[MsgTypeByte] != (byte)UdpFrameworkMsgType.Boot && data[MsgTypeByte] != (byte)UdpFrameworkMsgType.SystemAbout)
                 return null;
 
             var info = new ClientInfo();
