@@ -43,13 +43,13 @@ namespace Zenvibex.Charging.Common.LoadGuard
 
         private void ReceiveNextMessage(Socket socket)
         {
-            var myFarm = new UdpMsg();
-            myFarm.socket = socket;
-            myFarm.endpoint = new IPEndPoint(IPAddress.Any, 0);
+            var theMsg = new UdpMsg();
+            theMsg.socket = socket;
+            theMsg.endpoint = new IPEndPoint(IPAddress.Any, 0);
 
             try
             {
-                _socket!.BeginReceiveFrom(myFarm.buffer, 0, myFarm.buffer.Length, SocketFlags.None, ref myFarm.endpoint, new AsyncCallback(DoReceiveFrom), myFarm);
+                _socket!.BeginReceiveFrom(theMsg.buffer, 0, theMsg.buffer.Length, SocketFlags.None, ref theMsg.endpoint, new AsyncCallback(DoReceiveFrom), theMsg);
             }
             catch
             {

@@ -60,7 +60,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
 		public void SolveInstantStep(Limits limits, IList<ConnectorStatus> connectors)
 		{
 			// A connector with no phase assignment is treated as drawing on all three phases.
-			static bool HasPhase(ConnectorStatus cz, int da) => cz.Phase == PhaseUsed.None || ((int) cz.Phase & (1 << da)) != 0;
+			static bool HasPhase(ConnectorStatus cz, int pi) => cz.Phase == PhaseUsed.None || ((int) cz.Phase & (1 << pi)) != 0;
 
 			var cCount = connectors.Count;
 
