@@ -107,7 +107,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             _consumedEnergyTotalPath = dir + "/APenergyT";
             _softResetPath = dir + "/SoftReset";
 
-            _meterValuePath = $"state/zenvibex/meter{evseId}";
+            _meterValuePath = $"{Const.MeterValue}{evseId}";
 
             // Back-dates the timestamp by one interval so the first Calibrate call is not
             // throttled; the interval check uses <=, so it still depends on time moving forward

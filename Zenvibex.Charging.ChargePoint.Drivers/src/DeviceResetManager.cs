@@ -182,7 +182,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         /// </summary>
         public void ClearRebootCount()
         {
-            using var fs = new SafeFileStream("state/zenvibex/RebootCount.txt", FileMode.Create);
+            using var fs = new SafeFileStream(Const.RebootCountPath, FileMode.Create);
             using var sw = new StreamWriter(fs);
             sw.WriteLine(0);
         }
@@ -218,7 +218,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             var count = 0;
             try
             {
-                using var fs = new SafeFileStream("state/zenvibex/RebootCount.txt", FileMode.Open);
+                using var fs = new SafeFileStream(Const.RebootCountPath, FileMode.Open);
                 using var sr = new StreamReader(fs);
                 count = int.Parse(sr.ReadLine());
             }
@@ -229,7 +229,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
 
             // FileMode.Create truncates the file, so the count written replaces the old value
             // instead of appending to it.
-            using (var fs = new SafeFileStream("state/zenvibex/RebootCount.txt", FileMode.Create))
+            using (var fs = new SafeFileStream(Const.RebootCountPath, FileMode.Create))
             using (var sw = new StreamWriter(fs))
             {
                 if (reason == ChargePointStopReason.Error)
@@ -254,7 +254,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             var count = 0;
             try
             {
-                using var fs = new SafeFileStream("state/zenvibexDriverRestartCount.txt", FileMode.Open);
+                using var fs = new SafeFileStream(Const.DriverRestartCountPath, FileMode.Open);
                 using var sr = new StreamReader(fs);
                 count = int.Parse(sr.ReadLine());
             }
@@ -263,7 +263,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                 _log.Warn(e, "No  driver restart count");
             }
 
-            using (var fs = new SafeFileStream("state/zenvibexDriverRestartCount.txt", FileMode.Create))
+            using (var fs = new SafeFileStream(Const.DriverRestartCountPath, FileMode.Create))
             using (var sw = new StreamWriter(fs))
             {
                 if (reason == ChargePointStopReason.DriversReloadedByUser)
