@@ -71,7 +71,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
 
                 // The status buffer has two slots, so at most two connectors are supported. A
                 // settings list longer than two would index past it in the loop below.
-                var statuses = new con_status[2];
+                var statuses = new con_status[MAX_CONNECTORS];
                 var success = ioctl(_fd, IEC_IOCTL_CONN_STATUS_GET, statuses) != -1;
                 _log.Debug("ioctl IEC_IOCTL_CONN_STATUS_GET -> {0}", success);
                 if (!success)
@@ -128,7 +128,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                 authorization_mode = (int)settings.AuthorizationMode,
                 leakage_device = (int)settings.LeakageDevice,
                 connectors = settings.Connectors.Count,
-                con_cfg = new con_cfg[2]
+                con_cfg = new con_cfg[MAX_CONNECTORS]
             };
 
             for (var i = 0; i < settings.Connectors.Count; i++)
@@ -193,7 +193,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         {
             // The 17-byte buffer matches the length SetSerialNumber enforces; trailing NULs are
             // trimmed from the result.
-            var buffer = new byte[17];
+            var buffer = new byte[SERIAL_LEN];
             var success = ioctl(_fd, IEC_IOCTL_SERIALNUMBER_GET, buffer) != -1;
             _log.Debug("ioctl IEC_IOCTL_SERIALNUMBER_GET -> {0}", success);
             if (!success)
@@ -205,9 +205,9 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         public bool SetSerialNumber(string serialNumber)
         {
             var bytes = Encoding.ASCII.GetBytes(serialNumber);
-            if (bytes.Length != 17)
+            if (bytes.Length != SERIAL_LEN)
             {
-                _log.Error("Serial number is {0} bytes long, but should {1}", bytes.Length, 17);
+                _log.Error("Serial number is {0} bytes long, but should {1}", bytes.Length, SERIAL_LEN);
                 return false;
             }
 
@@ -220,7 +220,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         public string GetModelName()
         {
             // The model name buffer is 33 bytes, the size SetModelName pads to.
-            var buffer = new byte[33];
+            var buffer = new byte[MODEL_LEN];
             var success = ioctl(_fd, IEC_IOCTL_MODELNAME_GET, buffer) != -1;
             _log.Debug("ioctl IEC_IOCTL_MODELNAME_GET -> {0}", success);
             if (!success)
@@ -292,7 +292,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         {
             // Each record holds four Int32 values, 16 bytes, matching the offsets below. The
             // buffer always holds two records, and a short read is treated as an error.
-            var buffer = new byte[2 * Marshal.SizeOf(new con_status())];
+            var buffer = new byte[MAX_CONNECTORS * Marshal.SizeOf(new con_status())];
 
             while (!_cancellationSource.IsCancellationRequested)
             {
