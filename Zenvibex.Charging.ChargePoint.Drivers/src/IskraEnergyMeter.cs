@@ -593,9 +593,9 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         /// </summary>
         public bool SetMeterAddress(int evseId)
         {
-            byte MIDaddress = 33;
-            byte newAddress = (evseId == 1) ? (byte) 1 : (byte) 2;
-            byte otherNewAddress = (evseId == 1) ? (byte) 2 : (byte) 1;
+            byte MIDaddress = DefaultMeterAddress;
+            byte newAddress = (evseId == 1) ? DuoMeter1Address : DuoMeter2Address;
+            byte otherNewAddress = (evseId == 1) ? DuoMeter2Address : DuoMeter1Address;
 
             byte old = _meterAddress;
             // Swaps the address in only for the probe and restores it straight after. This happens
