@@ -200,7 +200,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         /// </summary>
         private static uint _IOC_SIZEBITS = 14;
 
-        private static uint _IOC_NRMASK = (uint)(255u);     /* ((1UL << _IOC_NRBITS)-1) */
+        private static uint _IOC_NRMASK = 255u;     /* ((1UL << _IOC_NRBITS)-1) */
 
         private static uint _IOC_NRSHIFT = 0;
         private static uint _IOC_TYPESHIFT = (_IOC_NRSHIFT + _IOC_NRBITS);

@@ -685,7 +685,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             var register = (_modelType == ModelType.Iskra3Phase)
                 ? ISKRA_WM3_METER_VALUE_T
                 : ISKRA_WM1_METER_VALUE_T;
-            var res = ReadRegisters((ushort) register, (ushort) rlen, 3);
+            var res = ReadRegisters(register, (ushort) rlen, 3);
 
             if (res == null || res.Length != rlen)
             {
@@ -744,7 +744,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             var register = (_modelType == ModelType.Iskra3Phase)
                 ? ISKRA_WM3_METER_EXPONENT_T
                 : ISKRA_WM1_METER_EXPONENT_T;
-            var res = ReadRegisters((ushort) register, (ushort) rlen, retries, checkModelType: false);
+            var res = ReadRegisters(register, (ushort) rlen, retries, checkModelType: false);
 
             if (res == null || res.Length != rlen)
             {

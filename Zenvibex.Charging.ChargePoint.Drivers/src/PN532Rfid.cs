@@ -208,7 +208,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
             byte TFI_TX = 0xD4; // Frame Identifier
             byte flags = 0;
             outbuff[i++] = (byte) -((flags + len) & 0xff); //   Sum of Lengt T+L = 256
-            outbuff[i++] = (byte) TFI_TX; //  Frame Identifier
+            outbuff[i++] = TFI_TX; //  Frame Identifier
             for (int c = 0; c < cmdlength; c++)
             {
                 outbuff[i++] = cmd[c];
