@@ -95,11 +95,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
 
         public (Phase3Total, DataQuality) GetPowerFactor() => _powerFactor.Get();
 
-        public (Phase3Total, DataQuality) GetActivePower()
-        {
-            var (data, quality) = _activePower.Get();
-            return (data, quality);
-        }
+        public (Phase3Total, DataQuality) GetActivePower() => _activePower.Get();
 
         public (Phase3TotalUL, DataQuality) GetMeterValue()
         {

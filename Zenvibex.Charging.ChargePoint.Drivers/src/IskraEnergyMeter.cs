@@ -942,8 +942,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
                 buff[1] = unchecked((byte) (val >> 8));
                 buff[0] = unchecked((byte) (val & 0xFF));
 
-                var ff = BitConverter.ToUInt32(buff, 0);
-                fv[i] = ff;
+                fv[i] = BitConverter.ToUInt32(buff, 0);
             }
 
             return fv;
