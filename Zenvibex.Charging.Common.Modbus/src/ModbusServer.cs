@@ -14,7 +14,7 @@ namespace Zenvibex.Charging.Common.Modbus
     /// <summary>
     /// Modbus TCP server (see IModbusServer). Requests are parsed byte by byte through the MBAP
     /// header states of RequestState; only requests for this server's unit id are answered.
-    /// With UseSsl the TLS side is nginx (018 NginxConf proxies 802/803 to 127.0.0.1:37933/37934),
+    /// With UseSsl the TLS side is nginx (ChargePoint.Platform's NginxConf proxies 802/803 to 127.0.0.1:37933/37934),
     /// so the server then listens on loopback only; otherwise on every address.
     /// </summary>
     public class ModbusServer : IModbusServer
