@@ -18,8 +18,8 @@ namespace Zenvibex.Charging.ChargePoint.Comm.OcppWebSockets
         /// Numeric logger levels: 7 and above logs full request bodies, 6 logs only the action and
         /// timeout.
         /// </summary>
-        private const int TraceLoggingLevel = 7;
-        private const int DebugLoggingLevel = 6;
+        private const int TraceLoggingLevel = (int)LoggingLevel.Trace;
+        private const int VerboseLoggingLevel = (int)LoggingLevel.Verbose;
 
         private readonly IOcppWebSocket _webSocket;
 
@@ -102,7 +102,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.OcppWebSockets
                     "Request: {3}",
                     timeout, ocppAction, request?.GetType().Name, json);
             }
-            else if ((int)_log.LoggingLevel >= DebugLoggingLevel)
+            else if ((int)_log.LoggingLevel >= VerboseLoggingLevel)
             {
                 _log.Debug(
                     "OcppMessageSender enqueued request with timeout {0}\nOcppAction: {1}",
@@ -112,7 +112,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.OcppWebSockets
 
         private static void TraceAfterSuccess(OcppAction ocppAction, object response)
         {
-            if ((int)_log.LoggingLevel >= DebugLoggingLevel)
+            if ((int)_log.LoggingLevel >= VerboseLoggingLevel)
             {
                 var json = response == null ? "null" : JsonHelper.Serialize(response);
                 // Logged at Verbose although the gate is the debug level.
@@ -124,7 +124,7 @@ namespace Zenvibex.Charging.ChargePoint.Comm.OcppWebSockets
 
         private static void LogOnError(OcppAction ocppAction, object request, string error)
         {
-            if ((int)_log.LoggingLevel >= DebugLoggingLevel)
+            if ((int)_log.LoggingLevel >= VerboseLoggingLevel)
             {
                 var json = request == null ? "null" : JsonHelper.Serialize(request);
                 _log.Verbose(
