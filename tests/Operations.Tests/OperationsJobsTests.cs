@@ -88,26 +88,24 @@ namespace Operations.Tests
         {
             using var run = new OperationsRun(null);
             run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
-            string Cmd(string action, string json) => run.Cs.SendCommand(action, JObject.Parse(json), TimeSpan.FromSeconds(5)).Result;
-
-            Assert.Contains("Accepted", Cmd("ReserveNow", "{\"connectorId\":1,\"expiryDate\":\"2099-01-01T00:00:00Z\",\"idTag\":\"TAG3\",\"reservationId\":7}"));
+            Assert.Contains("Accepted", run.Command("ReserveNow", "{\"connectorId\":1,\"expiryDate\":\"2099-01-01T00:00:00Z\",\"idTag\":\"TAG3\",\"reservationId\":7}"));
             run.WaitFrame(5, "StatusNotification", "\"status\":\"Reserved\"");
-            Assert.Contains("Rejected", Cmd("RemoteStartTransaction", "{\"idTag\":\"TAG1\"}"));
-            Assert.Contains("Accepted", Cmd("CancelReservation", "{\"reservationId\":7}"));
+            Assert.Contains("Rejected", run.Command("RemoteStartTransaction", "{\"idTag\":\"TAG1\"}"));
+            Assert.Contains("Accepted", run.Command("CancelReservation", "{\"reservationId\":7}"));
             run.WaitFrame(5, "StatusNotification", "\"status\":\"Available\"");
 
-            Assert.Contains("Accepted", Cmd("ChangeAvailability", "{\"connectorId\":1,\"type\":\"Inoperative\"}"));
+            Assert.Contains("Accepted", run.Command("ChangeAvailability", "{\"connectorId\":1,\"type\":\"Inoperative\"}"));
             run.WaitFrame(5, "StatusNotification", "\"status\":\"Unavailable\"");
-            Assert.Contains("Accepted", Cmd("ChangeAvailability", "{\"connectorId\":1,\"type\":\"Operative\"}"));
+            Assert.Contains("Accepted", run.Command("ChangeAvailability", "{\"connectorId\":1,\"type\":\"Operative\"}"));
             run.WaitFrame(5, "StatusNotification", "\"status\":\"Available\"");
 
-            Assert.Contains("Accepted", Cmd("TriggerMessage", "{\"requestedMessage\":\"BootNotification\"}"));
+            Assert.Contains("Accepted", run.Command("TriggerMessage", "{\"requestedMessage\":\"BootNotification\"}"));
             run.WaitFrame(5, "BootNotification");
 
-            Assert.Contains("Accepted", Cmd("SetChargingProfile", "{\"connectorId\":1,\"csChargingProfiles\":{\"chargingProfileId\":1,\"stackLevel\":1," +
+            Assert.Contains("Accepted", run.Command("SetChargingProfile", "{\"connectorId\":1,\"csChargingProfiles\":{\"chargingProfileId\":1,\"stackLevel\":1," +
                 "\"chargingProfilePurpose\":\"TxDefaultProfile\",\"chargingProfileKind\":\"Absolute\",\"chargingSchedule\":{\"chargingRateUnit\":\"A\"," +
                 "\"chargingSchedulePeriod\":[{\"startPeriod\":0,\"limit\":10}]}}}"));
-            Assert.Contains("Accepted", Cmd("RemoteStartTransaction", "{\"idTag\":\"TAG1\"}"));
+            Assert.Contains("Accepted", run.Command("RemoteStartTransaction", "{\"idTag\":\"TAG1\"}"));
             run.Connector(2, ConnectorStateEnum.WaitingForCableInCar);
             run.WaitNotification(5, "StartChargingMessage");
             run.Connector(4, ConnectorStateEnum.Charging);
@@ -116,7 +114,7 @@ namespace Operations.Tests
             if (!run.Notifications.Any(n => n.Contains("\"target\":10")))
                 run.WaitNotification(5, "\"target\":10");
 
-            Assert.Contains("Unlocked", Cmd("UnlockConnector", "{\"connectorId\":1}"));
+            Assert.Contains("Unlocked", run.Command("UnlockConnector", "{\"connectorId\":1}"));
             Assert.Contains("\"reason\":\"UnlockCommand\"", run.WaitFrame(10, "StopTransaction"));
         }
 
@@ -128,15 +126,11 @@ namespace Operations.Tests
         {
             using var run = new OperationsRun(null, "--model", "G6P");
             run.WaitFrame(20, "StatusNotification", "\"connectorId\":1", "\"status\":\"Available\"");
-            run.Send("{\"driver\":\"EnergyMeterDispatcher\",\"evseId\":2,\"frequency\":50,\"voltage\":{\"L1\":230,\"L2\":230,\"L3\":230}}");
-            run.Send("{\"driver\":\"ConnectorsController\",\"id\":2,\"cableStatus\":0,\"status\":1}");
-            run.WaitFrame(20, "StatusNotification", "\"connectorId\":2", "\"status\":\"Available\"");
-            // Longer than the service's own 5 s wait, so its answer is seen.
-            string Cmd(string action, string json) => run.Cs.SendCommand(action, JObject.Parse(json), TimeSpan.FromSeconds(8)).Result;
-
-            Assert.Contains("Accepted", Cmd("ChangeAvailability", "{\"connectorId\":1,\"type\":\"Inoperative\"}"));
+            run.BringUpConnector2();
+            // 8 s: longer than the service's own 5 s wait, so its answer is seen.
+            Assert.Contains("Accepted", run.Command("ChangeAvailability", "{\"connectorId\":1,\"type\":\"Inoperative\"}", 8));
             run.WaitFrame(5, "StatusNotification", "\"connectorId\":1", "\"status\":\"Unavailable\"");
-            Assert.Contains("Accepted", Cmd("RemoteStartTransaction", "{\"connectorId\":2,\"idTag\":\"TAG1\"}"));
+            Assert.Contains("Accepted", run.Command("RemoteStartTransaction", "{\"connectorId\":2,\"idTag\":\"TAG1\"}", 8));
         }
 
         /// <summary>
@@ -147,11 +141,9 @@ namespace Operations.Tests
         {
             using var run = new OperationsRun(null);
             run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
-            string Cmd(string json, int seconds) => run.Cs.SendCommand("RemoteStartTransaction", JObject.Parse(json), TimeSpan.FromSeconds(seconds)).Result;
-
-            Assert.Contains("Accepted", Cmd("{\"connectorId\":1,\"idTag\":\"TAG1\"}", 5));
+            Assert.Contains("Accepted", run.Command("RemoteStartTransaction", "{\"connectorId\":1,\"idTag\":\"TAG1\"}"));
             // The event thread answers within 3 s; the service itself gives up only after 5 s.
-            Assert.Contains("Rejected", Cmd("{\"connectorId\":1,\"idTag\":\"TAG1\"}", 3));
+            Assert.Contains("Rejected", run.Command("RemoteStartTransaction", "{\"connectorId\":1,\"idTag\":\"TAG1\"}", 3));
         }
 
         /// <summary>
@@ -167,7 +159,7 @@ namespace Operations.Tests
             run.WaitFrame(10, "StartTransaction", "TAG1");
             run.WaitFrame(10, "StatusNotification", "\"status\":\"Charging\"");
 
-            Assert.Contains("Accepted", run.Cs.SendCommand("RemoteStopTransaction", JObject.Parse("{\"transactionId\":1}"), TimeSpan.FromSeconds(5)).Result);
+            Assert.Contains("Accepted", run.Command("RemoteStopTransaction", "{\"transactionId\":1}"));
             run.WaitFrame(10, "StopTransaction");
             Assert.Contains($"\"state\":{(int)ConnectorStateEnum.Finishing}", run.WaitNotification(5, "SetStateMessage"));
             run.Connector(4, ConnectorStateEnum.ChargingEnded);
@@ -268,9 +260,7 @@ namespace Operations.Tests
             Assert.Contains("\"id\":1", run.WaitNotification(5, "StartChargingMessage"));
             run.Connector(4, ConnectorStateEnum.Charging);
             run.WaitFrame(10, "StartTransaction", "TAG2");
-            run.Send("{\"driver\":\"EnergyMeterDispatcher\",\"evseId\":2,\"frequency\":50,\"voltage\":{\"L1\":230,\"L2\":230,\"L3\":230}}");
-            run.Send("{\"driver\":\"ConnectorsController\",\"id\":2,\"cableStatus\":0,\"status\":1}");
-            run.WaitFrame(20, "StatusNotification", "\"connectorId\":2", "\"status\":\"Available\"");
+            run.BringUpConnector2();
             run.Send("{\"driver\":\"ConnectorsController\",\"id\":2,\"cableStatus\":2,\"status\":2}");
             System.Threading.Thread.Sleep(500);
             run.Rfid("TAG1");

@@ -90,6 +90,18 @@ namespace Operations.Tests
 
         public void Connector(int cable, int state) => Connector(cable, (ConnectorStateEnum)state);
 
+        /// <summary>Sends a central-system command and returns the charge point's answer frame.</summary>
+        public string Command(string action, string json, int seconds = 5) =>
+            Cs.SendCommand(action, Newtonsoft.Json.Linq.JObject.Parse(json), TimeSpan.FromSeconds(seconds)).Result;
+
+        /// <summary>G6P: the second EVSE's meter shows mains voltage and its socket is free, until it is Available.</summary>
+        public void BringUpConnector2()
+        {
+            Send("{\"driver\":\"EnergyMeterDispatcher\",\"evseId\":2,\"frequency\":50,\"voltage\":{\"L1\":230,\"L2\":230,\"L3\":230}}");
+            Send("{\"driver\":\"ConnectorsController\",\"id\":2,\"cableStatus\":0,\"status\":1}");
+            WaitFrame(20, "StatusNotification", "\"connectorId\":2", "\"status\":\"Available\"");
+        }
+
         public void Rfid(string idTag) => Send($"{{\"driver\":\"NfcRfidReader\",\"idTag\":\"{idTag}\"}}");
 
         /// <summary>The card, then the cable, until connector 1 charges.</summary>
