@@ -285,7 +285,9 @@ namespace Zenvibex.Charging.PowerManagement.Logic
                             connStatus = new ConnectorStatus
                                          {
                                              ConnectorIdentity = connIdentity,
-                                             Arrival = updateTime
+                                             Arrival = updateTime,
+                                             // The first reading is the baseline, not new consumption.
+                                             Consumption = chargerConn.Consumption
                                          };
                             _cluster.Connectors.Add(connStatus);
                         }

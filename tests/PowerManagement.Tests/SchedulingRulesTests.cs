@@ -140,5 +140,21 @@ namespace PowerManagement.Tests
             Assert.Equal((1, 1), history.Loads[0]);
             Assert.Equal(2, history.Loads.Count);
         }
+
+        [Fact]
+        public void StatusReports_CountOnlyTheEnergyAddedSinceTheFirstReading()
+        {
+            var manager = new ClusterStatusManager(new PowerManagementSettings(), new LoadLog());
+            float Report(float kWh)
+            {
+                manager.UpdateConnectorStatus("c", new[] { new ConnectorStatusData { ConnectorId = 1, Consumption = new Phase3Total(kWh, 0, 0, kWh) } }, false);
+                return manager.GetAndResetConsumption().Connectors.Total;
+            }
+
+            Assert.Equal(0, Report(3));
+            Assert.Equal(0.5f, Report(3.5f));
+            manager.ExcludeConnectors("c");
+            Assert.Equal(0, Report(4));
+        }
     }
 }
