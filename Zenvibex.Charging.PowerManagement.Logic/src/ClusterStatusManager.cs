@@ -314,9 +314,13 @@ namespace Zenvibex.Charging.PowerManagement.Logic
                         connStatus.Current = chargerConn.Current;
                         connStatus.SmoothCurrent.Update(chargerConn.Current);
                         connStatus.Power = chargerConn.Power;
-                        // Consumption is a cumulative meter reading; only the difference since the
-                        // last report is accumulated, e.g. 1200 then 1250 adds 50.
-                        connStatus.DeltaConsumption += chargerConn.Consumption - connStatus.Consumption;
+                        // Consumption is the meter reading since the session start (zero without a
+                        // session); only the difference since the last report is accumulated, e.g.
+                        // 1200 then 1250 adds 50. A lower reading is a new session (or none), which
+                        // counts from zero, so the reading itself is added.
+                        connStatus.DeltaConsumption += chargerConn.Consumption.Total < connStatus.Consumption.Total
+                                                           ? chargerConn.Consumption
+                                                           : chargerConn.Consumption - connStatus.Consumption;
                         connStatus.Consumption = chargerConn.Consumption;
 
                         if (isBlocked)
@@ -458,7 +462,9 @@ namespace Zenvibex.Charging.PowerManagement.Logic
                             connStatus.Power = connShortStatus.Power;
                             connStatus.SmoothCurrent.Update(connShortStatus.Current);
                             connStatus.RequiredCharge = Math.Max(connStatus.RequiredCharge, vehicleMinC);
-                            connStatus.DeltaConsumption += connShortStatus.Consumption - connStatus.Consumption;
+                            connStatus.DeltaConsumption += connShortStatus.Consumption.Total < connStatus.Consumption.Total
+                                                               ? connShortStatus.Consumption
+                                                               : connShortStatus.Consumption - connStatus.Consumption;
                             connStatus.Consumption = connShortStatus.Consumption;
                             connStatus.LocalTarget = connShortStatus.LocalTarget;
                         }

@@ -142,7 +142,7 @@ namespace PowerManagement.Tests
         }
 
         [Fact]
-        public void StatusReports_CountOnlyTheEnergyAddedSinceTheFirstReading()
+        public void StatusReports_CountOnlyTheEnergyAddedSinceTheFirstReading_AndEachNewSessionFromZero()
         {
             var manager = new ClusterStatusManager(new PowerManagementSettings(), new LoadLog());
             float Report(float kWh)
@@ -155,6 +155,8 @@ namespace PowerManagement.Tests
             Assert.Equal(0.5f, Report(3.5f));
             manager.ExcludeConnectors("c");
             Assert.Equal(0, Report(4));
+            Assert.Equal(0.25f, Report(0.25f));
+            Assert.Equal(0, Report(0));
         }
     }
 }
