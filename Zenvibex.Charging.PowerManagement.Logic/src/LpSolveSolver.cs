@@ -26,7 +26,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
             {
                 // 1 = CRITICAL: only critical messages.
                 set_verbose(lp, 1);
-                set_timeout(lp, TimeoutSeconds);
+                set_timeout(lp, new CLong(TimeoutSeconds));
                 foreach (Field f in ObjCoefs)
                 {
                     set_mat(lp, 0, f.ColIndex + 1, f.Value);
@@ -74,10 +74,10 @@ namespace Zenvibex.Charging.PowerManagement.Logic
         private static extern bool set_binary(IntPtr lp, int column, bool mustBeBin);
 
         [DllImport("lpsolve55", EntryPoint = "set_verbose")]
-        private static extern int set_verbose(IntPtr lp, int verbose);
+        private static extern void set_verbose(IntPtr lp, int verbose);
 
         [DllImport("lpsolve55", EntryPoint = "set_timeout")]
-        private static extern int set_timeout(IntPtr lp, long sectimeout);
+        private static extern void set_timeout(IntPtr lp, CLong sectimeout);
 
         [DllImport("lpsolve55", EntryPoint = "solve")]
         private static extern int solve(IntPtr lp);
