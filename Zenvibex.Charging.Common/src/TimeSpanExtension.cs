@@ -27,7 +27,7 @@ namespace Zenvibex.Charging.Common
     /// <returns>A <see cref="TimeSpan"/> that represents the normalized time interval.</returns>
     public static TimeSpan AlignedUp(this TimeSpan span, TimeSpan period)
     {
-      // An exact multiple still gains a full period: 10 s with period 5 s gives 15 s, not 10 s.
+      // An exact multiple stays as it is: 10 s with period 5 s gives 10 s, 7 s gives 10 s.
       return span + span.Remaining(period);
     }
 
@@ -57,8 +57,9 @@ namespace Zenvibex.Charging.Common
     /// </returns>
     public static TimeSpan Remaining(this TimeSpan span, TimeSpan period)
     {
-      // Never zero for a positive period: 10 s with period 5 s gives 5 s.
-      return period - span.Remainder(period);
+      var remainder = span.Remainder(period);
+      // E.g. 7 s with period 5 s leaves 3 s; exactly on a multiple leaves zero.
+      return remainder == TimeSpan.Zero ? TimeSpan.Zero : period - remainder;
     }
 
     /// <summary>
