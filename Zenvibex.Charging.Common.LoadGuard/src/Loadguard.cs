@@ -58,10 +58,11 @@ namespace Zenvibex.Charging.Common.LoadGuard
         }
 
         private bool _stopLoadGuardCounter;
+        private IThreadWrapper _loadGuardCounterReader;
         private void StartLoadGuardCounterReader()
         {
             var threadCreator = ThreadCreatorProvider.GetThreadCreator();
-            threadCreator.StartBackgroundThread("LoadGuardCounterReader", GetAndProcessLoadGuardCounterValues);
+            _loadGuardCounterReader = threadCreator.StartBackgroundThread("LoadGuardCounterReader", GetAndProcessLoadGuardCounterValues);
         }
 
         private void GetAndProcessLoadGuardCounterValues()
@@ -381,6 +382,13 @@ namespace Zenvibex.Charging.Common.LoadGuard
 
             if (!_settings.IsInstalled || _settings.LoadGuardType != LoadGuardType.Zenvibex)
             {
+                // After a Stop, the counter reader ends and a new one starts.
+                if (_stopLoadGuardCounter && _settings.IsInstalled)
+                {
+                    _loadGuardCounterReader.Join();
+                    _stopLoadGuardCounter = false;
+                    StartLoadGuardCounterReader();
+                }
                 return;
             }
 

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using LoadGuardSender;
 using Xunit;
@@ -73,7 +74,7 @@ namespace PowerManagementLibs.Tests
         }
 
         [Fact]
-        public void ModbusMeter_IsPolledWithFunction04_AndScaledByItsRegisterTable()
+        public void ModbusMeter_IsPolledWithFunction04_AndScaledByItsRegisterTable_AndAgainAfterStopAndStart()
         {
             using var meter = ModbusServerTests.StartServer(out int port);
             foreach (var r in new uint[] { 0, 2, 4 })
@@ -96,6 +97,13 @@ namespace PowerManagementLibs.Tests
             try
             {
                 Assert.True(measured.Task.Wait(5000));
+
+                loadGuard.Stop();
+                Thread.Sleep(1000);
+                var again = new TaskCompletionSource<MeasurementAllMsg>();
+                loadGuard.OnMeasurementAll = m => again.TrySetResult(m);
+                loadGuard.Start();
+                Assert.True(again.Task.Wait(5000));
             }
             finally
             {
