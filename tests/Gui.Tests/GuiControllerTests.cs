@@ -159,5 +159,15 @@ namespace Gui.Tests
                 ChargePointSettingsProvider.Reset();
             }
         }
+
+        [Fact]
+        public void DuoWorkflow_PowerBankDetectedInIdle_IsAppliedAndKeepsTheState()
+        {
+            var workflow = new MultiChargerWorkflow(new GuiWorkflowFocus());
+            workflow.ApplyTrigger(GuiTrigger.Start);
+
+            Assert.Equal(TransitionResult.Applied, workflow.ApplyTrigger(GuiTrigger.DetectPowerBank));
+            Assert.Equal(ChargerState.PowerAvailableCheck, workflow.CurrentState);
+        }
     }
 }

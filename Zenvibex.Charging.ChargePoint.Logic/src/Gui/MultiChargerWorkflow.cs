@@ -77,9 +77,8 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
                 .Permit(GuiTrigger.Start, ChargerState.PowerAvailableCheck)
                 .Permit(GuiTrigger.LidOpen, ChargerState.InEmergency);
 
-            // Stateless throws when a trigger is both permitted and ignored in one state, so
-            // DetectPowerBank here makes configuring fail; change one of the two together with the
-            // other.
+            // Stateless throws on Fire when a trigger is both permitted and ignored in one state,
+            // so DetectPowerBank is only ignored here: PowerBankCheck has no transition out.
             _workflow.Configure(ChargerState.Idle)
                 .Permit(GuiTrigger.DetectCar, ChargerState.PowerAvailableCheck)
                 .Permit(GuiTrigger.DetectVentilation, ChargerState.VentilationRequired)
@@ -89,8 +88,7 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
                 .Permit(GuiTrigger.DetectCable, ChargerState.PowerAvailableCheck)
                 .Permit(GuiTrigger.DetectSocket, ChargerState.PowerAvailableCheck)
                 .Permit(GuiTrigger.DetectCableCar, ChargerState.PowerAvailableCheck)
-                .Permit(GuiTrigger.DetectPowerBank, ChargerState.PowerBankCheck).
-                Permit(GuiTrigger.LidOpen, ChargerState.InEmergency)
+                .Permit(GuiTrigger.LidOpen, ChargerState.InEmergency)
                 .Ignore(GuiTrigger.DetectPowerBank)
                 .Ignore(GuiTrigger.DetectStop);
 
