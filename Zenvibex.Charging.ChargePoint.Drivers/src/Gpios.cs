@@ -53,7 +53,7 @@ namespace Zenvibex.Charging.ChargePoint.Drivers
         /// </summary>
         public Gpios()
         {
-            if (ChargePointModelProvider.Model == ChargePointModel.G6p)
+            if (ChargePointModelProvider.Model != ChargePointModel.G6p)
             {
                 _inputs = G7_inputs;
                 _outputs = G7_outputs;
