@@ -107,7 +107,7 @@ namespace Zenvibex.Charging.ChargePoint.Services.PowerManagement
             finally
             {
                 // Runs even if the logic fails to stop, so the connections are always closed.
-                _pmCommunicator.Stop();
+                _pmCommunicator?.Stop();
                 _pmCommunicator = null;
             }
         }
