@@ -520,6 +520,7 @@ namespace Zenvibex.Charging.ChargePoint.Services
                         if (sampleMaxCurrent > ConsumptionDetectedThresholdAmperes)
                         {
                             _sessionData.State = State.Charging;
+                            _sessionData.LastDetectedCurrent = now;
 
                             // Timers are cleared on entering Charging, so nothing carried over
                             // from earlier starts the count.
@@ -543,9 +544,8 @@ namespace Zenvibex.Charging.ChargePoint.Services
                             break;
                         }
 
-                        // LastDetectedCurrent is set only in Charging, never on the change from
-                        // Preparing. On the first low sample in Charging it may still hold an old
-                        // value, and Finishing can then follow at once.
+                        // LastDetectedCurrent is also set on the change from Preparing, so the
+                        // first low sample in Charging starts the pause window too.
                         if (_sessionData.LastDetectedCurrent >= now - CompletePausedAfter)
                         {
                             break;

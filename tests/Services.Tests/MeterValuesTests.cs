@@ -63,5 +63,33 @@ namespace Services.Tests
             Directory.SetCurrentDirectory(old);
             ChargePointSettingsProvider.Reset();
         }
+
+        /// <summary>
+        /// A vehicle that drew 10 A once and then pauses stays in Charging for the 30 s pause
+        /// window: the session id register still shows the session.
+        /// </summary>
+        [Fact]
+        public void OneLowSampleAfterTheFirstDrawKeepsTheSessionCharging()
+        {
+            var old = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("services-tests").FullName);
+            ChargePointSettingsProvider.Reset();
+            DriverProvider.InitialiseFake(ChargePointSettingsProvider.Settings, false);
+            var current = 10f;
+            var meter = Stub.Of<IEnergyMeter>(m => m.Name == "GetCurrent" ? (new Phase3N(current, 0, 0, 0), DataQuality.Good) : null);
+            var modbus = Stub.Of<IModbusServer>(m => m.Name == "get_InputLock" ? new object() : null);
+            using (var service = new EnergyMeterService(1, Stub.Of<ICommHandler>(), Stub.Of<IPowerManagementService>(), Stub.Of<IInternalEventQueueAccess>(), meter,
+                       Stub.Of<ITemperatureSensor>(), modbus, null, Stub.Of<IEnergyConsumptionRepository>(), Stub.Of<IPowerRepository>()))
+            {
+                service.StartSession(7, 1, default, null);
+                current = 0;
+                service.ReadAndSendMeasurements();
+            }
+
+            var sessionIds = ((Stub)(object)modbus).Calls.Where(a => a.Length == 2 && a[0] is InputRegister r && r == InputRegister.Rxx040).ToList();
+            Assert.Equal(7L, sessionIds.Last()[1]);
+            Directory.SetCurrentDirectory(old);
+            ChargePointSettingsProvider.Reset();
+        }
     }
 }
