@@ -376,16 +376,16 @@ namespace Zenvibex.Charging.ChargePoint.Services
 
             lock (_sessionDataLock)
             {
+                // Final consumption record, flushed from inside the lock; Monitor locks are
+                // reentrant, so the nested lock in StoreConsumption does not deadlock. SessionId
+                // is still set at this point, so this record carries the session id.
+                StoreConsumption(DateTime.UtcNow);
+
                 _sessionData.SessionId = null;
                 _sessionData.State = State.NoSession;
                 // Cleared here so a late sample cannot raise CurrentDetected after the session
                 // ended.
                 _reportWhenConsumptionDetected = false;
-
-                // Final consumption record, flushed from inside the lock; Monitor locks are
-                // reentrant, so the nested lock in StoreConsumption does not deadlock. SessionId
-                // is already null at this point, so this record carries no session id.
-                StoreConsumption(DateTime.UtcNow);
             }
 
             // Session registers are zeroed right away, without waiting for the next readout.

@@ -91,5 +91,29 @@ namespace Services.Tests
             Directory.SetCurrentDirectory(old);
             ChargePointSettingsProvider.Reset();
         }
+
+        /// <summary>The record StopSession stores last (the energy since the one before) is the session's.</summary>
+        [Fact]
+        public void StopSessionStoresTheLastConsumptionForTheSession()
+        {
+            var old = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("services-tests").FullName);
+            ChargePointSettingsProvider.Reset();
+            DriverProvider.InitialiseFake(ChargePointSettingsProvider.Settings, false);
+            var meter = Stub.Of<IEnergyMeter>(m => m.Name == "GetMeterValue" ? (new Phase3TotalUL { Total = 3_000_000 }, DataQuality.Good) : null);
+            var repository = Stub.Of<IEnergyConsumptionRepository>();
+            using (var service = new EnergyMeterService(1, Stub.Of<ICommHandler>(), Stub.Of<IPowerManagementService>(), Stub.Of<IInternalEventQueueAccess>(), meter,
+                       Stub.Of<ITemperatureSensor>(), Stub.Of<IModbusServer>(m => m.Name == "get_InputLock" ? new object() : null), null, repository, Stub.Of<IPowerRepository>()))
+            {
+                service.StartSession(7, 1, new Phase3TotalUL { Total = 1_000_000 }, null);
+                service.StopSession();
+            }
+
+            var last = (EnergyConsumption)((Stub)(object)repository).Calls.Last(a => a.Length == 1 && a[0] is EnergyConsumption)[0];
+            Assert.Equal(7L, last.ChargingSessionId);
+            Assert.Equal(2f, last.TotalConsumption);
+            Directory.SetCurrentDirectory(old);
+            ChargePointSettingsProvider.Reset();
+        }
     }
 }
