@@ -25,10 +25,10 @@ namespace Zalmetix.RTP.Native.Impl
         /// <summary>
         /// The sequence number is a byte, so it wraps from 255 back to 0. It is the key in
         /// delegateMap, which means at most 256 commands can be outstanding before their keys
-        /// clash. The increment is not atomic, so calls from several threads can hand out the same
-        /// number.
+        /// clash. takeSequenceNum increments it atomically, so calls from several threads each get
+        /// their own number.
         /// </summary>
-        private byte nextSequenceNum = 0;
+        private int nextSequenceNum = 0;
 
         private string serialNumber = null;
 
@@ -60,7 +60,7 @@ namespace Zalmetix.RTP.Native.Impl
         {
             // The command goes out through the non-blocking send, so this method returns before
             // the version reply comes back.
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "VERSION-CMD", nextSequenceNum++, (byte)0);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "VERSION-CMD", takeSequenceNum(), (byte)0);
 
             RtpCompletionListener listener = delegate(ITerminal terminal_a, RtpFrame responseFrame_a)
             {
@@ -93,7 +93,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public string GetVersion(byte opt = 0)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "VERSION-CMD", nextSequenceNum++, opt);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "VERSION-CMD", takeSequenceNum(), opt);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -107,7 +107,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public string GetStatus()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "STATUS-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "STATUS-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -121,7 +121,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void SetDisplayMessage(Display display, string displayString)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SET-MESSAGE-CMD", nextSequenceNum++, getOrdinalForDisplay(display), displayString);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SET-MESSAGE-CMD", takeSequenceNum(), getOrdinalForDisplay(display), displayString);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -132,7 +132,7 @@ namespace Zalmetix.RTP.Native.Impl
         public void SetDisplayMenu(Display display, MenuLayout menu)
         {
             // The display argument is not sent. Only the menu's array goes into the frame.
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SHOW-MENU-CMD", nextSequenceNum++, menu.AsArray());
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SHOW-MENU-CMD", takeSequenceNum(), menu.AsArray());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -142,7 +142,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void ClearDisplay(Display display)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "CLR-DISPLAY-CMD", nextSequenceNum++, getOrdinalForDisplay(display));
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "CLR-DISPLAY-CMD", takeSequenceNum(), getOrdinalForDisplay(display));
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -152,7 +152,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void EnableKeyEvents()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "KEY-EVENT-CMD", nextSequenceNum++, (byte)1);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "KEY-EVENT-CMD", takeSequenceNum(), (byte)1);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -163,7 +163,7 @@ namespace Zalmetix.RTP.Native.Impl
         public void DisableKeyEvents()
         {
 
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "KEY-EVENT-CMD", nextSequenceNum++, (byte)0);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "KEY-EVENT-CMD", takeSequenceNum(), (byte)0);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -187,7 +187,7 @@ namespace Zalmetix.RTP.Native.Impl
                 writer.Write(pattern.Duration);
             }
 
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "PLAY-BUZ-CMD", nextSequenceNum++, stream.ToArray());
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "PLAY-BUZ-CMD", takeSequenceNum(), stream.ToArray());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -208,7 +208,7 @@ namespace Zalmetix.RTP.Native.Impl
                 writer.Write(pattern.Duration);
             }
 
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "PLAY-LED-CMD", nextSequenceNum++, stream.ToArray());
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "PLAY-LED-CMD", takeSequenceNum(), stream.ToArray());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -223,7 +223,7 @@ namespace Zalmetix.RTP.Native.Impl
         public void ScanCard(bool mifareMode, uint timeout)
         {
             // Mifare mode is sent as type 2 and otherwise as 0. The 1 after it is sent as it is.
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SCAN-CARD-CMD", nextSequenceNum++, (mifareMode ? (Byte)2 : (Byte)0), (byte)1, timeout);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SCAN-CARD-CMD", takeSequenceNum(), (mifareMode ? (Byte)2 : (Byte)0), (byte)1, timeout);
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -235,7 +235,7 @@ namespace Zalmetix.RTP.Native.Impl
         public void ScanCard(uint type, uint timeout)
         {
             // The type is cast to a byte, so values above 255 are truncated.
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SCAN-CARD-CMD", nextSequenceNum++, (byte)type, (byte)1, timeout);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SCAN-CARD-CMD", takeSequenceNum(), (byte)type, (byte)1, timeout);
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -246,7 +246,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public byte[] ExchangePICCApdu(byte[] apdu)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EX-CARD-APDU-CMD", nextSequenceNum++, apdu);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EX-CARD-APDU-CMD", takeSequenceNum(), apdu);
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -259,7 +259,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public NfcTypeACardInfo GetTypeACardInfo()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "CARD-INFO-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "CARD-INFO-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -300,7 +300,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public NfcTypeBCardInfo GetTypeBCardInfo()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "CARD-INFO-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "CARD-INFO-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -330,7 +330,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void CancelScan()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SCAN-CANCEL-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SCAN-CANCEL-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -353,7 +353,7 @@ namespace Zalmetix.RTP.Native.Impl
             }
 
             // Key type A is sent as 1 and B as 0, in front of the packed id-and-key records.
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SET-MIFARE-KEYS-CMD", nextSequenceNum++, (isKeyA ? (Byte)1 : (Byte)0), stream.ToArray());
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SET-MIFARE-KEYS-CMD", takeSequenceNum(), (isKeyA ? (Byte)1 : (Byte)0), stream.ToArray());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -363,7 +363,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public MifareBlockData[] ReadMifareBlocks(byte[] blockList)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "READ-MIFARE-CMD", nextSequenceNum++, blockList);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "READ-MIFARE-CMD", takeSequenceNum(), blockList);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -409,7 +409,7 @@ namespace Zalmetix.RTP.Native.Impl
                 writer.Write(data.BlockData, 0, 16);
             }
 
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "WRITE-MIFARE-CMD", nextSequenceNum++, stream.ToArray());
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "WRITE-MIFARE-CMD", takeSequenceNum(), stream.ToArray());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -424,7 +424,7 @@ namespace Zalmetix.RTP.Native.Impl
         public string GetSettings(uint aid)
         {
             // The first field is always sent as 0.
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SETTINGS-GET-CMD", nextSequenceNum++, 0u, aid);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SETTINGS-GET-CMD", takeSequenceNum(), 0u, aid);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -437,7 +437,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void SetSettings(string xml)
         {            
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SETTINGS-SET-CMD", nextSequenceNum++, xml);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SETTINGS-SET-CMD", takeSequenceNum(), xml);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -447,7 +447,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public UInt32 GetDateTime()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TIME-GET-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TIME-GET-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -459,7 +459,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void SetDateTime(uint unixTimestamp)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TIME-SET-CMD", nextSequenceNum++, unixTimestamp);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TIME-SET-CMD", takeSequenceNum(), unixTimestamp);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -470,7 +470,7 @@ namespace Zalmetix.RTP.Native.Impl
         public void Restart()
         {
             // These are fixed restart arguments, sent as they are.
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "RESTART-CMD", nextSequenceNum++, (byte)'U', (byte)1);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "RESTART-CMD", takeSequenceNum(), (byte)'U', (byte)1);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -479,7 +479,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public byte[] PowerOnSAM(uint samSlotId, SamSlotVoltage voltage)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SAM-POWER-ON-CMD", nextSequenceNum++, (byte)samSlotId, getOrdinalForSamVoltage(voltage));
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SAM-POWER-ON-CMD", takeSequenceNum(), (byte)samSlotId, getOrdinalForSamVoltage(voltage));
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -492,7 +492,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void PowerOffSAM(uint samSlotId)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SAM-POWER-OFF-CMD", nextSequenceNum++, (byte)samSlotId);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SAM-POWER-OFF-CMD", takeSequenceNum(), (byte)samSlotId);
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -504,7 +504,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public Byte[] ExchangeSAMApdu(uint samSlotId, Byte[] apdu)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EX-SAM-APDU-CMD", nextSequenceNum++, (byte)samSlotId, apdu);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EX-SAM-APDU-CMD", takeSequenceNum(), (byte)samSlotId, apdu);
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -517,7 +517,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public Byte[] Echo(Byte[] echoBytes)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "ECHO-CMD", nextSequenceNum++, echoBytes);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "ECHO-CMD", takeSequenceNum(), echoBytes);
 
             // Echo uses a fixed timeout of one second, not SyncTimeout.
             RtpFrame rcvFrame = sendFrame(txmFrame, 1000);
@@ -530,7 +530,7 @@ namespace Zalmetix.RTP.Native.Impl
         #region Finger API
         public void CaptureFinger(byte purpose, int timeout)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FINGER-CAPTURE-CMD", nextSequenceNum++, purpose, (uint)timeout);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FINGER-CAPTURE-CMD", takeSequenceNum(), purpose, (uint)timeout);
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -538,7 +538,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public void CancelFinger()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FINGER-CANCEL-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FINGER-CANCEL-CMD", takeSequenceNum());
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -549,7 +549,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public void GetToken(uint timeout)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TOKEN-CMD", nextSequenceNum++, timeout);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TOKEN-CMD", takeSequenceNum(), timeout);
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -557,7 +557,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public void DoPayment(uint cents, uint timeout)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "PAYMENT-CMD", nextSequenceNum++, cents, timeout);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "PAYMENT-CMD", takeSequenceNum(), cents, timeout);
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -565,7 +565,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public void GetBalance(uint timeout)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "BALANCE-CMD", nextSequenceNum++, timeout);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "BALANCE-CMD", takeSequenceNum(), timeout);
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -573,7 +573,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public void AbortPayment()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "PAYRESET-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "PAYRESET-CMD", takeSequenceNum());
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -587,7 +587,7 @@ namespace Zalmetix.RTP.Native.Impl
             UInt32 unix_start = (UInt32)((start - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds);
             UInt32 unix_end = (UInt32)((end - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds);
 
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "BUFFERINFO-CMD", nextSequenceNum++, unix_start, unix_end);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "BUFFERINFO-CMD", takeSequenceNum(), unix_start, unix_end);
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -605,7 +605,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public byte LastTransactionStatus()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TRXINFO-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TRXINFO-CMD", takeSequenceNum());
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -674,7 +674,7 @@ namespace Zalmetix.RTP.Native.Impl
                                 EOFblock = true;
                             }
                             // sizesent is the byte offset of this chunk within the file.
-                            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FIRMWARE-BLOCK-CMD", nextSequenceNum++, sizesent, chunk);
+                            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FIRMWARE-BLOCK-CMD", takeSequenceNum(), sizesent, chunk);
                             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
                             checkResultMsg(rcvFrame);       //throws exception if not acceptable
 
@@ -707,7 +707,7 @@ namespace Zalmetix.RTP.Native.Impl
                 //after the complete file has been sent, tell the terminal to complete the task.
                 //terminal should calculate checksum, check validity, and apply firmware if checksum is valid.
                 handler.fireFirmwareProgressEvent(this, "Manifesting", (double)100);
-                RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FIRMWARE-MANIFEST-CMD", nextSequenceNum++);
+                RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FIRMWARE-MANIFEST-CMD", takeSequenceNum());
                 // The manifest gets 120 s, because the terminal checks and applies the image
                 // before it replies.
                 RtpFrame rcvFrame = sendFrame(txmFrame, 120000);
@@ -762,7 +762,7 @@ namespace Zalmetix.RTP.Native.Impl
                     }
                     // Each block carries the index and its byte offset, the same chunking as the
                     // firmware upload.
-                    RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "CONFIG-BLOCK-CMD", nextSequenceNum++, index, sizesent, chunk);
+                    RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "CONFIG-BLOCK-CMD", takeSequenceNum(), index, sizesent, chunk);
                     RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
                     checkResultMsg(rcvFrame);       //throws exception if not acceptable
 
@@ -783,7 +783,7 @@ namespace Zalmetix.RTP.Native.Impl
             //after the complete file has been sent, tell the terminal to complete the task.
             //terminal should calculate checksum, check validity, and apply the configuration if checksum is valid.
             handler.fireConfigProgressEvent(this, "Manifesting", (double)100);
-            RtpFrame txmFrame2 = new RtpFrame(msgFormatLoader, "CONFIG-MANIFEST-CMD", nextSequenceNum++, index, filesize);
+            RtpFrame txmFrame2 = new RtpFrame(msgFormatLoader, "CONFIG-MANIFEST-CMD", takeSequenceNum(), index, filesize);
             RtpFrame rcvFrame2 = sendFrame(txmFrame2, 120000);
             checkResultMsg(rcvFrame2);       //throws exception if not acceptable
         }
@@ -795,7 +795,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void EmvTransaction(Byte[] tlv)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-TRANSACTION-CMD", nextSequenceNum++, tlv);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-TRANSACTION-CMD", takeSequenceNum(), tlv);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -805,7 +805,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void EmvDataInject(Byte[] tlv)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-DATA-INJECT-CMD", nextSequenceNum++, tlv);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-DATA-INJECT-CMD", takeSequenceNum(), tlv);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -815,7 +815,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void EmvIcrTransaction(Byte[] tlv)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-ICR-TRANSACTION-CMD", nextSequenceNum++, tlv);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-ICR-TRANSACTION-CMD", takeSequenceNum(), tlv);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -825,7 +825,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void EmvIcrOnlineCmd(EmvIcrOnlineResult onlineResult, Byte[] tlv)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-ICR-ONLINE-CMD", nextSequenceNum++, getOrdinalForIcrOnlineResult(onlineResult), tlv);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-ICR-ONLINE-CMD", takeSequenceNum(), getOrdinalForIcrOnlineResult(onlineResult), tlv);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -835,7 +835,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void EmvDteTransaction(Byte[] tlv)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-DTE-TRANSACTION-CMD", nextSequenceNum++, tlv);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-DTE-TRANSACTION-CMD", takeSequenceNum(), tlv);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -845,7 +845,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void EmvCancel()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-CANCEL-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-CANCEL-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -855,7 +855,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void EmvClearing(byte clearingType, byte[] clearingRecord, int timeoutMs=60000)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-CLEARING-CMD", nextSequenceNum++, clearingType, clearingRecord);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-CLEARING-CMD", takeSequenceNum(), clearingType, clearingRecord);
             RtpFrame rcvFrame = sendFrame(txmFrame, timeoutMs);
             checkResultMsg(rcvFrame);
         }
@@ -865,7 +865,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public byte[] EmvGetTornLog(byte option)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-TORNLOG-CMD", nextSequenceNum++, option);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-TORNLOG-CMD", takeSequenceNum(), option);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
             byte[] tlv;
@@ -885,7 +885,7 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void EmvBatch()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-BATCH-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EMV-BATCH-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -896,7 +896,7 @@ namespace Zalmetix.RTP.Native.Impl
         public byte[] PvpReadFile(byte fileAddress, uint offset, uint length, int timeoutMs=60000)
         {
             //No checking done here of offset and length. Caller should ensure this is not larger than 0x20000
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "PVP-READ-FILE-CMD", nextSequenceNum++, (uint)fileAddress, offset, length);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "PVP-READ-FILE-CMD", takeSequenceNum(), (uint)fileAddress, offset, length);
             RtpFrame rcvFrame = sendFrame(txmFrame, timeoutMs);
             checkResultMsg(rcvFrame);
             return rcvFrame.GetBodyField<Byte[]>("DATA");
@@ -912,7 +912,7 @@ namespace Zalmetix.RTP.Native.Impl
             //the terminal. 
             if (pause)
             {
-                RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "CLOUD-PAUSE-CMD", nextSequenceNum++);
+                RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "CLOUD-PAUSE-CMD", takeSequenceNum());
                 RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
                 checkResultMsg(rcvFrame);
             }
@@ -923,7 +923,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public void TestNFC(Antenna antenna)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TESTNFC-CMD", nextSequenceNum++, getOrdinalForAntenna(antenna));
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TESTNFC-CMD", takeSequenceNum(), getOrdinalForAntenna(antenna));
 
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
@@ -935,14 +935,14 @@ namespace Zalmetix.RTP.Native.Impl
         /// </summary>
         public void SetLcdTest(Display display, byte pattern)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SET-LCDTEST-CMD", nextSequenceNum++, getOrdinalForDisplay(display), pattern);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SET-LCDTEST-CMD", takeSequenceNum(), getOrdinalForDisplay(display), pattern);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
 
         public byte[] ReadEeprom(uint offset, uint length)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "READ-EEPROM-CMD", nextSequenceNum++, offset, length);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "READ-EEPROM-CMD", takeSequenceNum(), offset, length);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
             return rcvFrame.GetBodyField<Byte[]>("DATA-FLD");
@@ -950,49 +950,49 @@ namespace Zalmetix.RTP.Native.Impl
 
         public void WriteEeprom(uint offset, uint length, byte[] data)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "WRITE-EEPROM-CMD", nextSequenceNum++, offset, length, data);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "WRITE-EEPROM-CMD", takeSequenceNum(), offset, length, data);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
 
         public void MaxQTest()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "MAXQ-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "MAXQ-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
 
         public void ExtSocketTest()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EXTSOCKET-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EXTSOCKET-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
 
         public void ExtFlashTest()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EXTFLASHTEST-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EXTFLASHTEST-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
 
         public void MDBTest()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "MDBTEST-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "MDBTEST-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
 
         public void SetTime(uint timestamp)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TIME-SET-CMD", nextSequenceNum++, timestamp);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TIME-SET-CMD", takeSequenceNum(), timestamp);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
 
         public uint GetTime()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TIME-GET-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TIME-GET-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
             return rcvFrame.GetBodyField<uint>("TIMESTAMP-FLD");
@@ -1000,7 +1000,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public void EnableSingleTestTxn(uint hid)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TST_SINGLE_TXN-CMD", nextSequenceNum++, hid);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "TST_SINGLE_TXN-CMD", takeSequenceNum(), hid);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -1021,7 +1021,7 @@ namespace Zalmetix.RTP.Native.Impl
             do
             {
                 try{
-                    RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EVADTS-DATA-GET-CMD", nextSequenceNum++, dexheader);
+                    RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EVADTS-DATA-GET-CMD", takeSequenceNum(), dexheader);
                     RtpFrame rcvFrame = sendFrame(txmFrame, DEFAULT_SYNC_TIMEOUT);
                     checkResultMsg(rcvFrame);
                     result = rcvFrame.GetBodyField<Byte[]>("DATA-FLD");
@@ -1038,7 +1038,7 @@ namespace Zalmetix.RTP.Native.Impl
             // result is not null here.
             while (result.Length != 0)
             {
-                RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EVADTS-DATA-GET-CMD", nextSequenceNum++, "");
+                RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EVADTS-DATA-GET-CMD", takeSequenceNum(), "");
                 RtpFrame rcvFrame = sendFrame(txmFrame, DEFAULT_SYNC_TIMEOUT);
                 checkResultMsg(rcvFrame);
                 result = rcvFrame.GetBodyField<Byte[]>("DATA-FLD");
@@ -1049,14 +1049,14 @@ namespace Zalmetix.RTP.Native.Impl
 
         public void CleanFlashLog()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FLASH-CLEAR-LOG-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FLASH-CLEAR-LOG-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
 
         public string GetFlashLog(int offset, int length)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FLASH-GET-LOG-CMD", nextSequenceNum++, offset, length);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FLASH-GET-LOG-CMD", takeSequenceNum(), offset, length);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
             return rcvFrame.GetBodyField<String>("DATA-FLD");
@@ -1064,7 +1064,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public string GetFlashConfigLog()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FLASH-GET-LOGCFG-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FLASH-GET-LOGCFG-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
             return rcvFrame.GetBodyField<String>("DATA-FLD");
@@ -1072,21 +1072,21 @@ namespace Zalmetix.RTP.Native.Impl
 
         public void SetFlashConfigLog(string xml)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FLASH-SET-LOGCFG-CMD", nextSequenceNum++, xml);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "FLASH-SET-LOGCFG-CMD", takeSequenceNum(), xml);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
 
         public void SetTlvData(uint type, Byte[] data)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SET_TLV-CMD", nextSequenceNum++, type, data);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "SET_TLV-CMD", takeSequenceNum(), type, data);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
 
         public Byte[] GetTlvData(uint type)
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "GET_TLV-CMD", nextSequenceNum++, type);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "GET_TLV-CMD", takeSequenceNum(), type);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -1095,7 +1095,7 @@ namespace Zalmetix.RTP.Native.Impl
 
         public Byte[] GetEventData()
         {
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EVENT-READ-CMD", nextSequenceNum++);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EVENT-READ-CMD", takeSequenceNum());
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
 
@@ -1106,7 +1106,7 @@ namespace Zalmetix.RTP.Native.Impl
         {
             Byte fmt = 0;
             if (format) fmt = 1;
-            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EVENT-DISCARD-CMD", nextSequenceNum++, fmt);
+            RtpFrame txmFrame = new RtpFrame(msgFormatLoader, "EVENT-DISCARD-CMD", takeSequenceNum(), fmt);
             RtpFrame rcvFrame = sendFrame(txmFrame, SyncTimeout);
             checkResultMsg(rcvFrame);
         }
@@ -1122,7 +1122,7 @@ namespace Zalmetix.RTP.Native.Impl
             {
                 // The first request sends reload 0 and every later one sends 1. The loop repeats
                 // while RESULT-FLD is 10, meaning more entries follow.
-                txmFrame = new RtpFrame(msgFormatLoader, "FS-LIST-CMD", nextSequenceNum++, reload, directory);
+                txmFrame = new RtpFrame(msgFormatLoader, "FS-LIST-CMD", takeSequenceNum(), reload, directory);
                 reload = 1;
                 rxmFrame = sendFrame(txmFrame, 60000);
                 checkResultMsg(rxmFrame);
@@ -1171,14 +1171,14 @@ namespace Zalmetix.RTP.Native.Impl
             try
             {
                 //open the file
-                txmFrame = new RtpFrame(msgFormatLoader, "FS-OPEN-CMD", nextSequenceNum++, 0u, 0u, name + "\0");
+                txmFrame = new RtpFrame(msgFormatLoader, "FS-OPEN-CMD", takeSequenceNum(), 0u, 0u, name + "\0");
                 rxmFrame = sendFrame(txmFrame, 60000);
                 checkResultMsg(rxmFrame);
                 fileid = rxmFrame.GetBodyField<uint>("ID-FLD"); 
                 //read the file
                 do
                 {
-                    txmFrame = new RtpFrame(msgFormatLoader, "FS-READ-CMD", nextSequenceNum++, fileid, offset, readblocksize);
+                    txmFrame = new RtpFrame(msgFormatLoader, "FS-READ-CMD", takeSequenceNum(), fileid, offset, readblocksize);
                     rxmFrame = sendFrame(txmFrame, 60000);
                     checkResultMsg(rxmFrame);
                     readbytes = rxmFrame.GetBodyField<Byte[]>("DATA-FLD");
@@ -1197,7 +1197,7 @@ namespace Zalmetix.RTP.Native.Impl
             finally
             {
                 //close the file
-                txmFrame = new RtpFrame(msgFormatLoader, "FS-CLOSE-CMD", nextSequenceNum++, fileid);
+                txmFrame = new RtpFrame(msgFormatLoader, "FS-CLOSE-CMD", takeSequenceNum(), fileid);
                 rxmFrame = sendFrame(txmFrame, 60000);
                 checkResultMsg(rxmFrame);
             }
@@ -1221,7 +1221,7 @@ namespace Zalmetix.RTP.Native.Impl
                 if (stream != null)
                 {
                     //open the file for writing
-                    txmFrame = new RtpFrame(msgFormatLoader, "FS-OPEN-CMD", nextSequenceNum++, (uint)stream.Length, 2u, destination + "\0");
+                    txmFrame = new RtpFrame(msgFormatLoader, "FS-OPEN-CMD", takeSequenceNum(), (uint)stream.Length, 2u, destination + "\0");
                     rxmFrame = sendFrame(txmFrame, 60000);
                     checkResultMsg(rxmFrame);
                     fileid = rxmFrame.GetBodyField<uint>("ID-FLD");
@@ -1246,13 +1246,13 @@ namespace Zalmetix.RTP.Native.Impl
                             chunk = smaller;
                             EOFblock = true;
                         }
-                        txmFrame = new RtpFrame(msgFormatLoader, "FS-WRITE-CMD", nextSequenceNum++, fileid, offset, chunk);
+                        txmFrame = new RtpFrame(msgFormatLoader, "FS-WRITE-CMD", takeSequenceNum(), fileid, offset, chunk);
                         rxmFrame = sendFrame(txmFrame, 60000);
                         checkResultMsg(rxmFrame);       //throws exception if not acceptable
                     }
 
                     //after the complete file has been sent, tell the terminal to complete the task.
-                    txmFrame = new RtpFrame(msgFormatLoader, "FS-CLOSE-CMD", nextSequenceNum++, fileid);
+                    txmFrame = new RtpFrame(msgFormatLoader, "FS-CLOSE-CMD", takeSequenceNum(), fileid);
                     rxmFrame = sendFrame(txmFrame, 60000);
                     checkResultMsg(rxmFrame);       //throws exception if not acceptable
                 }
@@ -1266,7 +1266,7 @@ namespace Zalmetix.RTP.Native.Impl
         public void FsDelete(string name)
         {
             RtpFrame txmFrame, rxmFrame;
-            txmFrame = new RtpFrame(msgFormatLoader, "FS-DELETE-CMD", nextSequenceNum++, name);
+            txmFrame = new RtpFrame(msgFormatLoader, "FS-DELETE-CMD", takeSequenceNum(), name);
             rxmFrame = sendFrame(txmFrame, 60000);
             checkResultMsg(rxmFrame);
         }
@@ -1274,7 +1274,7 @@ namespace Zalmetix.RTP.Native.Impl
         public void FsFormat()
         {
             RtpFrame txmFrame, rxmFrame;
-            txmFrame = new RtpFrame(msgFormatLoader, "FS-FORMAT-CMD", nextSequenceNum++);
+            txmFrame = new RtpFrame(msgFormatLoader, "FS-FORMAT-CMD", takeSequenceNum());
             rxmFrame = sendFrame(txmFrame, 60000);
             checkResultMsg(rxmFrame);
         }
@@ -1282,7 +1282,7 @@ namespace Zalmetix.RTP.Native.Impl
         public void FsReload(Byte index)
         {
             RtpFrame txmFrame, rxmFrame;
-            txmFrame = new RtpFrame(msgFormatLoader, "FS-RELOAD-CMD", nextSequenceNum++, index);
+            txmFrame = new RtpFrame(msgFormatLoader, "FS-RELOAD-CMD", takeSequenceNum(), index);
             rxmFrame = sendFrame(txmFrame, 60000);
             checkResultMsg(rxmFrame);
         }
@@ -1290,7 +1290,7 @@ namespace Zalmetix.RTP.Native.Impl
         public void LoadTest(Byte cmd, uint loop, uint delay, uint task, uint stack)
         {
             RtpFrame txmFrame, rxmFrame;
-            txmFrame = new RtpFrame(msgFormatLoader, "LOAD-TEST-CMD", nextSequenceNum++, cmd, loop, delay, task, stack);
+            txmFrame = new RtpFrame(msgFormatLoader, "LOAD-TEST-CMD", takeSequenceNum(), cmd, loop, delay, task, stack);
             rxmFrame = sendFrame(txmFrame, 60000);
             checkResultMsg(rxmFrame);
         }
@@ -1585,6 +1585,11 @@ namespace Zalmetix.RTP.Native.Impl
         #endregion
 
         #region Util Methods
+
+        private byte takeSequenceNum()
+        {
+            return (byte)(Interlocked.Increment(ref nextSequenceNum) - 1);
+        }
 
         private string getMessageForRtpResult(byte code)
         {
