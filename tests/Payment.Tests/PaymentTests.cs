@@ -244,6 +244,50 @@ namespace Payment.Tests
             Assert.Single(events);
         }
 
+        /// <summary>
+        /// A terminal connected to the pool in process: every command is answered at once with
+        /// result 0 unless drop says otherwise.
+        /// </summary>
+        private static ITerminal ConnectInProcess(Func<RtpFrame, bool> drop)
+        {
+            var loader = new RtpMsgFormatLoader(
+                new MsgDefinition("VERSION-CMD", 1, 1, MsgType.COMMAND, 0, new MsgField("OPT-FLD", FieldDecoder.Byte)),
+                new MsgDefinition("VERSION-MSG", 1, 1, MsgType.MESSAGE, 0,
+                    new MsgField("RESULT-FLD", FieldDecoder.Byte), new MsgField("VERSION-FLD", FieldDecoder.String)),
+                new MsgDefinition("EMV-CLEARING-CMD", 0x0102, 0x40, MsgType.COMMAND, 0,
+                    new MsgField("TYPE-FLD", FieldDecoder.Byte), new MsgField("TLV-FLD", FieldDecoder.Bytes)),
+                new MsgDefinition("EMV-CLEARING-MSG", 0x0102, 0x40, MsgType.MESSAGE, 0, new MsgField("RESULT-FLD", FieldDecoder.Byte)));
+            var pool = new RtpTerminalPool(loader);
+            var token = new Token();
+            pool.OnSendBuffer += (t, buffer, offset, len) =>
+            {
+                var request = new RtpFrame(loader);
+                request.Write(new MemoryStream(buffer, offset, (int)len));
+                if (drop(request))
+                    return;
+                var reply = request.RtpHeader.Definition.Name == "VERSION-CMD"
+                    ? new RtpFrame(loader, "VERSION-MSG", request.RtpHeader.SequenceNum, (byte)0, "serialnr=\"T1\"")
+                    : new RtpFrame(loader, "EMV-CLEARING-MSG", request.RtpHeader.SequenceNum, (byte)0);
+                pool.ReceiveBuffer(t, reply.MessageBuffer, 0, (int)reply.Length);
+            };
+            pool.ConnectionOpened(token);
+            return pool.GetTerminal("T1");
+        }
+
+        [Fact]
+        public void TimedOutCommandDoesNotBlockItsSequenceNumberAfterWraparound()
+        {
+            bool dropping = true;
+            var terminal = ConnectInProcess(f => dropping && f.RtpHeader.Definition.Name == "EMV-CLEARING-CMD");
+
+            // Sequence number 1 gets no answer.
+            Assert.Throws<OperationTimeoutException>(() => terminal.EmvClearing(0, new byte[] { 1 }, 50));
+            dropping = false;
+            // The 256th command after it has number 1 again and is answered.
+            for (int i = 0; i < 256; i++)
+                terminal.EmvClearing(0, new byte[] { 1 }, 2000);
+        }
+
         [Fact]
         public void ClientLearnsTheSerialFromTheVersionReplyAndReportsThePeerClosing()
         {

@@ -1514,9 +1514,8 @@ namespace Zalmetix.RTP.Native.Impl
                 if (this.delegateMap.TryRemove((int)(frame.RtpHeader.SequenceNum), out func))
                 {
                     // The listener runs on the thread that delivers frames. Because TryRemove
-                    // comes first, each listener runs at most once, and a late response to a
-                    // command that already timed out still removes the entry and sets a result
-                    // nobody reads.
+                    // comes first, each listener runs at most once. A response that comes after
+                    // its command timed out finds no entry.
                     func(this, frame);
                 }
                 else
@@ -1570,11 +1569,11 @@ namespace Zalmetix.RTP.Native.Impl
 
             sendFrame(frame, listener);
 
-            // On timeout the listener stays in delegateMap until a response with that sequence
-            // number arrives. If none arrives, the entry is never removed, and its key blocks the
-            // same number once the counter wraps.
+            // On timeout the listener is taken out of delegateMap, unless a late response has
+            // already removed it, so its key does not block the same number once the counter wraps.
             if (!waitEvent.Wait(millis))
             {
+                delegateMap.TryRemove(new KeyValuePair<int, RtpCompletionListener>(frame.RtpHeader.SequenceNum, listener));
                 throw new OperationTimeoutException("Timeout while waiting for response.");
             }
 
