@@ -47,7 +47,7 @@ namespace Zenvibex.Charging.ChargePoint.Payment
         private System.Timers.Timer _retryFailedTransactionsTimer;
 
         /// <summary>
-        /// Set to true when executing Stop method.
+        /// Set to true when executing Stop method, and back to false by Start.
         /// </summary>
         private volatile bool _isStopping = false;
 
@@ -81,6 +81,7 @@ namespace Zenvibex.Charging.ChargePoint.Payment
         public void Start()
         {
             _log.Info("Start() executed.");
+            _isStopping = false;
 
             SetRetryFailedTransactionsTimer();
         }

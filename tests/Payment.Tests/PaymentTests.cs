@@ -181,6 +181,23 @@ namespace Payment.Tests
         }
 
         [Fact]
+        public void RetriesRunAgainAfterStopAndStart()
+        {
+            _settings.RetryFailedTransactionsInterval = TimeSpan.FromHours(1);
+            var terminal = new PaymentTerminal(new FakePaymentTerminalAdapter { CodeToFail = PaymentExceptionCode.PaymentError }, _repo, _settings);
+            var pd = Preauthorized("tx-s");
+            terminal.ExecutePurchase(pd.Id.Value);
+
+            terminal.Start();
+            terminal.Stop();
+            terminal.Start();
+            terminal.RetryFailedTransactions();
+            terminal.Stop();
+
+            Assert.Equal(2, _repo.Get(pd.Id.Value).RetriesLeft);
+        }
+
+        [Fact]
         public void UnreachableZalmetixTerminalFailsWithConnectionErrorCode()
         {
             // A loopback port nobody listens on.
