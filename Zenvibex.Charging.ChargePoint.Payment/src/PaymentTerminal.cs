@@ -1384,10 +1384,17 @@ namespace Zenvibex.Charging.ChargePoint.Payment
         {
             // The timer is stopped for the whole pass so that a slow pass, which can block on the
             // transaction lock and on terminal calls, is not entered again by the next Elapsed.
-            // Start() restarts the full interval from the end of this pass.
+            // Start() restarts the full interval from the end of this pass, also when the pass
+            // throws.
             _retryFailedTransactionsTimer.Stop();
-            RetryFailedTransactions();
-            _retryFailedTransactionsTimer.Start();
+            try
+            {
+                RetryFailedTransactions();
+            }
+            finally
+            {
+                _retryFailedTransactionsTimer.Start();
+            }
         }
 
         private void SetRetryFailedTransactionsTimer()

@@ -197,6 +197,39 @@ namespace Payment.Tests
             Assert.Equal(2, _repo.Get(pd.Id.Value).RetriesLeft);
         }
 
+        /// <summary>
+        /// The payment database whose first read of failed transactions throws, as a locked
+        /// database does.
+        /// </summary>
+        private class FirstReadFailsRepository : IPaymentDetailsRepository
+        {
+            private readonly IPaymentDetailsRepository _inner;
+            public int Reads;
+            public FirstReadFailsRepository(IPaymentDetailsRepository inner) { _inner = inner; }
+            public List<PaymentDetails> GetFailedTransactionsForRetry() =>
+                System.Threading.Interlocked.Increment(ref Reads) == 1 ? throw new InvalidOperationException("database is locked") : _inner.GetFailedTransactionsForRetry();
+            public PaymentDetails Create(PaymentDetails paymentDetails) => _inner.Create(paymentDetails);
+            public bool Update(PaymentDetails paymentDetails) => _inner.Update(paymentDetails);
+            public PaymentDetails Get(uint id) => _inner.Get(id);
+            public PaymentDetails Get(string transactionReference) => _inner.Get(transactionReference);
+            public bool Delete(uint id) => _inner.Delete(id);
+            public bool UpdateCenterTransactionId(string transactionReference, long? centerTransactionId) => _inner.UpdateCenterTransactionId(transactionReference, centerTransactionId);
+        }
+
+        [Fact]
+        public void RetryTimerGoesOnAfterAPassThrows()
+        {
+            _settings.RetryFailedTransactionsInterval = TimeSpan.FromMilliseconds(50);
+            var repo = new FirstReadFailsRepository(_repo);
+            var terminal = new PaymentTerminal(new FakePaymentTerminalAdapter(), repo, _settings);
+
+            terminal.Start();
+            bool again = System.Threading.SpinWait.SpinUntil(() => repo.Reads >= 2, 5000);
+            terminal.Stop();
+
+            Assert.True(again);
+        }
+
         [Fact]
         public void UnreachableZalmetixTerminalFailsWithConnectionErrorCode()
         {
