@@ -128,8 +128,9 @@ namespace Zalmetix.RTP.Native.Client
                 // Read data- from the client socket. 
                 state.count = handler.EndReceive(ar);
 
-                // EndReceive returns 0 when the peer has closed its side: the connection is
-                // reported closed and no new receive is started.
+                // EndReceive returns 0 when the peer has closed its side: this side is shut down
+                // too, as on a failure below, the connection is reported closed and no new
+                // receive is started.
                 if (state.count > 0)
                 {
                     // The same buffer is refilled by the next BeginReceive, so the handler must
@@ -138,6 +139,8 @@ namespace Zalmetix.RTP.Native.Client
                 }
                 else
                 {
+                    handler.Shutdown(SocketShutdown.Both);
+                    handler.Disconnect(false);
                     state.handler.ConnectionClosed(state.token);
                     return;
                 }

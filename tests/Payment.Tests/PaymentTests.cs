@@ -363,12 +363,17 @@ namespace Payment.Tests
                 Assert.True(events.TryTake(out var connected, 5000));
                 Assert.Equal((ConnectEventType.Connect, "AB12"), connected);
                 Assert.NotNull(pool.GetTerminal("AB12"));
+
+                // The peer ends its side; the client reports the close and ends its own side too.
+                var stream = peer.GetStream();
+                peer.Client.Shutdown(SocketShutdown.Send);
+                Assert.True(events.TryTake(out var closed, 5000));
+                Assert.Equal((ConnectEventType.Disconnect, "AB12"), closed);
+                Assert.Null(pool.GetTerminal("AB12"));
+                peer.ReceiveTimeout = 5000;
+                Assert.Equal(0, stream.Read(new byte[1], 0, 1));
             }
             listener.Stop();
-
-            Assert.True(events.TryTake(out var closed, 5000));
-            Assert.Equal((ConnectEventType.Disconnect, "AB12"), closed);
-            Assert.Null(pool.GetTerminal("AB12"));
         }
     }
 }
