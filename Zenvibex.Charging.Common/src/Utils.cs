@@ -157,6 +157,31 @@ namespace Zenvibex.Charging.Common
     }
 
     /// <summary>
+    /// Salted PBKDF2 (SHA512) hash of a password to store: "$pbkdf2-sha512$iterations$salt$hash",
+    /// salt and hash in Base64.
+    /// </summary>
+    public static string HashPassword(string password)
+    {
+      var salt = RandomNumberGenerator.GetBytes(16);
+      var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, 210000, HashAlgorithmName.SHA512, 64);
+      return $"$pbkdf2-sha512$210000${Convert.ToBase64String(salt)}${Convert.ToBase64String(hash)}";
+    }
+
+    /// <summary>
+    /// Checks a password against a stored hash of HashPassword or, for hashes stored before it,
+    /// of Sha512AndBase64.
+    /// </summary>
+    public static bool VerifyPassword(string password, string encodedPassword)
+    {
+      var parts = encodedPassword?.Split('$');
+      if (parts == null || parts.Length != 5 || parts[1] != "pbkdf2-sha512")
+        return encodedPassword == Sha512AndBase64(password);
+      var hash = Convert.FromBase64String(parts[4]);
+      return CryptographicOperations.FixedTimeEquals(hash, Rfc2898DeriveBytes.Pbkdf2(password,
+        Convert.FromBase64String(parts[3]), int.Parse(parts[2]), HashAlgorithmName.SHA512, hash.Length));
+    }
+
+    /// <summary>
     /// Chains type and message down the inner exceptions: "A: x --&gt; B: y".
     /// </summary>
     public static string GetAllExceptionMessages(this Exception ex)

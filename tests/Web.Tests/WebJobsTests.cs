@@ -2,6 +2,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using Xunit;
+using Zenvibex.Charging.ChargePoint.Settings;
+using Zenvibex.Charging.Common;
 
 namespace Web.Tests
 {
@@ -44,6 +46,22 @@ namespace Web.Tests
             Assert.Equal(1411, (int)Api(HttpMethod.Delete, "webOperator/1" + auth).Json["errorCode"]);
             Assert.Equal(1, (int)Api(HttpMethod.Delete, $"webOperator/{id}" + auth).Json["errorCode"]);
             Assert.Equal(HttpStatusCode.BadRequest, Api(HttpMethod.Post, "login", ("email", "tech@x"), ("password", "two")).Status);
+        }
+
+        [Fact]
+        public void PasswordsSetOrChangedOnTheWebAreStoredSalted_AndTheyAndTheFactoryAdminLogIn()
+        {
+            var auth = "?auth=" + Login();
+            Api(HttpMethod.Post, "webOperator" + auth, ("email", "a@x"), ("password", "same"));
+            var id = (long)Api(HttpMethod.Post, "webOperator" + auth, ("email", "b@x"), ("password", "same")).Json["webOperator"]["operatorId"];
+            var stored = ChargePointSettingsProvider.Settings.Operators.Where(o => o.OperatorId > 1).Select(o => o.EncodedPassword).ToList();
+            Assert.DoesNotContain(Utils.Sha512AndBase64("same"), stored);
+            Assert.NotEqual(stored[0], stored[1]);
+            Login("a@x", "same");
+
+            Assert.Equal(1, (int)Api(HttpMethod.Post, $"webOperatorChangePassword/{id}" + auth, ("newPassword", "other")).Json["errorCode"]);
+            Assert.NotEqual(Utils.Sha512AndBase64("other"), ChargePointSettingsProvider.Settings.Operators.Single(o => o.OperatorId == id).EncodedPassword);
+            Login("b@x", "other");
         }
     }
 

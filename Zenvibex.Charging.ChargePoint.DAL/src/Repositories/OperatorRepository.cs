@@ -68,8 +68,7 @@ namespace Zenvibex.Charging.ChargePoint.DAL.Repositories
         {
             lock (_lockThis)
             {
-                var encodedPassword = Utils.Sha512AndBase64(plainPassword);
-                var op = Stored().FirstOrDefault(o => !o.Deleted && !o.Blocked && SameEmail(o.Email, email) && o.EncodedPassword == encodedPassword);
+                var op = Stored().FirstOrDefault(o => !o.Deleted && !o.Blocked && SameEmail(o.Email, email) && Utils.VerifyPassword(plainPassword, o.EncodedPassword));
                 if (op == null)
                     return null;
 
@@ -160,7 +159,7 @@ namespace Zenvibex.Charging.ChargePoint.DAL.Repositories
                 if (op == null)
                     return false;
 
-                op.EncodedPassword = Utils.Sha512AndBase64(plainPassword);
+                op.EncodedPassword = Utils.HashPassword(plainPassword);
                 op.LastPasswordChange = DateTime.UtcNow;
                 Save();
                 return true;

@@ -29,7 +29,7 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.BE
             {
                 OperatorId = operatorId,
                 Email = email,
-                EncodedPassword = password == null ? null : Utils.Sha512AndBase64(password),
+                EncodedPassword = password == null ? null : Utils.HashPassword(password),
                 OperatorRole = operatorRole,
                 Blocked = blocked
             };
