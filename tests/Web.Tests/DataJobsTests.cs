@@ -1,7 +1,10 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using Xunit;
+using Zenvibex.Charging.ChargePoint.DAL.Repositories;
+using Zenvibex.Charging.Common.BE;
 
 namespace Web.Tests
 {
@@ -53,6 +56,19 @@ namespace Web.Tests
             var dashboard = Api(HttpMethod.Get, "dashboardConsumption" + auth).Json;
             Assert.Equal(12, dashboard["content"]["consumption"].Count());
             Assert.Equal(0, (int)dashboard["content"]["thisMonth"]["NumberOfSessions"]);
+        }
+
+        [Fact]
+        public void UnknownAuthorizationsListEveryInvalidCardOfThePeriodNewestFirst()
+        {
+            var auth = "?auth=" + Login();
+            var repo = ChargingAuthorizationRepositoryFactory.Create();
+            var cards = new[] { ("CARD1", ChargingAuthorizationStatus.InvalidLocal), ("CARD2", ChargingAuthorizationStatus.InvalidRemote), ("CARD3", ChargingAuthorizationStatus.AcceptedRemote) };
+            for (int i = 0; i < cards.Length; i++)
+                repo.SaveChargingAuthorization(new ChargingAuthorization { IdentificationCode = cards[i].Item1, AuthorizationStatus = cards[i].Item2,
+                    UserIdentificationType = UserIdentificationType.RfidCard, StartedTime = DateTime.UtcNow.AddMinutes(i - 10), ConnectorId = 1 });
+            var unknown = Api(HttpMethod.Get, "unknownChargingAuthorization" + auth + "&period=Day").Json;
+            Assert.Equal(new[] { "CARD2", "CARD1" }, unknown.Select(a => (string)a["identificationCode"]));
         }
 
         [Fact]

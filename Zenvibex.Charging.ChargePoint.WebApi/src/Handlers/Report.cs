@@ -231,7 +231,8 @@ namespace Zenvibex.Charging.ChargePoint.WebApi.Handlers
             }
             return BuildGetResponse(
                 _chargingAuthorizationRepository.ListChargingAuthorizations(startedTimeFrom: fromDateTime, orderByColumn: "startedTime",
-                orderDirection: OrderDirection.DESC, pageNumber: 1, pageSize: 1).ToArray()
+                orderDirection: OrderDirection.DESC).Where(a => a.AuthorizationStatus == ChargingAuthorizationStatus.InvalidLocal
+                || a.AuthorizationStatus == ChargingAuthorizationStatus.InvalidRemote).ToArray()
             );
         }
 
