@@ -995,8 +995,8 @@ namespace Zenvibex.Charging.ChargePoint.EventThread
         {
             try
             {
-                // Only a change that is not Inoperative is written to the persistent state here.
-                if (availabilityType != Common.ChargePointService.BE.AvailabilityType.Inoperative)
+                // Only a change that is not InoperativeUntilRestart is written to the persistent state here.
+                if (availabilityType != Common.ChargePointService.BE.AvailabilityType.InoperativeUntilRestart)
                 {
                     lock (PersistentChargePointStateManager.Lock)
                     {

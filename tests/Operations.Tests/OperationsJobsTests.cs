@@ -134,6 +134,28 @@ namespace Operations.Tests
         }
 
         /// <summary>
+        /// Connector 1 made inoperative by the central system is still unavailable after a restart.
+        /// </summary>
+        [Fact]
+        public void InoperativeConnectorStaysUnavailableAfterRestart()
+        {
+            using var run = new OperationsRun(null);
+            run.WaitFrame(20, "StatusNotification", "\"status\":\"Available\"");
+            Assert.Contains("Accepted", run.Command("ChangeAvailability", "{\"connectorId\":1,\"type\":\"Inoperative\"}"));
+            run.WaitFrame(5, "StatusNotification", "\"status\":\"Unavailable\"");
+            run.Command("Reset", "{\"type\":\"Hard\"}");
+            Assert.True(run.Join(TimeSpan.FromSeconds(15)), "Main did not return after Reset");
+
+            run.Restart();
+            run.WaitFrame(30, "BootNotification");
+            // The first report may still be Preparing, before the board tells the socket is free.
+            string status;
+            do status = run.WaitFrame(20, "StatusNotification", "\"connectorId\":1");
+            while (status.Contains("\"status\":\"Preparing\""));
+            Assert.Contains("\"status\":\"Unavailable\"", status);
+        }
+
+        /// <summary>
         /// A second remote start while the first one's authorization is accepted is rejected at once.
         /// </summary>
         [Fact]

@@ -65,6 +65,20 @@ namespace Operations.Tests
             // Main in its own process: the program's providers are process-wide singletons.
             Main = StartProgram("Zenvibex.Charging.ChargePoint.Operations", mainArgs);
 
+            BringUpBoard();
+        }
+
+        /// <summary>Starts Operations again in the same folder after it ended, as the first start did.</summary>
+        public void Restart(params string[] args)
+        {
+            StartProgram("Zenvibex.Charging.ChargePoint.Operations", args.Concat(new[] { "--useFakeDrivers", "-T", "Console", "--model", "G7" }).ToArray());
+            _fake.Dispose();
+            _fake = new ClientWebSocket();
+            BringUpBoard();
+        }
+
+        private void BringUpBoard()
+        {
             // A loaded machine may take long to start the program; stop both programs if it never serves.
             for (int i = 0; i < 600 && _fake.State != WebSocketState.Open; i++)
             {
