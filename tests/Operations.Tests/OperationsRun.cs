@@ -30,6 +30,7 @@ namespace Operations.Tests
         private readonly List<string> _frames = new List<string>();
         public readonly CentralSystemServer Cs = new CentralSystemServer(CsPort);
         public readonly System.Diagnostics.Process Main;
+        private readonly string[] _mainArgs;
 
         public OperationsRun(Action<ChargePointSettings> configure, params string[] args)
         {
@@ -59,19 +60,19 @@ namespace Operations.Tests
 
             Cs.AcceptedIdTags.Add("TAG1");
             Cs.Start();
-            var mainArgs = args.Concat(new[] { "--useFakeDrivers", "-T", "Console", "-L", "Verbose" }).ToArray();
-            if (!mainArgs.Contains("--model"))
-                mainArgs = mainArgs.Concat(new[] { "--model", "G7" }).ToArray();
+            _mainArgs = args.Concat(new[] { "--useFakeDrivers", "-T", "Console", "-L", "Verbose" }).ToArray();
+            if (!_mainArgs.Contains("--model"))
+                _mainArgs = _mainArgs.Concat(new[] { "--model", "G7" }).ToArray();
             // Main in its own process: the program's providers are process-wide singletons.
-            Main = StartProgram("Zenvibex.Charging.ChargePoint.Operations", mainArgs);
+            Main = StartProgram("Zenvibex.Charging.ChargePoint.Operations", _mainArgs);
 
             BringUpBoard();
         }
 
-        /// <summary>Starts Operations again in the same folder after it ended, as the first start did.</summary>
-        public void Restart(params string[] args)
+        /// <summary>Starts Operations again in the same folder after it ended, with the first start's arguments.</summary>
+        public void Restart()
         {
-            StartProgram("Zenvibex.Charging.ChargePoint.Operations", args.Concat(new[] { "--useFakeDrivers", "-T", "Console", "--model", "G7" }).ToArray());
+            StartProgram("Zenvibex.Charging.ChargePoint.Operations", _mainArgs);
             _fake.Dispose();
             _fake = new ClientWebSocket();
             BringUpBoard();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using Xunit;
@@ -43,9 +42,7 @@ namespace Services.Tests
         [Fact]
         public void MeterValuesSendTheRegisterInWhAsStartTransactionDoes()
         {
-            var old = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("services-tests").FullName);
-            ChargePointSettingsProvider.Reset();
+            using var cwd = new TempCwd();
             var settings = ChargePointSettingsProvider.Settings;
             settings.CentralSystem.Client.MeterValues.SampledData = new[] { MeasurandType.Energy_Active_Import_Register };
             DriverProvider.InitialiseFake(settings, false);
@@ -60,8 +57,6 @@ namespace Services.Tests
             var value = call.Request.MeterValue.Single().SampledValue.Single();
             Assert.Equal("12345", value.Value);
             Assert.Equal("Wh", value.Unit.ToString());
-            Directory.SetCurrentDirectory(old);
-            ChargePointSettingsProvider.Reset();
         }
 
         /// <summary>
@@ -71,9 +66,7 @@ namespace Services.Tests
         [Fact]
         public void OneLowSampleAfterTheFirstDrawKeepsTheSessionCharging()
         {
-            var old = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("services-tests").FullName);
-            ChargePointSettingsProvider.Reset();
+            using var cwd = new TempCwd();
             DriverProvider.InitialiseFake(ChargePointSettingsProvider.Settings, false);
             var current = 10f;
             var meter = Stub.Of<IEnergyMeter>(m => m.Name == "GetCurrent" ? (new Phase3N(current, 0, 0, 0), DataQuality.Good) : null);
@@ -88,17 +81,13 @@ namespace Services.Tests
 
             var sessionIds = ((Stub)(object)modbus).Calls.Where(a => a.Length == 2 && a[0] is InputRegister r && r == InputRegister.Rxx040).ToList();
             Assert.Equal(7L, sessionIds.Last()[1]);
-            Directory.SetCurrentDirectory(old);
-            ChargePointSettingsProvider.Reset();
         }
 
         /// <summary>The record StopSession stores last (the energy since the one before) is the session's.</summary>
         [Fact]
         public void StopSessionStoresTheLastConsumptionForTheSession()
         {
-            var old = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("services-tests").FullName);
-            ChargePointSettingsProvider.Reset();
+            using var cwd = new TempCwd();
             DriverProvider.InitialiseFake(ChargePointSettingsProvider.Settings, false);
             var meter = Stub.Of<IEnergyMeter>(m => m.Name == "GetMeterValue" ? (new Phase3TotalUL { Total = 3_000_000 }, DataQuality.Good) : null);
             var repository = Stub.Of<IEnergyConsumptionRepository>();
@@ -112,8 +101,6 @@ namespace Services.Tests
             var last = (EnergyConsumption)((Stub)(object)repository).Calls.Last(a => a.Length == 1 && a[0] is EnergyConsumption)[0];
             Assert.Equal(7L, last.ChargingSessionId);
             Assert.Equal(2f, last.TotalConsumption);
-            Directory.SetCurrentDirectory(old);
-            ChargePointSettingsProvider.Reset();
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Xunit;
 using Zenvibex.Charging.ChargePoint.Drivers;
@@ -18,9 +17,7 @@ namespace Services.Tests
         [Fact]
         public void StopAgainOrAfterAFailedStartAndSwitchStartsAgain()
         {
-            var old = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("services-tests").FullName);
-            ChargePointSettingsProvider.Reset();
+            using var cwd = new TempCwd();
             var settings = ChargePointSettingsProvider.Settings;
             DriverProvider.InitialiseFake(settings, false);
             settings.PowerManagement.PrimaryMaster.IsEnabled = true;
@@ -37,8 +34,6 @@ namespace Services.Tests
             service.SwitchActive();
             Assert.Equal(2, Starts());
             service.Stop();
-            Directory.SetCurrentDirectory(old);
-            ChargePointSettingsProvider.Reset();
         }
     }
 }
