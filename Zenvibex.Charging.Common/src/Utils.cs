@@ -156,6 +156,8 @@ namespace Zenvibex.Charging.Common
       return Convert.ToBase64String(bytes);
     }
 
+    private const int PasswordHashIterations = 210000;
+
     /// <summary>
     /// Salted PBKDF2 (SHA512) hash of a password to store: "$pbkdf2-sha512$iterations$salt$hash",
     /// salt and hash in Base64.
@@ -163,8 +165,8 @@ namespace Zenvibex.Charging.Common
     public static string HashPassword(string password)
     {
       var salt = RandomNumberGenerator.GetBytes(16);
-      var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, 210000, HashAlgorithmName.SHA512, 64);
-      return $"$pbkdf2-sha512$210000${Convert.ToBase64String(salt)}${Convert.ToBase64String(hash)}";
+      var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, PasswordHashIterations, HashAlgorithmName.SHA512, 64);
+      return $"$pbkdf2-sha512${PasswordHashIterations}${Convert.ToBase64String(salt)}${Convert.ToBase64String(hash)}";
     }
 
     /// <summary>

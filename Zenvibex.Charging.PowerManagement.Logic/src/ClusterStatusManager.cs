@@ -240,6 +240,16 @@ namespace Zenvibex.Charging.PowerManagement.Logic
         }
 
         /// <summary>
+        /// Consumption is the meter reading since the session start (zero without a session); only
+        /// the difference since the last report counts, e.g. 1200 then 1250 gives 50. A lower
+        /// reading is a new session (or none), which counts from zero, so the reading itself counts.
+        /// </summary>
+        private static Phase3Total ConsumptionSince(Phase3Total last, Phase3Total reading)
+        {
+            return reading.Total < last.Total ? reading : reading - last;
+        }
+
+        /// <summary>
         /// A null or empty model counts as P. Otherwise the second dash-separated part must start
         /// with "P", e.g. "X-P22" counts and "X22" does not.
         /// </summary>
@@ -314,13 +324,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
                         connStatus.Current = chargerConn.Current;
                         connStatus.SmoothCurrent.Update(chargerConn.Current);
                         connStatus.Power = chargerConn.Power;
-                        // Consumption is the meter reading since the session start (zero without a
-                        // session); only the difference since the last report is accumulated, e.g.
-                        // 1200 then 1250 adds 50. A lower reading is a new session (or none), which
-                        // counts from zero, so the reading itself is added.
-                        connStatus.DeltaConsumption += chargerConn.Consumption.Total < connStatus.Consumption.Total
-                                                           ? chargerConn.Consumption
-                                                           : chargerConn.Consumption - connStatus.Consumption;
+                        connStatus.DeltaConsumption += ConsumptionSince(connStatus.Consumption, chargerConn.Consumption);
                         connStatus.Consumption = chargerConn.Consumption;
 
                         if (isBlocked)
@@ -462,9 +466,7 @@ namespace Zenvibex.Charging.PowerManagement.Logic
                             connStatus.Power = connShortStatus.Power;
                             connStatus.SmoothCurrent.Update(connShortStatus.Current);
                             connStatus.RequiredCharge = Math.Max(connStatus.RequiredCharge, vehicleMinC);
-                            connStatus.DeltaConsumption += connShortStatus.Consumption.Total < connStatus.Consumption.Total
-                                                               ? connShortStatus.Consumption
-                                                               : connShortStatus.Consumption - connStatus.Consumption;
+                            connStatus.DeltaConsumption += ConsumptionSince(connStatus.Consumption, connShortStatus.Consumption);
                             connStatus.Consumption = connShortStatus.Consumption;
                             connStatus.LocalTarget = connShortStatus.LocalTarget;
                         }
