@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using Zenvibex.Charging.Common.Comm;
@@ -25,6 +26,8 @@ namespace Common.Tests
             var server = new Server($"http://127.0.0.1:{port}/", "Test");
             server.Register<Ping, Pong>((wire, ping) => new Pong { Value = ping.Value + 1, From = wire.RemoteAddress.ToString() });
             server.Register<Fail, Pong>((_, _) => throw new CommFaultException(CommFaultCode.SecurityError, "denied"));
+            var dropped = new SemaphoreSlim(0);
+            server.Disconnected += (_, _) => dropped.Release();
             server.Serve();
 
             var client = new Client(new Uri($"ws://127.0.0.1:{port}/"), "Test", reconnectTimeout: TimeSpan.FromMilliseconds(200));
@@ -50,9 +53,18 @@ namespace Common.Tests
             }
             finally
             {
-                client.Close();
-                server.Close();
+                await CloseClientThenServer(client, server, dropped);
             }
+        }
+
+        // The server disposes a dropped wire's socket just after it reports the drop; stopping the listener
+        // while that runs can throw, so the listener is stopped once the client's drop is done.
+        private static async Task CloseClientThenServer(Client client, Server server, SemaphoreSlim dropped)
+        {
+            client.Close();
+            await dropped.WaitAsync(TimeSpan.FromSeconds(5));
+            await Task.Delay(200);
+            server.Close();
         }
 
         [Fact]
@@ -65,8 +77,8 @@ namespace Common.Tests
 
             var server = new Server($"http://127.0.0.1:{port}/", "Test");
             server.Register<Ping, Pong>((_, ping) => new Pong { Value = ping.Value });
-            var dropped = new TaskCompletionSource<bool>();
-            server.Disconnected += (_, _) => dropped.TrySetResult(true);
+            var dropped = new SemaphoreSlim(0);
+            server.Disconnected += (_, _) => dropped.Release();
             server.Serve();
 
             var hello = new TaskCompletionSource<string>();
@@ -88,14 +100,13 @@ namespace Common.Tests
             try
             {
                 older.Close();
-                await dropped.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                Assert.True(await dropped.WaitAsync(TimeSpan.FromSeconds(5)));
                 await server.Broadcast(new Hello { Text = "hi" });
                 Assert.Equal("hi", await hello.Task.WaitAsync(TimeSpan.FromSeconds(5)));
             }
             finally
             {
-                newer.Close();
-                server.Close();
+                await CloseClientThenServer(newer, server, dropped);
             }
         }
     }
