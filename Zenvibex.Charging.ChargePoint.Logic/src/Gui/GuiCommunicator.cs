@@ -27,6 +27,8 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 		private readonly Zenvibex.Charging.Common.Comm.Client _client;
 		private readonly CancellationTokenSource _cancellationSource = new CancellationTokenSource();
 		private readonly SemaphoreSlim _semaphore = new SemaphoreSlim(1, 1);
+		private readonly object _sendOrder = new object();
+		private Task _lastSend = Task.CompletedTask;
 
 		private readonly TimeSpan _commTimeout;
 		private readonly AppId _appId;
@@ -209,9 +211,8 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 				State = _dataRequestHandler.GetChargerData()
 			};
 
-			// Fire-and-forget so callers on the event thread never block on the app. Order between
-			// rapid calls depends on who takes the semaphore first.
-			Task.Run(async () => { await SendOrCacheAsync(appStateChange); });
+			// Fire-and-forget so callers on the event thread never block on the app.
+			SendInOrder(appStateChange);
 		}
 
 		public void CloseLevel(UiLevel uiLevel)
@@ -224,7 +225,16 @@ namespace Zenvibex.Charging.ChargePoint.Logic.Gui
 				LevelToClose = uiLevel
 			};
 
-			Task.Run(async () => { await SendOrCacheAsync(appStateChange); });
+			SendInOrder(appStateChange);
+		}
+
+		/// <summary>Each message is sent after the one before it, so the app ends on the latest state.</summary>
+		private void SendInOrder(object message)
+		{
+			lock (_sendOrder)
+			{
+				_lastSend = _lastSend.ContinueWith(_ => SendOrCacheAsync(message), TaskScheduler.Default).Unwrap();
+			}
 		}
 
 		public async Task SendAppGoodbyeAsync()
